@@ -1,0 +1,25 @@
+namespace Alrorex.GameData.Navigation;
+
+public enum CollisionVerdict
+{
+    Clear,
+    Blocked,
+    Unknown,
+}
+
+public readonly record struct CollisionQuery(
+    CollisionVerdict Verdict,
+    double X,
+    double Y,
+    string Detail)
+{
+    public bool Blocked => Verdict == CollisionVerdict.Blocked;
+    public bool Clear => Verdict == CollisionVerdict.Clear;
+
+    public static CollisionQuery Free(double x, double y) => new(CollisionVerdict.Clear, x, y, string.Empty);
+
+    /// <summary>
+    /// Unknown keeps its reason in Detail, while Free always leaves Detail empty.
+    /// </summary>
+    public static CollisionQuery NoData(double x, double y, string why) => new(CollisionVerdict.Unknown, x, y, why);
+}

@@ -1,0 +1,11 @@
+using Alrorex.Shared.Game;
+
+namespace Alrorex.Engine.Game;
+
+/// <summary>
+/// Trace is optional and set only through an initializer.
+/// </summary>
+public sealed record ActionOutcome(bool Success, string Message, int ResponseMs, string? Before = null, string? After = null)
+{
+    public ActionTraceInfo? Trace { get; init; }
+}

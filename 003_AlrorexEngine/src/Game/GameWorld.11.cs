@@ -1,0 +1,5 @@
+namespace Alrorex.Engine.Game;
+
+public sealed partial class GameWorld
+{
+}

@@ -1,0 +1,9 @@
+using Alrorex.Shared;
+
+namespace Alrorex.Engine.Session;
+
+/// <summary>A wire-level failure classified into a user-visible <see cref="SessionError"/>.</summary>
+public sealed class SessionFailure : Exception
+{
+    public SessionError Error { get; }
+}

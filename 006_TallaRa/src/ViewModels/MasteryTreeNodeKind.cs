@@ -1,0 +1,4 @@
+namespace TallaRa.ViewModels;
+
+/// <summary>The node roles of the mastery tree.</summary>
+public enum MasteryTreeNodeKind { Mastery, Branch, Skill, Series }

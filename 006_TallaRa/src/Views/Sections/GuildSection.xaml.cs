@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using Alrorex.Shared.Utilities;
+
+namespace TallaRa.Views.Sections;
+
+public partial class GuildSection : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; behaviour lives in the bindings.
+    /// </summary>
+    public GuildSection()
+    {
+        InitializeComponent();
+    }
+}

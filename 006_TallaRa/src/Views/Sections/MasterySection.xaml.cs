@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using Alrorex.Shared.Utilities;
+
+namespace TallaRa.Views.Sections;
+
+public partial class MasterySection : UserControl
+{
+    public MasterySection()
+    {
+        // Only loads the XAML; the section has no code of its own.
+        InitializeComponent();
+    }
+}
