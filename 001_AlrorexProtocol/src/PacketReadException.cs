@@ -7,4 +7,8 @@ public sealed partial class PacketReadException : Exception
     /// Opcode of the packet whose read went past its end.
     /// </summary>
     public ushort Opcode { get; }
+
+    public PacketReadException(ushort opcode, int position, int count, int length)
+        : base($"0x{opcode:X4} paketi okunamadı: {position}. bayttan {count} bayt istendi, paket {length} bayt.")
+        => Opcode = opcode;
 }
