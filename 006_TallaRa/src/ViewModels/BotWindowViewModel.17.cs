@@ -185,6 +185,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     }
 
     [RelayCommand]
+    private async Task TradeDeclineAll() => await TradeFeature.DeclineAllTradeRequestsAsync();
+
+    [RelayCommand]
     private Task TradeCancel()
     {
         // There is no local refusal here. With no displayed trade, the target fields stay null and

@@ -19,48 +19,6 @@ namespace TallaRa.ViewModels;
 
 public sealed partial class BotWindowViewModel
 {
-    [ObservableProperty] public partial string SelectedTrainingRouteName { get; set; } = string.Empty;
-    partial void OnSelectedTrainingRouteNameChanged(string value) => SwitchTrainingRoute();
-
-    [ObservableProperty] public partial RoutePointRow? SelectedRoutePointRow { get; set; }
-    [ObservableProperty] public partial string TrainingNewRouteName { get; set; } = string.Empty;
-    [ObservableProperty] public partial int RouteWaitMs { get; set; } = 1000;
-    [ObservableProperty] public partial bool RouteRecording { get; set; }
-    [ObservableProperty] public partial string RouteCheckText { get; set; } = string.Empty;
-    [ObservableProperty] public partial string TrainingShareText { get; set; } = string.Empty;
-
-    [ObservableProperty] public partial TrainingConditionRow? SelectedTrainingCondition { get; set; }
-    [ObservableProperty] public partial int ConditionKindIndex { get; set; }
-    [ObservableProperty] public partial int ConditionValue { get; set; }
-    [ObservableProperty] public partial string ConditionFromArea { get; set; } = string.Empty;
-    [ObservableProperty] public partial string ConditionToArea { get; set; } = string.Empty;
-
-    [ObservableProperty] public partial UnionNameRow? SelectedUnionInvite { get; set; }
-    [ObservableProperty] public partial UnionNameRow? SelectedUnionAccept { get; set; }
-    [ObservableProperty] public partial string UnionInviteInput { get; set; } = string.Empty;
-    [ObservableProperty] public partial string UnionAcceptInput { get; set; } = string.Empty;
-    [ObservableProperty] public partial string UnionMessage { get; set; } = string.Empty;
-    [ObservableProperty] public partial string UnionNameTest { get; set; } = string.Empty;
-    /// <summary>
-    /// Clearing the selection also clears the input box.
-    /// </summary>
-    partial void OnSelectedUnionInviteChanged(UnionNameRow? value)
-    {
-        UnionInviteInput = value?.Name ?? string.Empty;
-    }
-    partial void OnSelectedUnionAcceptChanged(UnionNameRow? value)
-    {
-        UnionAcceptInput = value?.Name ?? string.Empty;
-    }
-    partial void OnUnionMessageChanged(string value)
-    {
-        ((RelayCommand<string?>)AddUnionMessageCommand).NotifyCanExecuteChanged();
-    }
-    partial void OnUnionNameTestChanged(string value)
-    {
-        ((RelayCommand)UnionParseTestCommand).NotifyCanExecuteChanged();
-    }
-
     partial void OnAttackLogFilterChanged(string value) => RefreshAttackLog(true);
 
     partial void OnChatTabIndexChanged(int value)

@@ -10,14 +10,7 @@ namespace TallaRa.ViewModels;
 public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvailabilityHost, ISettingsImportHost
 {
     /// <summary>How a sent party operation is confirmed against the world view.</summary>
-    private sealed partial record PartyOpCheck
-    {
-        public TimeSpan Timeout { get => ccx; init => ccx = value; }
-
-        public Func<WorldSnapshot, string> Verified { get => ccy; init => ccy = value; }
-
-        public bool SentIsFinal { get => ccz; init => ccz = value; }
-    }
+    private sealed record PartyOpCheck(TimeSpan Timeout, Func<WorldSnapshot, string?>? Verified, bool SentIsFinal);
 
     /// <summary>A party operation that was sent and is awaiting confirmation.</summary>
     private sealed record PartyOp(Guid Id, string Label, DateTime SentUtc, PartyOpCheck Check);

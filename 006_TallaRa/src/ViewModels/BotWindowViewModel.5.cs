@@ -21,7 +21,7 @@ namespace TallaRa.ViewModels;
 /// Conditions builder: edit one pending condition (If-part), add it; then optionally add
 /// actions (Then-part); finalize into Conditions.
 /// </summary>
-public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvailabilityHost, global::Alrorex.Shared.ISettingsImportHost
+public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvailabilityHost, ISettingsImportHost
 {
     /// <summary>
     /// Clauses and actions are copied with 'with', so the rule does not share records with the

@@ -20,7 +20,100 @@ namespace TallaRa.ViewModels;
 /// </summary>
 public sealed partial class BotWindowViewModel
 {
+    [RelayCommand] private void AddResurrectSkill()
+    {
+        // With no options there is nothing to create. CreateSkill may still return null, which is
+        // checked below.
+        if (ResurrectSkillOptions.Count == 0)
+            return;
+
+        var first = ResurrectionSkillEditor.CreateSkill(ResurrectSkillOptions);
+        if (first is not null)
+        {
+            ResurrectionSkillsView.Add(first);
+            SelectedResurrectSkill = first;
+        }
+    }
+
+    [RelayCommand] private void RemoveResurrectSkill()
+    {
+        if (SelectedResurrectSkill is null)
+            return;
+        var removed = SelectedResurrectSkill;
+        ResurrectionSkillsView.Remove(removed);
+        // After removal, the selection moves to the first remaining skill, or null when the list
+        // is empty.
+        SelectedResurrectSkill = ResurrectionSkillsView.FirstOrDefault();
+    }
+
+    [RelayCommand] private void AddHealSkill()
+    {
+        if (HealSkillOptions.Count == 0)
+            return;
+
+        var first = ResurrectionSkillEditor.CreateSkill(HealSkillOptions);
+        if (first is not null)
+        {
+            HealSkillsView.Add(first);
+            SelectedHealSkill = first;
+        }
+    }
+
+    [RelayCommand] private void RemoveHealSkill()
+    {
+        if (SelectedHealSkill is null)
+            return;
+        var removed = SelectedHealSkill;
+        HealSkillsView.Remove(removed);
+        // Same rule as for resurrect skills: first remaining entry, or null.
+        SelectedHealSkill = HealSkillsView.FirstOrDefault();
+    }
+
+    [RelayCommand] private void MoveHealSkillUp()
+    {
+        // -1 moves the selected skill up one place, and 1 moves it down.
+        MoveTargetedSkill(HealSkillsView, SelectedHealSkill, Alrorex.Shared.Play.ResurrectionSkillScope.Heal, -1);
+    }
+
+    [RelayCommand] private void MoveHealSkillDown()
+    {
+        MoveTargetedSkill(HealSkillsView, SelectedHealSkill, Alrorex.Shared.Play.ResurrectionSkillScope.Heal, 1);
+    }
+
+    [RelayCommand] private void AddResurrectPlayer()
+    {
+        // A selected option's name wins. If it is blank, the current target is used, or else
+        // GetBySource(1). Either way it must be an allied player with a non-empty name, or nothing
+        // is added.
+        var name = SelectedResurrectPlayerOption?.Name.Trim() ?? "";
+        if (name.Length == 0)
+        {
+            if (Game is null)
+                return;
+            var target = Game.Targeting.Target ?? Game.Entities.GetBySource(1);
+            if (target is null || !target.IsPlayerAlly)
+                return;
+            name = target.Name.Trim();
+            if (name.Length == 0)
+                return;
+        }
+        // Upsert, so adding a name that is already listed does not create a duplicate row.
+        _eventHandlerService.UpsertResurrectionTargetPlayerRow(ResurrectionPlayersView, name, 10000);
+        RefreshResurrectionPlayerOptions();
+    }
+
+    [RelayCommand] private void RemoveResurrectPlayer()
+    {
+        if (SelectedResurrectPlayer is null)
+            return;
+        ResurrectionPlayersView.Remove(SelectedResurrectPlayer);
+        // Same rule: first remaining player, or null.
+        SelectedResurrectPlayer = ResurrectionPlayersView.FirstOrDefault();
+    }
+
     // Parti buff kuralı + oyuncu listesi düzenleme komutları (Ayarlar › SKİLL).
+
+    [RelayCommand] private void AddPartyBuffRule() => PartyBuffPage.AddPartyBuffRule();
 
     [RelayCommand]
     private void RemovePartyBuffRule()

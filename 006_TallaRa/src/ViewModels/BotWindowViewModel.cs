@@ -593,20 +593,11 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private PartyInviteCandidate? _selectedInviteCandidate;
 
     // Party request in flight.
-    private enum PartyOp
-    {
-        /// <summary>
-        /// None is listed first, so it is the enum's zero value. An unset _partyOp reads as None.
-        /// </summary>
-        None, Invite, Disband, CreateParty, PartyTypeAll, PartyTypeTurnByTurn,
-        PartySpawnRandom, PartySpawnLeader, Leave, Kick, Reply
-    }
-
     /// <summary>
     /// A single field: only one party request can be marked as in flight, and assigning a new one
     /// overwrites the previous mark.
     /// </summary>
-    private PartyOp _partyOp;
+    private PartyOp? _partyOp;
 
     [ObservableProperty] private string _selectedPartyLeader;
     [ObservableProperty] private PartyListRow? _selectedPartyListRow;
@@ -883,8 +874,12 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private SkillChoice? _selectedAvailableHeal;
     [ObservableProperty] private SkillRef? _selectedHealSkill;
     [ObservableProperty] private string _newResurrectPlayer = string.Empty;
-    [ObservableProperty] private string? _selectedResurrectPlayer;
-    [ObservableProperty] private string? _selectedNearbyPlayer;
+    /// <summary>
+    /// These selections start empty but are declared nullable, so code reading them has to handle
+    /// both null and empty for "nothing chosen". The party buff selections below start the same way.
+    /// </summary>
+    [ObservableProperty] private string? _selectedResurrectPlayer = string.Empty;
+    [ObservableProperty] private string? _selectedNearbyPlayer = string.Empty;
     [ObservableProperty] private string _resurrectListStatus = string.Empty;
     [ObservableProperty] private string _healListStatus = string.Empty;
 
@@ -895,11 +890,11 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     [ObservableProperty] private SkillChoice? _selectedAvailablePartyBuff;
     [ObservableProperty] private PartyBuffRuleRow? _selectedPartyBuffRule;
-    [ObservableProperty] private string? _selectedPartyBuffPlayer;
+    [ObservableProperty] private string? _selectedPartyBuffPlayer = string.Empty;
     [ObservableProperty] private string _newPartyBuffPlayer = string.Empty;
-    [ObservableProperty] private string? _selectedPartyBuffCandidate;
+    [ObservableProperty] private string? _selectedPartyBuffCandidate = string.Empty;
     [ObservableProperty] private string _newPartyBuffNearbyName = string.Empty;
-    [ObservableProperty] private string? _selectedPartyBuffNearbyName;
+    [ObservableProperty] private string? _selectedPartyBuffNearbyName = string.Empty;
     [ObservableProperty] private string _partyBuffListStatus = string.Empty;
     private PartyBuffRule? _shownPlayersRule;
     private (Guid, string)? _teleportPending;
@@ -970,18 +965,18 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private int _areaEditRadius = 50;
     [ObservableProperty] private int _areaEditPickupRadius = TrainingPickup.None;
     [ObservableProperty] private int _areaEditShapeIndex;
-    [ObservableProperty] private string? _areaEditRoute;
+    [ObservableProperty] private string? _areaEditRoute = string.Empty;
     [ObservableProperty] private int _trainingMapRevision;
     [ObservableProperty] private int _trainingMapModeIndex;
 
     private int _selectedAreaIndex = -1;
     private bool _loadingAreaEditor;
-    [ObservableProperty] private string? _selectedTrainingRouteName;
+    [ObservableProperty] private string? _selectedTrainingRouteName = string.Empty;
     [ObservableProperty] private RoutePointRow? _selectedRoutePointRow;
     [ObservableProperty] private string _trainingNewRouteName = string.Empty;
     [ObservableProperty] private int _routeWaitMs = 1000;
     [ObservableProperty] private bool _routeRecording;
-    [ObservableProperty] private string? _routeCheckText;
+    [ObservableProperty] private string? _routeCheckText = string.Empty;
     [ObservableProperty] private string _trainingShareText = string.Empty;
     [ObservableProperty] private TrainingConditionRow? _selectedTrainingCondition;
     [ObservableProperty] private int _conditionKindIndex;

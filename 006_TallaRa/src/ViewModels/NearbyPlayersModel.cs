@@ -299,33 +299,3 @@ public sealed class NearbyPlayersModel
         Panel.Clear();
     }
 }
-
-/// <summary>Bir yuvanın/tepsinin tanımı.</summary>
-/// <param name="Kind">Yuvanın türü.</param>
-/// <param name="Caption">Tepsinin başlık metni.</param>
-/// <param name="Title">Yuvanın balon metni.</param>
-/// <param name="AvatarList">Avatar listesine ait mi.</param>
-/// <param name="Accessory">Aksesuar mı.</param>
-public sealed record PlayerSlotInfo(
-    PlayerSlotKind Kind,
-    string Caption,
-    string Title,
-    bool AvatarList,
-    bool Accessory);
-
-/// <summary>Bir yuvanın dolumu ve durumu.</summary>
-/// <param name="Slot">Hangi yuva.</param>
-/// <param name="State">Dolum durumu.</param>
-/// <param name="Item">Dolduysa hangi eşya.</param>
-/// <param name="Reason">Doldu/boş mu/neden dolmadı.</param>
-public sealed record PlayerSlotFill(
-    PlayerSlotInfo Slot,
-    PlayerSlotState State,
-    EquippedItemView? Item,
-    string Reason);
-
-/// <summary>"Diğer" tepsisindeki bir kart.</summary>
-/// <param name="Item">Eşya.</param>
-/// <param name="Text">Resim altındaki metin.</param>
-/// <param name="ToolTip">Karta gelince çıkan balon metni.</param>
-public sealed record PlayerOtherItem(EquippedItemView Item, string Text, string ToolTip);

@@ -1,5 +1,8 @@
 namespace TallaRa.Views.Map;
 
+/// <summary>
+/// One pre-premultiplied sprite: <see cref="Width"/>*<see cref="Height"/> Bgra32 pixels.
+/// </summary>
 public sealed class MapSprite
 {
     /// <summary>

@@ -5,11 +5,6 @@ using System.Windows.Media.Imaging;
 namespace TallaRa.Views.Map;
 
 /// <summary>
-/// One pre-premultiplied sprite: <see cref="Width"/>*<see cref="Height"/> Bgra32 pixels.
-/// </summary>
-public sealed record MapSprite(int Width, int Height, int[] Pixels);
-
-/// <summary>
 /// The entity overlay's pixel buffer: a <see cref="WriteableBitmap"/> whose previous frame's
 /// bounds are cleared before each frame and refilled from the blits, so a sprite cannot outlive
 /// its entity.
