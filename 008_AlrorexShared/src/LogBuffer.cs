@@ -26,7 +26,7 @@ public sealed record LogEntry(
     {
         LogLevel.Debug => "DEBUG",
         LogLevel.Info => "INFO",
-        LogLevel.Warn => "WARN",
+        LogLevel.Warning => "WARN",
         LogLevel.Error => "ERROR",
         _ => Level.ToString().ToUpperInvariant()
     };

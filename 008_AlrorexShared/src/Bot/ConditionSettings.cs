@@ -284,7 +284,7 @@ public sealed record ConditionSettings
             errors.Add($"Koşullar › profil '{name}': gömülü profilin kendi profilleri olamaz.");
         }
         // Depth guard: the profile is validated without its own conditions.
-        profile.Conditions = new ConditionSettings();
+        profile = profile with { Conditions = new ConditionSettings() };
         foreach (var e in profile.Validate())
         {
             errors.Add($"Koşullar › profil '{name}': {e}");

@@ -27,6 +27,10 @@ public sealed partial record LureSettings
     public float? Y { get; set; }
     public float? Z { get; set; }
 
+    /// <summary>Özel merkezin konumu alındı mı (bölge ve X, Y).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool HasCustomCenter => Region.HasValue && X.HasValue && Y.HasValue;
+
     /// <summary>Canavar tespit ve çekme yarıçapı (birim).</summary>
     public int Radius { get; set; } = 60;
 

@@ -1,5 +1,3 @@
-using Alrorex.Core.Steering;
-
 namespace Alrorex.Shared.Bot;
 
 /// <summary>Display labels for <see cref="MonsterPreference"/>, indexed by its value.</summary>

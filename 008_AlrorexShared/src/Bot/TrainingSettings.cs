@@ -152,7 +152,7 @@ public sealed record TrainingSettings : IJsonOnDeserialized
             if (k.FromArea.Trim().Length > 0 && string.Equals(k.FromArea.Trim(), k.ToArea.Trim(), StringComparison.OrdinalIgnoreCase))
                 e.Add($"Kasılma › Koşullar: '{k.Text}' aynı alana geçiş (etkisiz).");
             // EnemyNear values must be within 1–140. Every other kind allows 1–1440.
-            var (minV, maxV) = k.Kind == ConditionKind.EnemyNear ? (1, 140) : (1, 1440);
+            var (minV, maxV) = k.Kind == TrainingConditionKind.EnemyNear ? (1, 140) : (1, 1440);
             if (k.Value < minV || k.Value > maxV)
                 e.Add($"Kasılma › Koşullar: '{k.Text}' değeri {minV}–{maxV} olmalı.");
         }

@@ -29,8 +29,8 @@ public sealed record CharacterSummary
     public ushort Int { get; init; }
     public ushort StatPoints { get; init; }
     public bool Alive { get; init; }
-    public StatsCounters Session { get; init; } = new(0, 0, 0);
-    public StatsCounters Total { get; init; } = new(0, 0, 0);
+    public StatsCounters Session { get; init; } = new();
+    public StatsCounters Total { get; init; } = new();
     public DateTime? SessionStartUtc { get; init; }
 
     /// <summary>EXP progress percentage (0-100).</summary>

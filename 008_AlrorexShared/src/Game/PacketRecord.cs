@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using Alrorex.Shared.Net;
-using Alrorex.Shared.Platform;
-using Alrorex.Shared.Software;
 
 namespace Alrorex.Shared.Game;
 

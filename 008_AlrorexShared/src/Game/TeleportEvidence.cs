@@ -35,3 +35,32 @@ public sealed record TeleportProtocolRow(
     string Source,
     string Alrorex,
     string Use);
+
+/// <summary>
+/// Işınlanma isteklerinin kanıt durumu: biçimi ALROREX'da doğrulanmamış istek gönderilmez, kapı kapalı kalır.
+/// </summary>
+public static class TeleportEvidence
+{
+    /// <summary>NPC ile aradaki en büyük uzaklık (oyun birimi).</summary>
+    public const double MaxNpcDistance = 40d;
+
+    /// <summary>Bu istek biçimi ALROREX'da doğrulandı mı? Gerçek istemci ve sunucu kaydı olmadan kapalıdır.</summary>
+    public static bool RequestVerified(TeleportCommandKind kind) => false;
+
+    public static string Name(TeleportCommandKind kind) => kind switch
+    {
+        TeleportCommandKind.Teleport => "Işınlan",
+        _ => "Ana Şehir Ayarla",
+    };
+
+    /// <summary>İsteğin neden kapalı olduğu, gösterildiği her yer için.</summary>
+    public static string MissingEvidence(TeleportCommandKind kind) =>
+        Name(kind) + " isteği ALROREX'da doğrulanmadı: oyun kayıtlarında bu isteğin ve yanıtının örneği yok. " +
+        "Tahmini paket gönderilmez. Gereken kanıt: gerçek istemcinin bu isteği ve sunucu yanıtı.";
+
+    public static string GateClosedText(TeleportCommandKind kind) => "Kapı kapalı: " + MissingEvidence(kind);
+
+    /// <summary>NPC uzaktayken gösterilen neden; uzaklık tam birime yuvarlanır.</summary>
+    public static string FarText(double distance) =>
+        $"NPC çok uzak ({distance:0} birim; en çok {MaxNpcDistance:0})";
+}

@@ -117,7 +117,7 @@ public static class TradeEvidence
             AlrorexVerified: false, ProductionBuilder: false,
             "Altın teklifi isteğinin baytları hiçbir kaynakta yok; ALROREX kayıtlarında örnek yok " +
             "(kayıtlarda 0xB034 türü 13 yok)."),
-        new(TradeCommandKind.Confirm,       "Kilitle (ilk onay)",
+        new(TradeCommandKind.Lock,          "Kilitle (ilk onay)",
             "C→S ? → karşı tarafa bildirim ?",
             "yok",
             "SilkroadDoc AGENT_EXCHANGE_CONFIRM: C→S 0x7082 (boş) → 0xB082 [sonuç][2: hata u16]; karşı tarafa 0x3086 (boş)", AlrorexVerified: false,

@@ -11,7 +11,7 @@ namespace Alrorex.Shared.Game;
 public sealed record UnionPartyView
 {
     /// <summary>The membership state of this client in the union party.</summary>
-    public UnionMembershipState Membership { get; init; } = UnionMembershipState.None;
+    public UnionMembershipState Membership { get; init; } = UnionMembershipState.Unknown;
 
     /// <summary>Where this answer came from; empty when unknown.</summary>
     public string Source { get; init; } = string.Empty;

@@ -43,7 +43,7 @@ public sealed record WorldSnapshot
     public IReadOnlyList<EntityView> Entities { get; init; } = Array.Empty<EntityView>();
 
     /// <summary>Party list snapshot, plus the party GUID for follower-side duplicate detection.</summary>
-    public PartyView Party { get; init; } = new();
+    public PartyView Party { get; init; } = new(0, 0, string.Empty, Array.Empty<PartyMemberView>());
 
     /// <summary>Summoned pets (the character's COS list): a small live summary of each.</summary>
     public IReadOnlyList<CosView> Pets { get; init; } = Array.Empty<CosView>();
@@ -132,10 +132,10 @@ public sealed record WorldSnapshot
     /// <summary>
     /// Empty default view when no stall was read this snapshot.
     /// </summary>
-    public StallView Stall { get; init; } = new();
+    public StallView Stall { get; init; } = new(StallState.Closed, string.Empty);
 
     /// <summary>Consolidated buyer/seller trade view. Legacy TradeRequests remains as a compatibility pivot for old consumers.</summary>
-    public TradeView Trade { get; init; } = new();
+    public TradeView Trade { get; init; } = new(TradeState.None, 0, string.Empty, default, 0);
 
     /// <summary>
     /// Kept for consumers that predate Trade. It is a separate property, so the builder has to fill

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.IO;
 using System.Text.Json;
@@ -8,6 +9,9 @@ namespace Alrorex.Shared.Licensing;
 public sealed class LicenseRejectedException : HttpRequestException
 {
     public string ErrorCode { get; }
+
+    public LicenseRejectedException(HttpStatusCode status, string errorCode)
+        : base(Describe(errorCode), null, status) => ErrorCode = errorCode;
 
     private static string Describe(string code) => code switch
     {
