@@ -19,8 +19,8 @@ namespace Alrorex.GameData
         public bool Optional { get; init; }
 
         /// <summary>取得当前属性变化是否可参与属性变化确认项。</summary>
-        public bool CanApply => State is AutoConfigChangeState.Increased
-            or AutoConfigChangeState.Decreased;
+        public bool CanApply => State is AutoConfigChangeState.Apply
+            or AutoConfigChangeState.Customized;
 
         /// <summary>取得当前属性变化是否应在确认界面默认勾选。</summary>
         /// <remarks>

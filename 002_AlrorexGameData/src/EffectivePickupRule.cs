@@ -1,5 +1,4 @@
 using Alrorex.Shared.Bot;
-using Alrorex.Shared.Ez;
 
 namespace Alrorex.GameData;
 

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using Alrorex.Protocol.Client;
-using Alrorex.Protocol.Server;
 using Alrorex.Shared;
 
 namespace Alrorex.GameData;
@@ -157,7 +155,7 @@ public static class ImbueCatalog
         // The selected skill is returned even when nothing in its family is learned.
         return held is null
             ? new(ImbueResolutionKind.NotLearned, s, null)
-            : new(active ? ImbueResolutionKind.Active : ImbueResolutionKind.Inactive, s, held);
+            : new(active ? ImbueResolutionKind.Ready : ImbueResolutionKind.Disabled, s, held);
     }
 
     /// <summary>Equipped weapon can use this imbue. With no weapon or an unrestricted skill, stays quiet (true).</summary>

@@ -1,4 +1,3 @@
-using Alrorex.RefData;
 
 namespace Alrorex.GameData;
 

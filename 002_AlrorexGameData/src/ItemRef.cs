@@ -1,5 +1,3 @@
-using Alrorex.Protocol.Client;
-using Alrorex.Protocol.Server;
 using Alrorex.Shared;
 
 namespace Alrorex.GameData;

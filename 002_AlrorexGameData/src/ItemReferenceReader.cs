@@ -1,5 +1,4 @@
 using System.Text;
-using Alrorex.Content.Pk2;
 using Alrorex.Shared;
 
 namespace Alrorex.GameData;

@@ -32,9 +32,12 @@ public sealed class RefData
     public IReadOnlyDictionary<byte, int> MasterySp { get; init; } = new Dictionary<byte, int>();
     /// <summary>Uzmanlık listesi.</summary>
     public IReadOnlyList<RefMastery> MasteryTable { get; init; } = Array.Empty<RefMastery>();
-    internal IReadOnlyList<ScrollItem> ScrollItems { get; set; } = Array.Empty<ScrollItem>();
+    internal IReadOnlyList<ScrollItem>? ScrollItems { get; set; }
     private Dictionary<string, RefSkill>? _skillsByCode;
     private Dictionary<int, string>? _masteryNames;
+
+    /// <summary>İstemci klasöründeki Media.pk2'den önbelleksiz okur.</summary>
+    public static RefData LoadFrom(string silkroadDirectory) => RefDataLoader.Load(silkroadDirectory, null);
 
     public RefItem? Item(uint id) => Items.GetValueOrDefault(id);
     public RefChar? Char(uint id) => Chars.GetValueOrDefault(id);

@@ -83,7 +83,7 @@ public sealed class SkillTreeCatalog
         // Self-references are skipped.
         foreach (var c in _byGroup.Values)
             foreach (var g in c.Levels.SelectMany(l => l.LearnPrerequisites)
-                                      .Select(p => p.Group).Distinct())
+                                      .Select(p => p.Skill).Distinct())
                 if (g != c.GroupId)
                 {
                     if (!map.TryGetValue(g, out var list)) map[g] = list = [];

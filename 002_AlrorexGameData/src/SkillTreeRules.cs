@@ -48,23 +48,23 @@ public static class SkillTreeRules
         var next = requested ?? chain.Level(cur + 1);
         if (next == null)
         {
-            var gap = new SpendCondition("Seviye verisi", ConditionState.Unknown, $"Seviye {cur + 1} SkillData'da yok (zincir boşluklu): bedel ve koşullar bilinmiyor.", $"sv{cur + 1} verisi yok", decisive: true);
+            var gap = new SpendCondition("Seviye verisi", ConditionState.Unknown, $"Seviye {cur + 1} SkillData'da yok (zincir boşluklu): bedel ve koşullar bilinmiyor.", $"sv{cur + 1} verisi yok", Decisive: true);
             return new SkillLearnCheck(chain, cur, null, null, mv, Array.Empty<PrerequisiteCheck>(), SkillLearnState.Unknown, [gap.Detail])
             { Decision = new SpendDecision(SpendOperation.SkillLearn, new[] { gap }, op, false) };
         }
 
         var conditions = new List<SpendCondition>();
         var raceCond = chain.Race == SkillRace.Unknown ? Met("Irk", "ırka bağlı değil")
-            : c.Race == SkillRace.Unknown ? new SpendCondition("Irk", ConditionState.Unknown, "Karakterin ırkı bilinmiyor.", "ırk bilinmiyor", decisive: true)
+            : c.Race == SkillRace.Unknown ? new SpendCondition("Irk", ConditionState.Unknown, "Karakterin ırkı bilinmiyor.", "ırk bilinmiyor", Decisive: true)
             : c.Race == chain.Race ? Met("Irk", RaceText(chain.Race))
-            : new SpendCondition("Irk", ConditionState.NotMet, $"Beceri {RaceText(chain.Race)} ırkına ait; karakter {RaceText(c.Race)}.", "başka ırk", decisive: true);
+            : new SpendCondition("Irk", ConditionState.NotMet, $"Beceri {RaceText(chain.Race)} ırkına ait; karakter {RaceText(c.Race)}.", "başka ırk", Decisive: true);
         conditions.Add(raceCond);
 
         // Sıra: sv(n) yalnız sv(n-1) öğrenilmişse gider.
         if (next.Level <= cur)
-            conditions.Add(new SpendCondition("Önceki seviye", ConditionState.NotMet, $"Karakter bu zincirde zaten sv{cur}: sv{next.Level} yeniden öğrenilmez (yinelenen istek).", $"zaten sv{cur}", decisive: true));
+            conditions.Add(new SpendCondition("Önceki seviye", ConditionState.NotMet, $"Karakter bu zincirde zaten sv{cur}: sv{next.Level} yeniden öğrenilmez (yinelenen istek).", $"zaten sv{cur}", Decisive: true));
         else if (next.Level != cur + 1)
-            conditions.Add(new SpendCondition("Önceki seviye", ConditionState.NotMet, $"Önce sv{cur + 1} öğrenilmeli (istenen sv{next.Level}).", $"önce sv{cur + 1}", decisive: true));
+            conditions.Add(new SpendCondition("Önceki seviye", ConditionState.NotMet, $"Önce sv{cur + 1} öğrenilmeli (istenen sv{next.Level}).", $"önce sv{cur + 1}", Decisive: true));
         else
             conditions.Add(Met("Önceki seviye", next.Level == 1 ? "ilk seviye (sv1)" : $"sv{cur} öğrenilmiş"));
 
@@ -75,12 +75,12 @@ public static class SkillTreeRules
             conditions.Add(MasteryCondition((uint)next.Mastery2, c.Masteries.TryGetValue((uint)next.Mastery2, out var cmv) ? cmv : null, next.MasteryLevel2, c.Level, catalog));
 
         // Beceri ön koşul: LearnPrerequisites → grup → canlı öğrenim derecesi (LearnedByGroup).
-        var prereq = next.LearnPrerequisites.Select(p => { var l = c.LearnedByGroup.GetValueOrDefault(p.GroupId); return new PrerequisiteCheck(p.GroupId, catalog.ChainOfGroup(p.GroupId)?.Name ?? $"grup {p.GroupId}", p.Level, l, l >= p.Level); }).ToList();
+        var prereq = next.LearnPrerequisites.Select(p => { var l = c.LearnedByGroup.GetValueOrDefault(p.Skill); return new PrerequisiteCheck(p.Skill, catalog.ChainOfGroup(p.Skill)?.Name ?? $"grup {p.Skill}", p.Level, l, l >= p.Level); }).ToList();
         // A "none" row is added so the prerequisite condition always appears in the list.
         if (prereq.Count == 0) conditions.Add(Met("Ön koşul beceri", "yok"));
         foreach (var p in prereq)
             conditions.Add(p.Met ? Met("Ön koşul beceri", $"{p.Name} sv{p.Required} (şu an {p.Current})")
-                : new SpendCondition("Ön koşul beceri", ConditionState.NotMet, $"{p.Name} sv{p.Required} gerekli (şu an {p.Current}).", $"{p.Name} {p.Current}/{p.Required}", decisive: true));
+                : new SpendCondition("Ön koşul beceri", ConditionState.NotMet, $"{p.Name} sv{p.Required} gerekli (şu an {p.Current}).", $"{p.Name} {p.Current}/{p.Required}", Decisive: true));
 
         // STR/INT — canlı değer (0x303D): değer bilinmiyorsa Unknown.
         if (next.ReqStr > 0 || next.ReqInt > 0)
@@ -89,10 +89,10 @@ public static class SkillTreeRules
             // Each stat is compared only when its requirement is above 0. Unknown stats block the
             // decision rather than passing.
             conditions.Add(!c.StatsKnown
-                ? new SpendCondition("STR/INT", ConditionState.Unknown, pair + " gerekli; karakterin STR/INT değeri henüz gelmedi (0x303D).", "STR/INT bilinmiyor", decisive: true)
+                ? new SpendCondition("STR/INT", ConditionState.Unknown, pair + " gerekli; karakterin STR/INT değeri henüz gelmedi (0x303D).", "STR/INT bilinmiyor", Decisive: true)
                 : (next.ReqStr <= 0 || c.Str >= next.ReqStr) && (next.ReqInt <= 0 || c.Int >= next.ReqInt)
                     ? Met("STR/INT", $"{pair} (şu an {c.Str} / {c.Int})")
-                    : new SpendCondition("STR/INT", ConditionState.NotMet, $"{pair} gerekli (şu an {c.Str} / {c.Int}).", $"STR/INT {c.Str}/{c.Int}", decisive: true));
+                    : new SpendCondition("STR/INT", ConditionState.NotMet, $"{pair} gerekli (şu an {c.Str} / {c.Int}).", $"STR/INT {c.Str}/{c.Int}", Decisive: true));
         }
         else conditions.Add(Met("STR/INT", "şart yok"));
 
@@ -101,7 +101,7 @@ public static class SkillTreeRules
         // A missing cost stays Unknown. It is never treated as 0, which would make any SP look
         // sufficient.
         if (cost == null)
-            conditions.Add(new SpendCondition("Bedel", ConditionState.Unknown, "SP bedeli SkillData'da yok (0): bilinmiyor, 0 sayılmaz; SP yeterliliği söylenemez.", "bedel bilinmiyor", decisive: true));
+            conditions.Add(new SpendCondition("Bedel", ConditionState.Unknown, "SP bedeli SkillData'da yok (0): bilinmiyor, 0 sayılmaz; SP yeterliliği söylenemez.", "bedel bilinmiyor", Decisive: true));
         else
         {
             conditions.Add(Met("Bedel", string.Format(Tr, "{0:N0} SP (SkillData)", cost)));
@@ -110,20 +110,20 @@ public static class SkillTreeRules
             // missing.
             conditions.Add(c.SkillPoints >= (uint)cost.Value
                 ? Met("SP", string.Format(Tr, "{0:N0} ≥ {1:N0}", c.SkillPoints, cost))
-                : new SpendCondition("SP", ConditionState.NotMet, string.Format(Tr, "yetersiz — {0:N0} / {1:N0} (eksik {2:N0}).", c.SkillPoints, cost, (uint)cost.Value - c.SkillPoints), string.Format(Tr, "SP {0:N0}/{1:N0}", c.SkillPoints, cost), decisive: true));
+                : new SpendCondition("SP", ConditionState.NotMet, string.Format(Tr, "yetersiz — {0:N0} / {1:N0} (eksik {2:N0}).", c.SkillPoints, cost, (uint)cost.Value - c.SkillPoints), string.Format(Tr, "SP {0:N0}/{1:N0}", c.SkillPoints, cost), Decisive: true));
         }
-        var decision = new SpendDecision(SpendOperation.SkillLearn, conditions, op, decisive: false);
+        var decision = new SpendDecision(SpendOperation.SkillLearn, conditions, op);
 
-        // State: ırk NotMet→WrongRace; sıra/ön koşul/STR-INT NotMet→Prereq; uzmanlık NotMet→MasteryLow; yalnız yetersiz SP→Affordable; Unknown varsa→Unknown; diğer hepsi geçerse Ready.
+        // State: ırk NotMet→WrongRace; sıra/ön koşul/STR-INT NotMet→MissingPrerequisite; uzmanlık NotMet→MasteryTooLow; yalnız yetersiz SP→NotEnoughSp; Unknown varsa→Unknown; diğer hepsi geçerse PrerequisitesMet.
         bool Failed(string label) => conditions.Any(k => k.Label == label && k.State == ConditionState.NotMet);
         // The first matching category wins, so a race mismatch hides every other failure. Unknown
         // is reported only when nothing is NotMet.
         var state = Failed("Irk") ? SkillLearnState.WrongRace
-            : Failed("Önceki seviye") || Failed("Ön koşul beceri") || Failed("STR/INT") ? SkillLearnState.Prereq
-            : Failed("Uzmanlık") ? SkillLearnState.MasteryLow
-            : Failed("SP") ? SkillLearnState.Affordable
+            : Failed("Önceki seviye") || Failed("Ön koşul beceri") || Failed("STR/INT") ? SkillLearnState.MissingPrerequisite
+            : Failed("Uzmanlık") ? SkillLearnState.MasteryTooLow
+            : Failed("SP") ? SkillLearnState.NotEnoughSp
             : decision.Verdict == PrereqVerdict.Unknown ? SkillLearnState.Unknown
-            : SkillLearnState.Ready;
+            : SkillLearnState.PrerequisitesMet;
         // Reasons include decisive Unknown conditions as well as NotMet ones.
         var reasons = conditions.Where(k => k.Decisive && k.State != ConditionState.Met).Select(k => k.Detail).ToList();
         return new SkillLearnCheck(chain, cur, next, cost, mv, prereq, state, reasons) { Decision = decision };
@@ -133,12 +133,12 @@ public static class SkillTreeRules
     {
         var name = catalog.Mastery(masteryId)?.Name ?? $"uzmanlık {masteryId}";
         // A mastery absent from live data is Unknown, never level 0.
-        if (have == null) return new SpendCondition("Uzmanlık", ConditionState.Unknown, name + " seviyesi karakter verisinde yok (0x3013): bilinmiyor.", name + " seviyesi bilinmiyor", decisive: true);
+        if (have == null) return new SpendCondition("Uzmanlık", ConditionState.Unknown, name + " seviyesi karakter verisinde yok (0x3013): bilinmiyor.", name + " seviyesi bilinmiyor", Decisive: true);
         if (have >= need) return Met("Uzmanlık", $"{name} {have} ≥ {need}");
         // The hint is added only when the required mastery is above the character level, since the
         // mastery cannot rise past it.
         var extra = need > characterLevel ? $" {need} > karakter Lv{characterLevel}: önce karakter seviyesi {need} olmalı (uzmanlık karakter seviyesini aşamaz)." : string.Empty;
-        return new SpendCondition("Uzmanlık", ConditionState.NotMet, $"{name} {need} gerekli (şu an {have}).{extra}", $"{name} {have}/{need}", decisive: true);
+        return new SpendCondition("Uzmanlık", ConditionState.NotMet, $"{name} {need} gerekli (şu an {have}).{extra}", $"{name} {have}/{need}", Decisive: true);
     }
 
     /// <summary>Uzmanlık bir Avrupa sınıf uzmanlığı mı (513–518) — yeni sınıf açılırken <see cref="EuropeanClassLimit"/> ile sınanır.</summary>
@@ -157,7 +157,7 @@ public static class SkillTreeRules
         var classLimitBlocked = false;
         if (lvl == null)
         {
-            conditions.Add(new SpendCondition("Uzmanlık seviyesi", ConditionState.Unknown, nm + " karakter verisinde yok (0x3013): seviye bilinmiyor.", nm + " seviyesi bilinmiyor", decisive: true));
+            conditions.Add(new SpendCondition("Uzmanlık seviyesi", ConditionState.Unknown, nm + " karakter verisinde yok (0x3013): seviye bilinmiyor.", nm + " seviyesi bilinmiyor", Decisive: true));
         }
         else
         {
@@ -166,7 +166,7 @@ public static class SkillTreeRules
             // A mastery may equal the character level but not exceed it. Example: mastery 40 at
             // character Lv41 may rise to 41, while mastery 41 at Lv41 is blocked.
             conditions.Add((int?)lvl < c.Level ? Met("Karakter seviyesi", $"{nm} {target} ≤ karakter Lv{c.Level}")
-                : new SpendCondition("Karakter seviyesi", ConditionState.NotMet, $"{nm} {lvl} = karakter Lv{c.Level}: uzmanlık karakter seviyesini aşamaz; {target} için karakter Lv{target} gerekli.", $"karakter Lv {c.Level}/{target}", decisive: true));
+                : new SpendCondition("Karakter seviyesi", ConditionState.NotMet, $"{nm} {lvl} = karakter Lv{c.Level}: uzmanlık karakter seviyesini aşamaz; {target} için karakter Lv{target} gerekli.", $"karakter Lv {c.Level}/{target}", Decisive: true));
             if (c.Race == SkillRace.European && IsEuropeanClass(id))
             {
                 var otherClasses = c.Masteries.Count(m => m.Value > 0 && m.Key != id && IsEuropeanClass(m.Key));
@@ -174,37 +174,37 @@ public static class SkillTreeRules
                 classLimitBlocked = lvl == 0 && otherClasses >= EuropeanClassLimit;
                 conditions.Add(!classLimitBlocked
                     ? Met("Sınıf", lvl > 0 ? $"{nm} seçili sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})" : $"yeni sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})")
-                    : new SpendCondition("Sınıf", ConditionState.NotMet, $"Avrupa karakteri en çok {EuropeanClassLimit} sınıf seçer; seçili sınıf {otherClasses}/{EuropeanClassLimit}: {nm} açılamaz ({EuropeanClassSource}).", $"sınıf {otherClasses}/{EuropeanClassLimit}", decisive: true));
+                    : new SpendCondition("Sınıf", ConditionState.NotMet, $"Avrupa karakteri en çok {EuropeanClassLimit} sınıf seçer; seçili sınıf {otherClasses}/{EuropeanClassLimit}: {nm} açılamaz ({EuropeanClassSource}).", $"sınıf {otherClasses}/{EuropeanClassLimit}", Decisive: true));
             }
             if (cost == null)
-                conditions.Add(new SpendCondition("Bedel", ConditionState.Unknown, costs == null ? "Media.pk2 LevelData yüklenmedi: bedel bilinmiyor; SP yeterliliği söylenemez." : $"Sv{target} SP bedeli LevelData'da yok: bilinmiyor, 0 sayılmaz; SP yeterliliği söylenemez.", "bedel bilinmiyor", decisive: true));
+                conditions.Add(new SpendCondition("Bedel", ConditionState.Unknown, costs == null ? "Media.pk2 LevelData yüklenmedi: bedel bilinmiyor; SP yeterliliği söylenemez." : $"Sv{target} SP bedeli LevelData'da yok: bilinmiyor, 0 sayılmaz; SP yeterliliği söylenemez.", "bedel bilinmiyor", Decisive: true));
             else
             {
                 conditions.Add(Met("Bedel", string.Format(Tr, "{0:N0} SP (LevelData sv{1})", cost, target)));
                 conditions.Add(c.SkillPoints >= (uint)cost.Value
                     ? Met("SP", string.Format(Tr, "{0:N0} ≥ {1:N0}", c.SkillPoints, cost))
-                    : new SpendCondition("SP", ConditionState.NotMet, string.Format(Tr, "yetersiz — {0:N0} / {1:N0} (eksik {2:N0}).", c.SkillPoints, cost, (uint)cost.Value - c.SkillPoints), string.Format(Tr, "SP {0:N0}/{1:N0}", c.SkillPoints, cost), decisive: true));
+                    : new SpendCondition("SP", ConditionState.NotMet, string.Format(Tr, "yetersiz — {0:N0} / {1:N0} (eksik {2:N0}).", c.SkillPoints, cost, (uint)cost.Value - c.SkillPoints), string.Format(Tr, "SP {0:N0}/{1:N0}", c.SkillPoints, cost), Decisive: true));
             }
         }
         // This is blocked only when a limit is known. Example: total 300 with limit 300 blocks the
         // next level.
         var capBlocked = limit != null && c.MasteryTotal >= limit.Value;
-        // An unknown limit is recorded with decisive: false, unlike the known-and-exceeded case.
+        // An unknown limit is recorded with Decisive: false, unlike the known-and-exceeded case.
         conditions.Add(limit == null
-            ? new SpendCondition("Toplam uzmanlık sınırı", ConditionState.Unknown, "bilinmiyor — oyun verisinde sayı yok (leveldata, gameworldconfigdata, skillmasterydata); şu an toplam " + c.MasteryTotal + ". Sınırsız sayılmaz; sunucu reddedebilir.", "sınır ?", decisive: false)
+            ? new SpendCondition("Toplam uzmanlık sınırı", ConditionState.Unknown, "bilinmiyor — oyun verisinde sayı yok (leveldata, gameworldconfigdata, skillmasterydata); şu an toplam " + c.MasteryTotal + ". Sınırsız sayılmaz; sunucu reddedebilir.", "sınır ?", Decisive: false)
             : !capBlocked ? Met("Toplam uzmanlık sınırı", $"toplam {c.MasteryTotal} + 1 ≤ {limit.Value} ({limit.Source})")
-            : new SpendCondition("Toplam uzmanlık sınırı", ConditionState.NotMet, $"toplam {c.MasteryTotal} / sınır {limit.Value} ({limit.Source}): yeni seviye sunucu sınırını aşar.", $"toplam {c.MasteryTotal}/{limit.Value}", decisive: true));
+            : new SpendCondition("Toplam uzmanlık sınırı", ConditionState.NotMet, $"toplam {c.MasteryTotal} / sınır {limit.Value} ({limit.Source}): yeni seviye sunucu sınırını aşar.", $"toplam {c.MasteryTotal}/{limit.Value}", Decisive: true));
         // The order sets priority. The character-level cap is reported before the class limit, and
         // that before the total cap. The missing-cost, SP and unknown-limit states come only after
         // all blocking rules.
         var state = lvl == null ? MasteryLevelState.Unknown
-            : ((int?)lvl >= c.Level) ? MasteryLevelState.AtCap
+            : ((int?)lvl >= c.Level) ? MasteryLevelState.AtCharacterLevel
             : classLimitBlocked ? MasteryLevelState.ClassLimit
             : capBlocked ? MasteryLevelState.TotalLimit
             : cost == null ? MasteryLevelState.CostUnknown
             : c.SkillPoints < (uint)cost.Value ? MasteryLevelState.NotEnoughSp
             : limit == null ? MasteryLevelState.LimitUnknown : MasteryLevelState.Ready;
-        var decision = new SpendDecision(SpendOperation.MasteryLevelUp, conditions, OperationSupport.MasteryLevelUp, decisive: false);
+        var decision = new SpendDecision(SpendOperation.MasteryLevelUp, conditions, OperationSupport.MasteryLevelUp);
         return new MasteryLevelCheck(id, lvl, c.Level, cost, c.SkillPoints, c.MasteryTotal, state) { Decision = decision };
     }
 
@@ -323,11 +323,10 @@ public static class SkillTreeRules
                 var chk = Check(chain, cs, catalog);
                 // Planning of this chain stops at the first step that is not fully Passed or has
                 // no known cost. Later chains are still planned with the SP left over.
-                if (chk.Decision.Verdict != PrereqVerdict.Passed || chk.Next == null || chk.Cost is not { } cost) { blocker = chk; break; }
+                if (chk.Decision.Verdict != PrereqVerdict.Met || chk.Next == null || chk.Cost is not { } cost) { blocker = chk; break; }
                 var next = chk.Next;
                 steps.Add(new SkillPlanStep(chain, next, cost, cs.SkillPoints, cs.SkillPoints - (uint)cost));
-                cs = cs with { SkillPoints = cs.SkillPoints - (uint)cost };
-                cs.LearnedByGroup = new Dictionary<int, byte>(cs.LearnedByGroup) { [chain.GroupId] = next.Level };
+                cs = cs with { SkillPoints = cs.SkillPoints - (uint)cost, LearnedByGroup = new Dictionary<int, byte>(cs.LearnedByGroup) { [chain.GroupId] = next.Level } };
             }
             chains.Add(new SkillChainPlan(chain, start, target, steps, blocker));
         }
@@ -341,7 +340,7 @@ public static class SkillTreeRules
         var ids = items.Select(i => i.Chain.GroupId).ToHashSet();
         // Only groups that are themselves in the request count as dependencies, and a chain's
         // references to its own group are dropped so it never waits on itself.
-        var needs = items.ToDictionary(i => i.Chain.GroupId, i => i.Chain.Levels.SelectMany(l => l.LearnPrerequisites.Select(p => p.GroupId)).Where(g => g != i.Chain.GroupId && ids.Contains(g)).ToHashSet());
+        var needs = items.ToDictionary(i => i.Chain.GroupId, i => i.Chain.Levels.SelectMany(l => l.LearnPrerequisites.Select(p => p.Skill)).Where(g => g != i.Chain.GroupId && ids.Contains(g)).ToHashSet());
         var pending = items.OrderBy(i => SortKey(i.Chain)).ToList();
         var done = new HashSet<int>();
         while (pending.Count > 0)

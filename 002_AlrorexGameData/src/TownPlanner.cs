@@ -40,7 +40,7 @@ public static class TownPlanner
         {
             var step = location.Script.Steps[i];
             if (step.Kind == TownStepKind.Npc) drafts.Add(DraftStop(refs, settings, state, location.Script, i));
-            else if (step is { Kind: TownStepKind.Command, Script: { Info.Support: not ScriptCommandSupport.Supported } cmd })
+            else if (step is { Kind: TownStepKind.Command, Script: { Info.Support: not ScriptSupport.Supported } cmd })
                 notes.Add($"{location.Script.Name} {step.Line}. satır '{step.Raw}': {cmd.Info.SupportText} — {cmd.Info.Implementation}");
         }
 

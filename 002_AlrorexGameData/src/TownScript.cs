@@ -41,4 +41,40 @@ public sealed record TownScript(
     /// float range come back as infinity.
     /// </summary>
     internal static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// Satırları <see cref="ScriptCommands.ParseLine"/> ile okur ve adımlara çevirir: walk (x,y,z ya
+    /// da bölgeX,bölgeY,ofsetX,ofsetY,z) yürüme, wait bekleme, teleport ışınlanma (Role "kaynak,hedef"),
+    /// DoScript rotanın sonu, diğer Do… komutları NPC adımı (Role komut adı), geri kalanı komut.
+    /// Mağara biçimli walk (bölge,x,y,z) komut olarak kalır; şehir turunda yürünmez. Tanınmayan satır
+    /// ve sayı olmayan değer FormatException, taşan değer OverflowException fırlatır.
+    /// </summary>
+    public static TownScript Parse(string name, string file, IEnumerable<string> lines)
+    {
+        var steps = new List<TownStep>();
+        var number = 0;
+        foreach (var raw in lines)
+        {
+            number++;
+            if (ScriptCommands.ParseLine(raw, number, file) is not { } line) continue;
+            steps.Add(line.Name switch
+            {
+                "walk" when line.Args.Count == 3 => new TownStep(TownStepKind.Walk, number,
+                    F(line.Arg(0)), F(line.Arg(1)), F(line.Arg(2)), Raw: line.Raw, Script: line),
+                // Bölge hücresi ve bölge içi ofset (onda bir birim): dünya = (hücre - 135|92) * 192 + ofset / 10.
+                "walk" when line.Args.Count == 5 => new TownStep(TownStepKind.Walk, number,
+                    (F(line.Arg(0)) - 135) * 192 + F(line.Arg(2)) / 10, (F(line.Arg(1)) - 92) * 192 + F(line.Arg(3)) / 10,
+                    F(line.Arg(4)), Raw: line.Raw, Script: line),
+                "wait" => new TownStep(TownStepKind.Wait, number,
+                    WaitMs: Math.Clamp(int.Parse(line.Arg(0), NumberStyles.Integer, CultureInfo.InvariantCulture), 0, 600_000),
+                    Raw: line.Raw, Script: line),
+                "teleport" => new TownStep(TownStepKind.Teleport, number, Role: line.Arg(0) + "," + line.Arg(1), Raw: line.Raw, Script: line),
+                "DoScript" => new TownStep(TownStepKind.End, number, Raw: line.Raw, Script: line),
+                _ when line.Name.StartsWith("Do", StringComparison.Ordinal) =>
+                    new TownStep(TownStepKind.Npc, number, Role: line.Name, Raw: line.Raw, Script: line),
+                _ => new TownStep(TownStepKind.Command, number, Raw: line.Raw, Script: line),
+            });
+        }
+        return new TownScript(name, file, steps);
+    }
 }

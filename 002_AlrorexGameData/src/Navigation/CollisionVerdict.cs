@@ -2,11 +2,19 @@ namespace Alrorex.GameData.Navigation;
 
 public enum CollisionVerdict
 {
+    /// <summary>
+    /// Clear is the first member, so default(CollisionVerdict) means Clear. Unknown must be set
+    /// explicitly.
+    /// </summary>
     Clear,
     Blocked,
     Unknown,
 }
 
+/// <summary>
+/// Bir sorgunun cevabı. <see cref="CollisionVerdict.Unknown"/> elimizde
+/// cevabı gösterecek veri olmadığını, "bilmiyorum" demek.
+/// </summary>
 public readonly record struct CollisionQuery(
     CollisionVerdict Verdict,
     double X,

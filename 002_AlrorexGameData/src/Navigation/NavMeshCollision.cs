@@ -73,7 +73,7 @@ public sealed class NavMeshCollision : ICollisionMap, IDisposable
             var regions = 0;
             // This count is only used for the Source text.
             for (int i = 0; i < 0x8000; i++)
-                if (NavMeshFormats.RegionEnabled(map.Map, map.Width, map.Height, (ushort)i)) regions++;
+                if (NavMeshFormats.RegionEnabled(map.Bits, map.Width, map.Length, (ushort)i)) regions++;
             return new NavMeshCollision(pk2, Read, map, objects,
                 $"Data.pk2 navmesh: {regions} etkin bölge, {objects.Count} nesne");
         }
