@@ -150,13 +150,13 @@ public static class ScrollUsePlanner
         var self = mem.FirstOrDefault(m => m.ItemId == item.ItemId);
         // Only the first memory entry for this item id is read; with no entry, all three checks
         // fall through.
-        if (self?.State == ScrollUseState.Blocked)
+        if (self?.State == ScrollUseState.Failed)
             return new(ScrollUseStatus.Blocked, $"bu oturumda kullanılmaz: {self.Reason}",
                 baseText + "\n" + self.Detail);
-        if (self?.State == ScrollUseState.InFlight)
+        if (self?.State == ScrollUseState.RequestAttempted)
             return new(ScrollUseStatus.Pending, "bekliyor: kullanım sürüyor",
                 $"{baseText}\nKullanım isteği {Local(self.AttemptUtc)}: {self.Detail}") { Buffs = [self.Name] };
-        if (self?.State == ScrollUseState.Indeterminate)
+        if (self?.State == ScrollUseState.Ambiguous)
             return new(ScrollUseStatus.Pending,
                 $"bekliyor: belirsiz kullanım ({ReasonCore(self.Reason)})",
                 $"{baseText}\nSon kullanım {Local(self.AttemptUtc)}: {self.Detail}") { Buffs = [self.Name] };
@@ -164,7 +164,7 @@ public static class ScrollUsePlanner
         // A DIFFERENT in-flight/indeterminate product with the same exclusivity group may be the
         // very buff we need — never start a second exclusive cast against it.
         var sibling = mem.FirstOrDefault(m => m.ItemId != item.ItemId
-            && (m.State is ScrollUseState.InFlight or ScrollUseState.Indeterminate)
+            && (m.State is ScrollUseState.RequestAttempted or ScrollUseState.Ambiguous)
             && ((m.SkillId == item.SkillId) // the same buff skill ALWAYS excludes itself
                 || (ScrollUsePlanner.Defined(item.SkillGroup) && m.SkillGroup == item.SkillGroup)
                 || (item.Overlap != 0 && m.Overlap == item.Overlap)));
@@ -200,7 +200,7 @@ public static class ScrollUsePlanner
         {
             // Confirmed → cooldown; refused/indeterminate → the executor's retry timer
             // (real, but not a cooldown claim).
-            if (self.State != ScrollUseState.Acknowledged)
+            if (self.State != ScrollUseState.Confirmed)
                 return new(ScrollUseStatus.Waiting, $"bekliyor: {self.Reason}; yeniden {Local(retry)}",
                     $"{baseText}\n{self.Detail}\nYeniden deneme {Local(retry)}.")
                 {

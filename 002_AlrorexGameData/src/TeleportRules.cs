@@ -100,7 +100,7 @@ public static class TeleportRules
         if (teleporter is not null && s.NpcPresent) { var identity = IdentityProblem(teleporter, s); if (identity is not null) reasons.Add(new(TeleportReasonScope.Npc, identity)); }
         TeleportDestination? destination = null;
         if (teleporter is not null)
-            if (kind == TeleportCommandKind.DesignateReturnPoint)
+            if (kind == TeleportCommandKind.DesignateRecall)
             {
                 // The return-point path never looks at destinationId or expectedFee.
                 if (!teleporter.CanDesignateRecall) reasons.Add(new(TeleportReasonScope.Npc, "Bu NPC dönüş noktası belirlemiyor (teleportdata CanBeResurrectPos = 0)"));

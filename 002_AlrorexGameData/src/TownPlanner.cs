@@ -286,9 +286,9 @@ public static class TownPlanner
     {
         var inBag = state.Items.Where(i => i.ItemId == b.ItemId).Sum(i => i.Amount);
         if (b.Once && state.BoughtOnce.Contains(b.ItemId)) return (0, inBag);
-        // Exact always buys the full target. Otherwise only the gap is bought, e.g. target 200
+        // PerVisit always buys the full target. Otherwise only the gap is bought, e.g. target 200
         // with 150 in the bag gives 50.
-        var need = b.Mode == BuyMode.Exact ? b.TargetAmount : b.TargetAmount - inBag;
+        var need = b.Mode == BuyMode.PerVisit ? b.TargetAmount : b.TargetAmount - inBag;
         // For a "once" item with progress, the amount is capped at what is still owed. Example:
         // target 200 with 120 already bought caps it at 80.
         if (b.Once && state.OnceProgress?.GetValueOrDefault(b.ItemId) is { } done and > 0)

@@ -15,7 +15,7 @@ public sealed record TownItem(
     uint? DurabilityMax = null,
     bool Worn = false,
     bool DurabilityKnown = true,
-    DurabilitySource MaxSource = DurabilitySource.Server,
+    DurabilitySource MaxSource = DurabilitySource.None,
     byte OptLevel = 0)
 {
     /// <summary>
@@ -34,16 +34,16 @@ public sealed record TownItem(
     /// <summary>
     /// Tags the maximum in DurabilityText with where it came from, and is used only when the
     /// current value, DurabilityKnown and the maximum are all present. Each non-empty suffix starts
-    /// with a space so it stays apart from the number. For example, 120 of 150 from SessionSnapshot
-    /// reads "120/150 hesap". Server, the default, and any other value add nothing, giving plain
+    /// with a space so it stays apart from the number. For example, 120 of 150 from Estimate
+    /// reads "120/150 hesap". None, the default, and any other value add nothing, giving plain
     /// "120/150".
     /// </summary>
     private static string SourceSuffix(DurabilitySource source) => source switch
     {
-        DurabilitySource.InformationRequestEcho => " onarım",
-        DurabilitySource.InformationRequestPartial => " onarım, değişmedi",
-        DurabilitySource.SessionSnapshot => " hesap",
-        DurabilitySource.SessionCarried => " oturum, alt sınır",
+        DurabilitySource.RepairRaised => " onarım",
+        DurabilitySource.RepairUnchanged => " onarım, değişmedi",
+        DurabilitySource.Estimate => " hesap",
+        DurabilitySource.Session => " oturum, alt sınır",
         _ => string.Empty
     };
 }

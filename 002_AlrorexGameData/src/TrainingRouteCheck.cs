@@ -119,11 +119,11 @@ public static class TrainingRouteCheck
         if (gaps > 0)
             warnings.Add($"{gaps} ara {MaxGap:0} birimden uzun: engel varsa gezgin dolanmaya çalışır, takılabilir.");
 
-        var picked = route.Points.Count(p => p.Kind == RoutePointKind.Walk && p.Source == PointSource.MapPick);
+        var picked = route.Points.Count(p => p.Kind == RoutePointKind.Walk && p.Source == PointSource.MapClick);
         if (picked > 0)
             warnings.Add($"{picked} nokta haritadan seçildi (sunucu konumuyla kaydedilmedi).");
 
-        var guessed = route.Points.Count(p => p.Kind == RoutePointKind.Walk && p.Source == PointSource.Pasted);
+        var guessed = route.Points.Count(p => p.Kind == RoutePointKind.Walk && p.Source == PointSource.Manual);
         if (guessed > 0)
             warnings.Add($"{guessed} nokta paylaşım metninden geldi.");
 

@@ -85,7 +85,7 @@ public sealed class ReferenceDataTests(ClientFolderFixture folder) : IClassFixtu
             true, 77, npcRefId, "Npc", ClientFolderWriter.Region, 100, 100);
 
         var verdict = TeleportRules.Check(catalog, new TeleportGate(true, true), situation,
-            TeleportCommandKind.ToDestination, ClientFolderWriter.TeleportB);
+            TeleportCommandKind.Teleport, ClientFolderWriter.TeleportB);
 
         var scopes = verdict.Items.Select(i => i.Scope).Where(s => s != TeleportReasonScope.Gate).Distinct();
         Assert.Equal(blocked is { } scope ? new[] { scope } : Array.Empty<TeleportReasonScope>(), scopes);
