@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using TallaRa.Services;
 using Alrorex.Shared;
@@ -102,7 +103,7 @@ public sealed class CharacterSummaryRecorder
         {
             var slot = SlotOf(status.ProfileId);
             var now = _clock();
-            var ended = status.State != SessionState.Running;
+            var ended = status.State != SessionState.InGame;
             if (status.Summary is not CharacterSummary summary)
             {
                 // No sheet (the client never answered), but the session itself is

@@ -21,7 +21,7 @@ public sealed record ProfileRecord
     public string SilkroadDirectory { get; init; } = @"C:\Program Files (x86)\SilkroadTR";
     public int DivisionIndex { get; init; }
 
-    public ProxyKind ProxyKind { get; init; } = ProxyKind.Tunnel;
+    public ProxyKind ProxyKind { get; init; } = ProxyKind.Socks5;
     public string ProxyHost { get; init; } = string.Empty;
     public int ProxyPort { get; init; }
     public string? ProxyUser { get; init; }
@@ -45,7 +45,7 @@ public sealed record ProfileRecord
 
     /// <summary>Şifreler düz metin olarak dışarı verilmez; kullanıma yalnız <see cref="ToSessionProfile"/> üzerinden geçilir.</summary>
     public ProxySettings ProxyWithoutPassword =>
-        ProxyKind == ProxyKind.Direct ? ProxySettings.Direct
+        ProxyKind == ProxyKind.None ? ProxySettings.Direct
         : new ProxySettings { Kind = ProxyKind, Host = ProxyHost, Port = ProxyPort, Username = ProxyUser };
 
     /// <summary>Korunmuş alanları çözerek bir oturum başlat komutu üretir. Yanlış bilgisayar/kullanıcı kombinasyonunda DPAPI açamaz.</summary>

@@ -277,7 +277,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
         // An assignment pointing to an entry that no longer exists falls through to the Direct or
         // Custom checks below.
         if (AssignmentOf(profile.Id) is { } id && Get(id) is { } entry)
-            return new ProxyLink(InSync(profile, entry) ? ProxyLinkKind.Library : ProxyLinkKind.Diverged, entry);
+            return new ProxyLink(InSync(profile, entry) ? ProxyLinkKind.Linked : ProxyLinkKind.Diverged, entry);
         if (profile.ProxyKind == ProxyKind.None) return new ProxyLink(ProxyLinkKind.Direct, null);
 
         // Hesaba atanmamış ama kütüphanede birebir eşi olan proxy: hangi kayıt olduğu yine de söylenir.

@@ -102,7 +102,7 @@ public sealed record ProxyLibraryEntry
 public sealed record ProxyDraft
 {
     public string Name { get; init; } = string.Empty;
-    public ProxyProtocol Protocol { get; init; } = ProxyProtocol.Http;
+    public ProxyProtocol Protocol { get; init; } = ProxyProtocol.HttpConnect;
     public string Host { get; init; } = string.Empty;
     /// <summary>
     /// Port is kept as the raw editor text; this type does not parse it.

@@ -44,8 +44,8 @@ public sealed class ItemStats
     public float this[ItemStat stat] => _values[(int)stat];
 
     /// <summary>Bir özelliğin tablo dosyasındaki sütunu.</summary>
-    public static int Column(ItemStat stat) => stat >= ItemStat.RamuraNumber
-        ? 95 + ((int)stat - (int)ItemStat.RamuraNumber)
+    public static int Column(ItemStat stat) => stat >= ItemStat.PAtkMinL
+        ? 95 + ((int)stat - (int)ItemStat.PAtkMinL)
         : 65 + (int)stat;
 
     internal float[] Values => _values;

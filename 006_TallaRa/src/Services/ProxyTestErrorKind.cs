@@ -19,4 +19,6 @@ public enum ProxyTestErrorKind
     ConnectionClosed,
     GatewayProtocol,
     Cancelled,
+    /// <summary>Test bu bilgisayarda, bağlantı kurulmadan önce yürütülemedi.</summary>
+    ManagerSide,
 }

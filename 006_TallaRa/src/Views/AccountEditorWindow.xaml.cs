@@ -38,8 +38,7 @@ public partial class AccountEditorWindow : Window
         // changes which kind is loaded.
         ProxyKindBox.SelectedIndex = p.ProxyKind switch
         {
-            ProxyKind.Socks5h => 1,
-            ProxyKind.AccountDefined => 2,
+            ProxyKind.None => 1,
             _ => 0
         };
         ProxyHostBox.Text = p.ProxyHost;
@@ -98,7 +97,7 @@ public partial class AccountEditorWindow : Window
 
     private void OnParseProxy(object sender, RoutedEventArgs e)
     {
-        var result = ProxyLineParser.ParseLine(ProxyLineBox.Text, index: 1, ProxyKind.SocksHostname);
+        var result = ProxyLineParser.ParseLine(ProxyLineBox.Text, index: 1, ProxyKind.Socks5);
         if (!result.Success)
         {
             ErrorText.Text = "Proxy satırı hatalı: " + result.Error;
@@ -129,19 +128,19 @@ public partial class AccountEditorWindow : Window
         // Starting from the existing profile's values keeps the fields this form does not edit.
         var form = (_existing == null ? new AccountFormValues() : AccountFormValues.From(_existing)) with
         {
-            Name = NameBox.Text
+            Name = NameBox.Text,
+            ComputerId = (ComputerBox.SelectedItem as ComputerItemViewModel)?.Id,
+            Group = GroupBox_.Text ?? string.Empty,
+            Username = UserBox.Text,
+            ServerName = ServerBox.Text,
+            CharacterName = CharacterBox.Text,
+            SilkroadDirectory = DirectoryBox.Text,
+            ReloginEnabled = ReloginBox.IsChecked == true,
+            ReloginBase = ReloginBaseBox.Text,
+            ReloginMax = ReloginMaxBox.Text,
+            ReloginAttempts = ReloginAttemptsBox.Text,
+            KeepAlive = KeepAliveBox.Text,
         };
-        form.ComputerId = (ComputerBox.SelectedItem as ComputerItemViewModel)?.Id;
-        form.Group = GroupBox_.Text ?? string.Empty;
-        form.Username = UserBox.Text;
-        form.ServerName = ServerBox.Text;
-        form.CharacterName = CharacterBox.Text;
-        form.SilkroadDirectory = DirectoryBox.Text;
-        form.ReloginEnabled = ReloginBox.IsChecked == true;
-        form.ReloginBase = ReloginBaseBox.Text;
-        form.ReloginMax = ReloginMaxBox.Text;
-        form.ReloginAttempts = ReloginAttemptsBox.Text;
-        form.KeepAlive = KeepAliveBox.Text;
         var values = form;
         // A stored password lets an empty password box pass validation when editing.
         var hasStoredPassword = _existing?.PasswordProtected is { Length: > 0 };
@@ -151,10 +150,10 @@ public partial class AccountEditorWindow : Window
             PasswordBox_.Password.Length > 0,
             out var numbers);
 
-        var proxyKind = ProxyKindBox.SelectedIndex == 1 ? ProxyKind.Socks5h : ProxyKind.SocksHostname;
+        var proxyKind = ProxyKindBox.SelectedIndex == 1 ? ProxyKind.None : ProxyKind.Socks5;
         var proxyPort = 0;
         // Host, port and credential checks apply only to this kind; the port must be 1 to 65535.
-        if (proxyKind == ProxyKind.SocksHostname)
+        if (proxyKind == ProxyKind.Socks5)
         {
             if (ProxyHostBox.Text.Trim().Length == 0)
             {
@@ -181,15 +180,15 @@ public partial class AccountEditorWindow : Window
         // A changed proxy user drops the stored proxy password. Example: user "a" renamed to "b"
         // with the box empty saves no proxy password.
         var proxyUserChanged = _existing != null && _existing.ProxyUser != NullIfEmpty(ProxyUserBox.Text);
-        // The proxy password is none for Socks5h or an empty user, the newly typed one protected
+        // The proxy password is none without a proxy or with an empty user, the newly typed one protected
         // if given, otherwise the stored one.
         Result = AccountFormLogic.Apply(record, values, numbers, PasswordBox_.Password, SecondaryBox.Password) with
         {
             ProxyKind = proxyKind,
-            ProxyHost = proxyKind == ProxyKind.Socks5h ? string.Empty : ProxyHostBox.Text.Trim(),
+            ProxyHost = proxyKind == ProxyKind.None ? string.Empty : ProxyHostBox.Text.Trim(),
             ProxyPort = proxyPort,
-            ProxyUser = proxyKind == ProxyKind.Socks5h ? null : NullIfEmpty(ProxyUserBox.Text),
-            ProxyPasswordProtected = proxyKind == ProxyKind.Socks5h || NullIfEmpty(ProxyUserBox.Text) == null
+            ProxyUser = proxyKind == ProxyKind.None ? null : NullIfEmpty(ProxyUserBox.Text),
+            ProxyPasswordProtected = proxyKind == ProxyKind.None || NullIfEmpty(ProxyUserBox.Text) == null
                 ? null
                 : ProxyPasswordBox.Password.Length > 0
                     ? SecretProtector.Protect(ProxyPasswordBox.Password)

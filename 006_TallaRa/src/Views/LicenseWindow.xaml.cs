@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using Shared = Alrorex.Shared;
 
 namespace TallaRa.Views;
 
@@ -74,7 +75,7 @@ public partial class LicenseWindow : Window
         {
             var membership = login
                 ? await _license.LoginAsync(LoginEntry.Text, PasswordEntry.Password, _closed.Token)
-                : await _license.GetMembershipStatusAsync(force: true, _closed.Token);
+                : await _license.GetMembershipStatusAsync(forceRefresh: true, _closed.Token);
             Render(membership);
             Network.Text = $"Bağlı · {DateTime.Now:t}";
             if (login) PasswordEntry.Clear();

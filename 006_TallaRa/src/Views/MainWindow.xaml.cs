@@ -13,6 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 using TallaRa.Data;
 using TallaRa.Views.Main;
 using TallaRa.ViewModels;
+using Shared = Alrorex.Shared;
 
 namespace TallaRa.Views;
 

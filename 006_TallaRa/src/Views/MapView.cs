@@ -634,7 +634,7 @@ public sealed class MapView : FrameworkElement {
                 Point topLeft = ToScreen(originX, originY + RegionUnits, f);
                 var rect = new Rect(topLeft.X, topLeft.Y, size, size);
                 switch (cache.Get(tx, ty, out BitmapSource? bitmap)) {
-                    case TileState.Ready:
+                    case TileState.Found:
                         dc.DrawImage(bitmap, rect);
                         _tileCount++;
                         break;

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Alrorex.Shared.Utilities;
 
 namespace TallaRa.Views.Sections;
 
