@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Alrorex.GameData;
 using Alrorex.Shared;
 using TallaRa.Data;
 
@@ -32,7 +33,7 @@ public sealed record ProxyTestStep(ProxyTestStage Stage, ProxyTestStepStatus Sta
 /// (0x5000). Gateway'e hiç veri yazılmaz; hesap bilgisi gönderilmez. Proxy'nin kendisi çalıştığı
 /// hâlde tünel ya da el sıkışma başarısızsa sıradaki gateway adresi denenir.
 /// </summary>
-public sealed partial class ProxyTester
+public sealed class ProxyTester
 {
     private const ushort HandshakeOpcode = 0x5000;
 
@@ -516,5 +517,18 @@ public sealed partial class ProxyTester
     private sealed class StepFailure(ProxyTestErrorKind kind, string message) : Exception(message)
     {
         public ProxyTestErrorKind Kind { get; } = kind;
+    }
+
+    /// <summary>
+    /// Hesabın gateway adreslerini ve portunu oyun klasöründeki Media.pk2'den okur. Oturumun
+    /// kendisi gibi: aralık dışı bölüm sırası ilk bölüme düşer.
+    /// </summary>
+    public static GatewayTarget ReadGateway(string silkroadDirectory, int divisionIndex)
+    {
+        var info = GameClientInfoReader.Read(silkroadDirectory, "169841");
+        var division = info.Divisions.ElementAtOrDefault(divisionIndex) ?? info.Divisions.FirstOrDefault()
+            ?? throw new InvalidDataException("Media.pk2'de gateway bölümü yok (DIVISIONINFO.TXT boş).");
+        return new GatewayTarget(division.Hosts, info.GatePort,
+            $"{Path.Combine(silkroadDirectory, "Media.pk2")} — bölüm {division.Name}, port {info.GatePort}");
     }
 }
