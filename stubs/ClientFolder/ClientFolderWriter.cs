@@ -15,9 +15,14 @@ public static class ClientFolderWriter
     /// <summary>Bölge 0x5C87: dünya (0,0) köşesindeki bölge; karo, NPC ve navmesh burada.</summary>
     public const ushort Region = 0x5C87;
 
+    public const uint GoldId = 1;
     public const uint HpPotionId = 5;
     public const uint SwordId = 6;
+    public const uint MpPotionId = 11;
+    public const uint ReturnScrollId = 61;
+    public const uint PlayerModelId = 1907;
     public const uint MonsterId = 1933;
+    public const uint AggressiveMonsterId = 1934;
     public const uint PotionNpcId = 2000;
     public const string PotionNpcCode = "NPC_CH_POTION";
     public const uint GateAId = 2001;
@@ -30,6 +35,8 @@ public static class ClientFolderWriter
     public const uint SmashLevel1 = 100;
     public const uint SmashLevel2 = 101;
     public const uint SmashB = 102;
+    public const uint NormalAttack = 1;
+    public const uint GuardSkill = 201;
     public const uint StrScrollId = 8;
     public const uint StrScrollSkill = 200;
 
@@ -60,7 +67,12 @@ public static class ClientFolderWriter
             .Add(TextData + "TextData_Object.txt", "textdataobject_0.txt\r\n")
             .Add(TextData + "textdataobject_0.txt", Table(
                 Text("SN_ITEM_ETC_HP_POTION_01", "HP iksiri (küçük)"),
+                Text("SN_ITEM_ETC_MP_POTION_01", "MP iksiri (küçük)"),
+                Text("SN_ITEM_ETC_SCROLL_RETURN_01", "Dönüş parşömeni"),
+                Text("SN_ITEM_ETC_GOLD_01", "Altın"),
+                Text("SN_CHAR_CH_MAN_ADVENTURER", "Erkek karakter"),
                 Text("SN_MOB_CH_MANGNYANG", "Mangnyang"),
+                Text("SN_MOB_CH_BEAR", "Ayı"),
                 Text("SN_NPC_CH_POTION", "Şifacı"),
                 Text("SN_NPC_CH_GATE_A", "Geçit (Doğu)"),
                 Text("SN_NPC_CH_GATE_B", "Geçit (Batı)")))
@@ -68,12 +80,19 @@ public static class ClientFolderWriter
             .Add(TextData + "textdata_equip&skilldata.txt", Table(
                 Text("SN_ITEM_CH_SWORD_01_A", "Demir kılıç"),
                 Text("SN_SKILL_CH_SWORD_SMASH_A_01", "Kılıç darbesi"),
-                Text("SN_SKILL_CH_SWORD_SMASH_B_01", "Çift darbe")))
+                Text("SN_SKILL_CH_SWORD_SMASH_B_01", "Çift darbe"),
+                Text("SN_SKILL_CH_NORMAL_ATTACK_01", "Normal saldırı"),
+                Text("SN_SKILL_CH_SWORD_GUARD_A_01", "Kalkan")))
             .Add(TextData + "TextZoneName.txt", Table(Text(((int)Region).ToString(System.Globalization.CultureInfo.InvariantCulture), "Jangan")))
             .Add(TextData + "ItemData.txt", "itemdata_5000.txt\r\n")
             .Add(TextData + "itemdata_5000.txt", Table(
                 Row(160, (1, HpPotionId), (2, "ITEM_ETC_HP_POTION_01"), (5, "SN_ITEM_ETC_HP_POTION_01"), (9, 3), (10, 3), (11, 1), (12, 1),
                     (24, 1), (26, 40), (31, 10), (32, -1), (54, @"item\etc\hp_potion_01.ddj"), (57, 50)),
+                Row(160, (1, MpPotionId), (2, "ITEM_ETC_MP_POTION_01"), (5, "SN_ITEM_ETC_MP_POTION_01"), (9, 3), (10, 3), (11, 1), (12, 2),
+                    (24, 1), (26, 20), (31, 5), (32, -1), (57, 50)),
+                Row(160, (1, ReturnScrollId), (2, "ITEM_ETC_SCROLL_RETURN_01"), (5, "SN_ITEM_ETC_SCROLL_RETURN_01"), (9, 3), (10, 3),
+                    (11, 3), (12, 1), (24, 1), (26, 60), (31, 15), (32, -1), (57, 10)),
+                Row(160, (1, GoldId), (2, "ITEM_ETC_GOLD_01"), (5, "SN_ITEM_ETC_GOLD_01"), (9, 3), (10, 3), (11, 5), (12, 0), (57, 1)),
                 Row(160, (1, SwordId), (2, "ITEM_CH_SWORD_01_A"), (5, "SN_ITEM_CH_SWORD_01_A"), (9, 3), (10, 1), (11, 6), (12, 2),
                     (20, 1), (26, 100), (31, 25), (32, 1), (33, 1), (54, @"item\china\weapon\sword_01_a.ddj"), (57, 1), (61, 1),
                     (63, 20), (64, 40), (94, 60)),
@@ -84,6 +103,9 @@ public static class ClientFolderWriter
             .Add(TextData + "characterdata_5000.txt", Table(
                 Row(100, (1, MonsterId), (2, "MOB_CH_MANGNYANG"), (5, "SN_MOB_CH_MANGNYANG"), (9, 1), (10, 2), (11, 1),
                     (46, 16), (47, 50), (57, 1), (59, 44), (60, 10)),
+                Row(100, (1, AggressiveMonsterId), (2, "MOB_CH_BEAR"), (5, "SN_MOB_CH_BEAR"), (9, 1), (10, 2), (11, 1),
+                    (46, 16), (47, 60), (57, 26), (59, 300)),
+                Row(100, (1, PlayerModelId), (2, "CHAR_CH_MAN_ADVENTURER"), (5, "SN_CHAR_CH_MAN_ADVENTURER"), (9, 1), (10, 1)),
                 Row(100, (1, PotionNpcId), (2, PotionNpcCode), (5, "SN_NPC_CH_POTION"), (9, 1), (10, 2), (11, 2)),
                 Row(100, (1, GateAId), (2, "NPC_CH_GATE_A"), (5, "SN_NPC_CH_GATE_A"), (9, 1), (10, 2), (11, 2)),
                 Row(100, (1, GateBId), (2, "NPC_CH_GATE_B"), (5, "SN_NPC_CH_GATE_B"), (9, 1), (10, 2), (11, 2))))
@@ -92,13 +114,19 @@ public static class ClientFolderWriter
                 Skill(SmashLevel1, 10, "SKILL_CH_SWORD_SMASH_A_01", 1, masteryLevel: 1, sp: 10, row: 0),
                 Skill(SmashLevel2, 10, "SKILL_CH_SWORD_SMASH_A_02", 2, masteryLevel: 3, sp: 20, row: 0),
                 Skill(SmashB, 11, "SKILL_CH_SWORD_SMASH_B_01", 1, masteryLevel: 1, sp: 5, row: 1, (40, 10), (43, 2)),
+                // Normal saldırı: beceri penceresinde yok, 'STATE_ATTACK' taşır. Kalkan: kendine 30 sn'lik buff ('dura').
+                Row(118, (1, NormalAttack), (2, 1), (3, "SKILL_CH_NORMAL_ATTACK_01"), (5, "SKILL_CH_NORMAL_ATTACK"), (7, 1), (8, 3),
+                    (21, 30), (22, 1), (29, 1), (30, 1), (57, 0xFF), (58, 0xFF), (59, 0xFF), (60, 0xFF),
+                    (62, "SN_SKILL_CH_NORMAL_ATTACK_01"), (68, 6386804)),
+                Row(118, (1, GuardSkill), (2, 12), (3, "SKILL_CH_SWORD_GUARD_A_01"), (5, "SKILL_CH_SWORD_GUARD_A"), (7, 1), (8, 1),
+                    (14, 1000), (26, 1), (34, SwordMastery), (36, 1), (46, 10), (53, 30), (57, 0), (58, 0), (59, 1), (60, 2),
+                    (62, "SN_SKILL_CH_SWORD_GUARD_A_01"), (68, 0x64757261), (69, 30_000)),
                 // Parametreler: 'cbuf', 'dura' + süre (ms), ardından etki etiketi 'stri'.
                 Row(118, (1, StrScrollSkill), (2, 50), (3, "SKILL_ETC_SCROLL_STR_01"), (5, "SKILL_ETC_SCROLL_STR"), (7, 1), (8, 1),
                     (18, 0x0201), (57, 0xFF), (58, 0xFF), (59, 0xFF), (60, 0xFF),
                     (68, 0x63627566), (69, 0x64757261), (70, 1_800_000), (71, 0x73747269))))
-            // Seviye, sonraki seviyeye EXP, uzmanlık EXP'si, uzmanlık SP bedeli.
-            .Add(TextData + "LevelData.txt", Table(Row(4, (0, 1), (1, 400), (3, 100)), Row(4, (0, 2), (1, 900), (3, 200)),
-                Row(4, (0, 3), (1, 1600), (3, 300))))
+            // Seviye, sonraki seviyeye EXP ((seviye+1)² × 100), uzmanlık EXP'si, uzmanlık SP bedeli (seviye × 100).
+            .Add(TextData + "LevelData.txt", Table([.. Enumerable.Range(1, 30).Select(l => Row(4, (0, l), (1, (l + 1) * (l + 1) * 100), (3, l * 100)))]))
             .Add(TextData + "skillmasterydata.txt", Table(Row(10, (0, SwordMastery), (1, 0), (2, "Kılıç"), (3, "Kılıç"), (4, "Çin"))))
             .Add(TextData + "magicoption.txt", Table(Row(3, (0, 1), (1, 7), (2, "MATTR_DUR"))))
             // Dükkân zinciri: NPC → grup → dükkân → sekme grubu → sekme → mal → paket → eşya.

@@ -2,6 +2,7 @@
 // ve parolayla giriş, agent'a yönlendirme jetonu) burada; agent tarafı AgentSession'dadır.
 using System.Security.Cryptography;
 using Alrorex.Protocol;
+using Alrorex.Stubs.ClientFolder;
 
 namespace GameServer;
 
@@ -42,12 +43,10 @@ public sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>
-    /// İstemci klasörünü (şifresiz Media.pk2/Data.pk2; gateway 127.0.0.1 ve <see cref="GatewayPort"/>) yazar.
-    /// Yazıcı stubs/ClientFolder projesidir; bu yapıya henüz bağlı değil, klasör yazılmaz.
+    /// İstemci klasörünü (stubs/ClientFolder: şifresiz Media.pk2/Data.pk2; gateway 127.0.0.1 ve <see cref="GatewayPort"/>)
+    /// yazar; sürüm, yerel kod ve referans verisi dünya dosyasındakilerle aynıdır.
     /// </summary>
-    public void WriteClientFolder(string directory) =>
-        Console.Error.WriteLine($"İstemci klasörü yazıcısı (stubs/ClientFolder) bu yapıya bağlı değil; '{directory}' yazılmadı " +
-            $"(gateway 127.0.0.1:{GatewayPort}, sürüm {World.Version}, yerel kod {World.Locale}).");
+    public void WriteClientFolder(string directory) => ClientFolderWriter.Write(directory, (ushort)GatewayPort);
 
     private async Task GatewayAsync(ServerConnection connection, CancellationToken ct)
     {
