@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using Alrorex.Shared;
-using Alrorex.Shared.Crypto;
 using Alrorex.Shared.Ipc;
 
 namespace Alrorex.Agent.Core;

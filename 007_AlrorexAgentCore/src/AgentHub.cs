@@ -361,6 +361,70 @@ public sealed class AgentHub : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Bağlanan bir Manager kanalına (yerel boru ya da kimliği doğrulanmış uzak bağlantı) kanal kapanana dek
+    /// hizmet eder. Manager'ın merhabası (<see cref="AgentAttachMessage"/>, elindeki son günlük sırasıyla)
+    /// tanıtımla yanıtlanır; ardından kaçırdığı günlükler, oturum görüntüsü ve son dünyalar gider ve bağlantı
+    /// yayına abone olur. Komutlar <see cref="ExecuteAsync(CommandMessage, string?)"/> ile yürütülür, ping'e
+    /// pong döner.
+    /// </summary>
+    public async Task ServeManagerAsync(FramedJsonChannel channel, string via, CancellationToken cancellationToken)
+    {
+        var link = new ManagerLink(channel);
+        var trace = $"{via} #{Interlocked.Increment(ref _linkSeq)}";
+        lock (_managers) _managers.Add(link);
+        AgentLog(LogLevel.Info, "-", $"Manager bağlandı ({trace}).");
+        Changed?.Invoke();
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _cts.Token);
+        var sender = Task.Run(() => link.RunSenderAsync(cts.Token));
+        try
+        {
+            while (await channel.ReceiveAsync(cts.Token).ConfigureAwait(false) is { } message)
+            {
+                switch (message)
+                {
+                    case AgentAttachMessage hello:
+                        // Abonelik ve ilk görüntü aynı kilit altında kuyruğa girer; sonraki her yayın görüntüden sonra gelir.
+                        lock (_managers)
+                        {
+                            link.Subscribed = true;
+                            link.Enqueue(CreateHelloAck());
+                            foreach (var chunk in _logs.After(hello.LastLogSequence).Chunk(200)) link.Enqueue(new LogBatchMessage(chunk));
+                            link.Enqueue(new SessionSnapshotMessage(Sessions));
+                            foreach (var world in LastWorlds()) link.Enqueue(world);
+                        }
+                        break;
+                    case PingMessage ping:
+                        await channel.SendAsync(new PongMessage(ping.Ticks), cts.Token).ConfigureAwait(false);
+                        break;
+                    case CommandMessage command:
+                        // Uzun süren komut (durdurma 20 sn'ye dek) okumayı bekletmez.
+                        _ = Task.Run(async () =>
+                        {
+                            CommandResultMessage result;
+                            try { result = await ExecuteAsync(command, trace).ConfigureAwait(false); }
+                            catch (Exception ex) { result = new CommandResultMessage(command.CommandId, false, "Komut yürütülemedi: " + ex.Message); }
+                            try { await channel.SendAsync(result, cts.Token).ConfigureAwait(false); }
+                            catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException) { }
+                        });
+                        break;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is IOException or OperationCanceledException or InvalidDataException
+            or ObjectDisposedException or JsonException) { }
+        finally
+        {
+            lock (_managers) _managers.Remove(link);
+            link.Complete();
+            cts.Cancel();
+            await sender.ConfigureAwait(false);
+            await channel.DisposeAsync().ConfigureAwait(false);
+            AgentLog(LogLevel.Info, "-", $"Manager bağlantısı kapandı ({trace}).");
+            Changed?.Invoke();
+        }
+    }
+
     private void Broadcast(IpcMessage message)
     {
         // Enqueue never blocks, so the lock is held only for the loop. ConnectedManagers takes the

@@ -94,7 +94,7 @@ internal sealed class WorkerHost
         PendingProfile = null;
         Status = Status with
         {
-            State = failed ? SessionState.Failed : SessionState.Cancelled,
+            State = failed ? SessionState.Error : SessionState.Stopped,
             StateDetail = reason,
             LastError = failed ? reason : Status.LastError,
             UpdatedUtc = DateTime.UtcNow
@@ -118,7 +118,7 @@ internal sealed class WorkerHost
         Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         Status = Status with
         {
-            State = SessionState.Launching,
+            State = SessionState.Starting,
             StateDetail = "Worker süreci başlatılıyor",
             UpdatedUtc = DateTime.UtcNow,
         };
@@ -190,13 +190,13 @@ internal sealed class WorkerHost
 
         // Agent'ın kendi iki aşaması: [0,kuyruk) + [kuyruk,başlatma bitimi).
         long agentDoneMs = (long)Stopwatch.GetElapsedTime(launchTimestamp).TotalMilliseconds;
-        // Example: queueMs = 1200 and agentDoneMs = 800 give QueueWait [0,1200) and WorkerReady
+        // Example: queueMs = 1200 and agentDoneMs = 800 give AgentQueue [0,1200) and WorkerStart
         // [1200,800). agentDoneMs counts from launch, not from zero.
         _agentTimings =
         [
-            new StageTiming(LoginStage.QueueWait, 0, queueMs,
+            new StageTiming(LoginStage.AgentQueue, 0, queueMs,
                 "bilgisayarın eşzamanlı giriş kuyruğu"),
-            new StageTiming(LoginStage.WorkerReady, queueMs, agentDoneMs,
+            new StageTiming(LoginStage.WorkerStart, queueMs, agentDoneMs,
                 "süreç başlatma + boru bağlantısı"),
         ];
         _hub.AgentLog(LogLevel.Info, ProfileName,
@@ -231,7 +231,7 @@ internal sealed class WorkerHost
             ProfileId = entry.ProfileId,
             ProfileName = entry.ProfileName,
             ComputerName = hub.Options.Config.DisplayName,
-            State = SessionState.Launching,
+            State = SessionState.Starting,
             StateDetail = "Mevcut worker'a yeniden bağlanılıyor",
             WorkerRunning = true,
             WorkerPid = entry.Pid,
@@ -299,7 +299,7 @@ internal sealed class WorkerHost
             try
             {
                 await pipe.ConnectAsync(1000, _cts.Token).ConfigureAwait(false);
-                var channel = new FramedJsonChannel(pipe, disposeInner: true);
+                var channel = new FramedJsonChannel(pipe, ownsStream: true);
                 // Each attach reports the highest log sequence already forwarded. Entries that are
                 // sent again are still dropped by the Sequence filter below.
                 await channel.SendAsync(
@@ -398,10 +398,10 @@ internal sealed class WorkerHost
                         IReadOnlyList<StageTiming>? merged = status.Status.Timings;
                         // Agent stages are added only for a host this agent launched (a reattached
                         // host has none), only for session 1 or below, and only once, because
-                        // QueueWait marks them as present.
+                        // AgentQueue marks them as present.
                         if (_agentTimings.Length > 0 && merged is not null
                             && status.Status.SessionNumber <= 1
-                            && !merged.Any(t => t.Stage == LoginStage.QueueWait))
+                            && !merged.Any(t => t.Stage == LoginStage.AgentQueue))
                             merged = [.. _agentTimings, .. merged];
                         // The PID always comes from the process this host tracks, not from the
                         // worker's report.
@@ -470,10 +470,10 @@ internal sealed class WorkerHost
         {
             Status = current with
             {
-                State = SessionState.Failed,
+                State = SessionState.Error,
                 StateDetail = $"Worker beklenmedik şekilde sonlandı (çıkış kodu {exitCode?.ToString() ?? "?"}).",
                 LastError = "Worker süreci sonlandı; oyun oturumu sürmüyor.",
-                LastErrorCode = ErrorCode.WorkerProcessExited,
+                LastErrorCode = ErrorCode.WorkerCrashed,
                 WorkerRunning = false,
                 UpdatedUtc = DateTime.UtcNow,
             };
@@ -499,7 +499,7 @@ internal sealed class WorkerHost
         {
             ProfileId = profileId,
             ProfileName = profileName,
-            State = SessionState.Connected,
+            State = SessionState.Starting,
             WorkerRunning = true,
             WorkerPid = -1,
         })
@@ -544,7 +544,7 @@ internal sealed class WorkerHost
 
     public async Task StopAsync(string reason, TimeSpan timeout, CommandSource? source = null)
     {
-        bool delivered = await SendToWorkerAsync(new WorkerStopMessage(reason, source)).ConfigureAwait(false);
+        bool delivered = await SendToWorkerAsync(new WorkerStopMessage(reason) { CommandId = source?.CommandId, Origin = source?.Origin }).ConfigureAwait(false);
         // A handle is looked up by identity only when delivery failed and none is held. A
         // delivered stop with no handle just detaches.
         _process ??= delivered

@@ -53,4 +53,15 @@ public sealed record ProcessIdentity(int Pid, DateTime StartTimeUtc)
             return false;
         }
     }
+
+    /// <summary>Bu kimlikteki işlem hâlâ çalışıyorsa onu alt işlemleriyle birlikte zorla sonlandırır.</summary>
+    public bool TryKill()
+    {
+        if (!IsAlive(out var process)) return false;
+        using (process)
+        {
+            try { process!.Kill(entireProcessTree: true); return true; }
+            catch (Exception e) when (e is InvalidOperationException or Win32Exception or NotSupportedException) { return false; }
+        }
+    }
 }

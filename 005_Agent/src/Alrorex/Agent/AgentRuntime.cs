@@ -55,7 +55,7 @@ internal sealed class AgentRuntime : IAsyncDisposable
         config.Save(Options.ConfigPath);
         Options = Options with { Config = config };
         StartLink(manager);
-        Hub.AgentLog(LogLevel.Information, "-", $"Manager ile eşleştirildi: {manager.Host}:{manager.Port}.");
+        Hub.AgentLog(LogLevel.Info, "-", $"Manager ile eşleştirildi: {manager.Host}:{manager.Port}.");
     }
 
     private void StartLink(PairedManager manager)
