@@ -3,7 +3,7 @@ using System.Text;
 using Alrorex.Protocol;
 using Alrorex.Protocol.Security;
 
-namespace Alrorex.Engine.Alrorex;
+namespace Alrorex.Engine.Login;
 
 /// <summary>Builds and parses the packets of the login flow.</summary>
 public static class AlrorexPackets
@@ -270,8 +270,8 @@ public static class AlrorexPackets
     public static CharacterDataHeader ParseCharacterDataHeader(byte[] data)
     {
         // The data-initialization body is not encrypted; parse it from data.
-        var p = new Packet(0x3013, encrypted: false, received: false,
-                           data: data, offset: 0, length: data.Length).Lock();
+        var p = new Packet(0x3013, encrypted: false, massive: false,
+                           bytes: data, offset: 0, length: data.Length).Lock();
         // The header is 11 bytes: entity 4, map 4, then x, z and facing at 1 byte each.
         uint entityId   = p.ReadUInt();
         uint mapId      = p.ReadUInt();

@@ -1,7 +1,7 @@
 using System.Net.Sockets;
 using Alrorex.Protocol;
 
-namespace Alrorex.Engine.Alrorex;
+namespace Alrorex.Engine.Login;
 
 /// <summary>
 /// Queue, message and attempt details default to null when not supplied.

@@ -1,7 +1,7 @@
 using System.Net.Sockets;
 using Alrorex.Protocol;
 
-namespace Alrorex.Engine.Alrorex;
+namespace Alrorex.Engine.Login;
 
 /// <summary>
 /// The version and download endpoint are nullable, so callers must check them before use.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Alrorex.Engine.Alrorex;
+namespace Alrorex.Engine.Login;
 
 /// <summary>
 /// End comes before Begin in constructor and deconstruction order.

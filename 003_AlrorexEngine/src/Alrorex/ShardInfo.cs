@@ -2,7 +2,7 @@ using System.Net.Sockets;
 using Alrorex.Protocol;
 using Alrorex.Shared;
 
-namespace Alrorex.Engine.Alrorex;
+namespace Alrorex.Engine.Login;
 
 public sealed record ShardInfo(ushort Id, string Name, byte Status, byte Extra)
 {

@@ -2,6 +2,26 @@ using Alrorex.Protocol;
 
 namespace Alrorex.Engine.Game;
 
+/// <summary>Bir yanıtın isteğe göre anlamı: kabul, ret ya da yalnız alındı onayı.</summary>
+internal enum ReplyKind
+{
+    Accept,
+    Reject,
+    Ack,
+}
+
+/// <summary>Bekleyen bir eylemin nasıl sonuçlandığı.</summary>
+internal enum ResolutionKind
+{
+    /// <summary>Oyun oturumu kapalıydı; istek gönderilmedi.</summary>
+    NotSent,
+    /// <summary>Yanıt gelmeden oyun oturumu kapandı.</summary>
+    Closed,
+    TimedOut,
+    /// <summary>Bir yanıt bu isteği karşıladı (<see cref="Resolution.Reply"/>).</summary>
+    Reply,
+}
+
 /// <summary>The verdict one <see cref="ReplyRule"/> gives a candidate packet. <see cref="Specificity"/>: the selective key beats a generic
 /// accept when several rules hit one packet. <see cref="Certain"/> is false for a match read out of a different packet than the sent
 /// action's own. <see cref="ServerActionId"/> optionally carries the id the server assigned to the accepted action.</summary>
@@ -65,7 +85,7 @@ internal sealed record Resolution(
     /// Both checks are needed: a resolution of another kind, or one whose Reply is null or an
     /// acknowledgement, counts as neither accepted nor rejected.
     /// </summary>
-    public bool Accepted => Kind == ResolutionKind.Applied && Reply?.Kind == ReplyKind.Accept;
+    public bool Accepted => Kind == ResolutionKind.Reply && Reply?.Kind == ReplyKind.Accept;
 
-    public bool Rejected => Kind == ResolutionKind.Applied && Reply?.Kind == ReplyKind.Reject;
+    public bool Rejected => Kind == ResolutionKind.Reply && Reply?.Kind == ReplyKind.Reject;
 }

@@ -1,16 +1,5 @@
 using Alrorex.GameData;
 using Alrorex.Protocol;
-using Alrorex.Protocol.Packets.Movement;
-using Alrorex.Protocol.Packets.World;
-using Alrorex.Protocol.Packets.Social;
-using Alrorex.Protocol.Packets.Stall;
-using Alrorex.Engine.Recording;
-using Alrorex.Protocol.Packets.Chat;
-using Alrorex.Protocol.Packets.Auth;
-using Alrorex.Protocol.Packets.Vendor;
-using Alrorex.Protocol.Packets.Entity;
-using Alrorex.Protocol.Packets.Battle;
-using Alrorex.Protocol.Packets.InitialSpawn;
 using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Game;
@@ -29,16 +18,15 @@ public sealed partial class GameActions
         /// <summary>
         /// Pet çağırma: eşyayı kullanır ve 6 sn içinde yeni pet verisinin (0x30C8) gelmesini izler.
         /// </summary>
-        private async Task<ActionOutcome> CallPet(byte slot, CancellationToken ct)
+        public async Task<ActionOutcome> SummonPetAsync(byte slot, CancellationToken ct)
         {
             // Kullanmadan önce eşyayı ve pet durumunu oku.
-            var (itemName, backNo, cat) = _world.Read((p, _) => (
-                p.Items.GetValueOrDefault((byte)GameGlobals.InventoryBackNo + slot)?.Name,
-                p.Items.GetValueOrDefault((byte)GameGlobals.InventoryBackNo + slot)?.GoBackNo,
-                p.Items.GetValueOrDefault((byte)GameGlobals.InventoryBackNo + slot)?.PetCategory));
+            var (itemName, cat) = _world.Read((p, _) => p?.Inventory.GetValueOrDefault(slot) is { Ref.IsPet: true } item
+                ? (item.Ref.Name, item.PetState)
+                : ((string?)null, (byte?)null));
             if (itemName == null)
                 return Done("Pet çağır", "yer " + slot, new ActionOutcome(false, "Bu yerde pet eşyası yok; istek gönderilmedi.") { Trace = NotSent(null) });
-            // Category 2 is reported as already called and 4 as dead; both stop here without
+            // Pet state 2 is reported as already called and 4 as dead; both stop here without
             // sending the item use.
             if (cat is 2 or 4)
                 return Done("Pet çağır", itemName, new ActionOutcome(false, cat == 2 ? "Pet zaten çağrılmış." : "Pet ölü; önce canlandırılmalı.") { Trace = NotSent(null) });

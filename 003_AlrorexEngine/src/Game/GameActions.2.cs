@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Alrorex.GameData;
 using Alrorex.Protocol;
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Net;
 
 namespace Alrorex.Engine.Game;
 
@@ -31,9 +30,9 @@ public sealed partial class GameActions
             var nowTs = _time.GetTimestamp();
             foreach (var e in _entries)
             {
-                // Only entries still in Tracking with an unfinished Done get a Closed result.
+                // Only live entries with an unfinished Done get a Closed result.
                 // Entries already settled keep the outcome they have.
-                if (e.State != State.Tracking) continue;
+                if (e.State != EntryState.Live) continue;
                 var done = e.Done;
                 if (done is null || done.Task.IsCompleted) continue;
                 AddNote(e, reason);
@@ -59,6 +58,17 @@ public sealed partial class GameActions
         new(0xB074, static r => AttackAckMatch(r), true);
 
     /// <summary>
+    /// 0xB074: [1] the server took the request and the action starts; [2] with an error code refuses it.
+    /// [2][0] (the action ended) carries no request identity and answers nothing.
+    /// </summary>
+    private static ReplyMatch? AttackAckMatch(Packet r)
+    {
+        var status = r.ReadByte();
+        if (status == 1) return ReplyMatch.Acked();
+        return status == 2 && r.Remaining >= 2 ? ReplyMatch.Rejected(1, r.ReadUShort()) : null;
+    }
+
+    /// <summary>
     /// Reads a u16 when two or more bytes remain, a single byte when one remains, and otherwise
     /// null.
     /// </summary>
@@ -69,7 +79,7 @@ public sealed partial class GameActions
     {
         // TimedOut stays as the correlation for closed or expired requests that had no certain ack
         // and no ambiguity.
-        var correlation = ActionCorrelation.TimedOut;
+        var correlation = ActionCorrelation.NoResponse;
         ushort? response = null;
         int? error = null;
         string note;
@@ -77,35 +87,35 @@ public sealed partial class GameActions
         if (r.Kind == ResolutionKind.NotSent)
             return new ActionTraceInfo
             {
-                Correlation = ActionCorrelation.Unrelated,
+                Correlation = ActionCorrelation.NotSent,
                 CorrelationNote = "oyun oturumu kapalı; istek gönderilmedi",
                 Attack = attack,
             };
 
-        if (r.Kind == ResolutionKind.Answered && r.Reply is { } reply)
+        if (r.Kind == ResolutionKind.Reply && r.Reply is { } reply)
         {
             response = r.ResponseOpcode;
             if (reply.Certain)
             {
-                correlation = reply.Kind == ReplyKind.Reject ? ActionCorrelation.Rejected : ActionCorrelation.Matched;
+                correlation = reply.Kind == ReplyKind.Reject ? ActionCorrelation.Rejected : ActionCorrelation.Accepted;
                 error = reply.Kind == ReplyKind.Reject ? reply.ErrorCode : null;
                 note = r.Ambiguity is null ? string.Empty : $"tekil yanıt; öncesinde belirsiz yanıt: {r.Ambiguity}";
             }
             else
             {
-                correlation = ActionCorrelation.Ambiguous;
+                correlation = ActionCorrelation.Unmatched;
                 note = reply.Why ?? "yanıt bu isteğe tekil bağlanamadı";
             }
         }
         else if (r.AmbiguousFinal)
         {
-            correlation = ActionCorrelation.Ambiguous;
+            correlation = ActionCorrelation.Unmatched;
             note = $"süresinde tekil yanıt yok; {r.Ambiguity}";
         }
         // İstek sunucuya gitti ve onaylandı, sonuç ise gelmedi.
         else if (r.Ack is { Certain: true })
         {
-            correlation = ActionCorrelation.Matched;
+            correlation = ActionCorrelation.Accepted;
             response = r.AckOpcode;
             note = r.Kind == ResolutionKind.Closed
                 ? "sunucu isteği onayladı; sonuç gelmeden oyun oturumu kapandı"
@@ -113,7 +123,7 @@ public sealed partial class GameActions
         }
         else if (r.Ambiguity is { } ambiguity)
         {
-            correlation = ActionCorrelation.Ambiguous;
+            correlation = ActionCorrelation.Unmatched;
             note = $"süresinde tekil yanıt yok; {ambiguity}";
         }
         else
@@ -175,14 +185,14 @@ public sealed partial class GameActions
 
     /// <summary>İstek sunucuya hiç gitmedi.</summary>
     private static ActionTraceInfo NotSent(AttackRequestInfo? attack = null) =>
-        new() { Correlation = ActionCorrelation.Unrelated, Attack = attack };
+        new() { Correlation = ActionCorrelation.NotSent, Attack = attack };
 
     /// <summary>İstek sunucuya çıktı ama yanıt beklenmiyor.</summary>
     private static ActionTraceInfo SentOnly(ushort request, string why) =>
         new()
         {
             RequestOpcode = request,
-            Correlation = ActionCorrelation.Ambiguous,
+            Correlation = ActionCorrelation.Unmatched,
             CorrelationNote = why,
         };
 
@@ -470,9 +480,9 @@ public sealed partial class GameActions
 
         var name = NameOf(itemUid);
         var refs = _world.Refs;
-        // expectGold is null when the player holds no expected reference or the reference is not
+        // expectGold is null when the ground item is not in view or its reference is not
         // in the tables.
-        var expectRef = _world.Read((pl, _) => pl?.PickupExpectRef);
+        var expectRef = _world.Read((_, ents) => ents.TryGetValue(itemUid, out var ground) ? ground.RefId : (uint?)null);
         var item = expectRef is { } rid ? refs.Item(rid) : null;
         bool? expectGold = item is null ? null : item.IsGold;
         var echo = new ReplyRule(0xB034, r =>
@@ -484,7 +494,7 @@ public sealed partial class GameActions
                 return ReplyMatch.Rejected(1, r.Remaining >= 2 ? r.ReadUShort() : (int?)null);
             if (r.Remaining >= 14)
             {
-                var bytes = r.Bytes;
+                var bytes = Bytes(r);
                 // Read little-endian from fixed positions of the packet bytes, independent of the
                 // reader position. It is used only in the notes.
                 var areaTid = (uint)bytes[2] | ((uint)bytes[3] << 8) | ((uint)bytes[4] << 16) | ((uint)bytes[5] << 24);

@@ -81,7 +81,7 @@ public sealed partial class GameActions
         {
             // A timeout after a certain, unambiguous ack means the server took the request but the
             // action never started. Every other non-answer goes through NoReply.
-            msg = r is { Kind: ResolutionKind.Timeout, Ack: { Certain: true } } && !r.AmbiguousFinal
+            msg = r is { Kind: ResolutionKind.TimedOut, Ack: { Certain: true } } && !r.AmbiguousFinal
                 ? "Sunucu isteği kabul etti (0xB074 [1]) ama 4 sn içinde eylem başlamadı (0xB070 gelmedi)"
                 : NoReply(r, "4 sn içinde 0xB070/0xB074 gelmedi");
         }
@@ -251,7 +251,7 @@ public sealed partial class GameActions
 
     private async Task<ActionOutcome> RepairAsync(uint npcUid, byte? slot, CancellationToken ct)
     {
-        var before = abj();
+        var before = EquipmentDurabilityText();
         var p = new Packet(0x703E);
         p.WriteUInt(npcUid);
         // Mode 1 with a slot repairs one item. Mode 2 repairs everything.
@@ -262,7 +262,7 @@ public sealed partial class GameActions
         var repairReply = new ReplyRule(0xB03E, r => r.ReadByte() == 1
             ? ReplyMatch.Accepted(1)
             : ReplyMatch.Rejected(1, r.Remaining >= 2 ? r.ReadUShort() : null),
-        spMode: false);
+        ackSlot: false);
         var res = await TrackAsync(p, slot is null ? "Onar" : "Onar (tek eşya)",
                 slot is null ? NameOf(npcUid) : $"{NameOf(npcUid)} yer {slot}", TimeSpan.FromSeconds(5), ct, repairReply)
             .ConfigureAwait(false);
@@ -272,7 +272,7 @@ public sealed partial class GameActions
             : NoReply(res, "0xB03E gelmedi");
         await Task.Delay(250, ct).ConfigureAwait(false);
         return Done(slot is null ? "Onar" : "Onar (tek eşya)", slot is null ? NameOf(npcUid) : $"{NameOf(npcUid)} yer {slot}",
-            new ActionOutcome(res.Accepted, msg, res.Ms, before, abj()) { Trace = TraceOf(0x703E, res, null) });
+            new ActionOutcome(res.Accepted, msg, res.Ms, before, EquipmentDurabilityText()) { Trace = TraceOf(0x703E, res, null) });
     }
 
     public async Task<ActionOutcome> BerserkAsync(CancellationToken ct)
@@ -355,7 +355,7 @@ public sealed partial class GameActions
         return Done("Pet geri gönder", pet.Name,
             new ActionOutcome(false, $"0x{p.Opcode:X4} gönderildi ama 5 sn içinde pet sona ermedi (0x30C9 tür 1 gelmedi).", (int)sw.ElapsedMilliseconds)
             {
-                Trace = new ActionTraceInfo { RequestOpcode = p.Opcode, Correlation = ActionCorrelation.TimedOut, CorrelationNote = "5 sn içinde pet COS listesinden düşmedi" }
+                Trace = new ActionTraceInfo { RequestOpcode = p.Opcode, Correlation = ActionCorrelation.NoResponse, CorrelationNote = "5 sn içinde pet COS listesinden düşmedi" }
             });
     }
 
@@ -390,7 +390,7 @@ public sealed partial class GameActions
         p.WriteString(message);
         var chatReply = new ReplyRule(0xB025, r =>
             r.ReadByte() == 1 ? ReplyMatch.Accepted(1) : ReplyMatch.Rejected(1, r.Remaining >= 2 ? r.ReadUShort() : null),
-            spMode: false);
+            ackSlot: false);
         var res = await TrackAsync(p, "Sohbet", detail, TimeSpan.FromSeconds(5), ct, chatReply)
             .ConfigureAwait(false);
         string msg;

@@ -228,12 +228,12 @@ public sealed partial class GameActions
             // party data at that moment.
             confirmed = _world.PartyCopy() is { } pp && pp.Members.Any(m => SamePartyName(m.Name, target));
         }
-        // ToleratedAccepted means the server said yes but the target never appeared in the party
+        // AcceptedNoData means the server said yes but the target never appeared in the party
         // data.
         _world.NoteOutgoingInviteResult(note,
-            confirmed ? PartyOutgoingInviteState.Accepted
-            : res.Accepted ? PartyOutgoingInviteState.ToleratedAccepted
-            : res.Rejected ? PartyOutgoingInviteState.Rejected
+            confirmed ? PartyOutgoingInviteState.Joined
+            : res.Accepted ? PartyOutgoingInviteState.AcceptedNoData
+            : res.Rejected ? PartyOutgoingInviteState.Refused
             : PartyOutgoingInviteState.TimedOut,
             res.Rejected ? res.Reply!.Value.ErrorCode : null);
         var verdict = confirmed ? $"Davet kabul edildi (0x{reply:X4} [1]); {target} parti verisinde"

@@ -131,9 +131,9 @@ public sealed partial class GameActions
     private static string StallLabel(StallCommandKind kind) => kind switch
     {
         StallCommandKind.Open => "Tezgâh aç",
-        StallCommandKind.Destroy => "Tezgâh kapat",
-        StallCommandKind.PauseSelling => "Tezgâh satışı durdur",
-        StallCommandKind.RetitleStall => "Tezgâh başlığı",
+        StallCommandKind.Close => "Tezgâh kapat",
+        StallCommandKind.Pause => "Tezgâh satışı durdur",
+        StallCommandKind.SetTitle => "Tezgâh başlığı",
         StallCommandKind.AddItem => "Tezgâh eşya ekle",
         StallCommandKind.UpdateItem => "Tezgâh eşya güncelle",
         StallCommandKind.RemoveItem => "Tezgâh eşya çıkar",
@@ -160,7 +160,7 @@ public sealed partial class GameActions
         var label = StallLabel(command.Kind);
         // Close and pause are still allowed while the bot runs, so a running stall can always be
         // stopped.
-        if (botRunning && command.Kind is not StallCommandKind.Destroy and not StallCommandKind.PauseSelling)
+        if (botRunning && command.Kind is not StallCommandKind.Close and not StallCommandKind.Pause)
             return StallNotSent(label, "-", "bot çalışırken elle tezgâh işlemi yapılmaz (otomatik tezgâh ya da av ile çakışmasın); önce Botu Durdur. Kapat ve Satışı durdur her zaman kullanılabilir.");
         // The flag is taken before the try, so a refused caller returns without reaching the
         // finally. It never clears the flag held by the request in flight.
@@ -173,14 +173,14 @@ public sealed partial class GameActions
             switch (command.Kind)
             {
                 case StallCommandKind.Open:
-                    return await OpenStallCoreAsync(label, command.Title,
+                    return await OpenStallAsync(command.Title,
                         command.Items ?? Array.Empty<StallCommandItem>(), protection,
-                        keepRules: false, byUser: true, ct).ConfigureAwait(false);
-                case StallCommandKind.Destroy:
+                        label, keepRules: false, ct, byUser: true).ConfigureAwait(false);
+                case StallCommandKind.Close:
                     return await CloseStallCoreAsync(label, byUser: true, ct).ConfigureAwait(false);
-                case StallCommandKind.PauseSelling:
+                case StallCommandKind.Pause:
                     return await PauseStallCoreAsync(label, ct).ConfigureAwait(false);
-                case StallCommandKind.RetitleStall:
+                case StallCommandKind.SetTitle:
                     return await SetStallTitleCoreAsync(label, command.Title, ct).ConfigureAwait(false);
                 case StallCommandKind.AddItem:
                     // All four values must be present. Otherwise the case breaks out to the
@@ -214,7 +214,7 @@ public sealed partial class GameActions
         // resets it.
         if (Interlocked.CompareExchange(ref _stallBusy, 1, 0) != 0)
             return StallNotSent(StallLabel(StallCommandKind.Open), "otomatik", "önceki tezgâh işleminin yanıtı bekleniyor.");
-        try { return await OpenStallCoreAsync(StallLabel(StallCommandKind.Open), title, items, settings, keepRules: true, byUser: false, ct).ConfigureAwait(false); }
+        try { return await OpenStallAsync(title, items, settings, StallLabel(StallCommandKind.Open), keepRules: true, ct, byUser: false).ConfigureAwait(false); }
         finally { Volatile.Write(ref _stallBusy, 0); }
     }
 
@@ -223,8 +223,8 @@ public sealed partial class GameActions
     {
         // Taken outside the try, so only the owner of the flag resets it.
         if (Interlocked.CompareExchange(ref _stallBusy, 1, 0) != 0)
-            return StallNotSent(StallLabel(StallCommandKind.Destroy), "otomatik", "önceki tezgâh işleminin yanıtı bekleniyor.");
-        try { return await CloseStallCoreAsync(StallLabel(StallCommandKind.Destroy), byUser: false, ct).ConfigureAwait(false); }
+            return StallNotSent(StallLabel(StallCommandKind.Close), "otomatik", "önceki tezgâh işleminin yanıtı bekleniyor.");
+        try { return await CloseStallCoreAsync(StallLabel(StallCommandKind.Close), byUser: false, ct).ConfigureAwait(false); }
         finally { Volatile.Write(ref _stallBusy, 0); }
     }
 
@@ -307,9 +307,9 @@ public sealed partial class GameActions
                 var code = r.Remaining >= 2 ? (int?)r.ReadUShort() : null;
                 return ReplyMatch.Rejected(2, code);
             }
-            // The echoed slot is checked only for SetItemDescription. Other kinds are accepted on
+            // The echoed slot is checked only for UpdateItem. Other kinds are accepted on
             // ok plus type, even when an echo slot is passed.
-            if (echoSlot is { } slot && kind == StallRequestKind.SetItemDescription)
+            if (echoSlot is { } slot && kind == StallRequestKind.UpdateItem)
             {
                 if (r.Remaining < 1 || r.ReadByte() != slot)
                     return null;
@@ -351,8 +351,7 @@ public sealed partial class GameActions
             if (pl == null) return (Item: (ItemData?)null, State: (TownState?)null, Options: (Dictionary<byte, int>?)null);
             var inventory = pl.Inventory.Values.Select(i =>
                 new TownItem(i.Slot, i.ItemId, i.Amount, i.Durability,
-                    Upgraded: false, Sellable: true,
-                    Source: DurabilitySource.Unknown) { OptLevel = i.OptLevel }).ToList();
+                    MaxSource: DurabilitySource.Unknown) { OptLevel = i.OptLevel }).ToList();
             var options = pl.Inventory.Values.ToDictionary(i => i.Slot, i => i.MagicOptions.Count);
             var rule = pl.Inventory.GetValueOrDefault(item.BagSlot);
             // The slot's item is copied inside the read, so later checks work on one consistent
@@ -374,10 +373,10 @@ public sealed partial class GameActions
         if (live.ItemId != item.ExpectedItemId)
             return $"yer {item.BagSlot}: ekranda görülen {name} [{item.ExpectedItemId}] ≠ yerdeki {live.Ref?.Name ?? "?"} [{live.ItemId}]; Envanter'i yenileyin";
         // The shared item-safety refusal first.
-        string? safety = ItemSafety.Refusal(PickupAssetAction.StallListing, item.BagSlot, live);
+        string? safety = ItemSafety.Refusal(PickupAssetAction.Sell, item.BagSlot, live);
         if (safety != null) return safety;
-        var legal = new TownItem(live.Slot, live.ItemId, live.Amount, null, Upgraded: false, Sellable: true,
-            Source: DurabilitySource.Unknown) { OptLevel = live.OptLevel };
+        var legal = new TownItem(live.Slot, live.ItemId, live.Amount, null,
+            MaxSource: DurabilitySource.Unknown) { OptLevel = live.OptLevel };
         // The automatic path checks the running total for the plan. For example, 10 already
         // planned plus 5 here checks 15. The manual path checks the item alone.
         string? refusal = keepRules
@@ -406,10 +405,10 @@ public sealed partial class GameActions
         if (Me() == null)
             return StallNotSent(label, who, "karakter verisi yok.");
         var before = _world.StallInfo();
-        // Only an open or active stall can be closed. Pending states are refused so a second
-        // request does not overlap the first.
-        if (before.State is not (StallState.LocalOpen or StallState.LocalActive))
-            return StallNotSent(label, who, before.State == StallState.LocalClosed ? "tezgâh zaten kapalı." : $"tezgâh '{before.State}' durumunda; yanıt bekleniyor.");
+        // Only an open stall can be closed. Pending states are refused so a second request does
+        // not overlap the first.
+        if (before.State is not StallState.Open)
+            return StallNotSent(label, who, before.State == StallState.Closed ? "tezgâh zaten kapalı." : $"tezgâh '{before.State}' durumunda; yanıt bekleniyor.");
         if (StallGateProblem(new[] { StallRequestKind.Destroy }) is { } blocked)
             return StallNotSent(label, who, blocked, "kapı kapalı: tezgâh istek biçimi ALROREX'da doğrulanmadı (gerçek 0x70B1/0x70BA/0x70B2 örneği yok)");
 
@@ -428,8 +427,8 @@ public sealed partial class GameActions
     private async Task<ActionOutcome> PauseStallCoreAsync(string label, CancellationToken ct)
     {
         var info = _world.StallInfo();
-        // A stall must be open and selling. The LocalActive state is refused here, unlike close.
-        if (info.State != StallState.LocalOpen || !info.Selling)
+        // A stall must be open and selling.
+        if (info.State != StallState.Open || !info.Selling)
             return StallNotSent(label, "-", "tezgâh satışta değil.");
         if (StallGateProblem(new[] { StallRequestKind.SetOpen }) is { } blocked)
             return StallNotSent(label, "-", blocked, "kapı kapalı: tezgâh istek biçimi ALROREX'da doğrulanmadı (gerçek 0x70B1/0x70BA/0x70B2 örneği yok)");

@@ -59,14 +59,14 @@ public sealed partial class GameActions
     public static string TradeLabel(TradeCommandKind kind) => kind switch
     {
         TradeCommandKind.Request => "Takas isteği",
-        TradeCommandKind.Accept => "Takas isteğini kabul",
-        TradeCommandKind.Decline => "Takas isteğini ret",
+        TradeCommandKind.AcceptRequest => "Takas isteğini kabul",
+        TradeCommandKind.DeclineRequest => "Takas isteğini ret",
         TradeCommandKind.Cancel => "Takas iptali",
         TradeCommandKind.AddItem => "Takasa eşya koy",
         TradeCommandKind.RemoveItem => "Takastan eşya çıkar",
-        TradeCommandKind.Gold => "Takas altını",
-        TradeCommandKind.Lock => "Takas kilidi",
-        TradeCommandKind.Confirm => "Takas son onayı",
+        TradeCommandKind.SetGold => "Takas altını",
+        TradeCommandKind.Confirm => "Takas kilidi",
+        TradeCommandKind.Approve => "Takas son onayı",
         _ => $"Takas ({kind})",
     };
 

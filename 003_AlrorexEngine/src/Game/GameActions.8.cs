@@ -5,7 +5,7 @@ namespace Alrorex.Engine.Game;
 
 public sealed partial class GameActions
 {
-    public async Task<ActionOutcome> OpenGuildStorage(uint npcUid, CancellationToken ct)
+    public async Task<ActionOutcome> OpenGuildStorageAsync(uint npcUid, CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
         // Cleared first so GuildStorageLoaded and the snapshot below reflect only data arriving

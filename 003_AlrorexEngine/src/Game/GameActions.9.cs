@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using Alrorex.Protocol;
-using Alrorex.Protocol.Game;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
@@ -29,7 +28,7 @@ public sealed partial class GameActions
         var before = _world.StallInfo();
         // While an open or close reply is still pending, nothing is sent, so requests never
         // overlap.
-        if (before.State is StallState.ClosePending or StallState.OpenPending)
+        if (before.State is StallState.Closing or StallState.Opening)
             return StallNotSent(label, detail, $"tezgâh şu an '{before.State}' durumunda; yanıt bekleniyor.");
         if (before.State == StallState.Open && before.Selling)
             return StallNotSent(label, detail, "tezgâh zaten açık ve satışta.");
@@ -77,30 +76,30 @@ public sealed partial class GameActions
         // it goes on to open even if nothing new passed.
         if (toAdd.Count == 0 && before.Items.Count == 0)
             return StallNotSent(label, detail, "satışa konabilecek eşya yok." + notAddedText,
-                kernel: "Worker son denetimi: hiçbir eşya geçmedi");
+                note: "Worker son denetimi: hiçbir eşya geçmedi");
         // Every request kind this run would send is checked before anything goes out, so a closed
         // gate never leaves a half-sent sequence.
         var gateKinds = new List<StallRequestKind>();
         if (!reopen)
-            gateKinds.Add(StallRequestKind.OpenDescription);
+            gateKinds.Add(StallRequestKind.Create);
         if (toAdd.Count > 0)
             gateKinds.Add(StallRequestKind.AddItem);
         gateKinds.Add(StallRequestKind.SetOpen);
         var gateProblem = StallGateProblem(gateKinds);
         if (gateProblem is not null)
             return StallNotSent(label, detail, gateProblem + notAddedText,
-                kernel: "kapı kapalı: tezgâh istek biçimi ALROREX'da doğrulanmadı (gerçek 0x70B1/0x70BA/0x70B2 örneği yok)");
+                note: "kapı kapalı: tezgâh istek biçimi ALROREX'da doğrulanmadı (gerçek 0x70B1/0x70BA/0x70B2 örneği yok)");
 
         if (!reopen)
         {
             // The world state is marked as starting before the send. On failure it is marked
             // failed, so it does not stay in a pending state.
-            _world.StallRequestStarting(StallRequestKind.OpenDescription, text, byUser);
-            var (described, description) = await StallSendAsync(StallRequestKind.OpenDescription,
+            _world.StallRequestStarting(StallRequestKind.Create, text, byUser);
+            var (described, description) = await StallSendAsync(StallRequestKind.Create,
                 StallCreateRequest(text), $"'{text}'", ct).ConfigureAwait(false);
             if (!described)
             {
-                _world.StallRequestFailed(StallRequestKind.OpenDescription,
+                _world.StallRequestFailed(StallRequestKind.Create,
                     "Tezgâh kurulamadı: " + description.Message);
                 return Done(label, detail, new ActionOutcome(false,
                     "Tezgâh kurulamadı: " + description.Message + notAddedText,
@@ -180,7 +179,7 @@ public sealed partial class GameActions
             var req = new Packet(0x7038, encrypted: false)
                 .WriteUInt(npcUid).WriteByte(0);
             var r = await TrackAsync(req, "Depo aç", NameOf(npcUid), TimeSpan.FromSeconds(6), ct,
-                new ReplyRule(0x3048, p => ReplyMatch.Accepted(1, sinceDispatch: true))).ConfigureAwait(false);
+                new ReplyRule(0x3048, p => ReplyMatch.Accepted(1))).ConfigureAwait(false);
             if (!r.Accepted)
                 return Done("Depo aç", NameOf(npcUid), new ActionOutcome(false,
                     NoReply(r, "Depo verisi (0x3048) gelmedi"), (int)sw.ElapsedMilliseconds) { Trace = TraceOf(0x7038, r) });
@@ -197,7 +196,7 @@ public sealed partial class GameActions
     }
 
     /// <summary>Parti eşleştirme ilanı verir ya da günceller; sunucu onayı gelmeden başarı denmez.</summary>
-    public async Task<ActionOutcome> PartyMatchingAsync(PartyMatchingCommand c, CancellationToken ct = default)
+    private async Task<ActionOutcome> PartyMatchingPostAsync(PartyMatchingCommand c, CancellationToken ct = default)
     {
         var own = _world.MatchingEntry;
         // An existing own entry means this is an update (0x706A); otherwise it is a new ad
@@ -219,10 +218,10 @@ public sealed partial class GameActions
         // Partideyken yalnız lider ilan verir/günceller; lider değilsen istek gönderilmez.
         var party = _world.PartyCopy();
         var meName = _world.Read((pl, _) => pl?.Name);
-        // The leader is the member with Index 0, and names are compared ignoring case. Anyone not
-        // in a party may post.
+        // The leader is the member whose id is the party's leader id, and names are compared
+        // ignoring case. Anyone not in a party may post.
         if (party is not null
-            && !string.Equals(party.Members.FirstOrDefault(m => m.Index == 0)?.Name, meName, StringComparison.OrdinalIgnoreCase))
+            && !string.Equals(party.Members.FirstOrDefault(m => m.MemberId == party.LeaderId)?.Name, meName, StringComparison.OrdinalIgnoreCase))
             return Done(label, detail, new ActionOutcome(false,
                 "Partidesiniz ama lider değilsiniz; ilanı yalnız lider verir. İstek gönderilmedi.", 0) { Trace = NotSent() });
         // İlan kimliği yalnız güncellemede gider; yeni ilanda 0.
@@ -238,7 +237,7 @@ public sealed partial class GameActions
                 if (m.Remaining < 4) return null;
                 var id = m.ReadUInt();
                 // The returned id is recorded only for a new ad, and only when it is nonzero.
-                return ReplyMatch.Accepted(1, uid: own is null && id != 0 ? id : null, sinceDispatch: true);
+                return ReplyMatch.Accepted(1, serverActionId: own is null && id != 0 ? id : null);
             })).ConfigureAwait(false);
         var after = _world.MatchingEntry;
         return Done(label, detail, new ActionOutcome(r.Accepted,

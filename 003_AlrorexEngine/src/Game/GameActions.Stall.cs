@@ -19,13 +19,13 @@ public sealed partial class GameActions
         if (problem is not null) return StallNotSent(label, $"'{trimmed}'", $"{problem}.");
         if (_world.StallInfo().State is not Alrorex.Shared.Game.StallState.Open)
             return StallNotSent(label, $"'{trimmed}'", "tezgâh kurulu değil; başlık bir sonraki açılışta kullanılır (Tezgâh başlığı ayarı).");
-        var blocker = StallGateProblem(global::Alrorex.Shared.Game.StallRequestKind.Rename);
+        var blocker = StallGateProblem(new[] { global::Alrorex.Shared.Game.StallRequestKind.Rename });
         if (blocker is not null)
             return StallNotSent(label, $"'{trimmed}'", blocker,
                 "kapı kapalı: tezgâh istek biçimi ALROREX'da doğrulanmadı (gerçek 0x70B1/0x70BA/0x70B2 örneği yok)");
         // The rename is recorded before sending. If the send fails, StallRequestFailed below
         // closes it with the reason, so no pending rename is left behind.
-        _world.StallRequestStarting(global::Alrorex.Shared.Game.StallRequestKind.Rename, trimmed, keepTitle: true);
+        _world.StallRequestStarting(global::Alrorex.Shared.Game.StallRequestKind.Rename, trimmed, byUser: true);
         var (sent, outcome) = await StallSendAsync(
             global::Alrorex.Shared.Game.StallRequestKind.Rename, StallRenameRequest(trimmed), $"'{trimmed}'", ct).ConfigureAwait(false);
         if (!sent) _world.StallRequestFailed(global::Alrorex.Shared.Game.StallRequestKind.Rename, $"Başlık değiştirilemedi: {outcome.Message}");
@@ -41,10 +41,10 @@ public sealed partial class GameActions
             return Task.FromResult(StallNotSent(label, detail, "tezgâh kurulu değil (önce 'Tezgâhı aç')."));
         if (info.Items.Count >= 10)
             return Task.FromResult(StallNotSent(label, detail, "tezgâh dolu (10 yer)."));
-        // These are the bag slots already on the stall. With merge: false they go to the final
+        // These are the bag slots already on the stall. With keepRules: false they go to the final
         // check as taken, so the same bag slot cannot be listed twice.
         var occupied = info.Items.Select(i => i.SourceSlot).ToHashSet();
-        var problem = StallItemProblem(item, protection, merge: false, occupied);
+        var problem = StallItemProblem(item, protection, keepRules: false, occupied);
         if (problem is not null) return Task.FromResult(StallNotSent(label, detail, $"{problem}.", "Worker son denetimi"));
         // This picks the lowest unused stall slot from 0 to 9. First() cannot throw because fewer
         // than 10 items means at least one slot is free. For example, with slots 0, 1 and 3 in use
@@ -54,10 +54,10 @@ public sealed partial class GameActions
         // The price sent is the line total for the whole stack, not the unit price. `.Value`
         // throws if Total returns null here.
         var price = global::Alrorex.Shared.Game.StallMath.Total(item.Amount, item.UnitPrice)!.Value;
-        return WithEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.Add,
-            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.Add,
+        return StallEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.AddItem, ct,
+            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.AddItem,
                 StallAddItemRequest(stallSlot, item.BagSlot, (ushort)item.Amount, price),
-                $"{detail} → tezgâh yeri {stallSlot}, yer fiyatı {(global::Alrorex.Shared.Game.StallMath.Gold(price))}", ct), ct);
+                $"{detail} → tezgâh yeri {stallSlot}, yer fiyatı {(global::Alrorex.Shared.Game.StallMath.Gold(price))}", ct));
     }
 
     private Task<ActionOutcome> UpdateStallItemCoreAsync(string label, byte stallSlot, int amount,
@@ -78,9 +78,9 @@ public sealed partial class GameActions
         var problem = global::Alrorex.Shared.Game.StallMath.LineProblem(amount, unitPrice);
         if (problem is not null) return Task.FromResult(StallNotSent(label, detail, $"{problem}."));
         var price = global::Alrorex.Shared.Game.StallMath.Total(amount, unitPrice)!.Value;
-        return WithEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.Update,
-            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.Update,
-                StallUpdateItemRequest(stallSlot, (ushort)amount, price), detail, ct, stallSlot), ct);
+        return StallEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.UpdateItem, ct,
+            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.UpdateItem,
+                StallUpdateItemRequest(stallSlot, (ushort)amount, price), detail, ct, stallSlot));
     }
 
     private Task<ActionOutcome> RemoveStallItemCoreAsync(string label, byte stallSlot, CancellationToken ct)
@@ -90,8 +90,8 @@ public sealed partial class GameActions
         // removal.
         if (_world.StallInfo().Items.All(i => i.Slot != stallSlot))
             return Task.FromResult(StallNotSent(label, detail, $"tezgâh yeri {stallSlot} boş (sunucu listesi)."));
-        return WithEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.Remove,
-            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.Remove,
-                StallRemoveItemRequest(stallSlot), detail, ct), ct);
+        return StallEditAsync(label, detail, global::Alrorex.Shared.Game.StallRequestKind.RemoveItem, ct,
+            () => StallSendAsync(global::Alrorex.Shared.Game.StallRequestKind.RemoveItem,
+                StallRemoveItemRequest(stallSlot), detail, ct));
     }
 }

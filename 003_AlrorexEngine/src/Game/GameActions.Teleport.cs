@@ -9,11 +9,11 @@ namespace Alrorex.Engine.Game;
 public sealed partial class GameActions
 {
     /// <summary>
-    /// Every kind other than Return gets the home-town label.
+    /// Every kind other than Teleport gets the home-town label.
     /// </summary>
     public static string TeleportLabel(TeleportCommandKind kind) => kind switch
     {
-        TeleportCommandKind.Return => "Teleport",
+        TeleportCommandKind.Teleport => "Teleport",
         _ => "Ana Şehir Ayarla"
     };
 
@@ -34,10 +34,10 @@ public sealed partial class GameActions
         var beforeText = TeleportStateText(before);
         var verdict = TeleportRules.Check(catalog, TeleportFormats.Gate, before, kind,
             command.DestinationId, command.ExpectedFee);
-        // Comparison-scope findings are left out, so they never block the send. Command problems
+        // Gate-scope findings are left out: the format gate below reports them. Command problems
         // go to the front of the list.
         var problems = new List<string>(
-            verdict.Items.Where(i => i.Scope != TeleportFailScope.Comparison).Select(i => i.Text));
+            verdict.Items.Where(i => i.Scope != TeleportReasonScope.Gate).Select(i => i.Text));
         problems.InsertRange(0, CommandProblems(command, before, botRunning));
         // The format gate comes before the precondition result. An unsendable format is never sent
         // even when every precondition holds, and the message still lists them.
@@ -135,32 +135,23 @@ public sealed partial class GameActions
         if (c.NpcUid is null || c.NpcRefId is null) yield return "komutta NPC kimliği yok";
         else if (s.NpcPresent && c.NpcRefId != s.NpcRefId)
             yield return $"NPC kimliği farklı (ekranda {c.NpcRefId}, oyunda {s.NpcRefId})";
-        if (c.Kind == TeleportCommandKind.Return && c.DestinationId is null) yield return "komutta hedef yok";
+        if (c.Kind == TeleportCommandKind.Teleport && c.DestinationId is null) yield return "komutta hedef yok";
     }
 
     internal TeleportSituation TeleportSituationOf(TeleportCommand c)
         => _world.Read((pl, ents) =>
         {
-            // With no character, a zeroed situation is returned with every flag false and the
-            // destination slot set to byte.MaxValue.
+            // With no character, a zeroed situation is returned with every flag false.
             if (pl is null)
-                return new TeleportSituation(Station: false, 0, 0, 0, 0, 0, 0, InBattle: false, Dead: false, AllianceLeader: false,
-                    Mounted: false, 0, RentArrears: false, byte.MaxValue, 0);
-            ulong vehicleGold = 0;
-            // The vehicle price is set only when the mount entity is in view and known to the
-            // mount references. Otherwise it stays 0.
-            if (pl is { InMount: { } mount } && ents.GetValueOrDefault(mount.MountUid) is MountData m
-                && _world.Refs.Mounts.TryGetValue(m.MountId, out var tur)) vehicleGold = tur.PriceGold;
-            // Every mount entity in view is checked, not only the player's own mount.
-            var rentArrears = ents.Values.OfType<MountData>().Any(m => (m.Flags & MountData.FlagRentArrears) != 0);
-            // With no DestinationSlot, byte.MaxValue is looked up in the bag, which normally gives
-            // ItemId 0.
-            return new TeleportSituation(true, pl.Region, pl.Motion.Source.X, pl.Motion.Source.Y,
-                pl.Inventory.GetValueOrDefault(c.DestinationSlot ?? byte.MaxValue)?.ItemId ?? 0, pl.Gold,
-                pl.Level, pl.InBattle, pl.Vitality.Hp == 0,
-                pl.GuildId is { } guildId && ents.Values.OfType<AlliedGuildLeaderData>().Any(l => l.GuildId == guildId),
-                pl.InMount is null, vehicleGold, rentArrears, c.DestinationSlot ?? byte.MaxValue,
-                c.NpcUid is { } uid && ents.GetValueOrDefault(uid) is NpcData n ? n.RefObjId : 0);
+                return new TeleportSituation(false, false, false, 0, 0, 0, 0, 0, false, 0, 0, string.Empty, 0, 0, 0);
+            // Positions are the motion estimates now; an NPC out of view leaves the NPC fields empty.
+            var now = Environment.TickCount64;
+            var pos = pl.Motion.CurrentEstimate(now);
+            var npc = c.NpcUid is { } uid ? ents.GetValueOrDefault(uid) : null;
+            var npcPos = npc?.Motion.CurrentEstimate(now);
+            return new TeleportSituation(true, pl.State.Alive, pl.Teleporting, pl.Level, pl.Gold, pos.Region, pos.X, pos.Y,
+                npc is not null, npc?.UniqueId ?? 0, npc?.RefId ?? 0, npc?.Kind.ToString() ?? string.Empty,
+                npcPos?.Region ?? 0, npcPos?.X ?? 0, npcPos?.Y ?? 0);
         });
 
     private string TeleportDetail(TeleportCommand c)
@@ -168,7 +159,7 @@ public sealed partial class GameActions
         var npc = string.IsNullOrEmpty(c.NpcName)
             ? (c.NpcUid is { } u ? NameOf(u) : "NPC yok")
             : $"{c.NpcName} [{c.NpcUid}]";
-        return c.Kind != TeleportCommandKind.Return
+        return c.Kind != TeleportCommandKind.Teleport
             ? $"{npc}: dönüş noktası"
             : $"{npc} → {c.DestinationName ?? "?"} ({c.DestinationId?.ToString() ?? "?"}), ücret {c.ExpectedFee?.ToString("N0", TeleportCulture) ?? "?"}";
     }

@@ -13,7 +13,7 @@ public sealed partial class GameActions
         // This is null when there is no character or the slot is empty.
         var item = _world.Read((pl, _) => pl is null ? null : pl.Inventory.GetValueOrDefault(inventorySlot));
         if (item is null) return Done("Guild deposuna koy", $"yer {inventorySlot}", new ActionOutcome(false, "Çantada bu yerde eşya yok.", 0) { Trace = NotSent() });
-        if (ItemSafety.Refusal(PickupAssetAction.StoreToGuild, inventorySlot, item) is { } guard)
+        if (ItemSafety.Refusal(PickupAssetAction.GuildStore, inventorySlot, item) is { } guard)
             return Done("Guild deposuna koy", $"yer {inventorySlot}", new ActionOutcome(false, guard, 0) { Trace = NotSent() });
         if (!_world.GuildStorageLoaded) return Done("Guild deposuna koy", $"{item.Ref?.Name} ×{item.Amount}", new ActionOutcome(false, "Guild deposu verisi yok (depo açılmadı); istek gönderilmedi.", 0) { Trace = NotSent() });
         var (claimedMax, _, stored) = _world.GuildStorageSnapshot();

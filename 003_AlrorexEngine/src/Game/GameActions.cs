@@ -208,7 +208,7 @@ public sealed partial class GameActions {
                 {
                     RequestOpcode = e.Request,
                     ResponseOpcode = resultKnown ? e.AckOpcode : null,
-                    Correlation = resultKnown ? ActionCorrelation.Certain : ActionCorrelation.None,
+                    Correlation = resultKnown ? ActionCorrelation.Accepted : ActionCorrelation.None,
                     CorrelationNote = "bekleme iptal edildi (bot durdu, elle iptal ya da komut süresi doldu)",
                     LedgerId = e.Id,
                 },

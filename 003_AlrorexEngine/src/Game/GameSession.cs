@@ -35,14 +35,14 @@ public sealed class GameSession : IAsyncDisposable
         // that throws is never journaled or tapped.
         Actions.NoteOutgoing(p);
         await _rawSend(p, ct).ConfigureAwait(false);
-        Journal?.Record(p, inbound: false);
-        Tap.Record(p, inbound: false);
+        Journal?.Record(p, fromServer: false);
+        Tap.Record(p, fromServer: false);
     }
 
     public void NoteDirectSend(Packet p)
     {
-        Tap.Record(p, inbound: false);
-        Journal?.Record(p, inbound: false);
+        Tap.Record(p, fromServer: false);
+        Journal?.Record(p, fromServer: false);
     }
 
     public async Task<string?> InjectAsync(ushort opcode, byte[] data, bool encrypted, CancellationToken ct)
@@ -50,10 +50,10 @@ public sealed class GameSession : IAsyncDisposable
         string? err = PacketInjection.Validate(opcode, data.Length);
         if (err != null) return err;
         if (Actions.Closed) return "Oyun oturumu kapandı; gönderilmedi.";
-        var p = new Packet(opcode, encrypted, compressed: false, data, 0, data.Length);
+        var p = new Packet(opcode, encrypted, massive: false, data, 0, data.Length);
         string note = $"Elle gönderim (Paket Aracı): 0x{opcode:X4}{(encrypted ? " şifreli" : string.Empty)} {data.Length} bayt";
         Tap.Note(note);
-        Journal?.Note(note, inbound: false);
+        Journal?.Note(note);
         await SendAsync(p, ct).ConfigureAwait(false);
         return null;
     }
@@ -62,8 +62,8 @@ public sealed class GameSession : IAsyncDisposable
     {
         // The packet is recorded before handling, so it is logged even if World or Actions throws.
         // World handles it before Actions sees it.
-        Journal?.Record(p, inbound: true);
-        Tap.Record(p, inbound: true);
+        Journal?.Record(p, fromServer: true);
+        Tap.Record(p, fromServer: true);
         World.Handle(p);
         Actions.OnPacket(p);
     }

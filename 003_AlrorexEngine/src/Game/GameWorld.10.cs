@@ -1,7 +1,5 @@
-using Alrorex.Engine.Sessions;
 using Alrorex.GameData;
 using Alrorex.Protocol;
-using Alrorex.Protocol.Packets.Login;
 using Alrorex.Shared;
 using Alrorex.Shared.Game;
 

@@ -394,7 +394,7 @@ public sealed partial class GameWorld
                     // unknown targets to keep the reader aligned.
                     if ((effect & 0x7F) == 0x05)
                     {
-                        var position = p.ReadIntPosition();
+                        var position = AlrorexParsers.ReadIntPosition(p);
                         if (targetEntity != null) targetEntity.Motion.Source = position;
                     }
                 }
@@ -406,13 +406,13 @@ public sealed partial class GameWorld
                     // means there is no executor to compare.
                     bool mine = origin?.Mine ?? (executor != 0 && _player != null && executor == _player.UniqueId);
                     _attackLog.OnDeath(DateTime.UtcNow, targetId, EntityLabel(targetId),
-                        _player != null && targetId == _player.UniqueId, "öldüren vuruş", mine, origin?.Label ?? (executor == 0 ? null : EntityLabel(executor)));
+                        _player != null && targetId == _player.UniqueId, "öldüren vuruş", mine, origin?.Name ?? (executor == 0 ? null : EntityLabel(executor)));
                 }
             }
         }
         if ((flag & 8) != 0)
         {
-            var executorPosition = p.ReadIntPosition();
+            var executorPosition = AlrorexParsers.ReadIntPosition(p);
             if (_player != null && executor == _player.UniqueId)
                 _player.Motion.Source = executorPosition;
             else if (_entities.TryGetValue(executor, out var entity))
@@ -440,6 +440,6 @@ public sealed partial class GameWorld
         }
         // Both events are raised even when the slot is not in the inventory.
         raise(WorldEventKind.ItemUseResult, $"Eşya kullanıldı: yer {index}, kalan {amount}", null, (true, index, (int)amount, (ushort)0));
-        raise(WorldEventKind.InventoryChanged, $"yer {index} → {amount}", null, index);
+        raise(WorldEventKind.Inventory, $"yer {index} → {amount}", null, index);
     }
 }

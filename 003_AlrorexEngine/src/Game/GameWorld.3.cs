@@ -113,7 +113,7 @@ public sealed partial class GameWorld
                 // The shop is found through the selected target's code. With no target, or an
                 // unknown shop entry, the bag is not updated and only a warning is logged.
                 var npc = _player.SelectedTarget is { } tid && _entities.TryGetValue(tid, out var tgt) ? tgt.Code : null;
-                var slot = npc is null ? null : _refs.ShopsByNpc.GetValueOrDefault(npc)?.FirstOrDefault(s => s.Tab == tab && s.TabSlot == tabSlot);
+                var slot = npc is null ? null : _refs.ShopsByNpc.GetValueOrDefault(npc)?.FirstOrDefault(s => s.TabIndex == tab && s.SlotIndex == tabSlot);
                 if (slot is not null)
                 {
                     // Every cell in placed receives the full qty, and Math.Max keeps at least 1 in
@@ -437,7 +437,7 @@ public sealed partial class GameWorld
             check.LateUntilTick = Environment.TickCount64 + (long)RepairLateWindow.TotalMilliseconds;
             _revision++;
             report = new RepairReport(lines);
-            foreach (var line in lines.Where(l => l.Source is not null))   // only the lines where a maximum was learned
+            foreach (var line in lines.Where(l => l.Learned is not null))   // only the lines where a maximum was learned
                 events.Add(new WorldEvent(WorldEventKind.Stats, "Dayanıklılık azamisi öğrenildi: " + line.Text, null, line.Slot));
         }
         // Events are raised outside _gate, so handlers can call back into the world without

@@ -1,13 +1,12 @@
-namespace Alrorex.Engine.Game;
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Alrorex.GameData;
 using Alrorex.Protocol;
 using Alrorex.Shared;
-using Alrorex.Shared.Account;
 using Alrorex.Shared.Game;
+
+namespace Alrorex.Engine.Game;
 
 public sealed partial class GameWorld
 {
@@ -284,6 +283,50 @@ public sealed partial class GameWorld
         }
     }
 
+    /// <summary>
+    /// Saldırı peti dışındaki COS verisinin kalanı (0x30C8): toplama petinde (T4 4) ayarlar, ad, çanta ve sahip;
+    /// kervanda (T4 2) çanta ve sahip. Diğer türlerin kalanı okunmaz. Çanta okunamazsa pet kaydı yine tutulur,
+    /// hata pet ayrıntısında görünür.
+    /// </summary>
+    private void ReadCosDataTail(Packet p, CosData pet)
+    {
+        if (pet.T4 is not (2 or 4)) return;
+        try
+        {
+            if (pet.T4 == 4)
+            {
+                pet.Settings = p.ReadInt();
+                var name = p.ReadString();
+                if (name.Length > 0) pet.Name = name;
+            }
+            _petInventories[pet.UniqueId] = ReadPetInventory(p);
+            _petInventoryErrors.Remove(pet.UniqueId);
+            if (p.Remaining >= 4) pet.OwnerUid = p.ReadUInt();
+        }
+        catch (Exception ex) when (ex is PacketReadException or GameParseException)
+        {
+            _petInventories.Remove(pet.UniqueId);
+            _petInventoryErrors[pet.UniqueId] = "0x30C8 çantası okunamadı: " + ex.Message;
+            AddWarning($"Pet/binek verisi (0x30C8) {pet.Name}: çanta okunamadı ({ex.Message}).");
+        }
+    }
+
+    /// <summary>0x30C9 tür 2: petin çantası baştan gönderilir ve yeniden okunur.</summary>
+    private void ReadCosInventoryUpdate(Packet p, CosData pet)
+    {
+        try
+        {
+            _petInventories[pet.UniqueId] = ReadPetInventory(p);
+            _petInventoryErrors.Remove(pet.UniqueId);
+        }
+        catch (Exception ex) when (ex is PacketReadException or GameParseException)
+        {
+            _petInventories.Remove(pet.UniqueId);
+            _petInventoryErrors[pet.UniqueId] = "0x30C9 tür 2 çantası okunamadı: " + ex.Message;
+            AddWarning($"Pet çantası güncellemesi (0x30C9 tür 2) {pet.Name}: okunamadı ({ex.Message}).");
+        }
+    }
+
     /// <summary>Returns the id the caller can name in a later annotation.</summary>
     public long RecordAction(string kind, string detail, string result, bool success, int? responseMs, string before, string after)
         => RecordAction(kind, detail, result, success, responseMs, before, after, null);
@@ -292,8 +335,8 @@ public sealed partial class GameWorld
     /// The scope supplies origin, command and session. The optional trace supplies the protocol identity, error and correlation.
     /// An attack request in the trace is registered with the attack log under the same gate as the row.
     /// </summary>
-    public long RecordAction(string kind, string detail, string result, bool success, int? responseMs,
-        string before, string after, ActionTraceInfo? trace)
+    public long RecordAction(string kind, string detail, string result, bool success, int? responseMs = null,
+        string? before = null, string? after = null, ActionTraceInfo? trace = null)
     {
         var scope = ActionScope.Current;
         lock (_gate)

@@ -55,8 +55,8 @@ public sealed partial class GameWorld
             }
             // Slots below 17 are equipment and the rest are bag slots. The same split is used for
             // pet items and the free-slot count.
-            var inv = pl?.Inventory.Values.Where(i => i.Slot >= 17).Select(ToItemView).ToList() ?? [];
-            var equip = pl?.Inventory.Values.Where(i => i.Slot < 17).Select(ToItemView).ToList() ?? [];
+            var inv = pl?.Inventory.Values.Where(i => i.Slot >= 17).Select(InvView).ToList() ?? [];
+            var equip = pl?.Inventory.Values.Where(i => i.Slot < 17).Select(InvView).ToList() ?? [];
             var skills = pl?.Skills.Select(ToSkillView).ToList() ?? [];
             var buffs = pl?.State.Buffs.Select(b =>
             {
@@ -69,26 +69,21 @@ public sealed partial class GameWorld
             // Entities are sorted nearest-first from the player's estimated position. Without a
             // player every distance is 0, so the stable sort keeps dictionary order. This list
             // also feeds PickupGround.
-            var local = _entities.Values.Select(e => (e, pos: Position(e))).OrderBy(x => playerPos?.DistanceTo(x.pos) ?? 0).ToList();
+            var local = _entities.Values.Select(e => (e, pos: e.Motion.CurrentEstimate(now))).OrderBy(x => playerPos?.DistanceTo(x.pos) ?? 0).ToList();
             // Players are capped at 200 separately from maxEntities, except when maxEntities is
             // zero or negative, which yields no players. Non-players are capped at maxEntities.
             // The merged list is re-sorted by distance.
             var entities = local.Where(x => x.e.Kind == EntityKind.Player).Take(maxEntities <= 0 ? 0 : 200)
                 .Concat(local.Where(x => x.e.Kind != EntityKind.Player).Take(maxEntities))
                 .OrderBy(x => playerPos?.DistanceTo(x.pos) ?? 0).Select(x => new EntityView(
-                    x.e.UniqueId, x.e.TypeId, Name(x.e), EntityKindText(x.e.Kind), MotionText(x.e.Motion, x.e.Moving),
-                    x.e.CombatFlags == 0 ? "Şiddet yok" : "Şiddet var", x.e.State & 0x2F, x.pos.Region, BodyText(x.e.Body), x.e.Level,
-                    pos: x.pos, hp: x.e.Hp, maxHp: x.e.MaxHp, nameColor: x.e.NameColor, destination: x.e.Destination, stateText: EntityStateText(x.e),
-                    speed: x.e.Speed, swim: x.e.Swim, waterAltitude: x.e.WaterAltitude, pkState: x.e.PkState,
-                    influence: x.e.Influence, isController: x.e.IsController,
-                    equipment: EquipmentText(x.e),
-                    equipmentItems: EquipmentItemsOf(x.e),
-                    rarity: RarityText(x.e),
-                    questMark: x.e.QuestIconId switch { 1 or 5 => "Görev veren", 2 or 6 => "Görev sonu", 3 or 7 => "Görev devam", _ => string.Empty },
-                    questIconId: x.e.QuestIconId, uniqueMonster: x.e.UniqueMonster,
-                    jobLevel: x.e.JobLevel,
-                    guildName: x.e.GuildName, guildNickname: x.e.GuildNickname
-                )).ToList();
+                    x.e.UniqueId, x.e.RefId, x.e.Kind.ToString(), x.e.Name, x.e.Code, x.pos.X, x.pos.Y, x.pos.Region,
+                    x.e.Hp, x.e.MaxHp, x.e.Level, RarityText(x.e), !x.e.State.Alive, x.e.Motion.IsMovingAt(now), x.e.TargetId,
+                    x.e.OwnerName ?? string.Empty, pl is not null && x.e.TargetId == pl.UniqueId, x.e.GuildName ?? string.Empty,
+                    EquipmentText(x.e), x.e.StallTitle, x.e.JobType switch { 1 => "Tüccar", 2 => "Hırsız", 3 => "Avcı", _ => string.Empty })
+                {
+                    EquipmentItems = EquipmentItemsOf(x.e), EquipmentParsed = x.e.EquipmentParsed,
+                    HwanLevel = x.e.HwanLevel, TitleId = x.e.TitleId, GuildNickname = x.e.GuildNickname,
+                }).ToList();
             // HpMp packs two nibbles, each scaled by 10. For example, 0x7A gives 70 for HP and 100
             // for MP.
             var party = _party is null ? null : new PartyView(_party.PartyId, _party.LeaderId, PartySettingText(_party.Setting), _party.Members.Select(m => new PartyMemberView(m.MemberId, m.Name, m.Guild, m.Level, (byte)((m.HpMp >> 4) * 10), (byte)((m.HpMp & 0x0F) * 10), m.Position.Region, m.Position.X, m.Position.Y)).ToList());
@@ -106,8 +101,8 @@ public sealed partial class GameWorld
                 Inventory = inv,
                 Equipment = equip,
                 Skills = skills,
-                Avatars = pl?.Avatars.Values.Select(ToItemView).ToList() ?? [],
-                Masteries = pl?.Masteries.Select(m => new MasteryView(m.SkillId, m.Level, _refs.SkillName(m.SkillId), m.SkillId)).ToList() ?? [],
+                Avatars = pl?.Avatars.Values.Select(InvView).ToList() ?? [],
+                Masteries = pl?.Masteries.Select(m => new MasteryView(m.Number, m.Point, _refs.MasteryName(m.Number), pl.Skills.Count(k => k.Ref?.Mastery1 == (int)m.Number))).ToList() ?? [],
                 Buffs = buffs,
                 Entities = entities,
                 Party = party,
@@ -120,7 +115,7 @@ public sealed partial class GameWorld
                 StorageLoaded = StorageLoaded,
                 StorageCapacity = _storageCapacity,
                 StorageGold = _storageGold,
-                Storage = _storage.Values.Select(ToItemView).ToList(),
+                Storage = _storage.Values.Select(InvView).ToList(),
                 Stats = _stats.View(DateTime.UtcNow),
                 Chat = _chat.Items,
                 Notifications = _notes.Items,
@@ -141,34 +136,31 @@ public sealed partial class GameWorld
 
     private string EquipmentText(EntityData e) => string.Join(", ", e.Equipment.Select(q =>
     {
-        var ri = _refs.Item(q.ItemId);
+        var ri = _refs.Item(q.Id);
         // The plus level is appended only when it is above zero.
-        return ri is null ? $"#{q.ItemId}" : (q.Plus > 0 ? $"{ri.Name} +{q.Plus}" : ri.Name);
+        return ri is null ? $"#{q.Id}" : (q.Slot > 0 ? $"{ri.Name} +{q.Slot}" : ri.Name);
     }));
 
     private IReadOnlyList<EquippedItemView> EquipmentItemsOf(EntityData e)
     {
         if (e.Equipment.Count == 0 && e.AvatarItems.Count == 0) return Array.Empty<EquippedItemView>();
         var list = new List<EquippedItemView>(e.Equipment.Count + e.AvatarItems.Count);
-        for (int i = 0; i < e.Equipment.Count; i++) Add(e.Equipment[i], false, i);
-        for (int i = 0; i < e.AvatarItems.Count; i++) Add(e.AvatarItems[i], true, i);
+        // Order is the index within its own list, so equipment and avatars both start at 0.
+        for (int i = 0; i < e.Equipment.Count; i++) AddEquip(e.Equipment[i], false, i, list);
+        for (int i = 0; i < e.AvatarItems.Count; i++) AddEquip(e.AvatarItems[i], true, i, list);
         return list;
+    }
 
-        void Add((uint ItemId, byte Plus) q, bool avatar, int slot)
-        {
-            var def = _refs.Item(q.ItemId);
-            // Unknown item ids are skipped here, while EquipmentText shows them as "#id". Slot is
-            // the index within its own list, so equipment and avatars both start at 0.
-            if (def is null) return;
-            list.Add(new EquippedItemView(def.Name, q.Plus,
-                slot, avatar ? "Kostüm" : def.PartGroup switch
-                {
-                    1 => "Başlık", 2 => "Üst giysi", 3 => "Alt giysi", 4 => "Eldiven", 5 => "Ayakkabı",
-                    6 => "Sol el", 7 => "Sağ el", 8 => "Diğer el", 9 => "Boyun", _ when def.IsWeapon => "Silah",
-                    _ => ItemPartText(def.PartGroup)
-                },
-                ItemPartText(def.PartGroup), avatar));
-        }
+    private static SkillView ToSkillView(SkillData s)
+    {
+        var r = s.Ref;
+        // The remaining cooldown counts from the last own cast; null when the skill was not cast or is ready.
+        var left = r is null || s.LastCastTick == 0 ? 0 : r.ReuseMs - (int)(Environment.TickCount64 - s.LastCastTick);
+        return new SkillView(s.Id, r?.Code ?? string.Empty, r?.Name ?? s.Id.ToString(), r?.Level ?? 0, r?.IsPassive ?? false,
+            r?.IsAttack ?? false, r is { IsPassive: false, IsAttack: false, IsResurrection: false, BuffDurationMs: > 0 },
+            r?.ConsumeMp ?? 0, r?.ReuseMs ?? 0, r?.Range ?? 0, s.Enabled, left > 0 ? left : null, r?.Icon ?? string.Empty,
+            r?.Group ?? string.Empty, r?.IsResurrection ?? false, r?.HealsHp ?? false, r?.HealsMp ?? false,
+            r is { TargetRequired: false }, r?.IsPartyBuff ?? false);
     }
 
     /// <summary>
@@ -219,7 +211,7 @@ public sealed partial class GameWorld
             case 0x38F5:
                 var mru = GuildParsers.ReadMemberRegionUpdate(p.PayloadSpan);
                 // Unparsed region updates are counted, and their first 32 bytes are kept as hex.
-                if (mru is { } g) { s.Regions[g.UniqueId] = (g.Index, DateTime.UtcNow); s.RegionUpdates++; }
+                if (mru is { } g) { s.Regions[g.MemberDataPtr] = (g.RegionData, DateTime.UtcNow); s.RegionUpdates++; }
                 else { s.UnknownUpdates++; s.LastUnknownUpdate = $"{DateTime.Now:HH:mm:ss} {Convert.ToHexString(p.PayloadSpan[..Math.Min(p.PayloadSpan.Length, 32)])}"; }
                 break;
             // Academy messages are only recorded: count, size and the first 96 bytes as hex.

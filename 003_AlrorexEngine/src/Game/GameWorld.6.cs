@@ -144,7 +144,7 @@ public sealed partial class GameWorld
                 var collection = new Packet(0x3254, encrypted: false, massive: false, bytes, 0, bytes.Length).Lock();
                 _guildStorageCapacity = AlrorexParsers.ReadItemCollection(collection, _refs, _guildStorage);
                 _guildStorageLoaded = true;
-                raise(WorldEventKind.InventoryChanged,
+                raise(WorldEventKind.Inventory,
                     $"Guild deposu verisi: kapasite {_guildStorageCapacity}, {_guildStorage.Count} eşya, altın {_guildStorageGold:N0}",
                     null, "guild");
                 break;
@@ -194,7 +194,7 @@ public sealed partial class GameWorld
                     }
                     else { occupying.Slot = source; item.Slot = target; _guildStorage[source] = occupying; _guildStorage[target] = item; }
                 }
-                raise(WorldEventKind.InventoryChanged, $"Guild deposunda taşıma {source}→{target} ({amount})", null, "guild");
+                raise(WorldEventKind.Inventory, $"Guild deposunda taşıma {source}→{target} ({amount})", null, "guild");
                 break;
             }
             case 30:
@@ -207,7 +207,7 @@ public sealed partial class GameWorld
                     item.Slot = storageSlot;
                     _guildStorage[storageSlot] = item;
                 }
-                raise(WorldEventKind.InventoryChanged, $"Guild deposuna kondu: çanta yeri {inventorySlot} → guild yeri {storageSlot}", null, inventorySlot);
+                raise(WorldEventKind.Inventory, $"Guild deposuna kondu: çanta yeri {inventorySlot} → guild yeri {storageSlot}", null, inventorySlot);
                 break;
             }
             case 31:
@@ -222,7 +222,7 @@ public sealed partial class GameWorld
                         occupying.Amount += item.Amount;
                     else { item.Slot = inventorySlot; inventory[inventorySlot] = item; }
                 }
-                raise(WorldEventKind.InventoryChanged, $"Guild deposundan alındı: guild yeri {storageSlot} → çanta yeri {inventorySlot}", null, inventorySlot);
+                raise(WorldEventKind.Inventory, $"Guild deposundan alındı: guild yeri {storageSlot} → çanta yeri {inventorySlot}", null, inventorySlot);
                 break;
             }
         }

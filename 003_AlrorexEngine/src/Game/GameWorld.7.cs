@@ -1,10 +1,8 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using Alrorex.GameData;
-using Alrorex.GameData.Codex;
 using Alrorex.Protocol;
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Protocol;
 
 namespace Alrorex.Engine.Game;
 
@@ -49,7 +47,7 @@ public sealed partial class GameWorld
             {
                 var zone = m.Position.Region != 0 ? _refs.ZoneName(m.Position.Region) : string.Empty;
                 var known = m.Position.Region != 0;   // zero means the server gave no position — not town 0
-                var away = _observedMembers.TryGetValue(m.MemberId, out var observed) ? observed.Away : null;
+                var away = _observedMembers.TryGetValue(m.MemberId, out var observed) ? observed.At : null;
                 return new PartyMemberInfoView(m.MemberId, zone, known, away);
             }).ToList(),
             LeaderChange = _party == null ? null : _leaderChange,

@@ -98,7 +98,7 @@ public sealed partial class GameWorld
                 _stall.PauseRequestedByUser = false;
                 // Opening confirms the store even from a pending state. Closing leaves State
                 // alone: the store stays set up, in edit mode.
-                if (open && _stall.State != StallState.OpenForSale) _stall.State = StallState.OpenForSale;
+                if (open && _stall.State != StallState.Open) _stall.State = StallState.Open;
                 _stall.LastEvent = open
                     ? "Tezgâh satışa açıldı (açılış onayı 0xB0BA tür 5)"
                     : "Tezgâh satışa kapatıldı, düzenleme kipinde (0xB0BA tür 5)";
@@ -142,7 +142,7 @@ public sealed partial class GameWorld
             // The whole payload, list included, is parsed before the state check. A malformed list
             // therefore throws even when the sale is then discarded.
             var remaining = ReadStallList(p);
-            if (_stall.State != StallState.OpenForSale)
+            if (_stall.State != StallState.Open)
             {
                 AddWarning($"0x30B7 satış bildirimi (yer {slot}, alıcı {buyer}) geldi ama tezgâhımız kurulu görünmüyor; kaydedilmedi.");
                 return;
@@ -188,7 +188,7 @@ public sealed partial class GameWorld
                 uint uniqueId = p.ReadUInt();
                 // The uid is read before the state check. Visitor changes are dropped while the
                 // store is not open for sale; type 2 adds and type 1 removes.
-                if (_stall.State != StallState.OpenForSale) return;
+                if (_stall.State != StallState.Open) return;
                 StallTouch($"0x30B7 tür {action} ({SourceOnly})");
                 if (action == 2) _stall.Visitors.Add(uniqueId);
                 else _stall.Visitors.Remove(uniqueId);
@@ -226,7 +226,7 @@ public sealed partial class GameWorld
         // World reload counts as closing only for a store in one of these three states, only when
         // the load is newer than the last stamp, and never when the stamp was never set
         // (MinValue).
-        if (_stall.State is StallState.OpeningPending or StallState.OpenForSale or StallState.ClosingPending &&
+        if (_stall.State is StallState.Opening or StallState.Open or StallState.Closing &&
             WorldLoadedUtc is { } loaded &&
             loaded > _stall.StateUtc &&
             _stall.StateUtc != DateTime.MinValue)
@@ -239,7 +239,7 @@ public sealed partial class GameWorld
             // assigned after it, so this captured value is the one that stays.
             bool requestedByUser = _stall.CloseRequestedByUser;
             _stall.CloseRequestedByUser = false;
-            StallClosed("dünya yeniden yüklendi (ışınlanma/yeniden giriş); tezgâh kapanmış sayıldı — sunucu bildirimi yok, doğrulanmadı");
+            StallClosed("dünya yeniden yüklendi (ışınlanma/yeniden giriş); tezgâh kapanmış sayıldı — sunucu bildirimi yok, doğrulanmadı", null);
             _stall.ClosedByUser = requestedByUser;
         }
     }
@@ -277,19 +277,19 @@ public sealed partial class GameWorld
             _stall.StateUtc = DateTime.UtcNow;
             switch (kind)
             {
-                case StallRequestKind.Open:
-                    _stall.State = StallState.OpeningPending;
+                case StallRequestKind.Create:
+                    _stall.State = StallState.Opening;
                     _stall.PendingTitle = title;
                     _stall.LastEvent = $"Tezgâh kurma isteği gönderiliyor: '{title}'";
                     break;
-                case StallRequestKind.Close:
-                    // Close moves to ClosingPending only from OpenForSale; a store still opening
+                case StallRequestKind.Destroy:
+                    // Close moves to Closing only from Open; a store still opening
                     // keeps its state.
-                    if (_stall.State == StallState.OpenForSale) _stall.State = StallState.ClosingPending;
+                    if (_stall.State == StallState.Open) _stall.State = StallState.Closing;
                     _stall.CloseRequestedByUser = byUser;
                     _stall.LastEvent = byUser ? "Kullanıcı tezgâhı kapatıyor" : "Otomatik tezgâh kapatıyor";
                     break;
-                case StallRequestKind.Title:
+                case StallRequestKind.Rename:
                     _stall.PendingTitle = title;
                     break;
             }
@@ -312,16 +312,16 @@ public sealed partial class GameWorld
             {
                 // State is rolled back only while still pending. If the server already confirmed,
                 // the state is kept, but Version and LastEvent still change.
-                case StallRequestKind.Open when _stall.State == StallState.OpeningPending:
-                    _stall.State = StallState.OpenFailed;
+                case StallRequestKind.Create when _stall.State == StallState.Opening:
+                    _stall.State = StallState.Failed;
                     _stall.PendingTitle = null;
                     break;
-                case StallRequestKind.Close when _stall.State == StallState.ClosingPending:
+                case StallRequestKind.Destroy when _stall.State == StallState.Closing:
                     // A failed close means the store is still selling.
-                    _stall.State = StallState.OpenForSale;
+                    _stall.State = StallState.Open;
                     _stall.CloseRequestedByUser = false;
                     break;
-                case StallRequestKind.Title:
+                case StallRequestKind.Rename:
                     _stall.PendingTitle = null;
                     break;
             }

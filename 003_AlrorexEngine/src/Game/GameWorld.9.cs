@@ -55,17 +55,17 @@ public sealed partial class GameWorld
                         return Deny($"oyuncu değişti: ekranda '{tname}', bu kimlikte şimdi '{tent.Name}'");
                     return Base(tuid, tent.Name);
 
-                case TradeCommandKind.Accept:  // [1][3]
-                case TradeCommandKind.Deny:    // [1][4]
+                case TradeCommandKind.AcceptRequest:  // [1][3]
+                case TradeCommandKind.DeclineRequest:    // [1][4]
                     // Only accepting is blocked while the bot runs or the character is dead;
                     // declining stays possible whenever a request exists.
-                    var accept = c.Kind == TradeCommandKind.Accept;
+                    var accept = c.Kind == TradeCommandKind.AcceptRequest;
                     if (accept && botRunning)
                         return Deny("bot çalışırken takas başlatılmaz ve teklif değiştirilmez (önce Botu Durdur)");
                     if (c.TargetUid is not { } ruid)
                         return Deny("isteyen oyuncunun kimliği yok");
                     // Kabul/reddetme kimlik taşımaz: son inen bekleyen istek (GetLatestRequest).
-                    var req = _tradeRequests.LastOrDefault(x => x.FromUid == ruid);
+                    var req = _tradeRequests.LastOrDefault(x => x.PlayerUid == ruid);
                     // Several requests from one UID resolve to the last one in the list.
                     if (req is null)
                         return Deny($"bu oyuncudan (UID {ruid:X8}) bekleyen takas isteği yok");
@@ -98,7 +98,7 @@ public sealed partial class GameWorld
                     var gone = PartnerChanged(c, t);
                     return gone is null ? Base(t.PartnerUid, t.PartnerName) : Deny(gone);
 
-                case TradeCommandKind.Exchange: // [2][1]
+                case TradeCommandKind.AddItem: // [2][1]
                     if (botRunning)
                         return Deny("bot çalışırken takas başlatılmaz ve teklif değiştirilmez (önce Botu Durdur)");
                     if (t is null || !t.WindowOpen)
@@ -134,7 +134,7 @@ public sealed partial class GameWorld
                         return Deny($"adet geçersiz ya da azaldı (istenen {amount1}, yerde {item.Amount})");
                     return Base(t.PartnerUid, t.PartnerName, bag: bagSlot, item: item.ItemId, amount: c.Amount ?? item.Amount);
 
-                case TradeCommandKind.Remove: // [2][2]
+                case TradeCommandKind.RemoveItem: // [2][2]
                     if (t is null || !t.WindowOpen)
                         return Deny("takas penceresi açık değil");
                     var partnerGone2 = PartnerChanged(c, t);
@@ -151,7 +151,7 @@ public sealed partial class GameWorld
                     // Bag slot, item and amount come from the offer entry, not from the command.
                     return Base(t.PartnerUid, t.PartnerName, bag: theirs.BagSlot, item: theirs.ItemId, amount: theirs.Amount, tradeSlot: tradeSlot);
 
-                case TradeCommandKind.Gold:
+                case TradeCommandKind.SetGold:
                     if (botRunning)
                         return Deny("bot çalışırken takas başlatılmaz ve teklif değiştirilmez (önce Botu Durdur)");
                     if (t is null || !t.WindowOpen)
@@ -167,7 +167,7 @@ public sealed partial class GameWorld
                         return Deny($"yetersiz altın (istenen {gold1:N0}, karakterde {me.Gold:N0})");
                     return Base(t.PartnerUid, t.PartnerName, gold: gold1);
 
-                case TradeCommandKind.Lock:    // [2][5]
+                case TradeCommandKind.Confirm:    // [2][5]
                     if (botRunning)
                         return Deny("bot çalışırken takas başlatılmaz ve teklif değiştirilmez (önce Botu Durdur)");
                     if (t is null || !t.WindowOpen)
@@ -223,12 +223,12 @@ public sealed partial class GameWorld
     /// </summary>
     private string DescribeTradeCommand(TradeCommand c) => c.Kind switch
     {
-        TradeCommandKind.Request or TradeCommandKind.Accept or TradeCommandKind.Deny
+        TradeCommandKind.Request or TradeCommandKind.AcceptRequest or TradeCommandKind.DeclineRequest
             => $"{c.TargetName ?? (c.TargetUid is { } uid ? TradePartnerName(uid, null) : "?")} [UID {c.TargetUid?.ToString("X8") ?? "?"}]",
-        TradeCommandKind.Exchange => $"yer {c.Slot?.ToString() ?? "?"}: {(c.ExpectedItemId is { } id ? (_refs.Item(id)?.Name ?? $"[{id}]") : "?")}{(c.Amount is { } an ? $" ×{an}" : "")}",
-        TradeCommandKind.Remove => $"takas yeri {c.TradeSlot?.ToString() ?? "?"}",
-        TradeCommandKind.Gold => $"{c.Gold?.ToString("N0") ?? "?"} altın",
-        TradeCommandKind.Lock or TradeCommandKind.Approve => $"sürüm {c.ExpectedRevision?.ToString() ?? "?"}",
+        TradeCommandKind.AddItem => $"yer {c.Slot?.ToString() ?? "?"}: {(c.ExpectedItemId is { } id ? (_refs.Item(id)?.Name ?? $"[{id}]") : "?")}{(c.Amount is { } an ? $" ×{an}" : "")}",
+        TradeCommandKind.RemoveItem => $"takas yeri {c.TradeSlot?.ToString() ?? "?"}",
+        TradeCommandKind.SetGold => $"{c.Gold?.ToString("N0") ?? "?"} altın",
+        TradeCommandKind.Confirm or TradeCommandKind.Approve => $"sürüm {c.ExpectedRevision?.ToString() ?? "?"}",
         _ => _trade?.PartnerName ?? "-",
     };
 
@@ -314,6 +314,27 @@ public sealed partial class GameWorld
             : null;
 
     /// <summary>
+    /// Kilit ve son onay yalnız ekranda görülen teklif sürümüne verilir; sürüm bildirilmediyse ya da teklif o
+    /// sürümden sonra değiştiyse nedeni döner.
+    /// </summary>
+    private static string? CheckExpected(string label, TradeCommand c, TradeSession t)
+        => c.ExpectedRevision is not { } seen
+            ? $"ekranda görülen teklif sürümü bildirilmedi: {label} verilmez"
+            : seen != t.Revision
+                ? $"teklif değişti (ekranda sürüm {seen}, şimdi {t.Revision}): {label} verilmez"
+                : null;
+
+    /// <summary>
+    /// Okunamayan ya da çelişkili bir teklif listesi, ya da okunamayan kendi altın teklifimiz varken kilit ve
+    /// son onay verilmez; nedeni döner.
+    /// </summary>
+    private static string? RevokeReason(TradeSession t)
+        => t.TheirProblem is { } theirs ? $"karşı tarafın teklifi okunamadı ({theirs})"
+            : t.MyProblem is { } mine ? $"teklifimiz okunamadı ({mine})"
+            : !t.MyGoldKnown ? "altın teklifimiz bilinmiyor (sunucu güncellemesi okunamadı)"
+            : null;
+
+    /// <summary>
     /// The first matching flag wins, so the order decides the class: a stackable HP potion reports
     /// "HP iksiri", not "Sarf". A null reference gives "?".
     /// </summary>
@@ -337,7 +358,7 @@ public sealed partial class GameWorld
 
     private ItemView InvView(ItemData i)
     {
-        // With no durability data the view gets a null max, not worn, source None and DetailsKnown
+        // With no durability data the view gets a null max, not worn, source None and Known
         // true.
         var dura = DurabilityState(i);
         // Without reference data the name falls back to the numeric item id and the level and
@@ -345,7 +366,7 @@ public sealed partial class GameWorld
         return new ItemView(i.Slot, i.ItemId, i.Ref?.Code ?? string.Empty, i.Ref?.Name ?? i.ItemId.ToString(), i.Amount,
             i.OptLevel, i.Durability, i.MagicOptions.Count, ItemClass(i.Ref), i.Ref?.IsRare ?? false, i.Ref?.ReqLevel1 ?? 0, i.Ref?.T1 ?? 0, i.Ref?.T2 ?? 0, i.Ref?.T3 ?? 0, i.Ref?.T4 ?? 0, i.Ref?.Icon ?? string.Empty,
             dura?.Max, dura?.Worn ?? false, dura?.Source ?? DurabilitySource.None, dura?.Estimated, dura?.Observed,
-            dura?.DetailsKnown ?? true);
+            dura?.Known ?? true);
     }
 
     private BuffView BuffView(BuffData b)

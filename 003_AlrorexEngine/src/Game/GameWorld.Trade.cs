@@ -1,5 +1,5 @@
 using Alrorex.Protocol;
-using DorviLor.Alrorex.GameData;
+using Alrorex.GameData;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
 
@@ -210,7 +210,7 @@ public sealed partial class GameWorld
             string text;
             switch (kind)
             {
-                case TradeCommandKind.BeginWith:
+                case TradeCommandKind.Request:
                 {
                     // Only a request to the same partner whose window has not opened yet is
                     // failed. An already open window survives a late reply.
@@ -230,10 +230,10 @@ public sealed partial class GameWorld
                     if (window is not null) FinishTrade(window, TradeState.Failed, text);
                 }
                     break;
-                case TradeCommandKind.Accept:
+                case TradeCommandKind.AcceptRequest:
                     text = ok ? "Takas penceresi açıldı." : "Kabul sonucu alınamadı; istek listede kalır.";
                     break;
-                case TradeCommandKind.Reject:
+                case TradeCommandKind.DeclineRequest:
                     // Only NotSent keeps the request. Every other result removes all requests from
                     // that player.
                     if (result == TradeResultKind.NotSent) { text = "Ret gönderilemedi."; break; }
@@ -255,7 +255,7 @@ public sealed partial class GameWorld
                     active.CancelRequested = false;
                     TradeEvent(active, text);
                     break;
-                case TradeCommandKind.OfferGold:
+                case TradeCommandKind.SetGold:
                     // Gold is recorded only before our lock. The amount comes from the request,
                     // not the reply.
                     if (ok && active is { WindowOpen: true, MyLocked: false } && ctx.Gold is { } gold)
@@ -267,7 +267,7 @@ public sealed partial class GameWorld
                         break;
                     }
                     goto default;
-                case TradeCommandKind.Lock:
+                case TradeCommandKind.Confirm:
                     if (ok && active is { WindowOpen: true })
                     {
                         // The lock holds only if the offer has not changed since the request was

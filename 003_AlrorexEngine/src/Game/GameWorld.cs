@@ -208,7 +208,7 @@ public sealed partial class GameWorld
         dstMap[dst] = moved;
         var name = moved.Ref?.Name ?? moved.ItemId.ToString(CultureInfo.InvariantCulture);
         // The payload is always the bag slot: dst when unequipping and src when equipping.
-        raise(WorldEventKind.InventoryChanged,
+        raise(WorldEventKind.Inventory,
             toBag
                 ? $"Avatar çıkarıldı{chain}: {name} ({direction})"
                 : $"Avatar giyildi{chain}: {name} ({direction})", null, toBag ? dst : src);
@@ -254,6 +254,92 @@ public sealed partial class GameWorld
             }
         }
         return warnings;
+    }
+
+    /// <summary>Karakter verisi okundu; eylemler ve anlık görüntüler ancak bundan sonra anlamlıdır.</summary>
+    public bool Ready
+    {
+        get
+        {
+            lock (_gate) return _player is not null;
+        }
+    }
+
+    /// <summary>
+    /// Sunucudan gelen bir oyun paketini işleyicisine yönlendirir. Durum kilit altında değişir; olaylar kilit
+    /// bırakıldıktan sonra yayımlanır (<see cref="LoadCharacterData"/> gibi). Ayrıştırılamayan paket uyarı olarak
+    /// kaydedilir, oturumu düşürmez.
+    /// </summary>
+    public void Handle(Packet p)
+    {
+        List<WorldEvent>? events = null;
+        Action<WorldEventKind, string, uint?, object?> raise = (kind, text, uid, payload) => (events ??= []).Add(new WorldEvent(kind, text, uid, payload));
+        lock (_gate)
+        {
+            try
+            {
+                switch (p.Opcode)
+                {
+                    case 0x34B5: if (_player is not null) _player.Teleporting = true; break;
+                    case 0x34A5: OnCharacterDataBegin(); break;
+                    case 0x3013: _characterChunks?.Write(p.PayloadSpan); break;
+                    case 0x34A6: OnCharacterDataEnd(raise); break;
+                    case 0x3017: OnGroupSpawnBegin(p); break;
+                    case 0x3019: _spawnChunks?.Write(p.PayloadSpan); break;
+                    case 0x3018: OnGroupSpawnEnd(raise); break;
+                    case 0x3015: OnSingleSpawn(p, raise); break;
+                    case 0x3016: OnDespawn(p.ReadUInt(), raise); break;
+                    case 0xB021: OnMovement(p, raise); break;
+                    case 0xB023: OnPositionStop(p, raise); break;
+                    case 0x3028: OnSourcePosition(p); break;
+                    case 0x30D0: OnSpeed(p); break;
+                    case 0x3057: OnStatus(p, raise); break;
+                    case 0x30BF: OnStateUpdate(p, raise); break;
+                    case 0x3056: OnExperience(p, raise); break;
+                    case 0x304E: OnPoints(p, raise); break;
+                    case 0x303D: OnStats(p, raise); break;
+                    case 0xB0BD: OnBuffAdd(p, raise); break;
+                    case 0xB072: OnBuffRemove(p, raise); break;
+                    case 0xB045: OnSelect(p, raise); break;
+                    case 0xB070: OnSkillBegin(p, raise); break;
+                    case 0xB071: OnSkillEnd(p, raise); break;
+                    case 0xB04C: OnItemUse(p, raise); break;
+                    case 0xB034: OnInventoryOperation(p, raise); break;
+                    case 0x3052: OnDurability(p, raise); break;
+                    case 0x3201: OnAmmo(p); break;
+                    case 0x3047: OnStorageBegin(p); break;
+                    case 0x3049: _storageChunks?.Write(p.PayloadSpan); break;
+                    case 0x3048: OnStorageEnd(raise); break;
+                    case 0x3065: OnPartyData(p, raise); break;
+                    case 0x3864: OnPartyUpdate(p, raise); break;
+                    case 0x3080: OnInviteRequest(p, raise); break;
+                    case 0x30C8: OnCosData(p, raise); break;
+                    case 0x30C9: OnCosUpdate(p, raise); break;
+                    case 0x3026: OnChat(p, raise); break;
+                    case 0xB0A1: OnSkillLearned(p, raise); break;
+                    case 0xB0A2: OnMasteryLearned(p, raise); break;
+                    case 0x34B3 or 0x3101 or 0x34B4 or 0x30FF or 0x38F5 or 0x3C81: OnGuildFamily(p, raise); break;
+                    case 0x3253 or 0x3254 or 0x3255: OnGuildStoragePacket(p, raise); break;
+                    case var extra when IsPartyExtraOpcode(extra): OnPartyExtras(p, raise); break;
+                    default: OnExtraPacket(p, raise); break;
+                }
+            }
+            catch (Exception ex) when (ex is PacketReadException or GameParseException)
+            {
+                var text = $"0x{p.Opcode:X4} ({PacketNames.Describe(p.Opcode, true)}) ayrıştırılamadı: {ex.Message}";
+                AddWarning(text);
+                raise(WorldEventKind.ParseWarning, text, null, null);
+            }
+            _revision++;
+        }
+        if (events is not null)
+        {
+            var handler = Event;
+            if (handler is not null)
+            {
+                foreach (var e in events) handler(e);
+            }
+        }
     }
 
     private void ApplyCharacterData(byte[] data, Action<WorldEventKind, string, uint?, object?> raise, List<string>? warningsOut = null)

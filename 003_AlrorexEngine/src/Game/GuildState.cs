@@ -5,27 +5,6 @@ using Alrorex.Shared.Game;
 namespace Alrorex.Engine.Game;
 
 /// <summary>
-/// Bir guild üyesi — sunucunun guild bilgi paketindeki üye listesinden.
-/// </summary>
-public sealed record GuildMemberData(
-    uint CharId, string Name, byte Job, byte Level,
-    uint Unk0E, uint Pk, uint Unk16, uint Unk1A,
-    uint Zone3, string Pos, uint Gold,
-    byte FamePercent, ushort GuildServerId,
-    byte[] Unk3A, bool Offline, byte[] Unk3E);
-
-/// <summary>Sunucunun guild tam özeti/listesi.</summary>
-public sealed record GuildInfoData(
-    uint GuildId, string Name, byte Level, uint Fame, string Note, string Announce,
-    uint Unk84, byte Unk88, byte Unk8F,
-    IReadOnlyList<GuildMemberData> Members, byte? TrueMemberByte);
-
-/// <summary>Tek bir guild üyesinin sunucudan gelen güncellemesi; her alan ham değer.</summary>
-public sealed record GuildEntityUpdate(
-    uint CharId, uint Unk04, string Name, string Pos, uint Gold, uint Pk, uint Unk1C,
-    byte Job, byte Level);
-
-/// <summary>
 /// Guild ile ilgili sunucu paketleri.
 /// </summary>
 public static class GuildParsers
@@ -35,13 +14,13 @@ public static class GuildParsers
     /// <summary>Sunucunun guild bilgi paketini okur. Üye adı boş ya da 64 karakterden uzunsa,
     /// çevrimdışı baytı 0/1 değilse ya da üyelerden sonra birden fazla bayt kalırsa
     /// <see cref="GameParseException"/> fırlatır. Sondaki tek bayt isteğe bağlıdır ve
-    /// <see cref="GuildInfoData.TrueMemberByte"/>'a yazılır.
+    /// <see cref="GuildInfoData.Trailer"/>'a yazılır.
     /// </summary>
     public static GuildInfoData ReadGuildInfo(byte[] data)
     {
         // Any PacketReadException from the reads below, including running out of data, is rethrown
         // as GameParseException with the data length.
-        var r = new Packet(GuildInfo, false, false, data).Lock();
+        var r = new Packet(GuildInfo, false, false, data, 0, data.Length).Lock();
         try
         {
             uint guildId = r.ReadUInt();

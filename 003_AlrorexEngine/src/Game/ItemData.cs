@@ -156,3 +156,10 @@ public static class BadEffectNames
         return string.Join(", ", list);
     }
 }
+
+/// <summary>Envanter yer düzeni.</summary>
+public static class InventoryConstants
+{
+    /// <summary>Giyilen (donanım) yerlerinin sayısı: 0–16; çanta 17'den başlar.</summary>
+    public const byte WearCount = 17;
+}

@@ -32,7 +32,7 @@ public static class JournalReplay
     {
         // The send delegate completes at once and sends nothing, so replayed requests never leave
         // the process.
-        var session = new GameSession(refs, "Kayıt", sendToServer: static (_, _) => Task.CompletedTask, null, null, null, true);
+        var session = new GameSession(refs, "Kayıt", send: static (_, _) => Task.CompletedTask, null, null, null, true);
         var pending = new List<Task>();
         // The attack log is a rolling window; collect its entries by id so none are lost between captures.
         var seen = new SortedDictionary<long, AttackLogView>();

@@ -87,7 +87,7 @@ public sealed class NotificationWatcher : IDisposable
         // The player's own death and non-character victims are excluded. With no player loaded,
         // nothing is reported.
         var name = _world.Read((pl, ents) =>
-            pl is not null && victim != pl.UniqueId && ents.TryGetValue(victim, out var en) && en.Kind == EntityKind.Character
+            pl is not null && victim != pl.UniqueId && ents.TryGetValue(victim, out var en) && en.Kind == EntityKind.Player
                 ? en.Name : null);
         if (name is null) return;
         if (FindDeath(victim, x => x.Mine) is null) return;
@@ -105,7 +105,7 @@ public sealed class NotificationWatcher : IDisposable
         string k = killer.Actor;
         // A notice is raised only if a currently known character has exactly this name (ordinal).
         // Otherwise the death is not treated as PvP.
-        bool byChar = _world.Read((_, ents) => ents.Values.Any(en => en.Kind == EntityKind.Character && string.Equals(en.Name, k, StringComparison.Ordinal)));
+        bool byChar = _world.Read((_, ents) => ents.Values.Any(en => en.Kind == EntityKind.Player && string.Equals(en.Name, k, StringComparison.Ordinal)));
         if (byChar) _world.AddNotification("PvP ölümü", $"PvP: {k} sizi öldürdü");
     }
 

@@ -285,6 +285,109 @@ public sealed partial class PacketJournal : IAsyncDisposable
         // counted lost and recorded in LastError.
         await TryWriteAsync(part, line, 0).ConfigureAwait(false);
     }
+    /// <summary>
+    /// Yeni parçayı açar: önce saklama sınırlarını uygular, sonra dosyayı açar ve başına önceki parçanın adını ve
+    /// kalıcı notları yazar. Açılamazsa hatayı <see cref="LastError"/>'a yazıp <c>null</c> döner.
+    /// </summary>
+    private async Task<Part?> OpenPartAsync(int index, string? lastPath)
+    {
+        var path = PartPath(index);
+        var removed = EnforceRetention(path);
+        Part part;
+        try
+        {
+            var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read, 4096, FileOptions.Asynchronous);
+            part = new Part(index, path, stream, new StreamWriter(stream, Utf8), stream.Length);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SetError("Paket kaydı dosyası açılamadı: " + ex.Message);
+            return null;
+        }
+        lock (_gate) _currentPath = path;
+        if (lastPath is not null)
+            await WriteNoteAsync(part, $"Parça {index}: kayıt '{System.IO.Path.GetFileName(lastPath)}' dosyasından sürüyor.").ConfigureAwait(false);
+        string[] sticky;
+        lock (_gate) sticky = [.. _sticky];
+        // A later part starts with the session's sticky notes, so each part can be read on its own.
+        if (index > 1)
+            foreach (var note in sticky)
+                await TryWriteAsync(part, NoteLine(note, raw: true), 0).ConfigureAwait(false);
+        foreach (var note in removed)
+            await WriteNoteAsync(part, note).ConfigureAwait(false);
+        return part;
+    }
+
+    /// <summary>
+    /// Saklama sınırları: bu oturumun parçaları <see cref="JournalLimits.SessionBytes"/>'ı aşarsa oturumun en eski
+    /// parçası, klasördeki kayıtlar <see cref="JournalLimits.MaxAge"/>'den eskiyse ya da toplamı
+    /// <see cref="JournalLimits.DirectoryBytes"/>'ı aşarsa en eski kayıtlar silinir. Açılacak dosyaya dokunulmaz.
+    /// Dönen notlar yeni parçaya yazılır (en çok <see cref="MaxRetentionNotes"/>).
+    /// </summary>
+    private List<string> EnforceRetention(string opening)
+    {
+        var notes = new List<string>();
+        void Deleted(string file, long bytes, string why)
+        {
+            var count = Interlocked.Increment(ref _deletedFiles);
+            if (count <= MaxRetentionNotes)
+                notes.Add($"Saklama sınırı ({why}): '{System.IO.Path.GetFileName(file)}' silindi ({JournalLimits.Size(bytes)})."
+                    + (count == MaxRetentionNotes ? " Sonraki silmeler not edilmeyecek." : string.Empty));
+        }
+        lock (_gate)
+        {
+            // The part about to open counts as full, so the session stays under its limit after it.
+            while (_closedParts.Count > 0 && _closedParts.Sum(p => p.Bytes) + _limits.PartBytes > _limits.SessionBytes)
+            {
+                var (oldest, bytes) = _closedParts[0];
+                _closedParts.RemoveAt(0);
+                if (TryDelete(oldest)) Deleted(oldest, bytes, "oturum " + JournalLimits.Size(_limits.SessionBytes));
+            }
+        }
+        try
+        {
+            var mine = Parts.Append(opening).Select(System.IO.Path.GetFullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var files = new DirectoryInfo(_directory).GetFiles(FilePattern)
+                .Where(f => !mine.Contains(f.FullName))
+                .OrderBy(f => f.LastWriteTimeUtc).ToList();
+            var cutoff = DateTime.UtcNow - _limits.MaxAge;
+            long total = files.Sum(f => f.Length) + Parts.Distinct().Sum(FileLength) + _limits.PartBytes;
+            foreach (var f in files)
+            {
+                var old = f.LastWriteTimeUtc < cutoff;
+                if (!old && total <= _limits.DirectoryBytes) break;
+                if (!TryDelete(f.FullName)) continue;
+                total -= f.Length;
+                Deleted(f.FullName, f.Length, old ? $"{_limits.MaxAge.TotalDays:0} gün" : "klasör " + JournalLimits.Size(_limits.DirectoryBytes));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SetError("Eski paket kayıtları temizlenemedi: " + ex.Message);
+        }
+        return notes;
+    }
+
+    private static long FileLength(string path)
+    {
+        var info = new FileInfo(path);
+        return info.Exists ? info.Length : 0;
+    }
+
+    private bool TryDelete(string path)
+    {
+        try
+        {
+            File.Delete(path);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SetError("Eski paket kaydı silinemedi: " + ex.Message);
+            return false;
+        }
+    }
+
     private sealed class Part : IAsyncDisposable
     {
         private readonly FileStream _stream;

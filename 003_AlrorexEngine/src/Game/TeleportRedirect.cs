@@ -1,18 +1,5 @@
-using Alrorex.Engine.Recording;
-using Alrorex.Engine.Adjacency;
-using Alrorex.Engine.Bot;
 using Alrorex.GameData;
 using Alrorex.Protocol;
-using Alrorex.Protocol.Packets.Npc;
-using Alrorex.Protocol.Packets.Movement;
-using Alrorex.Protocol.Packets.World;
-using Alrorex.Protocol.Packets.Social;
-using Alrorex.Protocol.Packets.Chat;
-using Alrorex.Protocol.Packets.Auth;
-using Alrorex.Protocol.Packets.Vendor;
-using Alrorex.Protocol.Packets.Entity;
-using Alrorex.Protocol.Packets.Battle;
-using Alrorex.Protocol.Packets.InitialSpawn;
 
 namespace Alrorex.Engine.Game;
 

@@ -27,11 +27,11 @@ internal sealed class TeleportWireFormats
 
     /// <summary>Komutların göndermeden önce sorduğu kapı; doğrulanmamış istek "reddedilebilir".</summary>
     public TeleportGate Gate => new(
-        For(TeleportCommandKind.ToNpc).Sendable,
-        For(TeleportCommandKind.ToDestination).Sendable);
+        For(TeleportCommandKind.Teleport).Sendable,
+        For(TeleportCommandKind.DesignateReturnPoint).Sendable);
 
     /// <summary>
-    /// Only ToNpc is given a Build and Replies; ToDestination keeps just its evidence and source
+    /// Only Teleport is given a Build and Replies; DesignateReturnPoint keeps just its evidence and source
     /// note, so no packet is produced for it.
     /// </summary>
     public static TeleportWireFormats Production { get; } = new()
@@ -41,9 +41,9 @@ internal sealed class TeleportWireFormats
         {
             // AGENT_TELEPORT_USE: UInt(npcUid) + Byte(0x02) + UInt(destId).
             // Cevaplar: 0x34B5 (yükleniyor) ve 0xB8DA (istek reddedildi).
-            [TeleportCommandKind.ToNpc] = new(TeleportCommandKind.ToNpc)
+            [TeleportCommandKind.Teleport] = new(TeleportCommandKind.Teleport)
             {
-                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.ToNpc),
+                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.Teleport),
                 Source = "OasisBot Library\\RSBot.Core\\Components\\Scripting\\Commands\\TeleportScriptCommand.cs 73–76; SilkroadDoc AGENT_TELEPORT_USE",
                 Build = c => TeleportPackets.Use(c.NpcUid, c.Destination.Point.Id),
                 Replies = [TeleportPackets.Loading, TeleportPackets.UseRejected],
@@ -51,9 +51,9 @@ internal sealed class TeleportWireFormats
                 Timeout = TimeSpan.FromSeconds(10),
             },
             // Kaynak yok: paket üretilmez, belgelenmemiş paket YAZILMAZ (fail-closed).
-            [TeleportCommandKind.ToDestination] = new(TeleportCommandKind.ToDestination)
+            [TeleportCommandKind.DesignateReturnPoint] = new(TeleportCommandKind.DesignateReturnPoint)
             {
-                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.ToDestination),
+                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.DesignateReturnPoint),
                 Source = "kaynak yok (OasisBot'ta 0x7059 yok, SilkroadDoc'ta sayfa yok)",
             },
         },

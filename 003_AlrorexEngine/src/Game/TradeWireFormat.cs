@@ -34,3 +34,23 @@ internal sealed record TradeRequestFormat(TradeCommandKind Kind)
 /// </summary>
 internal sealed record TradeNoticeFormat(
     ushort Opcode, TradeNoticeKind Kind, Func<Packet, ulong>? ReadGold = null);
+
+/// <summary>Bir takas isteğinin sonucu (dünya modeline uygulanır).</summary>
+internal enum TradeResultKind
+{
+    NotSent,
+    SentNoReply,
+    Accepted,
+    Rejected,
+    Unmatched,
+    Closed,
+    NoReply,
+}
+
+/// <summary>Karşı tarafın takas bildirimleri.</summary>
+internal enum TradeNoticeKind
+{
+    PartnerLocked,
+    PartnerApproved,
+    PartnerGold,
+}

@@ -44,7 +44,7 @@ internal sealed class TradeWireFormats
         Name = "üretim (hiçbir takas isteği ALROREX'da doğrulanmadı)",
         Requests = Enum.GetValues<TradeCommandKind>().ToDictionary(k => k, k => k switch
         {
-            TradeCommandKind.Accept => new TradeRequestFormat(k)
+            TradeCommandKind.AcceptRequest => new TradeRequestFormat(k)
             {
                 Verified = TradeEvidence.RequestVerified(k),
                 Source = "OasisBot Objects\\AcceptanceRequest.cs Accept (türden bağımsız; tür 1 OasisBot'ta yok)",

@@ -1,8 +1,10 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Alrorex.Engine.Game;
 using Alrorex.Engine.Net;
-using Alrorex.Engine.Alrorex;
+using Alrorex.Engine.Login;
 using Alrorex.GameData;
 using Alrorex.Protocol;
 using Alrorex.Shared;
@@ -269,7 +271,7 @@ public sealed partial class LoginSession
         }
         catch (DirectConnectException ex)
         {
-            return Fail(new SessionError(ErrorCode.GatewayUnreachable, ex.Message, false, true, false));
+            return Fail(new SessionError(ErrorCode.GatewayConnectionFailed, ex.Message, false, true, false));
         }
         catch (ConnectionClosedException ex) when (ex.IsHandshakeFailure)
         {
@@ -279,7 +281,7 @@ public sealed partial class LoginSession
         catch (ConnectionClosedException ex)
         {
             var close = _closeInfo;
-            return Fail(new SessionError(ErrorCode.ConnectionLost, close != null ? "Bağlantı kesildi — " + close.Summary : "Bağlantı kesildi: " + ex.Message, false, true, false));
+            return Fail(new SessionError(ErrorCode.ServerDropped, close != null ? "Bağlantı kesildi — " + close.Summary : "Bağlantı kesildi: " + ex.Message, false, true, false));
         }
         catch (PacketReadException ex)
         {
@@ -287,7 +289,7 @@ public sealed partial class LoginSession
         }
         catch (Exception ex)
         {
-            return Fail(new SessionError(ErrorCode.Unexpected, "Beklenmeyen hata: " + ex.GetType().Name + ": " + ex.Message, false, false, false));
+            return Fail(new SessionError(ErrorCode.Unknown, "Beklenmeyen hata: " + ex.GetType().Name + ": " + ex.Message, false, false, false));
         }
     }
 
@@ -295,7 +297,7 @@ public sealed partial class LoginSession
     {
         _sink.OnQueue(null);
         if (!_briefed)
-            Brief(error.Code == ErrorCode.ConnectionLost && _inGameSince.HasValue ? "Bağlantı koptu: " + error.Message : "Hata: " + error.Message, LogLevel.Error);
+            Brief(error.Code == ErrorCode.ServerDropped && _inGameSince.HasValue ? "Bağlantı koptu: " + error.Message : "Hata: " + error.Message, LogLevel.Error);
         _sink.OnError(error);
         _sink.OnLog(LogLevel.Info, $"Deneme süreleri: {FormatTimings()} — başarısız ({error.Code}).");
         // UserAction takes precedence. Otherwise the outcome is Disconnected if the character had
@@ -348,7 +350,210 @@ public sealed partial class LoginSession
         }
         // Reached only when no candidate was resolved, because the last candidate either returns
         // or throws. In that case lastConnectError is still null.
-        throw lastConnectError ?? new SessionFailure(new SessionError(ErrorCode.GatewayUnreachable, "Gateway'e bağlanılamadı.", false, true, false));
+        throw lastConnectError ?? new SessionFailure(new SessionError(ErrorCode.GatewayConnectionFailed, "Gateway'e bağlanılamadı.", false, true, false));
+    }
+
+    /// <summary>
+    /// Gateway girişi: sürüm kontrolü (0x6100), sunucu listesi (0x6101), hesap doğrulaması (0x610A; gerekirse
+    /// ikincil şifre 0x6117 ve giriş sırası) ve agent yönlendirmesi.
+    /// </summary>
+    private async Task<AgentRedirect> GatewayLoginAsync(SilkroadConnection gateway, CancellationToken stop)
+    {
+        var stage = Now;
+        await gateway.SendAsync(AlrorexPackets.PatchRequest(_client.Locale, _client.Version), stop).ConfigureAwait(false);
+        var patch = await ExpectAsync(gateway, _t.ResponseTimeout, "sürüm kontrolü yanıtı (0xA100)",
+            p => p.Opcode == 0xA100 ? AlrorexPackets.ParsePatchResponse(p) : null, stop).ConfigureAwait(false);
+        Record(LoginStage.VersionCheck, stage);
+        if (!patch.Ok)
+        {
+            var why = patch.ServerVersion is { } server
+                ? $"istemci sürümü {_client.Version}, sunucu sürümü {server}; oyun istemcisini güncelleyin"
+                : $"sürüm kontrolü reddedildi (hata {patch.ErrorCode})";
+            Brief("Sürüm kontrolü: " + why, LogLevel.Error);
+            throw new SessionFailure(new SessionError(ErrorCode.GameDataError, "Sürüm kontrolü başarısız: " + why + ".", true, patch.ServerVersion.HasValue, false));
+        }
+        _sink.OnLog(LogLevel.Info, $"Sürüm kontrolü tamam (sürüm {_client.Version}).");
+
+        stage = Now;
+        await gateway.SendAsync(AlrorexPackets.ShardListRequest(), stop).ConfigureAwait(false);
+        var shards = await ExpectAsync(gateway, _t.ResponseTimeout, "sunucu listesi (0xA101)", ParseShardPage, stop).ConfigureAwait(false);
+        Record(LoginStage.ServerList, stage);
+        var shard = shards.FirstOrDefault(ShardIsRequested);
+        if (shard == null)
+        {
+            var names = shards.Count == 0 ? "liste boş" : string.Join(", ", shards.Select(s => s.Name.Trim()));
+            Brief($"Sunucu [{_profile.ServerName}] listede yok ({names})", LogLevel.Error);
+            throw new SessionFailure(new SessionError(ErrorCode.ConfigurationInvalid, $"'{_profile.ServerName}' sunucusu gateway listesinde yok; listedeki sunucular: {names}.", true, true, true));
+        }
+        if (!shard.IsOnline)
+        {
+            Brief($"Sunucu [{shard.Name.Trim()}] bakımda", LogLevel.Error);
+            throw new SessionFailure(new SessionError(ErrorCode.ServerUnavailable, $"'{shard.Name.Trim()}' sunucusu bakımda (durum {shard.StatusText}).", false, true, false));
+        }
+        Brief($"Sunucu: {shard.Name.Trim()} ({shard.StatusText})");
+
+        _sink.OnState(SessionState.Authenticating, MaskedUser);
+        stage = Now;
+        await gateway.SendAsync(AlrorexPackets.LoginRequest(_client.Locale, _profile.Username, _profile.Password ?? string.Empty, _mac, shard.Id), stop).ConfigureAwait(false);
+        var result = await ExpectLoginReplyAsync(gateway, stop).ConfigureAwait(false);
+        Record(LoginStage.Authentication, stage);
+        if (!result.Success && result.ErrorCode == 26)
+            result = await WaitInQueueAsync(gateway, result, stop).ConfigureAwait(false);
+        if (!result.Success)
+        {
+            Brief("Giriş: " + LoginBrief(result), LogLevel.Error);
+            throw new SessionFailure(Errors.GatewayLogin(result));
+        }
+        _sink.OnQueue(null);
+        _sink.OnLog(LogLevel.Info, $"Gateway girişi kabul edildi ({MaskedUser}); oyun sunucusu {result.AgentHost}:{result.AgentPort}.");
+        Brief("Giriş kabul edildi");
+        return new AgentRedirect(result.Token, result.AgentHost, result.AgentPort, shard.Name.Trim());
+    }
+
+    /// <summary>
+    /// Giriş yanıtını (0xA10A) bekler. Arada sunucu ikincil şifre isterse (0x2116) profildeki şifre gönderilir
+    /// (0x6117 → 0xA117); bekleme tek bir <see cref="SessionTimings.LoginResponseTimeout"/> içindedir.
+    /// </summary>
+    private async Task<GatewayLoginResult> ExpectLoginReplyAsync(SilkroadConnection gateway, CancellationToken stop)
+    {
+        var deadline = DateTime.UtcNow + _t.LoginResponseTimeout;
+        while (true)
+        {
+            var p = await ReceiveUntilAsync(gateway, deadline, "giriş yanıtı (0xA10A)", stop).ConfigureAwait(false);
+            switch (p.Opcode)
+            {
+                case 0xA10A:
+                    return AlrorexPackets.ParseLoginResponse(p);
+                case 0x2116:
+                    await SubmitSecondaryPasswordAsync(gateway, stop).ConfigureAwait(false);
+                    break;
+                case 0x2110:
+                    ReportXigncode("giriş");
+                    break;
+                default:
+                    _sink.OnLog(LogLevel.Verbose, $"Giriş yanıtı beklenirken paket: {p}.");
+                    break;
+            }
+        }
+    }
+
+    private async Task SubmitSecondaryPasswordAsync(SilkroadConnection gateway, CancellationToken stop)
+    {
+        var stage = Now;
+        if (string.IsNullOrEmpty(_profile.SecondaryPassword))
+        {
+            Brief("Sunucu ikincil şifre istiyor; profilde ikincil şifre yok", LogLevel.Error);
+            throw new SessionFailure(new SessionError(ErrorCode.SecondaryPasswordRequired, "Sunucu ikincil şifre istedi (0x2116) ama profilde ikincil şifre yok.", true, true, true));
+        }
+        await gateway.SendAsync(AlrorexPackets.SecondaryPasswordRequest(_profile.SecondaryPassword), stop).ConfigureAwait(false);
+        var (status, ok, fault) = (await ExpectAsync(gateway, _t.ResponseTimeout, "ikincil şifre yanıtı (0xA117)",
+            p => p.Opcode == 0xA117 ? new[] { AlrorexPackets.ParseSecondaryPasswordResponse(p) } : null, stop).ConfigureAwait(false))[0];
+        Record(LoginStage.SecondaryPassword, stage, ok ? null : $"durum {status}, hata {fault}");
+        if (!ok)
+        {
+            Brief("İkincil şifre reddedildi", LogLevel.Error);
+            throw new SessionFailure(new SessionError(ErrorCode.SecondaryPasswordRequired, $"İkincil şifre reddedildi (0xA117 durum {status}, hata {fault}).", true, true, true));
+        }
+        _sink.OnLog(LogLevel.Info, "İkincil şifre kabul edildi.");
+    }
+
+    /// <summary>
+    /// Sunucu giriş sırası (kod 26): sıra güncellemeleri (0x210E) ve bekleme süresi durum satırında gösterilir;
+    /// sıra bitince sunucu giriş yanıtını (0xA10A) yeniden gönderir. Süre dolarsa ya da durdurulursa sıradan
+    /// çıkılır (0x610F).
+    /// </summary>
+    private async Task<GatewayLoginResult> WaitInQueueAsync(SilkroadConnection gateway, GatewayLoginResult first, CancellationToken stop)
+    {
+        var stage = Now;
+        var deadline = DateTime.UtcNow + _t.QueueTimeout;
+        string position = first.QueueCount is { } count ? $"sırada {count} kişi" : "sırada";
+        int? waitMs = first.QueueAverageWaitMs;
+        _sink.OnState(SessionState.WaitingServerQueue, position);
+        Brief("Sunucu giriş sırasına alındı: " + position, LogLevel.Warning);
+        try
+        {
+            while (true)
+            {
+                _queueMs = Now - stage;
+                _sink.OnQueue($"{position}{(waitMs is { } w && w > 0 ? $", ortalama bekleme {FormatElapsed(w)}" : string.Empty)}; bekleniyor {FormatElapsed(_queueMs)}");
+                if (DateTime.UtcNow >= deadline)
+                {
+                    await gateway.SendAsync(AlrorexPackets.QueueCancelRequest(), stop).ConfigureAwait(false);
+                    Record(LoginStage.ServerQueue, stage, "süre doldu");
+                    Brief($"Giriş sırası {FormatElapsed(_queueMs)} içinde bitmedi; sıradan çıkıldı", LogLevel.Error);
+                    throw new SessionFailure(new SessionError(ErrorCode.ServerBusy, $"Sunucu giriş sırası {_t.QueueTimeout.TotalMinutes:0} dk içinde bitmedi; sıradan çıkıldı.", false, true, false));
+                }
+                var refresh = DateTime.UtcNow + _t.QueueRefreshInterval;
+                var p = await ReceiveOrTimeoutAsync(gateway, refresh < deadline ? refresh : deadline, stop).ConfigureAwait(false);
+                if (p == null) continue;
+                switch (p.Opcode)
+                {
+                    case 0x210E when AlrorexPackets.ParseQueueUpdate(p) is { } update:
+                        position = $"sıra {update.Begin}/{update.End}";
+                        waitMs = update.AverageWaitMs;
+                        break;
+                    case 0xA10A:
+                        var result = AlrorexPackets.ParseLoginResponse(p);
+                        if (!result.Success && result.ErrorCode == 26)
+                        {
+                            if (result.QueueCount is { } c) position = $"sırada {c} kişi";
+                            waitMs = result.QueueAverageWaitMs ?? waitMs;
+                            break;
+                        }
+                        _queueMs = Now - stage;
+                        Record(LoginStage.ServerQueue, stage);
+                        _sink.OnLog(LogLevel.Info, $"Giriş sırası bitti ({FormatElapsed(_queueMs)}).");
+                        return result;
+                    case 0x2116:
+                        await SubmitSecondaryPasswordAsync(gateway, stop).ConfigureAwait(false);
+                        break;
+                    case 0x2110:
+                        ReportXigncode("giriş sırası");
+                        break;
+                    default:
+                        _sink.OnLog(LogLevel.Verbose, $"Giriş sırasında paket: {p}.");
+                        break;
+                }
+            }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested)
+        {
+            // Leaving the queue is best effort; the gateway connection is closed right after.
+            try
+            {
+                using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+                await gateway.SendAsync(AlrorexPackets.QueueCancelRequest(), cancel.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException) { }
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// DIVISIONINFO adlarını denenecek adreslere çevirir. Proxyde adı proxy çözer, adlar olduğu gibi kalır;
+    /// doğrudan bağlantıda her ad bu bilgisayarda çözülür (önce IPv4). Çözülemeyen ad atlanır.
+    /// </summary>
+    private async Task<IReadOnlyList<string>> ResolveGatewayCandidatesAsync(IReadOnlyList<string> hosts, CancellationToken stop)
+    {
+        var names = hosts.Select(h => h.Trim()).Where(h => h.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (_profile.Proxy.Kind != ProxyKind.None) return names;
+        var candidates = new List<string>();
+        foreach (var host in names)
+        {
+            if (IPAddress.TryParse(host, out _)) { candidates.Add(host); continue; }
+            try
+            {
+                var addresses = await Dns.GetHostAddressesAsync(host, stop).ConfigureAwait(false);
+                candidates.AddRange(addresses.OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1).Select(a => a.ToString()));
+            }
+            catch (SocketException ex)
+            {
+                _sink.OnLog(LogLevel.Warning, $"Gateway adı çözülemedi: {host} ({ex.SocketErrorCode}).");
+            }
+        }
+        var distinct = candidates.Distinct().ToList();
+        _sink.OnLog(LogLevel.Verbose, $"Gateway adayları: {(distinct.Count == 0 ? "yok" : string.Join(", ", distinct))}.");
+        return distinct;
     }
 
     /// <summary>
@@ -387,7 +592,7 @@ public sealed partial class LoginSession
         _sink.OnLog(LogLevel.Info, $"Oyun (agent) sunucusuna geçiliyor: {redirect.Host}:{redirect.Port}, {route}.");
         var stage = Now;
         var conn = await ConnectAsync(AgentRole, redirect.Host, redirect.Port, stop).ConfigureAwait(false);
-        Record(LoginStage.Agent, stage);
+        Record(LoginStage.AgentConnect, stage);
         var sessionDiag = _gameHost?.DiagnosticDirectory;
         _close = new ConnectionCloseRecorder(conn, $"{redirect.Host}:{redirect.Port}", _profile.Proxy.Kind == ProxyKind.Socks5,
             sessionDiag, _redactor.Redact, sessionDiag == null ? new RecentEventRing(64, 16384) : null);
@@ -420,7 +625,7 @@ public sealed partial class LoginSession
             }
             _sink.OnLog(LogLevel.Info, "Oyun sunucusu kimlik doğrulaması tamamlandı.");
             Brief("Oyun sunucusu: kimlik doğrulandı");
-            _sink.OnState(SessionState.CharacterSelect, _profile.CharacterName);
+            _sink.OnState(SessionState.SelectingCharacter, _profile.CharacterName);
 
             stage = Now;
             await conn.SendAsync(AlrorexPackets.CharacterListRequest(), stop).ConfigureAwait(false);
@@ -526,7 +731,7 @@ public sealed partial class LoginSession
             throw NotFound(available.Count == 0 ? "Hesapta karakter yok." : "Seçim yapılabilecek bir arayüz yok.").Failure;
 
         var requestId = Guid.NewGuid();
-        _sink.OnState(SessionState.Waiting, $"Karakter seçimi bekleniyor: '{wanted}' bu hesapta yok");
+        _sink.OnState(SessionState.WaitingUserAction, $"Karakter seçimi bekleniyor: '{wanted}' bu hesapta yok");
         _sink.OnCharacterChoices(requestId, wanted, available);
         Brief("Karakter seçimi bekleniyor: Manager'da açılan kutudan karakter seçin", LogLevel.Warning);
 
@@ -591,7 +796,7 @@ public sealed partial class LoginSession
             var matched = available.FirstOrDefault(a => a.Name == chosen)
                 ?? throw NotFound($"Seçilen '{chosen}' listede yok.").Failure;
             Brief("Karakter seçildi: " + matched.Name);
-            _sink.OnState(SessionState.CharacterSelect, matched.Name);
+            _sink.OnState(SessionState.SelectingCharacter, matched.Name);
             return matched.Name; // the chosen name drives the 0xB001 selection
         }
         finally
@@ -636,7 +841,7 @@ public sealed partial class LoginSession
                         // An empty 0xB001 payload is recorded as -1, so it cannot be confused with
                         // a real first byte.
                         joinResult = p.Remaining > 0 ? p.ReadByte() : -1;
-                        Record(LoginStage.CharacterSelection, selectStart, $"0xB001={joinResult}");
+                        Record(LoginStage.CharacterSelect, selectStart, $"0xB001={joinResult}");
                         _sink.OnLog(joinResult == 1 ? LogLevel.Verbose : LogLevel.Warning, $"Karakter seçimi yanıtı (0xB001) ilk bayt: {joinResult}.");
                         break;
                     case 0x34A5:
@@ -653,7 +858,7 @@ public sealed partial class LoginSession
                     // A 0x34A6 without a preceding 0x34A5 does not match this case and is only
                     // logged by the default branch.
                     case 0x34A6 when data != null:
-                        Record(LoginStage.CharacterData, dataStart ?? selectStart, $"{data.Length:N0} bayt");
+                        Record(LoginStage.WorldData, dataStart ?? selectStart, $"{data.Length:N0} bayt");
                         _characterData = data.ToArray();
                         return VerifyCharacterData(_characterData, character, joinResult);
                     case 0x34B5:
@@ -698,12 +903,93 @@ public sealed partial class LoginSession
     }
 
     /// <summary>
+    /// Oyunda: gelen her paket oyun oturumuna (yoksa yalnız kayda) gider, canlı tutma arka planda sürer.
+    /// Durdurulunca düzgün çıkış yapılır; sunucu oturumu kapatırsa (0x300A) ya da bağlantı koparsa deneme biter.
+    /// </summary>
+    private async Task<SessionOutcome> InGameLoopAsync(SilkroadConnection conn, LobbyCharacter character, string server, string evidence, CancellationToken stop)
+    {
+        _inGameSince = DateTime.UtcNow;
+        _sink.OnQueue(null);
+        _sink.OnState(SessionState.InGame, $"{character.Name} @ {server}");
+        _sink.OnCharacter(new CharacterSnapshot(server, character.Name, character.Level, character.ModelId, _inGameSince.Value, evidence));
+        Record(LoginStage.NetworkTotal, 0);
+        _sink.OnLog(LogLevel.Info, $"Deneme süreleri: {FormatTimings()} — oyunda.");
+        Brief($"Oyunda: {character.Name} (Lv {character.Level}) @ {server}");
+        NoteConnection($"Oyuna girildi: {character.Name} @ {server}.");
+
+        using var loop = CancellationTokenSource.CreateLinkedTokenSource(stop);
+        var keepAlive = Task.Run(async () =>
+        {
+            try { await KeepAliveAsync(conn, loop.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                // A failed keep-alive means the connection is gone; the receive wait ends with it.
+                _keepAliveFailed = true;
+                _sink.OnLog(LogLevel.Warning, "Canlı tutma (0x2002) gönderilemedi: " + ex.Message);
+                NoteConnection("Canlı tutma gönderilemedi: " + ex.GetType().Name + ": " + ex.Message);
+                await loop.CancelAsync().ConfigureAwait(false);
+            }
+        });
+        try
+        {
+            while (true)
+            {
+                Packet p;
+                try
+                {
+                    p = await conn.ReceiveAsync(loop.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (stop.IsCancellationRequested)
+                {
+                    await loop.CancelAsync().ConfigureAwait(false);
+                    await keepAlive.ConfigureAwait(false);
+                    await GracefulLogoutAsync(conn).ConfigureAwait(false);
+                    return new SessionOutcome(OutcomeKind.Succeeded, null, _inGameSince, DateTime.UtcNow);
+                }
+                catch (OperationCanceledException) when (_keepAliveFailed)
+                {
+                    throw new ConnectionClosedException(conn.Description, conn.SendFault ?? conn.Fault);
+                }
+                if (p.Opcode == 0x2110) ReportXigncode("oyun");
+                else if (p.Opcode == 0x3026) NoteServerNotice(p);
+                if (_game is { } game) game.OnServerPacket(p);
+                else _journal?.Record(p, true);
+                if (p.Opcode == 0x300A)
+                {
+                    _sink.OnLog(LogLevel.Warning, "Sunucu oturumu kapattı (0x300A).");
+                    NoteConnection("Sunucu oturumu kapattı (0x300A); istek bizden değildi.");
+                    return Fail(new SessionError(ErrorCode.ServerDropped, "Sunucu oturumu kapattı (0x300A).", false, true, false));
+                }
+            }
+        }
+        finally
+        {
+            await loop.CancelAsync().ConfigureAwait(false);
+            await keepAlive.ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Bağlantının kapanış kaydını bir kez üretir ve yayımlar; sonraki çağrılar (dış katmanların catch'leri) bir şey yapmaz.
+    /// </summary>
+    private void PublishClose(SilkroadConnection conn, Exception? error, bool stopRequested)
+    {
+        var close = _close;
+        if (close == null || _closeInfo != null) return;
+        var facts = new CloseFacts(error, stopRequested, _profile.Proxy.Kind == ProxyKind.Socks5, _sink.LastStopRequest,
+            _inGameSince.HasValue, _keepAliveFailed, conn.ReceiveEnd);
+        _closeInfo = close.Close(facts, _inGameSince);
+        _sink.OnConnectionClosed(_closeInfo);
+    }
+
+    /// <summary>
     /// Sends the logout request (0x7005) and waits for the server to close the session with 0x300A.
     /// The outcome is noted on the connection in every case.
     /// </summary>
     private async Task GracefulLogoutAsync(SilkroadConnection conn)
     {
-        _sink.OnState(SessionState.Closing, "oyundan çıkış isteniyor");
+        _sink.OnState(SessionState.Stopping, "oyundan çıkış isteniyor");
         // One timeout covers the send and every receive until 0x300A.
         using var cts = new CancellationTokenSource(_t.LogoutTimeout);
         var started = Now;
@@ -853,7 +1139,7 @@ public sealed partial class LoginSession
             case ProxyKind.None:
                 _sink.OnLog(LogLevel.Warning, $"Profil proxysiz (doğrudan) bağlantı kullanıyor: {host}:{port} (DNS bu bilgisayarda çözümlenir).");
                 stream = await DirectConnector.ConnectAsync(host, port, connectTimeout, stop).ConfigureAwait(false);
-                if (gateway) Record(LoginStage.DirectConnect, stageStart);
+                if (gateway) Record(LoginStage.DirectTcp, stageStart);
                 break;
             case ProxyKind.Socks5:
                 if (gateway) _sink.OnState(SessionState.ConnectingProxy, _profile.Proxy.Display);
@@ -877,7 +1163,7 @@ public sealed partial class LoginSession
                 // Every proxy kind other than None and Socks5 is rejected.
                 throw new SessionFailure(new SessionError(ErrorCode.ProxyUnsupported, "HTTP CONNECT bu sürümde etkin değil (uçtan uca test edilmedi); SOCKS5 kullanın.", true, true, false));
         }
-        if (gateway) _sink.OnState(SessionState.Handshake, $"{host}:{port}");
+        if (gateway) _sink.OnState(SessionState.ConnectingGateway, $"{host}:{port}");
 
         var handshakeStart = Now;
         var conn = new SilkroadConnection(stream, $"{roleText} {host}:{port}");
@@ -894,7 +1180,7 @@ public sealed partial class LoginSession
                 if (packet.Opcode == 0x2001)
                 {
                     var identity = packet.ReadString();
-                    if (gateway) Record(LoginStage.Handshake, handshakeStart);
+                    if (gateway) Record(LoginStage.GatewayHandshake, handshakeStart);
                     _sink.OnLog(LogLevel.Info, roleText + " bağlantısı kuruldu; güvenlik el sıkışması tamamlandı (sunucu kimliği: " + identity + ").");
                     Brief("Bağlandı");
                     return conn;

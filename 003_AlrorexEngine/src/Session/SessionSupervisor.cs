@@ -44,14 +44,14 @@ public sealed class SessionSupervisor
 
     public async Task<SessionOutcome> RunAsync(CancellationToken stop)
     {
-        _sink.OnState(SessionState.ReadingGameData, _profile.ProfileName);
+        _sink.OnState(SessionState.Starting, _profile.ProfileName);
         // Profile problems are reported as permanent before any game data is read or any lock is
         // taken.
         var problems = _profile.Validate();
         if (problems.Count > 0)
             return Terminal(new SessionError(ErrorCode.InvalidCredentials,
                 "Profil geçersiz: " + string.Join(" ", problems),
-                Permanent: true, AutoRecoverable: true));
+                Permanent: true, Certain: true));
 
         var dataTiming = System.Diagnostics.Stopwatch.StartNew();
         GameClientInfo clientInfo;
@@ -60,13 +60,13 @@ public sealed class SessionSupervisor
         {
             var cached = _readClientInfo(_profile.SilkroadDirectory);
             clientInfo = cached.Info;
-            dataStage = new StageTiming(LoginStage.ReadingGameData, 0, dataTiming.ElapsedMilliseconds, cached.Note);
+            dataStage = new StageTiming(LoginStage.GameData, 0, dataTiming.ElapsedMilliseconds, cached.Note);
         }
         catch (Exception exception)
         {
             _sink.OnSummary(LogLevel.Error, "Oyun verisi okunamadı: " + exception.Message);
-            return Terminal(new SessionError(ErrorCode.ClientNotFound,
-                "Oyun verisi okunamadı: " + exception.Message, Permanent: true, AutoRecoverable: true));
+            return Terminal(new SessionError(ErrorCode.GameDataError,
+                "Oyun verisi okunamadı: " + exception.Message, Permanent: true, Certain: true));
         }
 
         _sink.OnSummary(LogLevel.Info, $"Veri yüklendi: ALROREX sürüm {clientInfo.Version}, locale {clientInfo.Locale} ({dataStage.DurationMs} ms)");
@@ -121,7 +121,7 @@ public sealed class SessionSupervisor
             if (heldLock is null)
                 return Terminal(new SessionError(ErrorCode.LoginFailed,
                     "Bu hesap bu bilgisayarda başka bir süreçte (proxy kontrol API'si ya da başka bir Worker) kullanılıyor; eşzamanlı ikinci oturum açılmadı, giriş bilgisi gönderilmedi.",
-                    Permanent: true, AutoRecoverable: true));
+                    Permanent: true, Certain: true));
         }
 
         _sink.OnLog(LogLevel.Debug, $"Hesap kilidi alındı ({(simulationSession ? "simülasyon ad alanı" : "kimlik alanı " + AccountLock.AuthDomain(clientInfo.Locale, division?.Name))}; {_accountLocks.Description}).");
@@ -143,9 +143,9 @@ public sealed class SessionSupervisor
                 _sink.OnLog(LogLevel.Info, $"Yeni oturum #{attempt} başlatılıyor (önceki TCP oturumu sona erdi).");
 
             // Game data is read once. Later attempts reuse it and report a zero-length stage.
-            var stage = attempt == 1 ? dataStage : new StageTiming(LoginStage.ReadingGameData, 0, 0, "bellekte");
+            var stage = attempt == 1 ? dataStage : new StageTiming(LoginStage.GameData, 0, 0, "bellekte");
             var outcome = await new LoginSession(_profile, clientInfo, macBytes, _sink, _timings,
-                new DataProvider<StageTiming>(stage), _chooser, _gameHost).RunAsync(stop).ConfigureAwait(false);
+                [stage], _chooser, _gameHost).RunAsync(stop).ConfigureAwait(false);
             lastOutcome = outcome;
 
             // A successful run is still reported to the caller as Stopped, carrying its in-game
@@ -156,22 +156,22 @@ public sealed class SessionSupervisor
             // An outcome without an error is treated as non-permanent, so it goes through the
             // relogin path.
             var error = outcome.Error ?? new SessionError(ErrorCode.InvalidCredentials, "Oturum bilinmeyen nedenle sona erdi.", false, false);
-            if (outcome.Kind == OutcomeKind.UserAction)
+            if (outcome.Kind == OutcomeKind.ActionRequired)
             {
-                _sink.OnState(SessionState.UserActionRequired, error.Display);
+                _sink.OnState(SessionState.WaitingUserAction, error.Display);
                 return outcome;
             }
 
             if (error.Permanent)
             {
-                _sink.OnState(SessionState.StoppedWithError, error.Display);
+                _sink.OnState(SessionState.Error, error.Display);
                 _sink.OnLog(LogLevel.Error, "Kalıcı hata; otomatik yeniden giriş yapılmayacak: " + error.Display);
                 return outcome;
             }
 
             if (!_profile.Relogin.Enabled)
             {
-                _sink.OnState(SessionState.StoppedWithError, error.Display);
+                _sink.OnState(SessionState.Error, error.Display);
                 _sink.OnLog(LogLevel.Warning, "Kopunca yeniden giriş bu profilde kapalı.");
                 return outcome;
             }
@@ -184,7 +184,7 @@ public sealed class SessionSupervisor
             watchdogRecoveries++;
             if (_profile.Relogin.MaxAttempts > 0 && watchdogRecoveries > _profile.Relogin.MaxAttempts)
             {
-                _sink.OnState(SessionState.StoppedWithError,
+                _sink.OnState(SessionState.Error,
                     $"Yeniden deneme sınırına ulaşıldı ({_profile.Relogin.MaxAttempts}). Son hata: {error.Display}");
                 _sink.OnLog(LogLevel.Error, $"Yeniden deneme sınırına ulaşıldı ({_profile.Relogin.MaxAttempts}).");
                 return outcome;
@@ -194,7 +194,7 @@ public sealed class SessionSupervisor
             // jitter.
             var delay = _delayOverride?.Invoke(watchdogRecoveries) ?? ComputeDelay(watchdogRecoveries, error);
             var counter = _profile.Relogin.MaxAttempts > 0 ? $"{watchdogRecoveries}/{_profile.Relogin.MaxAttempts}" : watchdogRecoveries.ToString();
-            _sink.OnState(SessionState.WaitingForRelogin, $"{delay.TotalSeconds:0} sn sonra deneme {counter}");
+            _sink.OnState(SessionState.Reconnecting, $"{delay.TotalSeconds:0} sn sonra deneme {counter}");
             _sink.OnSummary(LogLevel.Warning, $"Yeniden bağlanılacak: {delay.TotalSeconds:0} sn sonra (deneme {counter})");
             _sink.OnLog(LogLevel.Warning, outcome.Kind == OutcomeKind.Disconnected
                 ? $"Bağlantı kesildi; yeniden giriş bekleniyor ({delay.TotalSeconds:0} sn, deneme {counter})."
@@ -217,7 +217,7 @@ public sealed class SessionSupervisor
     private SessionOutcome Terminal(SessionError error)
     {
         _sink.OnError(error);
-        _sink.OnState(SessionState.StoppedWithError, error.Display);
+        _sink.OnState(SessionState.Error, error.Display);
         return new SessionOutcome(OutcomeKind.Failed, error, null, DateTime.UtcNow);
     }
 

@@ -42,7 +42,7 @@ public sealed class StatusTracker : ISessionSink
             ServerName = profile.ServerName,
             CharacterName = profile.CharacterName,
             ProxyDisplay = profile.Proxy.Display,
-            State = SessionState.Idle,
+            State = SessionState.Stopped,
             WorkerRunning = true,
             WorkerPid = Environment.ProcessId,
             ProfileRevision = profile.ProfileRevision,
@@ -80,12 +80,12 @@ public sealed class StatusTracker : ISessionSink
         {
             State = state,
             StateDetail = detail,
-            QueueInfo = state == SessionState.QueueWaiting ? s.QueueInfo : null,
+            QueueInfo = state == SessionState.WaitingServerQueue ? s.QueueInfo : null,
             InGameSinceUtc = state == SessionState.InGame ? s.InGameSinceUtc : null,
         });
         // The timeline stores the masked detail, in call order.
         lock (_gate) _timeline.Add(new StateTransition(DateTime.UtcNow, state, detail));
-        OnLog(state == SessionState.Failed ? LogLevel.Error : LogLevel.Info,
+        OnLog(state == SessionState.Error ? LogLevel.Error : LogLevel.Info,
             $"Durum: {SessionStateText.ToTurkish(state)}" + (string.IsNullOrWhiteSpace(detail) ? "" : " — " + detail));
     }
 
@@ -105,7 +105,7 @@ public sealed class StatusTracker : ISessionSink
     {
         var safe = _redactor.Redact(message);
         var entry = _logs.Add(DateTime.UtcNow, level, Computer, Profile, safe,
-            _sessionNumber == 0 ? null : _sessionNumber, SessionStateText.ToTurkish(_state), isSummary: true);
+            _sessionNumber == 0 ? null : _sessionNumber, SessionStateText.ToTurkish(_state), summary: true);
         LogAdded?.Invoke(entry);
         NoteActivity(entry.TimestampUtc, safe);
     }
@@ -269,7 +269,7 @@ public sealed class StatusTracker : ISessionSink
         };
         Update(s => s with { LastClose = safe });
         // Only a graceful FIN close is logged as Info. Every other kind is a Warning.
-        OnLog(safe.Kind == ConnectionCloseKind.GracefulFin ? LogLevel.Info : LogLevel.Warning,
+        OnLog(safe.Kind == ConnectionCloseKind.RemoteClosed ? LogLevel.Info : LogLevel.Warning,
             "Bağlantı kapanış kaydı: " + string.Join("; ", safe.DescribeLines()));
         string? maskNullable(string? text) => text is null ? null : _redactor.Redact(text);
     }

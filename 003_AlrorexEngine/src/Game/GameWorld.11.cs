@@ -1,5 +1,0 @@
-namespace Alrorex.Engine.Game;
-
-public sealed partial class GameWorld
-{
-}
