@@ -20,6 +20,9 @@ public sealed class BionicState
 
     /// <summary>False in life state 2.</summary>
     public bool Alive => LifeState != 2;
+
+    /// <summary>Life state 2.</summary>
+    public bool Dead => !Alive;
 }
 
 /// <summary>

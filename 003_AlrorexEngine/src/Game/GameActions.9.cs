@@ -196,7 +196,7 @@ public sealed partial class GameActions
     }
 
     /// <summary>Parti eşleştirme ilanı verir ya da günceller; sunucu onayı gelmeden başarı denmez.</summary>
-    private async Task<ActionOutcome> PartyMatchingPostAsync(PartyMatchingCommand c, CancellationToken ct = default)
+    public async Task<ActionOutcome> PartyMatchingPostAsync(PartyMatchingCommand c, CancellationToken ct = default)
     {
         var own = _world.MatchingEntry;
         // An existing own entry means this is an update (0x706A); otherwise it is a new ad

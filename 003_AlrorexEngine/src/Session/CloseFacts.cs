@@ -10,7 +10,7 @@ public sealed record CloseFacts(
     Exception? Error,
     bool StopRequested,
     bool ViaProxy,
-    StopRequest Stop,
+    StopRequest? Stop,
     bool InGame,
     bool KeepAliveFailed,
     ReceiveEnd TransportEnd);

@@ -955,6 +955,14 @@ public sealed partial class LoginSession
                 else if (p.Opcode == 0x3026) NoteServerNotice(p);
                 if (_game is { } game) game.OnServerPacket(p);
                 else _journal?.Record(p, true);
+                // A world reload (teleport) is answered as at world entry: the loading start 0x34B5 with
+                // 0x34B6, the end of the character data (0x34A6) with the ready notice 0x3012.
+                if (p.Opcode is 0x34B5 or 0x34A6)
+                {
+                    var answer = new Packet(p.Opcode == 0x34B5 ? (ushort)0x34B6 : (ushort)0x3012);
+                    await conn.SendAsync(answer, loop.Token).ConfigureAwait(false);
+                    RecordDirectSend(answer);
+                }
                 if (p.Opcode == 0x300A)
                 {
                     _sink.OnLog(LogLevel.Warning, "Sunucu oturumu kapattı (0x300A).");
