@@ -194,7 +194,7 @@ public sealed class AttackLog
     {
         lock (_lock)
         {
-            var request = action.Correlation == ActionCorrelation.NotApplicable
+            var request = action.Correlation == ActionCorrelation.NotSent
                 ? "gönderilmedi"
                 : info.SkillId is not null ? "beceri isteği gönderildi" : "normal saldırı isteği gönderildi";
             if (info.TargetId is { } touched && touched != 0) _myTargets[touched] = action.Utc;
@@ -211,7 +211,7 @@ public sealed class AttackLog
                     Request = request,
                     Origin = action.Origin,
                     ActionRecordId = action.Id,
-                    Correlation = ActionCorrelation.ServerStarted,
+                    Correlation = ActionCorrelation.Accepted,
                     Server = "başlattı",
                     Note = e.Note == NoRequestNote ? string.Empty : e.Note,
                 });
@@ -220,16 +220,16 @@ public sealed class AttackLog
             var server = action.Correlation switch
             {
                 ActionCorrelation.Rejected => "reddetti",
-                ActionCorrelation.ResultMissing => "yanıt yok",
-                ActionCorrelation.NotApplicable => "—",
-                ActionCorrelation.ServerStarted => action.Success ? "başlattı" : "kabul etti (başlamadı)",
+                ActionCorrelation.NoResponse => "yanıt yok",
+                ActionCorrelation.NotSent => "—",
+                ActionCorrelation.Accepted => action.Success ? "başlattı" : "kabul etti (başlamadı)",
                 _ => "ilişkilendirilemedi",
             };
             var note = action.Correlation switch
             {
-                ActionCorrelation.ServerStarted when action.Success => info.ServerActionId is null
+                ActionCorrelation.Accepted when action.Success => info.ServerActionId is null
                     ? "sunucu kabul etti; eylem kimliği eşlenemedi" : RowGoneNote,
-                ActionCorrelation.NotApplicable or ActionCorrelation.Rejected => string.Empty,
+                ActionCorrelation.NotSent or ActionCorrelation.Rejected => string.Empty,
                 _ => action.CorrelationNote,
             };
             var view = new AttackLogView(++_seq, action.Utc, AttackLogKind.Attack)
@@ -245,7 +245,7 @@ public sealed class AttackLog
                 Server = server,
                 Correlation = action.Correlation,
                 ErrorCode = action.ErrorCode,
-                Reason = action.Correlation is ActionCorrelation.NotApplicable or ActionCorrelation.Rejected
+                Reason = action.Correlation is ActionCorrelation.NotSent or ActionCorrelation.Rejected
                     ? info.Reason : string.Empty,
                 Origin = action.Origin,
                 ActionRecordId = action.Id,
