@@ -52,7 +52,7 @@ public sealed class RefData
     /// A known code whose id is missing from Items yields null.
     /// </summary>
     public RefItem? ItemByCode(string code) => ItemIdsByCode.TryGetValue(code, out var id) ? Items.GetValueOrDefault(id) : null;
-    public (byte, byte, byte, byte)? TypeOf(uint id)
+    public (byte TypeId1, byte TypeId2, byte TypeId3, byte TypeId4)? TypeOf(uint id)
     {
         // Chars are checked before Items, so an id present in both reports the character's type.
         if (Chars.TryGetValue(id, out var c)) return (c.T1, c.T2, c.T3, c.T4);

@@ -10,7 +10,7 @@ public sealed record ActionTraceInfo
 {
     public ushort? RequestOpcode { get; init; }
     public ushort? ResponseOpcode { get; init; }
-    public ActionCorrelation Correlation { get; init; } = ActionCorrelation.Unknown;
+    public ActionCorrelation Correlation { get; init; } = ActionCorrelation.Unmatched;
     /// <summary>Sunucunun ham hata kodu (yalnız ret yanıtlarında).</summary>
     public int? ErrorCode { get; init; }
     public string CorrelationNote { get; init; } = string.Empty;

@@ -1,5 +1,6 @@
 using Alrorex.GameData;
 using Alrorex.Protocol;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Game;
 

@@ -72,17 +72,17 @@ public sealed class AttackLog
             AttackLogKind kind;
             if (executorIsMe)
             {
-                kind = AttackLogKind.Attack;
+                kind = AttackLogKind.MyAction;
                 if (target != 0 && !targetIsMe) _myTargets[target] = utc;
             }
             else if (targetIsMe)
             {
-                kind = AttackLogKind.IncomingCast;
+                kind = AttackLogKind.Received;
             }
             else if (executorIsPlayer && target != 0 &&
                      (target == selectedTarget || IsRecentTarget(target, utc)))
             {
-                kind = AttackLogKind.UnknownCast;
+                kind = AttackLogKind.OtherPlayer;
             }
             else
             {
@@ -103,7 +103,7 @@ public sealed class AttackLog
                 Skill = SkillName(skillId, skill),
                 SkillIcon = skill?.Icon ?? string.Empty,
                 Server = "başlattı",
-                Correlation = executorIsMe ? ActionCorrelation.MissingRequest : ActionCorrelation.ServerStarted,
+                Correlation = executorIsMe ? ActionCorrelation.Unmatched : ActionCorrelation.Accepted,
                 ServerActionId = serverActionId == 0 ? null : serverActionId,
                 Note = executorIsMe ? NoRequestNote : string.Empty,
             };
@@ -181,7 +181,7 @@ public sealed class AttackLog
                 TargetId = uid,
                 Target = isMe ? "Ben (karakterim)" : name,
                 Server = "gözlendi",
-                Correlation = ActionCorrelation.ServerStarted,
+                Correlation = ActionCorrelation.Accepted,
                 Killed = true,
                 Note = evidence,
             };
@@ -232,7 +232,7 @@ public sealed class AttackLog
                 ActionCorrelation.NotSent or ActionCorrelation.Rejected => string.Empty,
                 _ => action.CorrelationNote,
             };
-            var view = new AttackLogView(++_seq, action.Utc, AttackLogKind.Attack)
+            var view = new AttackLogView(++_seq, action.Utc, AttackLogKind.MyAction)
             {
                 Mine = true,
                 Actor = "Ben",
@@ -273,7 +273,7 @@ public sealed class AttackLog
             // Eşleşme eylem kaydının kimliğiyle yapılır, en son "Ben" satırıyla değil. Böylece üst üste
             // gelen geç başlangıçlar da doğru satıra yazılır.
             var requestAt = _entries.FindLastIndex(e => e.ActionRecordId == actionRecordId
-                && e.Kind == AttackLogKind.Attack);
+                && e.Kind == AttackLogKind.MyAction);
             var existing = _byServerAction.TryGetValue(serverActionId, out var eid)
                 ? eid : (long?)null;
             var serverAt = existing is { } sid ? _entries.FindLastIndex(e => e.Id == sid) : -1;
@@ -340,7 +340,7 @@ public sealed class AttackLog
                 Target = targetId is null ? "—" : targetName,
                 Request = decision,
                 Server = result,
-                Correlation = ActionCorrelation.NotApplicable,
+                Correlation = ActionCorrelation.None,
                 Reason = rule,
                 Origin = origin ?? "Bot motoru › Canavar tercihi",
                 Note = note,

@@ -1,4 +1,5 @@
 using Alrorex.GameData;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Game;
 

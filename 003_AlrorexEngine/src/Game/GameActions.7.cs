@@ -65,7 +65,7 @@ public sealed partial class GameActions
         TradeCommandKind.AddItem => "Takasa eşya koy",
         TradeCommandKind.RemoveItem => "Takastan eşya çıkar",
         TradeCommandKind.SetGold => "Takas altını",
-        TradeCommandKind.Confirm => "Takas kilidi",
+        TradeCommandKind.Lock => "Takas kilidi",
         TradeCommandKind.Approve => "Takas son onayı",
         _ => $"Takas ({kind})",
     };

@@ -155,7 +155,7 @@ public sealed partial class GameActions
             return Done(label, detail, new ActionOutcome(false,
                 "Tezgâh kuruldu ama hiçbir eşya eklenemedi (" + string.Join("; ", addFailures)
                 + "); satışa açılmadı. Kapatmak için 'Tezgâhı kapat'." + notAddedText, 0)
-            { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.Partial, CorrelationNote = "alt istekler ayrı kayıtlarda" } });
+            { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.Unmatched, CorrelationNote = "alt istekler ayrı kayıtlarda" } });
         }
         var (opened, open) = await StallSendAsync(StallRequestKind.SetOpen, StallSetOpenRequest(true),
             $"satışa aç ({snapshotAfterAdds.Items.Count} yer)", ct).ConfigureAwait(false);

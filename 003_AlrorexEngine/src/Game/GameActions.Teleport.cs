@@ -118,7 +118,7 @@ public sealed partial class GameActions
         // region and position.
         var drift = TeleportRules.ArrivalProblem(follow.Point, loadingRegion, playerRegion, playerX, playerY);
         if (drift is not null)
-            return Done(label, detail, new ActionOutcome(false, $"Işınlanma doğrulanamadı: {drift}.", res.Ms, beforeText, afterText) { Trace = TraceOf(request.Opcode, res) with { Correlation = ActionCorrelation.Drift, CorrelationNote = $"varış hedefle tutmadı: {drift}" } });
+            return Done(label, detail, new ActionOutcome(false, $"Işınlanma doğrulanamadı: {drift}.", res.Ms, beforeText, afterText) { Trace = TraceOf(request.Opcode, res) with { Correlation = ActionCorrelation.Unmatched, CorrelationNote = $"varış hedefle tutmadı: {drift}" } });
         // This is the straight-line distance to the destination point. For example, an offset of
         // (3, 4) gives 5 units.
         var radius = Math.Sqrt(Math.Pow(playerX - follow.Point.X, 2) + Math.Pow(playerY - follow.Point.Y, 2));

@@ -212,7 +212,7 @@ public sealed partial class GameWorld
             var expected = check.Items.FirstOrDefault(i => i.Key == key);      // a late update after an accepted repair: the grace window exists for exactly this
             if (expected is not null && after > expected.Before && check.RaisedKeys.Add(key))
             {
-                _durability.Learn(key, after, DurabilitySource.Repair, item.Ref?.Name);
+                _durability.Learn(key, after, DurabilitySource.RepairRaised, item.Ref?.Name);
                 raise(WorldEventKind.Stats, $"Onarım sonrası geç dayanıklılık güncellemesi: {item.Ref?.Name} (yer {itemSlot}) {expected.Before} → {after}; gözlenen azami {after} (onarım).", null, itemSlot);
                 // The late repair answer settles it, so Observe is skipped and the repaired value
                 // is not judged a second time as ordinary wear.
@@ -381,9 +381,9 @@ public sealed partial class GameWorld
                 if (after > entry.Before)
                 {
                     // the repaired value is the observed maximum
-                    _durability.Learn(entry.Key, after, DurabilitySource.Repair, entry.Name);
+                    _durability.Learn(entry.Key, after, DurabilitySource.RepairRaised, entry.Name);
                     check.RaisedKeys.Add(entry.Key);
-                    lines.Add(new RepairLine(entry.Slot, entry.Name, entry.Before, after, entry.Estimate, DurabilitySource.Repair,
+                    lines.Add(new RepairLine(entry.Slot, entry.Name, entry.Before, after, entry.Estimate, DurabilitySource.RepairRaised,
                         $"gözlenen azami {after} (onarım)"));
                     continue;
                 }
@@ -420,8 +420,8 @@ public sealed partial class GameWorld
                 // the estimate is never learned.
                 if (Durability.ConsistentWithEstimate(after, entry.Estimate) || _durability.UnchangedAgain(entry.Key, after))
                 {
-                    _durability.Learn(entry.Key, after, DurabilitySource.Confirmed, entry.Name);
-                    lines.Add(new RepairLine(entry.Slot, entry.Name, entry.Before, after, entry.Estimate, DurabilitySource.Confirmed,
+                    _durability.Learn(entry.Key, after, DurabilitySource.RepairUnchanged, entry.Name);
+                    lines.Add(new RepairLine(entry.Slot, entry.Name, entry.Before, after, entry.Estimate, DurabilitySource.RepairUnchanged,
                         entry.Estimate is not { } est || Durability.ConsistentWithEstimate(after, est)
                             ? $"değişmedi; azami {after} (onarımda zaten tam)"
                             : $"iki başarılı onarımda da değişmedi; azami {after} (hesap yüksek)"));

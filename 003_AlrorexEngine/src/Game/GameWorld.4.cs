@@ -347,7 +347,7 @@ public sealed partial class GameWorld
             {
                 Origin = scope?.Origin ?? "kaynak belirtilmedi", CommandId = scope?.CommandId,
                 SessionNumber = scope?.SessionNumber, RequestOpcode = trace?.RequestOpcode,
-                ResponseOpcode = trace?.ResponseOpcode, Correlation = trace?.Correlation ?? ActionCorrelation.Unknown,
+                ResponseOpcode = trace?.ResponseOpcode, Correlation = trace?.Correlation ?? ActionCorrelation.Unmatched,
                 ErrorCode = trace?.ErrorCode, CorrelationNote = trace?.CorrelationNote ?? string.Empty
             };
             _actions.Add(row);

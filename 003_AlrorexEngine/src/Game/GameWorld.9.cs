@@ -167,7 +167,7 @@ public sealed partial class GameWorld
                         return Deny($"yetersiz altın (istenen {gold1:N0}, karakterde {me.Gold:N0})");
                     return Base(t.PartnerUid, t.PartnerName, gold: gold1);
 
-                case TradeCommandKind.Confirm:    // [2][5]
+                case TradeCommandKind.Lock:    // [2][5]
                     if (botRunning)
                         return Deny("bot çalışırken takas başlatılmaz ve teklif değiştirilmez (önce Botu Durdur)");
                     if (t is null || !t.WindowOpen)
@@ -228,7 +228,7 @@ public sealed partial class GameWorld
         TradeCommandKind.AddItem => $"yer {c.Slot?.ToString() ?? "?"}: {(c.ExpectedItemId is { } id ? (_refs.Item(id)?.Name ?? $"[{id}]") : "?")}{(c.Amount is { } an ? $" ×{an}" : "")}",
         TradeCommandKind.RemoveItem => $"takas yeri {c.TradeSlot?.ToString() ?? "?"}",
         TradeCommandKind.SetGold => $"{c.Gold?.ToString("N0") ?? "?"} altın",
-        TradeCommandKind.Confirm or TradeCommandKind.Approve => $"sürüm {c.ExpectedRevision?.ToString() ?? "?"}",
+        TradeCommandKind.Lock or TradeCommandKind.Approve => $"sürüm {c.ExpectedRevision?.ToString() ?? "?"}",
         _ => _trade?.PartnerName ?? "-",
     };
 

@@ -267,7 +267,7 @@ public sealed partial class GameWorld
                         break;
                     }
                     goto default;
-                case TradeCommandKind.Confirm:
+                case TradeCommandKind.Lock:
                     if (ok && active is { WindowOpen: true })
                     {
                         // The lock holds only if the offer has not changed since the request was

@@ -28,7 +28,7 @@ internal sealed class TeleportWireFormats
     /// <summary>Komutların göndermeden önce sorduğu kapı; doğrulanmamış istek "reddedilebilir".</summary>
     public TeleportGate Gate => new(
         For(TeleportCommandKind.Teleport).Sendable,
-        For(TeleportCommandKind.DesignateReturnPoint).Sendable);
+        For(TeleportCommandKind.DesignateRecall).Sendable);
 
     /// <summary>
     /// Only Teleport is given a Build and Replies; DesignateReturnPoint keeps just its evidence and source
@@ -51,9 +51,9 @@ internal sealed class TeleportWireFormats
                 Timeout = TimeSpan.FromSeconds(10),
             },
             // Kaynak yok: paket üretilmez, belgelenmemiş paket YAZILMAZ (fail-closed).
-            [TeleportCommandKind.DesignateReturnPoint] = new(TeleportCommandKind.DesignateReturnPoint)
+            [TeleportCommandKind.DesignateRecall] = new(TeleportCommandKind.DesignateRecall)
             {
-                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.DesignateReturnPoint),
+                Verified = TeleportEvidence.RequestVerified(TeleportCommandKind.DesignateRecall),
                 Source = "kaynak yok (OasisBot'ta 0x7059 yok, SilkroadDoc'ta sayfa yok)",
             },
         },

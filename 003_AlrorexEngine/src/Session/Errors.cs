@@ -121,18 +121,18 @@ internal static class Errors
         return code switch
         {
             1 => new(
-                ErrorCode.AgentLoginFailed,
+                ErrorCode.GameLoginFailed,
                 "Oyun sunucusu girişi reddetti (C9).",
                 Permanent: false, Certain: false, UserAction: false),
             2 or 3 => new(
-                ErrorCode.AgentLoginFailed,
+                ErrorCode.GameLoginFailed,
                 $"Oyun sunucusu girişi reddetti (C10, kod {code}).",
                 Permanent: false, Certain: false, UserAction: false),
             // 4 = full game server, 5 = per-IP connection limit.
             4 => new(ErrorCode.ServerBusy, "Oyun sunucusu dolu (agent kodu 4).", Permanent: false, Certain: true, UserAction: false),
             5 => new(ErrorCode.TooManyConnections, "Bu IP adresi için bağlantı sınırı aşıldı (agent kodu 5).", Permanent: false, Certain: true, UserAction: false),
             _ => new(
-                ErrorCode.AgentLoginFailed,
+                ErrorCode.GameLoginFailed,
                 $"Bilinmeyen agent giriş hata kodu {code}; anlamı doğrulanmadı.",
                 Permanent: false, Certain: false, UserAction: false),
         };

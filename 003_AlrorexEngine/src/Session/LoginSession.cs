@@ -315,12 +315,12 @@ public sealed partial class LoginSession
     private async Task<AgentRedirect> RunGatewayAsync(CancellationToken stop)
     {
         if (_client.Divisions.Count == 0)
-            throw new SessionFailure(new SessionError(ErrorCode.GatewayEmpty, "DIVISIONINFO.TXT içinde gateway bölümü yok.", true, true, false));
+            throw new SessionFailure(new SessionError(ErrorCode.GameDataError, "DIVISIONINFO.TXT içinde gateway bölümü yok.", true, true, false));
         // An out-of-range profile index is clamped rather than rejected. For example, index 5 with
         // 3 divisions uses division 2, and -1 uses division 0.
         var division = _client.Divisions[Math.Clamp(_profile.DivisionIndex, 0, _client.Divisions.Count - 1)];
         if (division.Hosts.Count == 0)
-            throw new SessionFailure(new SessionError(ErrorCode.GatewayEmpty, $"{division.Name} bölümünde gateway adresi yok.", true, true, false));
+            throw new SessionFailure(new SessionError(ErrorCode.GameDataError, $"{division.Name} bölümünde gateway adresi yok.", true, true, false));
 
         var endpointCandidates = await ResolveGatewayCandidatesAsync(division.Hosts, stop).ConfigureAwait(false);
         Exception? lastConnectError = null;
@@ -662,7 +662,7 @@ public sealed partial class LoginSession
             if (character.PendingDeletion)
             {
                 Brief("Karakter [" + character.Name + "] silinme sürecinde; seçilemez", LogLevel.Error);
-                throw new SessionFailure(new SessionError(ErrorCode.CharacterPendingDeletion, character.Name + " silinme sürecinde; seçilemez.", true, true, false));
+                throw new SessionFailure(new SessionError(ErrorCode.InvalidCharacter, character.Name + " silinme sürecinde; seçilemez.", true, true, false));
             }
 
             Brief("Karakter seçiliyor: " + character.Name);
@@ -1169,7 +1169,7 @@ public sealed partial class LoginSession
                 break;
             default:
                 // Every proxy kind other than None and Socks5 is rejected.
-                throw new SessionFailure(new SessionError(ErrorCode.ProxyUnsupported, "HTTP CONNECT bu sürümde etkin değil (uçtan uca test edilmedi); SOCKS5 kullanın.", true, true, false));
+                throw new SessionFailure(new SessionError(ErrorCode.ConfigurationInvalid, "HTTP CONNECT bu sürümde etkin değil (uçtan uca test edilmedi); SOCKS5 kullanın.", true, true, false));
         }
         if (gateway) _sink.OnState(SessionState.ConnectingGateway, $"{host}:{port}");
 

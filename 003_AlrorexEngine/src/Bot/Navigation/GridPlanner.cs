@@ -37,7 +37,7 @@ internal static class GridPlanner
         // it within a corridor of 2 at time now.
         bool Clear(double x1, double y1, double x2, double y2) =>
             map.Raycast(x1, y1, x2, y2).Verdict != CollisionVerdict.Blocked
-            && (memory is null || memory.Crossing(null, x1, y1, x2, y2, corridor: 2, now: now) is null);
+            && (memory is null || memory.Crossing(null, x1, y1, x2, y2, clearance: 2, now: now) is null);
         int start = Cell(sx, sy), goal = Cell(tx, ty);
         double H(int i)
         {

@@ -63,7 +63,7 @@ public static class Navigator
             MapStatus = ctx?.Map?.Source ?? SharedMapStatus(),
             Obstacles = obs.Count,
             Recent = obs.OrderByDescending(o => o.LastTick).Take(20)
-                .Select(o => new Alrorex.Shared.Game.ObstacleView(o.X, o.Y, o.Region, o.Reason, o.LastTick)).ToList(),
+                .Select(o => new Alrorex.Shared.Game.ObstacleView(o.X, o.Y, o.Space is not null, o.Reason, o.Hits, (int)((now - o.LastTick) / 1000))).ToList(),
             LastWalk = last?.step.Reason ?? string.Empty,
             LastWalkKind = last?.step.Kind.ToString() ?? string.Empty,
             Totals = ctx?.Totals.ToDictionary(t => t.Key.ToString(), t => t.Value) ?? new(),
@@ -151,7 +151,7 @@ public static class Navigator
         try
         {
             outcome = await session.Actions
-                .MoveToAsync(step.X, step.Y, ct, z: step.Z, honorStand: true)
+                .MoveToAsync(step.X, step.Y, ct, z: step.Z)
                 .ConfigureAwait(false);
         }
         // Çağıran iptal ettiyse plan iptal olarak kapanır, istisna yeniden fırlatılır.
@@ -217,17 +217,17 @@ public static class Navigator
         {
             // Between a dungeon and another region, line of sight is always reported as blocked.
             if (from.Region != to.Region)
-                return new CollisionQuery(CollisionVerdict.Blocks, to.X, to.Y, "farklı bölge (zindan/dünya)");
+                return new CollisionQuery(CollisionVerdict.Blocked, to.X, to.Y, "farklı bölge (zindan/dünya)");
             var zhit = ctx.Memory.Crossing(from.Region, from.X, from.Y,
                 to.X, to.Y, 2, Environment.TickCount64);
             return zhit != null
-                ? new CollisionQuery(CollisionVerdict.Blocks, zhit.X, zhit.Y, "bilinen engel: " + zhit.Reason)
+                ? new CollisionQuery(CollisionVerdict.Blocked, zhit.X, zhit.Y, "bilinen engel: " + zhit.Reason)
                 : CollisionQuery.NoData(to.X, to.Y, "zindan navmesh'i okunmuyor");
         }
         // Outside dungeons no region is passed to the obstacle lookup.
         var hit = ctx.Memory.Crossing(null, from.X, from.Y, to.X, to.Y,
             2, Environment.TickCount64);
-        if (hit != null) return new CollisionQuery(CollisionVerdict.Blocks, hit.X, hit.Y, "bilinen engel: " + hit.Reason);
+        if (hit != null) return new CollisionQuery(CollisionVerdict.Blocked, hit.X, hit.Y, "bilinen engel: " + hit.Reason);
         // ActiveMap opens the shared navmesh on first use. With no map, the NoData result carries
         // the shared map's status as its reason.
         return ctx.ActiveMap?.Raycast(from.X, from.Y, to.X, to.Y)

@@ -327,7 +327,7 @@ public sealed class WalkPlan
                         var yol = plan.Waypoints.ToList();
                         // The planner's final point equals the target. It is dropped because the
                         // last hop to the target is sent separately and carries Z.
-                        if (yol.Count > 0 && ObstacleMemory.Dist(yol[^1].x, yol[^1].y, target.X, target.Y) < 0.01)
+                        if (yol.Count > 0 && ObstacleMemory.Dist(yol[^1].X, yol[^1].Y, target.X, target.Y) < 0.01)
                             yol.RemoveAt(yol.Count - 1); // hedef kendi adımıyla geliyor
                         _waypoints.AddRange(yol);
                         _mapPathActive = yol.Count > 0;
@@ -659,7 +659,7 @@ public sealed class WalkPlan
     {
         // The first result wins. Later calls to End or Cancel return it unchanged.
         if (Final is { } already) return already;
-        var endPos = obs?.Position ?? new GamePosition(0f, 0f);
+        var endPos = obs?.Position ?? GamePosition.FromWorld(0f, 0f);
         var step = new WalkStep(kind, endPos.X, endPos.Y, null, Purpose + ": " + reason);
         Final = step;
         _hop = null;
