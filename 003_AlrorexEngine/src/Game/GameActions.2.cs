@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using Alrorex.GameData;
 using Alrorex.Protocol;
@@ -487,25 +488,22 @@ public sealed partial class GameActions
         bool? expectGold = item is null ? null : item.IsGold;
         var echo = new ReplyRule(0xB034, r =>
         {
+            // 0xB034: [1][işlem] başarı, [2][u16 kod] ret (GameWorld.OnInventoryOperation ile aynı).
             var kind = r.ReadByte();
-            // Kinds above 2 are not pickup echoes for this request.
             if (kind > 2) return null;
-            if (kind == 1)
+            if (kind == 2)
                 return ReplyMatch.Rejected(1, r.Remaining >= 2 ? r.ReadUShort() : (int?)null);
-            if (r.Remaining >= 14)
+            // Only operation 6 (picked off the ground) answers a pickup.
+            if (r.ReadByte() != 6) return null;
+            if (r.Remaining >= 9)
             {
                 var bytes = Bytes(r);
-                // Read little-endian from fixed positions of the packet bytes, independent of the
-                // reader position. It is used only in the notes.
-                var areaTid = (uint)bytes[2] | ((uint)bytes[3] << 8) | ((uint)bytes[4] << 16) | ((uint)bytes[5] << 24);
+                // [1][6][yer][u32 kira türü][u32 referans]: the reference follows a rent type 0.
+                var areaTid = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(7));
                 bool sameArea = false;
                 // Referans iki konumdan birinde olabiliyor; tanınırsa isteğin eşyasıyla aynı olmalı.
-                if (refs is not null && expectRef is not null)
-                {
-                    var a = bytes.AsSpan(2, 4);
-                    sameArea = a.SequenceEqual(bytes.AsSpan(0, 4))
-                               || a.SequenceEqual(bytes.AsSpan(10, 4));
-                }
+                if (refs is not null && expectRef is { } want)
+                    sameArea = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(3)) == want || areaTid == want;
                 // Without a known expected item, the echo is accepted only as uncertain with
                 // weight 1.
                 if (refs is not null && expectGold is null)
@@ -520,7 +518,7 @@ public sealed partial class GameActions
                         ? $"yankıdaki referans ({areaTid}) isteğe ait eşyanınkiyle aynı değil"
                     : null);
             }
-            // Echoes shorter than 14 bytes after the kind byte stay uncertain.
+            // Shorter echoes (gold: [254][u32 miktar]) stay uncertain.
             return ReplyMatch.Accepted(1, certain: false,
                  why: "yankı çok kısa (kayıt sahiplenme bildirimi olabilir)");
         }, false);

@@ -318,8 +318,7 @@ public sealed partial class GameActions
         var rule = new ReplyRule(0xB06C, r =>
         {
             if (r.ReadByte() != 0x01) return ReplyMatch.Rejected(1, Code(r));
-            // The second byte is skipped; the third is the page.
-            r.ReadByte();
+            // The second byte is the page ([1][sayfa][toplam][adet], as OnPartyMatchingList reads it).
             // A different page is still accepted, but as uncertain and with weight 1.
             return r.ReadByte() == page ? ReplyMatch.Accepted(3, true)
                 : ReplyMatch.Accepted(1, false, "yanıttaki sayfa istenen sayfa değil");

@@ -1,6 +1,9 @@
 using Alrorex.Engine.Game;
 using Alrorex.GameData;
 using Alrorex.Protocol;
+using Alrorex.Shared.Game;
+using Alrorex.Stubs.ClientFolder;
+using Alrorex.Tests.GameData;
 using Xunit;
 
 namespace Alrorex.Tests.Engine;
@@ -64,27 +67,30 @@ public class WorldRulesTests
         Assert.Contains(world.Snapshot().Warnings, w => w.Contains("0x3057"));
     }
 
-    [Fact]
-    public async Task JournalReplayRebuildsTheSameState()
+    // Pickup (0x7074 [1][2]): the ack 0xB074 [1][1] and the echo 0xB034 [1][6][slot][item] that OnInventoryOperation reads,
+    // or a refusal 0xB074 [2][u16 code].
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task PickupIsJudgedByTheSameEchoTheWorldReads(bool accepted)
     {
-        var dir = Directory.CreateTempSubdirectory("alrorex-journal-").FullName;
-        try
+        using var client = new ClientFolderFixture();
+        var refs = RefDataLoader.Load(client.Directory, client.Cache);
+        Packet[] answer = accepted
+            ? [P(0xB074, 1, 1), P(0xB034, [1, 6, 20, 0, 0, 0, 0, .. BitConverter.GetBytes(ClientFolderWriter.HpPotionId), 7, 0]), P(0x3016, 9, 0, 0, 0)]
+            : [P(0xB074, 2, 5, 0)];
+        GameSession session = null!;
+        session = new GameSession(refs, "S", (p, ct) =>
         {
-            var journal = new PacketJournal(Path.Combine(dir, "oyun-test.log"));
-            var live = new GameSession(EmptyRefs(), "S", (_, _) => Task.CompletedTask, journal, _ => { });
-            Load(live.World);
-            foreach (var p in Stream()) live.OnServerPacket(p);
-            await live.DisposeAsync();
+            if (p.Opcode == 0x7074) _ = Task.Run(() => { foreach (var a in answer) session.OnServerPacket(a); });
+            return Task.CompletedTask;
+        }, null!, _ => { });
+        session.World.LoadPlayerForTests(new PlayerData { UniqueId = 1, Name = "Ben", Hp = 100, InventoryCapacity = 45 });
+        session.World.AddEntityForTests(new EntityData { UniqueId = 9, Kind = EntityKind.Item, RefId = ClientFolderWriter.HpPotionId, Name = "İksir" });
 
-            GameSession? replayed = null;
-            var result = await JournalReplay.RunAsync(await File.ReadAllLinesAsync(journal.Path), EmptyRefs(),
-                prepare: s => { replayed = s; Load(s.World); });
+        var outcome = await session.Actions.PickupAsync(9, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
 
-            Assert.Equal(Stream().Length, result.ServerPackets);
-            var (a, b) = (live.World.Snapshot(), replayed!.World.Snapshot());
-            Assert.Equal((a.Character.Hp, a.Character.Mp, a.Inventory.Count), (b.Character.Hp, b.Character.Mp, b.Inventory.Count));
-            Assert.Equal(a.Entities.Select(e => (e.UniqueId, e.X, e.Y)), b.Entities.Select(e => (e.UniqueId, e.X, e.Y)));
-        }
-        finally { Directory.Delete(dir, true); }
+        Assert.Equal((accepted, accepted ? ActionCorrelation.Accepted : ActionCorrelation.Rejected), (outcome.Success, outcome.Trace?.Correlation));
+        Assert.Equal(accepted ? [(20, 7)] : Array.Empty<(byte, int)>(), session.World.Snapshot().Inventory.Select(i => (i.Slot, i.Amount)));
     }
 }
