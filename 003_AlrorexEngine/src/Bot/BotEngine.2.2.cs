@@ -48,9 +48,9 @@ public sealed partial class BotEngine
         {
             // While a request awaits the server, nothing is sent, so no second open or close
             // overlaps it.
-            case StallState.Arming:
+            case StallState.Opening:
             case StallState.Closing:
-                return StallStatus(AutoStallPhase.Waiting, "Tezgâh " + (info.State == StallState.Arming ? "açılıyor" : "kapanıyor") + ": sunucu yanıtı bekleniyor.");
+                return StallStatus(AutoStallPhase.Waiting, "Tezgâh " + (info.State == StallState.Opening ? "açılıyor" : "kapanıyor") + ": sunucu yanıtı bekleniyor.");
             case StallState.Open:
                 if (info.Selling)
                 {
@@ -153,7 +153,7 @@ public sealed partial class BotEngine
             return StallStatus(AutoStallPhase.Selling, $"Tezgâh açıldı: {items.Count} yer.");
         }
         // Kapı kapalı: hiçbir paket gönderilmedi; uzun bir beklemeden sonra yeniden denenir.
-        var gated = result.Trace is { Correlation: ActionCorrelation.Unknown } t && t.CorrelationNote.StartsWith("kapı kapalı", StringComparison.Ordinal);
+        var gated = result.Trace is { Correlation: ActionCorrelation.Unmatched } t && t.CorrelationNote.StartsWith("kapı kapalı", StringComparison.Ordinal);
         // A closed gate waits 600 000 ms (10 minutes). Other failures use the reopen delay, with a
         // 5 s minimum.
         _stallRetryAtTick = now + (gated ? 600_000L : Math.Max(5, cfg.ReopenDelaySeconds) * 1000L);

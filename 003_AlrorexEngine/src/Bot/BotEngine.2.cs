@@ -4,6 +4,7 @@ using Alrorex.Engine.Game;
 using Alrorex.GameData;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Bot;
 
@@ -216,7 +217,7 @@ public sealed partial class BotEngine
 
     private void NoteMasteryOnce(string key, string message)
     {
-        if (_masteryNoted.Add(key)) _log(LogLevel.Warn, message);
+        if (_masteryNoted.Add(key)) _log(LogLevel.Warning, message);
     }
 
     private async Task<bool> MasteryAsync(View v, CancellationToken ct)
@@ -234,24 +235,24 @@ public sealed partial class BotEngine
         var rows = SkillTreeRules.PlanAutoMastery(_cfg.Mastery, state, refs.MasterySp);
 
         // Structured reasons for the log: one note per distinct instance, never per tick.
-        foreach (var row in rows.Where(r => r.Step == AutoMasteryStep.NotInTable))
+        foreach (var row in rows.Where(r => r.Step == AutoMasteryStep.Missing))
             NoteMasteryOnce($"yok-{row.Rule.MasteryId}", $"Otomatik uzmanlık: '{row.Rule.Name}' ({row.Rule.MasteryId}) karakterde yok; atlandı.");
-        foreach (var row in rows.Where(r => r.Step == AutoMasteryStep.Excluded))
+        foreach (var row in rows.Where(r => r.Step == AutoMasteryStep.NotAllowed))
             NoteMasteryOnce($"sinif-{row.Rule.MasteryId}", $"Otomatik uzmanlık: '{row.Rule.Name}' ({row.Rule.MasteryId}) açılamaz — {row.Text}; atlandı.");
 
         // This relies on the enum order: it takes the first planned row whose step lies between
-        // TableMissing and Upgradable, in the order the plan returns.
-        var next = rows.FirstOrDefault(r => r.Step is >= AutoMasteryStep.TableMissing and <= AutoMasteryStep.Upgradable);
+        // CostUnknown and Next, in the order the plan returns.
+        var next = rows.FirstOrDefault(r => r.Step is >= AutoMasteryStep.CostUnknown and <= AutoMasteryStep.Next);
         if (next?.Check?.Level is not { } level) return false;
         var to = (byte)(level + 1);
 
-        if (next.Step == AutoMasteryStep.TableMissing)
+        if (next.Step == AutoMasteryStep.CostUnknown)
         {
             NoteMasteryOnce($"bedel-{to}", $"Otomatik uzmanlık: seviye {to} için SP bedeli Media.pk2 LevelData'da yok; tahminle istek gönderilmedi.");
             return false;
         }
         // Only an upgradable row whose decision allows sending and whose next-rank SP cost is known reaches here.
-        if (next.Step != AutoMasteryStep.Upgradable || !next.Check.Decision.CanSend
+        if (next.Step != AutoMasteryStep.Next || !next.Check.Decision.CanSend
             || next.Check.Cost is not { } cost) return false;
         var rule = next.Rule;
 
@@ -281,7 +282,7 @@ public sealed partial class BotEngine
             return true;
         }
         _masteryHalted = true;                             // no intent to retry a state that would not confirm
-        _log(LogLevel.Warn, o.Success
+        _log(LogLevel.Warning, o.Success
             ? $"Otomatik uzmanlık: {rule.Name} onaylandı ama doğrulanamadı (seviye {level} → {now}, SP {spBefore:N0} → {sp:N0}, beklenen bedel {cost:N0}); otomatik yükseltme durduruldu."
             : $"Otomatik uzmanlık: {rule.Name} yükseltilemedi ({o.Message}); otomatik yükseltme durduruldu (istek tekrarlanmadı).");
         // This returns true just like the success path does.
@@ -426,7 +427,7 @@ public sealed partial class BotEngine
         {
             try { await work(ct).ConfigureAwait(false); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception e) { _log(LogLevel.Warn, $"Parti ({what}): {e.GetType().Name}: {e.Message}"); }
+            catch (Exception e) { _log(LogLevel.Warning, $"Parti ({what}): {e.GetType().Name}: {e.Message}"); }
         }, CancellationToken.None);
     }
 }

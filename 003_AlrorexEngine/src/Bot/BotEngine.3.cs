@@ -1,5 +1,6 @@
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
+using Alrorex.Shared.Game;
 using Alrorex.Engine.Bot.Navigation;
 using Alrorex.Engine.Game;
 using Alrorex.GameData;
@@ -129,14 +130,13 @@ public sealed partial class BotEngine
         var items = v.Entities
             .Where(e => e.Kind == EntityKind.Item && !e.State.Dead)
             .Where(e => e.Motion.CurrentEstimate(now).DistanceTo(center) <= radius
-                     && e.Motion.CurrentEstimate(now).DistanceTo(v.Pos) <= Math.Max(c.SearchRange, c.PickPet.Range))
+                     && e.Motion.CurrentEstimate(now).DistanceTo(v.Pos) <= Math.Max(c.SearchRange, PickCfg.Range))
             .ToList();
         if (items.Count == 0) return false;
 
         var bag = BagOf(v.P, refs);
         var judged = items.Select(e => (Item: e,
-            Verdict: global::Alrorex.GameData.PickupFilter.Evaluate(GroundOf(e, v.Pos), bag, c.Rules,
-                c.PlayerId))).ToList();
+            Verdict: global::Alrorex.GameData.PickupFilter.Evaluate(c, refs.Item, bag, v.P.Jid, GroundOf(e, v.Pos)))).ToList();
 
         // Clearing the sets caps memory but lets already-reported drops be logged again.
         const int MaxTracked = 5_000;
@@ -258,7 +258,7 @@ public sealed partial class BotEngine
             return;
         }
 
-        // Holds the tick of the first Disappeared event for this uid. CompareExchange keeps only
+        // Holds the tick of the first Despawned event for this uid. CompareExchange keeps only
         // the first one, and 0 means none has been seen.
         long vanished = 0;
         // The linked source lets a disappearance stop the pickup wait without cancelling the
@@ -266,7 +266,7 @@ public sealed partial class BotEngine
         using var watch = CancellationTokenSource.CreateLinkedTokenSource(ct);
         void OnWorld(WorldEvent ev)
         {
-            if (ev.Kind != WorldEvent.Disappeared || ev.UniqueId != uid) return;
+            if (ev.Kind != WorldEventKind.Despawned || ev.UniqueId != uid) return;
             Interlocked.CompareExchange(ref vanished, Environment.TickCount64, 0);
             watch.Cancel();
         }
@@ -332,11 +332,11 @@ public sealed partial class BotEngine
     }
 
     /// <summary>
-    /// With onlyMine off, every drop passes. With it on, only drops classified as Others are
+    /// With onlyMine off, every drop passes. With it on, only drops classified as Unverified (another owner) are
     /// rejected.
     /// </summary>
     internal static bool IsMine(EntityData e, bool onlyMine, uint playerJid)
-        => !onlyMine || PickupFilter.Classify(e.OwnerJid, playerJid) != PickupOwnership.Others;
+        => !onlyMine || PickupFilter.Classify(e.OwnerJid, playerJid) != PickupOwnership.Unverified;
 
     /// <summary>First matching monster preference rule for an enemy: its colour, the rule's
     /// index and the rule itself; null = no rule.</summary>
@@ -363,7 +363,7 @@ public sealed partial class BotEngine
         // A quest monster that hit us in the last 10 s is allowed as a self-defence target.
         if (e.LastAttackedMeUtc is DateTime hit && DateTime.UtcNow - hit < TimeSpan.FromSeconds(10))
             return false;
-        if (PreferenceOf(e) is { Preference: MonsterPreference.Prefer, Rule: { Kind: MonsterRuleKind.Id } })
+        if (PreferenceOf(e) is { Preference: MonsterPreference.Prefer, Rule: { Kind: MonsterRuleKind.Monster } })
             return false;
         Decide($"quest-{e.UniqueId}", 60000, e, "görev canavarı hedef seçilmedi",
             "izin kapalı: Canavar Tercihleri › Görev canavarlarına saldır", QuestRuleText(e),
@@ -381,7 +381,7 @@ public sealed partial class BotEngine
     private static string RuleText(MonsterPreferenceRule r, int index)
     {
         // Rule numbers are shown 1-based.
-        if (r.Kind != MonsterRuleKind.Id)
+        if (r.Kind != MonsterRuleKind.Monster)
             return $"kural #{index + 1}: tür {r.Name} → {MonsterPreferenceText.Label(r.Preference)}";
         return $"kural #{index + 1}: kimlik {r.MonsterId} ({r.Name}) → {MonsterPreferenceText.Label(r.Preference)}";
     }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using Alrorex.Engine.Bot.Navigation;
 using Alrorex.Engine.Bot.Routes;
 using Alrorex.Engine.Game;
-using Alrorex.Protocol.Handlers;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
 
@@ -22,7 +21,7 @@ public sealed partial class BotEngine
                     // An explicit missing/invalid ratio never starts the
                   // automatic allocation; it gets one notice per session.
           if (!_statInvalidNoted) { _statInvalidNoted = true;
-                      _log(LogLevel.Warn, $"Stat puanları: dağılım geçersiz (STR {sp.Str} + INT {sp.Int} ≠ 3); otomatik dağıtım başlatılmadı."); }
+                      _log(LogLevel.Warning, $"Stat puanları: dağılım geçersiz (STR {sp.Str} + INT {sp.Int} ≠ 3); otomatik dağıtım başlatılmadı."); }
                 return false;
   }
            Mark("stat-point");
@@ -51,7 +50,7 @@ public sealed partial class BotEngine
      // A refusal or a missing decrease must not advance the cycle; the
      // feature stops for the session instead of repeating the request.
   _statHalted = true;
-      _log(LogLevel.Warn, !o.Success
+      _log(LogLevel.Warning, !o.Success
     ? $"Stat puanı ({(strength ? "STR" : "INT")}) eklenemedi ({o.Message}); otomatik dağıtım durduruldu (istek tekrarlanmadı). Kalan boş puan: {before}."
   : $"Stat puanı ({(strength ? "STR" : "INT")}) sunucuca onaylandı ama boş puan {before} → {after} beklendiği gibi azalmadı; fazla dağıtmamak için otomatik dağıtım durduruldu.");
     // A halt still returns true, so the tick counts as having acted.
@@ -285,7 +284,7 @@ else
         {
     _areaWalkFailures++;
   _areaWalkRetryTick = Environment.TickCount64 + 15000;
-    _log(LogLevel.Warn, $"Kasılma alanına yürünemedi ({_areaWalkFailures}/4): " + NavBridge.Describe(st)
+    _log(LogLevel.Warning, $"Kasılma alanına yürünemedi ({_areaWalkFailures}/4): " + NavBridge.Describe(st)
            + $"; {LureLeashMargin} sn sonra yeniden denenir.");
        // Four failed walks in a row stop training. The count resets on arrival or cancel, or once
        // the character is back inside.
@@ -416,7 +415,7 @@ else
    // The switch stands even when the new area is unusable. ForeignActiveArea then stops the bot on
    // the next tick if the owner does not match.
    var area = UsableArea(to, out var why);
-   if (area == null) { _log(LogLevel.Warn, "Kasılma: yeni alan kullanılamıyor: " + why + "."); return; }
+   if (area == null) { _log(LogLevel.Warning, "Kasılma: yeni alan kullanılamıyor: " + why + "."); return; }
    double dist = DistanceOutside(area, v.Pos);
    // Within the walk limit, StayInAreaAsync walks the character back. Only a farther area takes
    // its route.
@@ -432,7 +431,7 @@ else
     _summary($"Kasılma: yeni alan {dist:0} birim uzakta; '{route.Name}' rotasıyla gidiliyor (başlangıç {job.Route!.Index + 1}. nokta).");
     return;
    }
-   _log(LogLevel.Warn, "Kasılma: yeni alanın rotası kullanılamadı: " + routeWhy);
+   _log(LogLevel.Warning, "Kasılma: yeni alanın rotası kullanılamadı: " + routeWhy);
   }
 
   /// <summary>Out-of-area rules: too far from the area or outside for too
@@ -532,7 +531,7 @@ else
    {
     string msg = $"Yürüyüş başlatılmadı ({request.Describe()}, {request.Origin}): {why}";
     SetLastWalk(msg);
-    _log(LogLevel.Warn, msg);
+    _log(LogLevel.Warning, msg);
     _summary(msg);
     // A stop-when-done request that cannot start stops the bot.
     if (stopWhenDone) StopRequested?.Invoke(msg);

@@ -27,7 +27,7 @@ public sealed partial class BotEngine
         // appear on ticks that use nothing. Failed results log as warnings.
         foreach (var u in ScrollMemory.Settle(ObserveScroll, DateTime.UtcNow))
         {
-            _log(u.State == ScrollUseState.Failed ? LogLevel.Warn : LogLevel.Info,
+            _log(u.State == ScrollUseState.Failed ? LogLevel.Warning : LogLevel.Info,
                 $"Scrollar: '{u.Name}' {u.Reason} — {u.Detail}");
         }
         if (cfg.OnlyWhileBotting && WalkOnlyBlocksHunting)
@@ -48,7 +48,7 @@ public sealed partial class BotEngine
         var auditEvents = ScrollMemory.Views();
         foreach (var (itemId, ruleName, source) in ScrollCandidates(refs, cfg, v.P))
         {
-            var decision = ScrollUseDecisionFor(refs, itemId, allowRecommended: true, v.P, auditEvents, now);
+            var decision = ScrollUseDecisionFor(refs, itemId, enabled: true, v.P, auditEvents, now);
             if (!decision.WillUse) { NoteScroll(itemId, ruleName, decision); continue; }
             var scroll = ScrollCatalog.Resolve(refs, refs.Item(itemId));
             // Relies on a "use" decision implying a carried stack in slot 17 or above; First
@@ -74,8 +74,7 @@ public sealed partial class BotEngine
     private void NoteScroll(uint itemId, string ruleName, ScrollUseDecision d)
     {
         // These statuses recur every tick as ordinary waits, so logging them would flood the log.
-        if (d.Status is ScrollUseStatus.MissingInventory or ScrollUseStatus.CoolingDown
-            or ScrollUseStatus.WrongMap or ScrollUseStatus.MissingMapContext or ScrollUseStatus.MissingMapSafetyFact)
+        if (d.Status is ScrollUseStatus.NotInBag or ScrollUseStatus.Waiting)
         {
             return; // tur tur tekrar eden normal bekleme/engel hâli; kaydedilmez
         }
@@ -84,7 +83,7 @@ public sealed partial class BotEngine
         var key = $"{itemId}|{d.Status}|{d.Short}";
         if (_scrollNoted.Add(key))
         {
-            _log(LogLevel.Warn, $"Scrollar: '{ruleName}' {d.Short} ({d.Detail.Replace('\n', ' ')})");
+            _log(LogLevel.Warning, $"Scrollar: '{ruleName}' {d.Short} ({d.Detail.Replace('\n', ' ')})");
         }
     }
 
@@ -93,9 +92,9 @@ public sealed partial class BotEngine
     /// </summary>
     internal static string BasisText(ScrollBasis b) => b switch
     {
-        ScrollBasis.Observed => "dayanak: birlikte gözlendi",
-        ScrollBasis.DataDerived => "dayanak: genel veri kuralı",
-        ScrollBasis.Grouped => "aynı grup",
+        ScrollBasis.ObservedTogether => "dayanak: birlikte gözlendi",
+        ScrollBasis.DataRule => "dayanak: genel veri kuralı",
+        ScrollBasis.SameGroup => "aynı grup",
         ScrollBasis.Insufficient => "dayanak yetersiz",
         _ => "açık buff yok",
     };

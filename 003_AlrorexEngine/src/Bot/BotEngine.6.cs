@@ -24,7 +24,7 @@ public sealed partial class BotEngine
         SwitchProfile = SwitchProfileForScripts,
     };
 
-    private sealed partial record View(
+    private sealed record View(
         PlayerData P, GamePosition Pos, double HpPct, double MpPct, bool MaxKnown,
         List<EntityData> Entities, PartyData? Party);
 
@@ -109,11 +109,11 @@ public sealed partial class BotEngine
             .Select(e => e.Name)
             .ToList();
         return new UnionContext(
-            HasParty: party is not null,
-            IsLeader: party is not null && string.Equals(leader, v.P.Name, StringComparison.OrdinalIgnoreCase),
-            ChipCount: chip,
-            NearbyNames: near,
-            PartyMemberNames: party?.Members.Select(m => m.Name).ToList() ?? new List<string>());
+            InParty: party is not null,
+            AmPartyLeader: party is not null && string.Equals(leader, v.P.Name, StringComparison.OrdinalIgnoreCase),
+            Tickets: chip,
+            VisiblePlayers: near,
+            PartyMembers: party?.Members.Select(m => m.Name).ToList() ?? new List<string>());
     }
 
     private bool AttackedWithin(TimeSpan t) => DateTime.UtcNow - _lastAttackedUtc < t;
@@ -161,7 +161,7 @@ public sealed partial class BotEngine
         // The list keeps the configured order, so each FirstOrDefault below picks the
         // highest-priority usable skill. Cooldown is never shorter than LureWalkStaleMs.
         var skills = c.Skills.Select(x => v.P.Skills.FirstOrDefault(s => s.Id == x.SkillId))
-            .Where(s => s?.Ref is { IsHealing: true } && v.P.Mp >= s.Ref.ConsumeMp
+            .Where(s => s?.Ref is { HealsHp: true } or { HealsMp: true } && v.P.Mp >= s.Ref.ConsumeMp
                         && Ready($"skill-{s.Id}", Math.Max(s.Ref.ReuseMs, LureWalkStaleMs)))
             .Select(s => s!).ToList();
         if (skills.Count == 0) return Task.FromResult(false);
@@ -188,13 +188,13 @@ public sealed partial class BotEngine
                 var avgMp = known.Average(x => x.Item2);
                 if (c.AllPartyHp > 0 && avgHp < c.AllPartyHp)
                 {
-                    var s = skills.FirstOrDefault(s => s.Ref!.AreaAlly);
+                    var s = skills.FirstOrDefault(s => s.Ref!.TargetParty);
                     if (s is not null) return CastHealAsync(s, null,
                                        $"parti ortalama HP %{avgHp:0} < %{c.AllPartyHp}", ct);
                 }
                 if (c.AllPartyMp > 0 && avgMp < c.AllPartyMp)
                 {
-                    var s = skills.FirstOrDefault(s => s.Ref!.AreaAlly);
+                    var s = skills.FirstOrDefault(s => s.Ref!.TargetParty);
                     if (s is not null) return CastHealAsync(s, null,
                                        $"parti ortalama MP %{avgMp:0} < %{c.AllPartyMp}", ct);
                 }
@@ -241,7 +241,7 @@ public sealed partial class BotEngine
 
         foreach (var rule in c.Rules)
         {
-            var skill = v.P.Skills.FirstOrDefault(s => s.Id == rule.SkillId);
+            var skill = v.P.Skills.FirstOrDefault(s => s.Id == rule.Skill.SkillId);
             var r = skill?.Ref;
             if (r is null || !r.IsPartyBuff || v.P.Mp < r.ConsumeMp) continue;
             if (!Ready($"skill-{skill!.Id}", Math.Max(r.ReuseMs, LureWalkStaleMs))) continue;

@@ -7,17 +7,6 @@ namespace Alrorex.Engine.Bot;
 
 public sealed partial class BotEngine
 {
-    private sealed partial record View
-    {
-        public double MpPct { get; init; }
-        public bool MaxKnown { get; init; }
-        /// <summary>
-        /// These have no initializer, so a View built without them holds null here.
-        /// </summary>
-        public List<EntityData> Entities { get; init; }
-        public PartyData Party { get; init; }
-    }
-
     /// <summary>
     /// A record struct compares by value and is copied on assignment; a null Position means no
     /// location is held for the member.

@@ -35,11 +35,11 @@ public sealed partial class BotEngine
         // sides, while the title only has to contain the wanted text.
         var target = m.JoinByName && m.JoinName.Trim().Length > 0
             ? candidates.FirstOrDefault(e =>
-                tr.Compare(e.Leader.Trim(), m.JoinName.Trim(), CompareOptions.IgnoreCase) == 0 && e.CanTryJoin(level, now))
+                tr.Compare(e.Leader.Trim(), m.JoinName.Trim(), CompareOptions.IgnoreCase) == 0 && CanTryJoin(e, level, now))
             : null;
         target ??= m.JoinByTitle && m.JoinTitle.Trim().Length > 0
             ? candidates.FirstOrDefault(e =>
-                tr.IndexOf(e.Title, m.JoinTitle.Trim(), CompareOptions.IgnoreCase) >= 0 && e.CanTryJoin(level, now))
+                tr.IndexOf(e.Title, m.JoinTitle.Trim(), CompareOptions.IgnoreCase) >= 0 && CanTryJoin(e, level, now))
             : null;
         if (target is null)
         {
@@ -291,7 +291,7 @@ public sealed partial class BotEngine
         // Başarı: tazele, bekleme düşük. Ret: aralığı ikiye katla üst sınıra kadar.
         _pickPetSummonWaitMs = outcome.Success ? 15000 : Math.Min(PickPetSummonMaxWaitMs, _pickPetSummonWaitMs * 2);
         var petName = string.IsNullOrEmpty(stock.PetName) ? stock.Ref.Name : stock.PetName;
-        _log(outcome.Success ? LogLevel.Info : LogLevel.Warn,
+        _log(outcome.Success ? LogLevel.Info : LogLevel.Warning,
             $"Toplama peti çağır ({petName}, yer {stock.Slot}): {outcome.Message}{(outcome.Success ? string.Empty : $" — sonraki deneme {_pickPetSummonWaitMs / 1000} sn sonra")}");
         // Returns true even on refusal, so the turn is spent on the attempt.
         return true;
@@ -343,7 +343,7 @@ public sealed partial class BotEngine
         var state = PickPetState(v);
         // With a live pet whose bag is full, the character picks only when WhenFull is
         // CharacterPicks.
-        if (state is { Pet: { Dead: false }, Full: true } && setup.WhenFull != PickPetFullAction.CharacterPicks)
+        if (state is { Pet: { Dead: false }, Full: true } && setup.WhenFull != PickPetFullAction.Character)
         {
             reason = $"pet çantası dolu; 'dolunca' davranışı {PickPetFullText(setup.WhenFull)}";
             return false;

@@ -32,7 +32,7 @@ public sealed partial class BotEngine
         bool taxiMatch = TaxiOn(c) && (c.Taxi.IsBlacklisted(name) || Taxi.IsAutoBlacklisted(name));
         bool accept = c.ShouldAccept(name) && !taxiMatch;
         string? reason = accept ? null
-            : c.Accept == AcceptPolicy.Off ? "kabul kapalı ('Diğer oyuncuların parti isteklerini kabul et' işaretli değil)" : "kabul listesinde değil";
+            : c.Accept == AcceptPolicy.None ? "kabul kapalı ('Diğer oyuncuların parti isteklerini kabul et' işaretli değil)" : "kabul listesinde değil";
         // Yalnız alanda kabul: biz alanın dışındaysak davet kabul edilmez, yanıtsız bırakılır.
         if (accept && c.AcceptsOnlyInTrainingArea && Area() is (var center, var range, _)
             && v.Pos.DistanceTo(center) > range)
@@ -232,7 +232,7 @@ public sealed partial class BotEngine
     {
         // && binds tighter than ||. Both invite switches must be off to stop here, and a busy job
         // or the 3 s cooldown stops it on its own.
-        if (c.Invite == InvitePolicy.Off && !c.InviteSameComputerAccounts
+        if (c.Invite == InvitePolicy.None && !c.InviteSameComputerAccounts
             || PartyJobBusy || !Ready("party-invite", 3000)) return false;
         // Dolu partiye davet edilmez; lider değilsek parti herkese açık olmalı.
         if (party is not null && (party.Members.Count >= PartySettings.MaxMembers(party.Setting)

@@ -4,6 +4,7 @@ using Alrorex.GameData;
 using Alrorex.Protocol;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Bot;
 
@@ -34,7 +35,7 @@ public sealed partial class BotEngine
         if (center is not { } routeCenter)
         {
             LureNote("lure-no-center", 60000, null, null,
-                "Lure bekletildi: merkez yok", rule.CenterMode == LureCenterMode.CustomPoint
+                "Lure bekletildi: merkez yok", rule.CenterMode == LureCenterMode.Custom
                 ? "özel merkez konumu alınmamış" : "etkin kasılma alanı yok ya da merkezi alınmamış", "Lure merkezi", "");
             return false;
         }
@@ -62,7 +63,7 @@ public sealed partial class BotEngine
     private GamePosition? LureCenter()
     {
         var rule = _cfg.Lure;
-        if (rule.CenterMode == LureCenterMode.CustomPoint)
+        if (rule.CenterMode == LureCenterMode.Custom)
             return rule.HasCustomCenter
                 ? CenterOf(rule.Region!.Value, rule.X!.Value, rule.Y!.Value, rule.Z)
                 : null;

@@ -45,10 +45,10 @@ public sealed record ConditionContext
     public bool PetSummoned { get; init; }
     public double? PetHpPercent { get; init; }
     public double? PetHgpPercent { get; init; }
-    public ConditionBotModes Mode { get; init; } = ConditionBotModes.FarmRinInTrainingArea;
+    public ConditionBotModes Mode { get; init; } = ConditionBotModes.All;
     public double? PartyMinHpPercent { get; init; }
 
-    /// <summary>Character position, for <see cref="ConditionSubject.DistanceTo"/> (in cells).</summary>
+    /// <summary>Character position, for <see cref="ConditionSubject.DistanceToPoint"/> (in cells).</summary>
     public double X { get; init; }
     /// <summary>
     /// DistanceTo is straight-line distance in the same units as X and Y: from (0, 0) to (3, 4) it
@@ -60,7 +60,7 @@ public sealed record ConditionContext
     public int Region { get; init; }
     public bool InCombat { get; init; }
 
-    /// <summary>Minutes since midnight, for <see cref="ConditionSubject.TimeOfDayMinutes"/>.</summary>
+    /// <summary>Minutes since midnight, for <see cref="ConditionSubject.TimeOfDay"/>.</summary>
     public double TimeOfDayMinutes { get; init; }
 
     /// <summary>Active buff ids on the character, for <see cref="ConditionSubject.BuffActive"/>.</summary>
@@ -90,12 +90,12 @@ public sealed record ConditionContext
         ConditionSubject.PetSummoned => PetSummoned ? 1 : 0,
         ConditionSubject.PetHpPercent => PetHpPercent,
         ConditionSubject.PetHgpPercent => PetHgpPercent,
-        ConditionSubject.PartyMemberMinHpPercent => PartyMinHpPercent,
-        ConditionSubject.DistanceTo => ConditionValues.ParsePoint(c.Argument) is var (tx, ty)
+        ConditionSubject.PartyMinHpPercent => PartyMinHpPercent,
+        ConditionSubject.DistanceToPoint => ConditionValues.ParsePoint(c.Argument) is var (tx, ty)
             ? Math.Sqrt((X - tx) * (X - tx) + (Y - ty) * (Y - ty))
             : null,
         ConditionSubject.Region => (double)Region,
-        ConditionSubject.TimeOfDayMinutes => TimeOfDayMinutes,
+        ConditionSubject.TimeOfDay => TimeOfDayMinutes,
         ConditionSubject.BuffActive => ActiveBuffs.Contains(c.Argument.Trim()) ? 1 : 0,
         ConditionSubject.InCombat => InCombat ? 1 : 0,
         _ => null

@@ -2,8 +2,15 @@ using System.Globalization;
 using Alrorex.Engine.Game;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Bot;
+
+/// <summary>Koşul eylemlerini yürüten ana uygulama (worker'da ConditionHost).</summary>
+public interface IConditionActions
+{
+    Task<ActionOutcome> ExecuteAsync(ConditionAction action, CancellationToken ct);
+}
 
 // Koşul sekmesi: kuralların çalıştırıcısı. Her Tick'te kural başına değerlendirir: koşul doğruysa
 // ve kural kurulu, tekrar süresi dolmuş ve bekleme süresi geçmişse EYLEMLER Task.Run ile kendi
@@ -183,7 +190,7 @@ public sealed class ConditionRunner : IDisposable
             try
             {
                 ActionOutcome outcome;
-                if (a.Kind == ConditionActionKind.Delay)
+                if (a.Kind == ConditionActionKind.Wait)
                 {
                     // The argument is a delay in milliseconds, and cancelling ends the wait early.
                     await Task.Delay(int.Parse(a.Argument, CultureInfo.InvariantCulture), ct).ConfigureAwait(false);
@@ -232,7 +239,7 @@ public sealed class ConditionRunner : IDisposable
     public void Dispose() => CancelAll();
 
     public static ConditionContext? BuildContext(GameSession? session, BotSettings settings, bool botRunning, DateTime? botStartedUtc)
-        => BuildContext(session, settings, botRunning ? ConditionBotModes.Running : ConditionBotModes.Idle, botStartedUtc);
+        => BuildContext(session, settings, botRunning ? ConditionBotModes.Running : ConditionBotModes.Stopped, botStartedUtc);
 
     public static ConditionContext? BuildContext(GameSession? session, BotSettings settings, ConditionBotModes mode, DateTime? botStartedUtc, DateTime? localNow = null)
     {
@@ -244,7 +251,7 @@ public sealed class ConditionRunner : IDisposable
         var area = settings.Training.Areas.ElementAtOrDefault(settings.Training.ActiveIndex);
         var party = s.World.PartySnapshot();
         var growth = s.World.Pets().FirstOrDefault(p => p.T4 == 3);
-        bool botRunning = mode != ConditionBotModes.Idle;
+        bool botRunning = mode != ConditionBotModes.Stopped;
         // Time of day uses the local clock, while the elapsed-time values use UtcNow.
         var clock = localNow ?? DateTime.Now;
 

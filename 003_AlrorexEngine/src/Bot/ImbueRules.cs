@@ -37,7 +37,7 @@ internal static class ImbueRules {
         // Resolution failures return before any buff, timer, weapon or MP check runs.
         var res = ImbueCatalog.Resolve(refs, selected.SkillId, input.Learned);
         switch (res.Kind) {
-            case ImbueResolutionKind.Unknown:
+            case ImbueResolutionKind.UnknownSkill:
                 return new(ImbueStep.Skip, null, $"kayıtlı el yakma Media.pk2'de yok ({selected.Name}, kimlik {selected.SkillId})", "unknown");
             case ImbueResolutionKind.NotImbue:
                 return new(ImbueStep.Skip, res.Selected, $"kayıtlı beceri el yakma değil ({res.Selected.Name}, kimlik {selected.SkillId})", "not-imbue");

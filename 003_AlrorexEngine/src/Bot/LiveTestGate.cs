@@ -32,32 +32,25 @@ public static class LiveTestGate
         {
             // These pass even after the budget runs out, because they are checked before
             // HuntAllowed.
-            case GameAction.Interact:
-            case GameAction.Target:
-            case GameAction.Stop:
-            case GameAction.Logout:
-            case GameAction.ChooseReturnPoint:
+            case GameAction.Select:
+            case GameAction.CancelAction:
             case GameAction.Pickup:
-            case GameAction.TakeDamage:
-            case GameAction.Revive:
                 return null;
-            case GameAction.AllocateStat:
+            case GameAction.IncreaseStat:
             case GameAction.LearnSkill:
-            case GameAction.RawPacket:
+            case GameAction.InjectPacket:
             case GameAction.Chat:
-            case GameAction.AcceptJoin:
+            case GameAction.RespondInvite:
             case GameAction.InviteParty:
-            case GameAction.WithdrawInventoryFilter:
-            case GameAction.PetCommand:
+            case GameAction.StorageDeposit:
+            case GameAction.StorageWithdraw:
+            case GameAction.SummonPet:
+            case GameAction.UnsummonPet:
             case GameAction.LeaveParty:
-            case GameAction.RequestPartyMatchList:
-            case GameAction.InitiateTrade:
-            case GameAction.AcceptTrade:
-            case GameAction.CancelTrade:
-            case GameAction.OpenPersonalShop:
-            case GameAction.ClosePersonalShop:
-            case GameAction.BuyStallItem:
-            case GameAction.ReverseReturnWarpTarget:
+            case GameAction.PartyMatching:
+            case GameAction.Trade:
+            case GameAction.Stall:
+            case GameAction.Teleport:
                 // These are refused for the whole test, whatever budget remains.
                 return $"canlı test '{id}' açıkken bu işlem yapılmaz (SP/stat, ham paket, sohbet/davet, depo, pet, parti, takas, tezgâh ve teleport işlemleri test dışıdır)";
         }
@@ -91,7 +84,7 @@ public static class LiveTestGate
             return $"canlı test '{id}' bütçesi bitti ya da sonlandırılıyor: yeni hareket/hedef/beceri komutu gönderilmez (yalnız koruma ve tanımlı dönüş)";
         // TryStartTarget runs only for targets known to be monsters. Unknown or non-monster
         // targets pass without touching the target count.
-        if (action is GameAction.Approach or GameAction.Attack or GameAction.CastSkill
+        if (action is GameAction.Attack or GameAction.Cast
             && args.TargetId is { } target)
         {
             // Yalnız şu KESİN olanı reddet: varlık canavar olarak biliniyor ve bütçeden artık hedef alınamıyor.

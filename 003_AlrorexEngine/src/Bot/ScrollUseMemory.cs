@@ -148,8 +148,7 @@ public sealed class ScrollUseMemory
                     State = ScrollUseState.RequestAttempted,
                     AttemptUtc = nowUtc,
                     AmountBefore = r.AmountAfter,
-                }, r, TimeSpan.Zero, nowUtc) with { };
-                gone.Detail = "Bellek kullanım sürerken sıfırlandı (yeni oyun oturumu); sonuç kaydedilmedi.";
+                }, r, TimeSpan.Zero, nowUtc) with { Detail = "Bellek kullanım sürerken sıfırlandı (yeni oyun oturumu); sonuç kaydedilmedi." };
                 return gone;
             }
 
@@ -266,7 +265,7 @@ public sealed class ScrollUseMemory
         // Server refused and we saw no change. One refusal = one failed attempt; three consecutive
         // refusals block the product for this session. The server refusal is recorded as server
         // evidence WITHOUT guessing its cause.
-        if (r.Server == ActionCorrelation.Confirmed && !r.OwnBuffSeen && !amountDropped)
+        if (r.Server == ActionCorrelation.Rejected && !r.OwnBuffSeen && !amountDropped)
         {
             // Example: the count going 0 to 1 and then 1 to 2 gives Rejected with a 5-minute
             // retry. The third consecutive refusal reaches MaxRejections and blocks for the
@@ -299,9 +298,9 @@ public sealed class ScrollUseMemory
         // Anything else: response seen but no confirming state change yet; settle later.
         var reason2 = r.Server switch
         {
-            ActionCorrelation.Timeout => "yanıt yok",
-            ActionCorrelation.Confirmed => "ret yanıtı ama değişim görüldü",
-            ActionCorrelation.Ambiguous => "yanıt ilişkilendirilemedi",
+            ActionCorrelation.NoResponse => "yanıt yok",
+            ActionCorrelation.Rejected => "ret yanıtı ama değişim görüldü",
+            ActionCorrelation.Unmatched => "yanıt ilişkilendirilemedi",
             _ when !r.OwnBuffSeen && amountDropped => "adet azaldı ama buff görülmedi",
             _ when r.OwnBuffSeen => "buff görüldü ama adet azalmadı",
             _ => "kabul edildi ama değişim görülmedi",

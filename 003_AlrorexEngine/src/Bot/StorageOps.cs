@@ -1,6 +1,7 @@
 using System.Linq;
 using Alrorex.Engine.Game;
 using Alrorex.GameData;
+using Alrorex.Shared.Game;
 
 namespace Alrorex.Engine.Bot;
 

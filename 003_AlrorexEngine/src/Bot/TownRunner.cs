@@ -59,7 +59,7 @@ public sealed class TownRunner(
         var town = _cfg.Town;
         // Only position steps are jittered. Each axis moves independently within ±range, clamped
         // to 1..10; with range 5, the point lands at most about 7.1 units off diagonally.
-        if (!town.RandomizeWalk || step.Kind != TownStepKind.Position) return step;
+        if (!town.RandomizeWalk || step.Kind != TownStepKind.Walk) return step;
         var range = Math.Clamp(town.RandomizeWalkRange, 1, 10);
         float Offset() => (float)((_random.NextDouble() * 2 - 1) * range);
         return step with { X = step.X + Offset(), Y = step.Y + Offset() };
@@ -168,7 +168,7 @@ public sealed class TownRunner(
         var name = location.Script.Name;
         var refs = _s.World.Refs;
         foreach (var stop in plan.Stops)
-            _log(LogLevel.Information, "Şehir turu planı (" + name + "): " + TownPlanner.Describe(refs, stop));
+            _log(LogLevel.Info, "Şehir turu planı (" + name + "): " + TownPlanner.Describe(refs, stop));
         // Drops happen at the starting position before any walk, even when no NPC has work.
         await DropItemsAsync(name, ct).ConfigureAwait(false);
 
@@ -203,7 +203,7 @@ public sealed class TownRunner(
             at($"{name} {step.Line}. satır: {step.Raw}");
             switch (step.Kind)
             {
-                case TownStepKind.Position:
+                case TownStepKind.Walk:
                     var target = Jitter(step);
                     var walked = await WalkRouteStepAsync(target, lastWalk, ct).ConfigureAwait(false);
                     if (walked != WalkResult.Arrived)
@@ -224,13 +224,13 @@ public sealed class TownRunner(
                     lastWalk = null;
                     break;
                 // Script steps without a parsed command fall through and are passed over.
-                case TownStepKind.Script when step.Script is { } line:
-                    var result = await _commands.ExecuteAsync(line, ScriptScope.Town, ct).ConfigureAwait(false);
+                case TownStepKind.Command when step.Script is { } line:
+                    var result = await _commands.ExecuteAsync(line, ScriptScope.TownOnly, ct).ConfigureAwait(false);
                     if (CommandOutcome(name, result, visited) is { } stopped) return stopped;
                     break;
                 // Role steps not in neededSteps are passed without stopping. Re-planning happens
                 // whether or not this NPC was visited.
-                case TownStepKind.Role when neededSteps.TryGetValue(index, out var planned):
+                case TownStepKind.Npc when neededSteps.TryGetValue(index, out var planned):
                     if (await NpcAsync(step, planned, ct).ConfigureAwait(false)) visited++;
                     var finished = Replan(location.Script, route, position, neededSteps);
                     if (finished is null) break;
@@ -289,18 +289,18 @@ public sealed class TownRunner(
         {
             var step = script.Steps[i];
             if (step.Kind == TownStepKind.End) break;
-            if (step.Kind != TownStepKind.Script || step.Script is not { } line) continue;
+            if (step.Kind != TownStepKind.Command || step.Script is not { } line) continue;
             if (!FlowCommands.Contains(line.Name))
             {
                 skipped.Add($"{step.Line}. satır '{line.Name}'");
                 continue;
             }
-            _log(LogLevel.Information, $"Şehir turu: {context}; rotanın kalanındaki akış komutu yürütülüyor: {step.Raw}.");
-            var result = await _commands.ExecuteAsync(line, ScriptScope.Town, ct).ConfigureAwait(false);
+            _log(LogLevel.Info, $"Şehir turu: {context}; rotanın kalanındaki akış komutu yürütülüyor: {step.Raw}.");
+            var result = await _commands.ExecuteAsync(line, ScriptScope.TownOnly, ct).ConfigureAwait(false);
             if (CommandOutcome(script.Name, result, visited) is { } outcome) return outcome;
         }
         if (skipped.Count > 0)
-            _log(LogLevel.Information, "Şehir turu: rotanın yürünmeyen kısmındaki komutlar atlandı (" + string.Join(", ", skipped) + ").");
+            _log(LogLevel.Info, "Şehir turu: rotanın yürünmeyen kısmındaki komutlar atlandı (" + string.Join(", ", skipped) + ").");
         return null;
     }
 
@@ -314,13 +314,13 @@ public sealed class TownRunner(
     {
         var plan = Plan();
         if (plan?.Location is not { } location || location.Script.Name != script.Name) return null;
-        var remaining = route.Skip(position + 1).Where(i => script.Steps[i].Kind == TownStepKind.Role).ToHashSet();
+        var remaining = route.Skip(position + 1).Where(i => script.Steps[i].Kind == TownStepKind.Npc).ToHashSet();
         var stillNeeded = plan.Needed.Where(s => remaining.Contains(s.StepIndex)).ToList();
         foreach (var index in remaining) neededSteps.Remove(index);
         foreach (var stop in stillNeeded) neededSteps[stop.StepIndex] = stop;
         // The run ends early only when no needed stop and no script step remain ahead. Script
         // steps can carry stop, disconnect or profile commands, so they keep the walk going.
-        if (stillNeeded.Count > 0 || route.Skip(position + 1).Any(i => script.Steps[i].Kind == TownStepKind.Script)) return null;
+        if (stillNeeded.Count > 0 || route.Skip(position + 1).Any(i => script.Steps[i].Kind == TownStepKind.Command)) return null;
         return "kalan rota NPC'lerinde iş kalmadı, tur erken bitti";
     }
 
@@ -348,7 +348,7 @@ public sealed class TownRunner(
         });
         if (current == 0)
         {
-            _log(LogLevel.Information, $"Şehir turu: atılacak {name} artık yer {planned.Slot}'te değil; atlandı.");
+            _log(LogLevel.Info, $"Şehir turu: atılacak {name} artık yer {planned.Slot}'te değil; atlandı.");
             return true;
         }
         var refusal = Guard(PickupAssetAction.Drop, planned.Slot, current);
@@ -365,7 +365,7 @@ public sealed class TownRunner(
         // The bag total for this item must fall by exactly the stack size, so any other stack of
         // the same item changing meanwhile fails the check.
         var ok = dropped.Success && before - after == current;
-        _log(ok ? LogLevel.Information : LogLevel.Warning, ok
+        _log(ok ? LogLevel.Info : LogLevel.Warning, ok
             ? $"Şehir turu: yere atıldı {name} ×{current} (Toplama Filtresi 'Yere at'): çantada {before}→{after}."
             : $"Şehir turu: {name} ×{current} atılması doğrulanamadı ({dropped.Message}); çantada {before}→{after}. Atma durdu.");
         return ok;
@@ -384,7 +384,7 @@ public sealed class TownRunner(
         {
             var inBag = state.Items.Where(i => i.Slot >= 17 && i.ItemId == rule.ItemId).Sum(i => i.Amount);
             if (rule.WithdrawAmount == 0 || inBag < rule.WithdrawAmount)
-                _log(LogLevel.Information, $"Şehir turu: '{rule.Name}' depoda yok; depodan alınamadı (çantada {inBag}).");
+                _log(LogLevel.Info, $"Şehir turu: '{rule.Name}' depoda yok; depodan alınamadı (çantada {inBag}).");
         }
         var done = 0;
         // Withdraws without a known storage slot are skipped; the first unverified one stops the
@@ -406,7 +406,7 @@ public sealed class TownRunner(
         var amount = stack is not null && stack.ItemId == planned.ItemId ? stack.Amount : 0;
         if (amount == 0)
         {
-            _log(LogLevel.Information, $"Şehir turu: depodan alınacak {name} artık depo yeri {storageSlot}'te değil; atlandı.");
+            _log(LogLevel.Info, $"Şehir turu: depodan alınacak {name} artık depo yeri {storageSlot}'te değil; atlandı.");
             return true;
         }
         if (FreeBagSlot() is not { } free)
@@ -424,7 +424,7 @@ public sealed class TownRunner(
         // Both the bag rise and the storage fall must equal the stack taken.
         var ok = taken.Success && bagAfter - bagBefore == amount && storedBefore - storedAfter == amount;
         var target = planned.Target != 0 ? planned.Target.ToString(CultureInfo.InvariantCulture) : "hepsi";
-        _log(ok ? LogLevel.Information : LogLevel.Warning, ok
+        _log(ok ? LogLevel.Info : LogLevel.Warning, ok
             ? $"Şehir turu: depodan alındı {name} ×{amount} (Toplama Filtresi 'Depoya Al', hedef {target}): çantada {bagBefore}→{bagAfter}, depoda {storedBefore}→{storedAfter}."
             : $"Şehir turu: {name} ×{amount} depodan alınması doğrulanamadı ({taken.Message}); çantada {bagBefore}→{bagAfter}, depoda {storedBefore}→{storedAfter}.");
         return ok;
@@ -487,7 +487,7 @@ public sealed class TownRunner(
         var bagAfter = BagCount(planned.ItemId);
         var storedAfter = Stored();
         var ok = stored.Success && bagBefore - bagAfter == count && storedAfter - storedBefore == count;
-        _log(ok ? LogLevel.Information : LogLevel.Warning, ok
+        _log(ok ? LogLevel.Info : LogLevel.Warning, ok
             ? $"Şehir turu: depolandı {name} ×{count} (Toplama Filtresi 'Depola'): çantada {bagBefore}→{bagAfter}, depoda {storedBefore}→{storedAfter}."
             : $"Şehir turu: {name} ×{count} depolaması doğrulanamadı ({stored.Message}); çantada {bagBefore}→{bagAfter}, depoda {storedBefore}→{storedAfter}.");
         return ok;
@@ -538,7 +538,7 @@ public sealed class TownRunner(
         var bagAfter = BagCount(planned.ItemId);
         var guildAfter = InGuild();
         var ok = stored.Success && bagBefore - bagAfter == count && guildAfter - guildBefore == count;
-        _log(ok ? LogLevel.Information : LogLevel.Warning, ok
+        _log(ok ? LogLevel.Info : LogLevel.Warning, ok
             ? $"Şehir turu: guild deposuna kondu {name} ×{count} (Toplama Filtresi 'Guilde aktar'): çantada {bagBefore}→{bagAfter}, guild deposunda {guildBefore}→{guildAfter}."
             : $"Şehir turu: {name} ×{count} guild deposuna konması doğrulanamadı ({stored.Message}); çantada {bagBefore}→{bagAfter}, guild deposunda {guildBefore}→{guildAfter}.");
         return ok;
@@ -557,7 +557,7 @@ public sealed class TownRunner(
         });
         if (current <= 0)
         {
-            _log(LogLevel.Information, $"Şehir turu: satılacak {name} artık yer {planned.Slot}'te değil; atlandı.");
+            _log(LogLevel.Info, $"Şehir turu: satılacak {name} artık yer {planned.Slot}'te değil; atlandı.");
             return true;
         }
         // Sells at least one unit, and never more than the slot holds.
@@ -579,7 +579,7 @@ public sealed class TownRunner(
         var goldAfter = Gold();
         // Only the bag drop is checked; gold is logged but not compared.
         var ok = sold.Success && bagBefore - bagAfter == toSell;
-        _log(ok ? LogLevel.Information : LogLevel.Warning, ok
+        _log(ok ? LogLevel.Info : LogLevel.Warning, ok
             ? $"Şehir turu: satıldı {name} ×{toSell} ({why}): çantada {bagBefore}→{bagAfter}, altın {goldBefore:N0}→{goldAfter:N0}."
             : $"Şehir turu: {name} ×{toSell} satışı doğrulanamadı ({sold.Message}); çantada {bagBefore}→{bagAfter}, altın {goldBefore:N0}→{goldAfter:N0}.");
         return ok;
@@ -599,7 +599,7 @@ public sealed class TownRunner(
         for (var i = 0; i < location.Script.Steps.Count; i++)
         {
             var step = location.Script.Steps[i];
-            if (step is { Kind: TownStepKind.Role } && step.Role == role) { target = i; break; }
+            if (step is { Kind: TownStepKind.Npc } && step.Role == role) { target = i; break; }
         }
         if (target < 0) return new(false, $"{location.Script.Name} rotasında {TownScripts.RoleText(role)} adımı yok; yürünmedi.", 0, null, null);
         var route = TownScripts.Route(location.Script, location.StepIndex, [target]);
@@ -611,7 +611,7 @@ public sealed class TownRunner(
             var step = location.Script.Steps[index];
             switch (step.Kind)
             {
-                case TownStepKind.Position:
+                case TownStepKind.Walk:
                     var walkTarget = Jitter(step);
                     if (await WalkRouteStepAsync(walkTarget, lastWalk, ct).ConfigureAwait(false) != WalkResult.Arrived)
                         return new(false, $"{location.Script.Name} {step.Line}. satır: yürünemedi ({step.Raw}).", (int)sw.ElapsedMilliseconds, null, null);
@@ -627,7 +627,7 @@ public sealed class TownRunner(
             // Stops at the target even if the route continues past it.
             if (index == target) break;
         }
-        _log(LogLevel.Information, $"{location.Script.Name}: {route.Count} rota adımıyla {TownScripts.RoleText(role)} önüne yüründü ({sw.Elapsed.TotalSeconds:0.0} sn).");
+        _log(LogLevel.Info, $"{location.Script.Name}: {route.Count} rota adımıyla {TownScripts.RoleText(role)} önüne yüründü ({sw.Elapsed.TotalSeconds:0.0} sn).");
         return new(true, $"{location.Script.Name} rotasıyla NPC önüne yüründü ({sw.Elapsed.TotalSeconds:0.0} sn)", (int)sw.ElapsedMilliseconds, null, null);
     }
 
@@ -677,7 +677,7 @@ public sealed class TownRunner(
             if (!result.Success) return $"ışınlanma '{source.Name}' → '{target.Name}' başarısız: {result.Message}";
             if (await Task.WhenAny(loaded.Task, Task.Delay(TimeSpan.FromSeconds(40), ct)).ConfigureAwait(false) != loaded.Task)
                 return "'" + target.Name + "' ışınlanması 40 sn içinde tamamlanmadı (yeni karakter verisi gelmedi)";
-            _log(LogLevel.Information, $"Şehir turu: geçit '{source.Name}' ({source.Code}) → '{target.Name}' ({target.Code}) ışınlanması tamamlandı.");
+            _log(LogLevel.Info, $"Şehir turu: geçit '{source.Name}' ({source.Code}) → '{target.Name}' ({target.Code}) ışınlanması tamamlandı.");
             return null;
         }
         finally
@@ -697,13 +697,13 @@ public sealed class TownRunner(
         var raised = report.Raised;
         var goldText = $"altın −{spent:N0} ({goldBefore:N0} → {goldAfter:N0})";
         if (raised.Count > 0)
-            _log(LogLevel.Information, $"Onarım doğrulandı ({raised.Count} eşya yükseldi; {goldText}): {string.Join("; ", raised.Select(l => l.Text))}.");
+            _log(LogLevel.Info, $"Onarım doğrulandı ({raised.Count} eşya yükseldi; {goldText}): {string.Join("; ", raised.Select(l => l.Text))}.");
         else
             _log(LogLevel.Warning, "Onarım isteği kabul edildi ama hiçbir eşyanın dayanıklılığı artmadı (" + goldText + "); yükselme yok.");
         // Slots below 17 are the equipped gear.
         var unchanged = report.Lines.Where(l => l.Slot < 17 && !l.Raised).ToList();
         if (unchanged.Count > 0)
-            _log(LogLevel.Information, "Onarımda değişmeyen donanım: " + string.Join("; ", unchanged.Select(l => l.Text)) + ".");
+            _log(LogLevel.Info, "Onarımda değişmeyen donanım: " + string.Join("; ", unchanged.Select(l => l.Text)) + ".");
         foreach (var line in report.Unconfirmed.Where(l => l.Slot < 17))
             _log(LogLevel.Warning, "Onarım sonrası azami doğrulanamadı: " + line.Text + ".");
         if (raised.Count > 0 && spent == 0)
@@ -726,7 +726,7 @@ public sealed class TownRunner(
         var at = npc.Motion.Source;
         return await Navigator.DriveAsync(
             WalkPlan.To(at.X, at.Y, "şehir turu: " + purpose + " yaklaşma",
-                WalkOptions.From(_cfg.Movement).ForNpc(_cfg.Movement) with { Log = m => _log(LogLevel.Information, m) }, null),
+                WalkOptions.From(_cfg.Movement).ForNpc(_cfg.Movement) with { Log = m => _log(LogLevel.Info, m) }, null),
             _s, null, ct, 250).ConfigureAwait(false);
     }
 
@@ -774,7 +774,7 @@ public sealed class TownRunner(
                 if (accepted is { } cut && Distance(cut, tx, ty) >= 2 && dist - Distance(cut, step.X, step.Y) < 2)
                 {
                     if (_blockedNoted.Add(step.Line))
-                        _log(LogLevel.Information, $"Şehir turu: sunucu {step.Raw} yönündeki hareketi engelde kesti (kabul edilen hedef X:{cut.X:0} Y:{cut.Y:0}).");
+                        _log(LogLevel.Info, $"Şehir turu: sunucu {step.Raw} yönündeki hareketi engelde kesti (kabul edilen hedef X:{cut.X:0} Y:{cut.Y:0}).");
                 }
                 else
                 {
@@ -872,7 +872,7 @@ public sealed class TownRunner(
 
     /// <summary>
     /// Decides what to do after a failed buy reply. If the bag rose by the full chunk, the buy
-    /// counts as done; for example, before 10, after 30, chunk 20 counts as bought. A Matched or
+    /// counts as done; for example, before 10, after 30, chunk 20 counts as bought. An Accepted or
     /// Rejected correlation means the NPC answered, so one retry is allowed. Any other correlation,
     /// or a message containing "gelmedi", stops without a retry so the same chunk is never bought
     /// twice. With no correlation and no such word, one retry is allowed.
@@ -880,7 +880,7 @@ public sealed class TownRunner(
     internal static BuyFailure OnBuyFailure(string message, int countBefore, int countAfter, int chunk, ActionCorrelation? correlation = null)
     {
         if (countAfter - countBefore >= chunk) return BuyFailure.CountedAsBought;
-        if (correlation is ActionCorrelation.Matched or ActionCorrelation.Rejected) return BuyFailure.RetryOnce;
+        if (correlation is ActionCorrelation.Accepted or ActionCorrelation.Rejected) return BuyFailure.RetryOnce;
         return correlation is not null || message.Contains("gelmedi", StringComparison.Ordinal) ? BuyFailure.StopNoRetry : BuyFailure.RetryOnce;
     }
 
@@ -942,13 +942,13 @@ public sealed class TownRunner(
             return false;
         }
         if (planned.Npc is { } screenedBuyer && screenedBuyer.Code != npc.Code)
-            _log(LogLevel.Information, $"Şehir turu: planlanan NPC {screenedBuyer.Name} yerine {npc.Name} ({npc.Code}) kullanılıyor; mağaza rafı bu NPC'nin verisinden.");
+            _log(LogLevel.Info, $"Şehir turu: planlanan NPC {screenedBuyer.Name} yerine {npc.Name} ({npc.Code}) kullanılıyor; mağaza rafı bu NPC'nin verisinden.");
         var state = State();
         if (state is null) return false;
         var jobs = Jobs(step.Role, suffix, planned, npc.Code, state);
         if (!jobs.Any)
         {
-            _log(LogLevel.Information, "Şehir turu: " + planned.NpcText + " için iş kalmadı; NPC açılmadı.");
+            _log(LogLevel.Info, "Şehir turu: " + planned.NpcText + " için iş kalmadı; NPC açılmadı.");
             _visits.Add(planned.NpcText + ": iş kalmadı");
             return false;
         }
@@ -1016,8 +1016,8 @@ public sealed class TownRunner(
         else
         {
             repaired = await _s.Actions.RepairAllAsync(npcUid, ct).ConfigureAwait(false);
-            // Retried once only when the NPC answered (Matched correlation).
-            if (!repaired.Success && repaired.Trace?.Correlation == ActionCorrelation.Matched)
+            // Retried once only when the NPC answered ((Accepted correlation)).
+            if (!repaired.Success && repaired.Trace?.Correlation == ActionCorrelation.Accepted)
                 repaired = await _s.Actions.RepairAllAsync(npcUid, ct).ConfigureAwait(false);
         }
         if (repaired.Success)
@@ -1150,7 +1150,7 @@ public sealed class TownRunner(
                     var goldAfter = Gold();
                     var expected = item.Price * chunk;
                     if (item.Price > 0 && gold >= goldAfter && (long)(gold - goldAfter) != expected)
-                        _log(LogLevel.Information, $"Şehir turu: {item.Name} ×{chunk} bedeli Media.pk2 fiyatından farklı (beklenen {expected:N0}, düşen {gold - goldAfter:N0}).");
+                        _log(LogLevel.Info, $"Şehir turu: {item.Name} ×{chunk} bedeli Media.pk2 fiyatından farklı (beklenen {expected:N0}, düşen {gold - goldAfter:N0}).");
                     bought += chunk;
                     left -= chunk;
                 }
@@ -1205,7 +1205,7 @@ public sealed class TownRunner(
         {
             opened = await _s.Actions.OpenGuildStorageAsync(npcUid, ct).ConfigureAwait(false);
             if (opened.Success || opened.Trace?.Correlation != ActionCorrelation.Rejected || attempt == retries) break;
-            _log(LogLevel.Information, $"Şehir turu: guild deposu girişi reddedildi ({opened.Message}); {attempt + 1}/{retries} yeniden deneme 3 sn sonra.");
+            _log(LogLevel.Info, $"Şehir turu: guild deposu girişi reddedildi ({opened.Message}); {attempt + 1}/{retries} yeniden deneme 3 sn sonra.");
             await Task.Delay(3000, ct).ConfigureAwait(false);
         }
         if (!opened.Success)

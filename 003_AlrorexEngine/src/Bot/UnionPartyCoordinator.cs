@@ -68,7 +68,7 @@ public sealed class UnionPartyCoordinator
         {
             Membership = UnionMembershipState.Unknown;
             if (_incoming is { } inv)
-                AddLocked(utc, UnionPartyOp.Decline, inv.Inviter, UnionRequestState.ConnectionLost,
+                AddLocked(utc, UnionPartyOp.Refuse, inv.Inviter, UnionRequestState.ConnectionLost,
                     "Bağlantı koptu: gelen davet yanıtlanmadı.");
             _incoming = null;
         }
@@ -146,7 +146,7 @@ public sealed class UnionPartyCoordinator
             // The op is chosen first so a closed-transport reason refers to the request that would
             // be sent; LeaveParty is used for any known state other than InUnion.
             op = Membership == UnionMembershipState.InUnion
-                ? UnionPartyOp.LeaveUnion : UnionPartyOp.LeaveParty;
+                ? UnionPartyOp.Disperse : UnionPartyOp.Leave;
             if (_transport.ClosedReason(op) is { } closed)
                 return AddLocked(now, op, "", UnionRequestState.NotSent, closed);
             if (Membership is UnionMembershipState.Unknown or UnionMembershipState.NoUnion)
@@ -176,7 +176,7 @@ public sealed class UnionPartyCoordinator
         {
             _incoming = null;
             return new Plan(null, "", null,
-                null, AddLocked(now, UnionPartyOp.Decline, inc.Inviter, UnionRequestState.NotSent,
+                null, AddLocked(now, UnionPartyOp.Refuse, inc.Inviter, UnionRequestState.NotSent,
                     $"Davet {AnswerWindow.TotalSeconds:0} sn'den eski: yanıt gönderilmedi."));
         }
 
@@ -186,7 +186,7 @@ public sealed class UnionPartyCoordinator
         {
             _incoming = null;
             return new Plan(null, "", null,
-                null, AddLocked(now, UnionPartyOp.Decline, inc.Inviter, UnionRequestState.NotSent,
+                null, AddLocked(now, UnionPartyOp.Refuse, inc.Inviter, UnionRequestState.NotSent,
                     "Aynı oyuncunun daveti az önce yanıtlandı: tekrar yanıt gönderilmedi."));
         }
 
@@ -195,10 +195,10 @@ public sealed class UnionPartyCoordinator
         {
             _incoming = null;
             return new Plan(null, "", null,
-                null, AddLocked(now, UnionPartyOp.Decline, inc.Inviter, UnionRequestState.NotSent, d.Reason));
+                null, AddLocked(now, UnionPartyOp.Refuse, inc.Inviter, UnionRequestState.NotSent, d.Reason));
         }
 
-        var op = d.Answer == UnionInviteAnswer.Accept ? UnionPartyOp.AcceptInvite : UnionPartyOp.DeclineInvite;
+        var op = d.Answer == UnionInviteAnswer.Accept ? UnionPartyOp.Accept : UnionPartyOp.Refuse;
         // A closed transport drops the invite for good; it is not kept for a later tick.
         if (_transport.ClosedReason(op) is { } closed)
         {
@@ -218,7 +218,7 @@ public sealed class UnionPartyCoordinator
         // The order of these checks decides which waiting reason is reported when several apply.
         if (!s.InviteListed || s.InviteList.Count == 0)
             return new Plan(null, "", null, null);
-        if (_transport.ClosedReason(UnionPartyOp.InviteToParty) is { } closed)
+        if (_transport.ClosedReason(UnionPartyOp.Invite) is { } closed)
             return new Plan(null, "", closed, null);
         if (!ctx.InParty)
             return new Plan(null, "", null, "Partide değilsiniz: birlik daveti için önce parti kurulmalı.");
@@ -240,7 +240,7 @@ public sealed class UnionPartyCoordinator
         {
             if (partyNow.Contains(name) || !s.IsInviteListed(name)) continue;
             if (_lastInvite.TryGetValue(name, out var last) && now - last < delay) continue;
-            return new Plan(UnionPartyOp.InviteToParty, name, null, null);
+            return new Plan(UnionPartyOp.Invite, name, null, null);
         }
         return new Plan(null, "", null,
             "Davet edilecek oyuncu yok (listedekiler görünmüyor, partinizde ya da bekleme süresinde).");
@@ -275,7 +275,7 @@ public sealed class UnionPartyCoordinator
                 Membership = UnionMembershipState.Unknown;
             // Ayrılma isteği kabul edildiyse durum hemen güncellenir.
             if (result.State == UnionRequestState.ServerAccepted
-                && op is UnionPartyOp.LeaveUnion or UnionPartyOp.LeaveParty)
+                && op is UnionPartyOp.Disperse or UnionPartyOp.Leave)
                 Membership = UnionMembershipState.NoUnion;
             // A result with message "X" and code 12 is stored as "X (kod 12)".
             return AddLocked(now, op, target, result.State,

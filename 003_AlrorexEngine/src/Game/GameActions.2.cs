@@ -337,7 +337,7 @@ public sealed partial class GameActions
     /// referansı), diğer türler red (kod u16).
     /// </summary>
     public async Task<ActionOutcome> UseItemAsync(byte slot, CancellationToken ct,
-        string kind = "Eşya kullan", byte? destination = null)
+        string kind = "Eşya kullan", byte? destination = null, uint? target = null)
     {
         // Referans, isim ve anlık HP/MP tek okumada alınır.
         var info = _world.Read((p, _) => p is { } pl && pl.Inventory.TryGetValue(slot, out var it)
@@ -348,7 +348,7 @@ public sealed partial class GameActions
             return Done(kind, $"yer {slot}",
                 new ActionOutcome(false, $"Yer {slot} boş veya eşya referansı bilinmiyor.", 0) { Trace = NotSent() });
         var item = info.Ref;
-        var detail = $"{item.Name} (yer {slot}, miktar {info.Amount}{(destination is { } d ? $", hedef {d}" : string.Empty)})";
+        var detail = $"{item.Name} (yer {slot}, miktar {info.Amount}{(destination is { } d ? $", hedef {d}" : string.Empty)}{(target is { } u ? $", birim {u}" : string.Empty)})";
         var p = new Packet(0x704C);
         p.WriteByte(slot);
         p.WriteInt(item.Tid);
@@ -357,6 +357,8 @@ public sealed partial class GameActions
         {
             p.WriteByte(dest);
         }
+        // A unit target (a pet) follows as its unique id.
+        if (target is { } unit) p.WriteUInt(unit);
 
         var tid = item.Tid;
         var rule = new ReplyRule(0xB04C, r =>
@@ -458,7 +460,7 @@ public sealed partial class GameActions
     /// Beceri kullanır: 0x7074 <c>(01 04 beceri u32)</c>, ardından hedefliyse <c>01 uid u32</c>,
     /// hedefsizse <c>00</c>.
     /// </summary>
-    public Task<ActionOutcome> CastSkillAsync(uint skillId, uint? target, CancellationToken ct)
+    public Task<ActionOutcome> CastSkillAsync(uint skillId, uint? target = null, CancellationToken ct = default)
     {
         var skill = _world.Refs.Skill(skillId);
         var p = new Packet(0x7074);

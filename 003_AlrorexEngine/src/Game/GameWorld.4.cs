@@ -41,7 +41,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// A copy of the storage capacity, gold and items, taken under the gate.
     /// </summary>
-    public (byte capacity, ulong gold, IReadOnlyDictionary<byte, ItemData> items) StorageSnapshot()
+    public (byte Capacity, ulong Gold, IReadOnlyDictionary<byte, ItemData> Items) StorageSnapshot()
     {
         lock (_gate)
             return (_storageCapacity, _storageGold, new SortedDictionary<byte, ItemData>(_storage));

@@ -23,6 +23,8 @@ public sealed record PickupSettings
     public bool ProtectBlue { get; set; } = true;
     public bool OnlyPickRareOrBlue { get; set; }
     public bool PetPicksGold { get; set; } = true;
+    /// <summary>Karakterin yerdeki eşyaya gideceği en uzak mesafe (birim).</summary>
+    public int SearchRange { get; set; } = 50;
     /// <summary>
     /// Always true and kept out of JSON, so a saved file cannot turn this protection off.
     /// </summary>

@@ -18,89 +18,33 @@ namespace Alrorex.Tests.Engine;
 /// </summary>
 public sealed class SessionTests : IAsyncLifetime
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("alrorex-session-").FullName;
-    private StandIn _server = null!;
-
-    private string ClientDir => Path.Combine(_root, "client");
+    private StandInGame _game = null!;
 
     public Task InitializeAsync()
     {
-        _server = StandIn.Start(WorldFile.Load(Path.Combine(AppContext.BaseDirectory, "world.json")), 0, 0);
-        _server.WriteClientFolder(ClientDir);
+        _game = new StandInGame();
         return Task.CompletedTask;
     }
 
-    public async Task DisposeAsync()
-    {
-        await _server.DisposeAsync();
-        try { Directory.Delete(_root, true); } catch (IOException) { }
-    }
-
-    private SessionProfile Profile(string password = "parola1") => new()
-    {
-        ProfileName = "deneme", ComputerName = "test", Username = "deneme", Password = password, ServerName = "Deneme",
-        CharacterName = "Alp", SilkroadDirectory = ClientDir, KeepAliveSeconds = 1,
-        Relogin = new ReloginPolicy { BaseDelaySeconds = 1, MaxDelaySeconds = 2, MaxAttempts = 2 },
-    };
-
-    private static readonly SessionTimings Short = new()
-    {
-        ConnectTimeout = TimeSpan.FromSeconds(5), HandshakeTimeout = TimeSpan.FromSeconds(5), ResponseTimeout = TimeSpan.FromSeconds(5),
-        LoginResponseTimeout = TimeSpan.FromSeconds(5), WorldEntryTimeout = TimeSpan.FromSeconds(10),
-        LivenessInterval = TimeSpan.FromMilliseconds(200), LogoutTimeout = TimeSpan.FromSeconds(5),
-    };
-
-    private SessionSupervisor Supervisor(SessionProfile profile, StatusTracker tracker, GameHost? host = null, ushort? gatePort = null) =>
-        new(profile, tracker, Short,
-            dir => GameClientInfoReader.Read(dir, Pk2Archive.DefaultPassword) is var info && gatePort is { } port ? info with { GatePort = port } : info,
-            gameHost: host, accountLocks: new FileAccountLockProvider(Path.Combine(_root, "kilit")));
-
-    /// <summary>WorkerGameHost'un oturuma verdikleri: referans verisi, günlük klasörü, bağlanan oyun oturumu.</summary>
-    private sealed class GameHost(string clientDir, string root) : IGameHost
-    {
-        public readonly TaskCompletionSource<GameSession> Attached = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public RefData Refs { get; } = RefDataLoader.Load(clientDir, Path.Combine(root, "cache"));
-        public Task<RefData?> GetRefDataAsync(CancellationToken ct) => Task.FromResult<RefData?>(Refs);
-        public string? JournalDirectory => Path.Combine(root, "oyun-kayitlari");
-        public void Attach(GameSession session) => Attached.TrySetResult(session);
-        public void Detach(GameSession session, string reason) { }
-    }
-
-    /// <summary>Durum değişimlerinin kaydı; koşul tutunca biten görev.</summary>
-    private static (List<SessionStatus> Seen, Task<SessionStatus> Reached) Watch(StatusTracker tracker, Func<SessionStatus, bool> until)
-    {
-        var seen = new List<SessionStatus>();
-        var reached = new TaskCompletionSource<SessionStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
-        tracker.StatusChanged += s =>
-        {
-            lock (seen) seen.Add(s);
-            if (until(s)) reached.TrySetResult(s);
-        };
-        return (seen, reached.Task);
-    }
-
-    private static async Task Until(Func<bool> condition, CancellationToken ct)
-    {
-        while (!condition()) await Task.Delay(50, ct);
-    }
+    public async Task DisposeAsync() => await _game.DisposeAsync();
 
     [Fact]
     public async Task Session_enters_the_world_keeps_alive_stops_cleanly_and_its_journal_replays_to_the_same_state()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         using var stop = new CancellationTokenSource();
-        var profile = Profile();
+        var profile = _game.Profile();
         var tracker = new StatusTracker(profile);
-        var host = new GameHost(ClientDir, _root);
-        var (_, inGame) = Watch(tracker, s => s.State == SessionState.InGame);
-        var run = Supervisor(profile, tracker, host).RunAsync(stop.Token);
+        var host = _game.NewHost();
+        var (_, inGame) = StandInGame.Watch(tracker, s => s.State == SessionState.InGame);
+        var run = _game.Supervisor(profile, tracker, host).RunAsync(stop.Token);
 
         await inGame.WaitAsync(timeout.Token);
         var session = await host.Attached.Task.WaitAsync(timeout.Token);
         var me = session.World.Snapshot().Character;
         Assert.Equal(("Alp", 5000UL), (me.Name, me.Gold));
         // The stand-in's group spawn after 0x3012: the potion NPC, three Mangnyang and two bears.
-        await Until(() => session.World.Snapshot().Entities.Count == 6, timeout.Token);
+        await StandInGame.Until(() => session.World.Snapshot().Entities.Count == 6, timeout.Token);
         Assert.Equal(2, session.World.Snapshot().Entities.Count(e => e.RefId == ClientFolderWriter.AggressiveMonsterId));
         // An MP potion: 0xB04C and the amount left reach the snapshot.
         var used = await session.Actions.UseItemAsync(18, timeout.Token);
@@ -109,7 +53,7 @@ public sealed class SessionTests : IAsyncLifetime
         // The party matching board (0x706C → 0xB06C [1][page][total][count]).
         var board = await session.Actions.PartyMatchingListAsync(0, timeout.Token);
         Assert.Equal((true, ActionCorrelation.Accepted), (board.Success, board.Trace?.Correlation));
-        await Until(() => session.Tap.Last(500).Any(r => !r.FromServer && r.Opcode == 0x2002), timeout.Token);
+        await StandInGame.Until(() => session.Tap.Last(500).Any(r => !r.FromServer && r.Opcode == 0x2002), timeout.Token);
         Assert.True(tracker.Status.LastServerDataUtc is not null);
 
         stop.Cancel();
@@ -132,11 +76,11 @@ public sealed class SessionTests : IAsyncLifetime
     public async Task Wrong_password_ends_with_the_credentials_error_and_no_relogin()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var profile = Profile(password: "yanlis");
+        var profile = _game.Profile(password: "yanlis");
         var tracker = new StatusTracker(profile);
-        var (seen, _) = Watch(tracker, _ => false);
+        var (seen, _) = StandInGame.Watch(tracker, _ => false);
 
-        var outcome = await Supervisor(profile, tracker).RunAsync(timeout.Token);
+        var outcome = await _game.Supervisor(profile, tracker).RunAsync(timeout.Token);
 
         Assert.Equal((OutcomeKind.Failed, ErrorCode.InvalidCredentials), (outcome.Kind, outcome.Error?.Code));
         Assert.Equal((SessionState.Error, 1), (tracker.Status.State, tracker.Status.SessionNumber));
@@ -151,12 +95,12 @@ public sealed class SessionTests : IAsyncLifetime
         listener.Start();
         var closedPort = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var profile = Profile();
+        var profile = _game.Profile();
         var tracker = new StatusTracker(profile);
         var starts = new List<DateTime>();
         tracker.StatusChanged += s => { lock (starts) if (s.SessionNumber > starts.Count) starts.Add(DateTime.UtcNow); };
 
-        var outcome = await Supervisor(profile, tracker, gatePort: closedPort).RunAsync(timeout.Token);
+        var outcome = await _game.Supervisor(profile, tracker, gatePort: closedPort).RunAsync(timeout.Token);
 
         Assert.Equal((OutcomeKind.Failed, ErrorCode.GatewayConnectionFailed), (outcome.Kind, outcome.Error?.Code));
         Assert.Equal(SessionState.Error, tracker.Status.State);

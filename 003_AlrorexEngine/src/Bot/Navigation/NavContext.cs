@@ -197,6 +197,9 @@ public static class Navigator
                 ? $"canlı test '{test.Record.ScenarioId}' bitti: yeni hareket gönderilmez"
                 : null;
 
+    /// <summary>Yerdeki eşyaya yürüyüş hedefi; eşyanın kimliği hedefte taşınır.</summary>
+    public static NavTarget? Dropped(uint uid, GamePosition at) => NavTarget.Of(at) with { Item = uid };
+
     public static bool BehindObstacle(GameSession session, GamePosition from, GamePosition to)
         => LineOfSight(session, from, to).Blocked;
 

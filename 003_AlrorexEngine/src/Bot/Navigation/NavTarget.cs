@@ -10,7 +10,8 @@ public readonly record struct NavTarget(
     float X,
     float Y,
     float? Z = null,
-    ushort? Dungeon = null)
+    ushort? Dungeon = null,
+    uint? Item = null)
 {
     /// <summary>Oyuncunun o an bulunduğu yere — HOME tanımı ve "dönüş" gibi yerlerde.</summary>
     public static NavTarget Of(GamePosition p) =>

@@ -126,6 +126,8 @@ public sealed class WalkPlan
     /// <summary>Yürüyüş tamamlandıysa sonuç; sonuçlandırılana kadar null.</summary>
     public WalkStep? Final { get; private set; }
     public int MovesSent { get; private set; }
+    /// <summary>İzlenen yer eşyasının kimliği (<see cref="Navigator.Dropped"/>); son çözülen hedeften.</summary>
+    public uint? Target { get; private set; }
     public int Detours { get; private set; }
     /// <summary>
     /// Returns a copy, so callers cannot change the planned path.
@@ -176,6 +178,7 @@ public sealed class WalkPlan
         var resolved = _follow is null ? _fixed : _follow();
         if (resolved is not { } target)
             return End(WalkStepKind.Cancelled, "hedef görünür alandan çıktı (artık görünmüyor)", obs);
+        Target = target.Item;
         if (target.Problem() is { } badTarget)
             return End(WalkStepKind.Unreachable, badTarget, obs);
 

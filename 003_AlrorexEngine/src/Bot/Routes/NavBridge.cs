@@ -29,7 +29,7 @@ internal static class NavBridge
     }
 
     /// <summary>(Hareket/Bekliyor).</summary>
-    public static bool Busy(WalkStep step) => step.Kind == WalkStepKind.Move || step.Kind == WalkStepKind.Waiting;
+    public static bool Busy(WalkStep step) => step.Kind == WalkStepKind.Move || step.Kind == WalkStepKind.Wait;
 
     /// <summary>Sebep dizgisi.</summary>
     public static string Describe(WalkStep step) => step.Kind switch

@@ -7,6 +7,9 @@ using Alrorex.Shared;
 
 public sealed record ScriptStepResult(ScriptFlow Flow, bool Success, string Message);
 
+/// <summary>Bir komut satırından sonra rotanın gidişi.</summary>
+public enum ScriptFlow { Continue, StopBot, Disconnect, EndScript, Failed }
+
 /// <summary>Kılavuz 'ScriptCommand' satırlarının uygulayıcısı. Rota hareketleri
 /// (walk/teleport) bu katmanda yürütülmez.</summary>
 public sealed class ScriptCommandExecutor
@@ -38,7 +41,7 @@ public sealed class ScriptCommandExecutor
         ct.ThrowIfCancellationRequested();
         ScriptCommandInfo info = line.Info;
         string where = $"{line.Line}. satır ({line.Raw})";
-        if (info.Scope == ScriptScope.Camp && scope != ScriptScope.Camp)
+        if (info.Scope == ScriptScope.TownOnly && scope != ScriptScope.TownOnly)
             return Result(ScriptFlow.Failed, false, $"{where}: '{line.Name}' yalnız şehir rotasında geçerli (kılavuz); yürüme rotasında yürütülmez.");
         // Route commands are turned away before the switch. The "walk" case below is therefore
         // reached only with exactly four arguments.
@@ -87,7 +90,7 @@ public sealed class ScriptCommandExecutor
     /// </summary>
     private ScriptStepResult Result(ScriptFlow flow, bool ok, string message)
     {
-        _log(ok ? LogLevel.Information : LogLevel.Warning, "Komut: " + message);
+        _log(ok ? LogLevel.Info : LogLevel.Warning, "Komut: " + message);
         return new ScriptStepResult(flow, ok, message);
     }
 
