@@ -221,6 +221,8 @@ public sealed partial class BotEngine
         if (_cfg.Party.AnyEnabled && await PartyAsync(v, ct).ConfigureAwait(false)) return true;
         if (await UnionPartyAsync(v, ct).ConfigureAwait(false)) return true;
         if (await TrainingTickAsync(v, ct).ConfigureAwait(false)) return true;
+        // Yürüyüş sürerken tur yalnız saldırana karşılık vermek için buraya gelir.
+        if (_job is not null) return await HuntAsync(v, ct).ConfigureAwait(false);
         if (WalkOnlyBlocksHunting) return false;
         if (await HealAsync(v, ct).ConfigureAwait(false)) return true;
         if (await ResurrectOthersAsync(v, ct).ConfigureAwait(false)) return true;

@@ -49,7 +49,7 @@ public sealed partial class BotEngine
         var potion = PotionFor(v.P, fits, useGrain, preferGrain);
         if (potion is null)
         {
-            Note("no-" + kind, 60_000, $"Koruma: {why} ama çantada {kind} yok.");
+            if (Ready("no-" + kind, 60_000)) { Mark("no-" + kind); _log(LogLevel.Warning, $"Koruma: {why} ama çantada {kind} yok."); }
             return false;
         }
         Mark("pot-" + kind);
@@ -392,8 +392,8 @@ public sealed partial class BotEngine
         {
             _traceWalk = null;
             _traceLostSince ??= now;
-            if (now - _traceLostSince.Value < t.LostSeconds * 1000L) Note("trace-lost", 10_000, $"Takip: '{t.Name}' görünmüyor; bekleniyor.");
-            else StopRequested?.Invoke($"Takip: '{t.Name}' {t.LostSeconds} sn görünmedi; takip bitti.");
+            if (now - _traceLostSince.Value >= t.LostSeconds * 1000L) StopRequested?.Invoke($"Takip: '{t.Name}' {t.LostSeconds} sn görünmedi; takip bitti.");
+            else if (Ready("trace-lost", 10_000)) { Mark("trace-lost"); _log(LogLevel.Info, $"Takip: '{t.Name}' görünmüyor; bekleniyor."); }
             return false;
         }
         _traceLostSince = null;
