@@ -145,6 +145,7 @@ public sealed partial class BotEngine
     private int _townPhase;
     private WalkPlan? _traceWalk;
     private long? _traceLostSince;
+    private bool _traceStarted;
 
     public BotEngine(GameSession session, BotSettings settings, Action<LogLevel, string> log, Action<string> summary,
         LiveTestGuard? test = null, bool trace = false, RouteProgressMemory? routes = null, ScrollUseMemory? scrolls = null,
@@ -236,7 +237,9 @@ public sealed partial class BotEngine
         if (await PetAsync(v, ct).ConfigureAwait(false)) return true;
         var pick = _cfg.Pickup.Enabled && (!_trace || _cfg.Trace.Pick);
         if (pick && _cfg.Pickup.PickupFirst && await PickupAsync(v, ct).ConfigureAwait(false)) return true;
-        if ((!_trace || _cfg.Trace.AttackMonsters) && await HuntAsync(v, ct).ConfigureAwait(false)) return true;
+        // Takipte 'takipten önce çevredekileri öldür' yalnız ilk takip adımına dek saldırtır.
+        var hunt = !_trace || _cfg.Trace.AttackMonsters || _cfg.Trace.KillAllBeforeTracing && !_traceStarted;
+        if (hunt && await HuntAsync(v, ct).ConfigureAwait(false)) return true;
         if (pick && !_cfg.Pickup.PickupFirst && await PickupAsync(v, ct).ConfigureAwait(false)) return true;
         if (await FollowAsync(v, ct).ConfigureAwait(false)) return true;
         return await StayInAreaAsync(v, ct).ConfigureAwait(false);

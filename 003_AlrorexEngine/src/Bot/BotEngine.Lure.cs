@@ -1,7 +1,6 @@
 using Alrorex.Engine.Bot.Navigation;
 using Alrorex.Engine.Bot.Routes;
 using Alrorex.Engine.Game;
-using Alrorex.Shared;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
 

@@ -396,7 +396,7 @@ public sealed partial class BotEngine
             else if (Ready("trace-lost", 10_000)) { Mark("trace-lost"); _log(LogLevel.Info, $"Takip: '{t.Name}' görünmüyor; bekleniyor."); }
             return false;
         }
-        _traceLostSince = null;
+        (_traceLostSince, _traceStarted) = (null, true);
         if (_traceWalk is null && leader.Motion.CurrentEstimate(now).DistanceTo(v.Pos) <= t.Distance) return false;
         var uid = leader.UniqueId;
         _traceWalk ??= WalkPlan.Follow(() => _s.World.Read((_, entities) => entities.TryGetValue(uid, out var e)

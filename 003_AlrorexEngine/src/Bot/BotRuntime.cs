@@ -104,19 +104,15 @@ public sealed class BotRuntime : IConditionModeSource
 
     private void Stop(BotEngine? only, string reason)
     {
-        LiveTestGuard? test;
+        CancellationTokenSource? cts;
         lock (_gate)
         {
             _pending = null;
             if (_engine is null || only is not null && !ReferenceEquals(_engine, only)) return;
-            var engine = _engine;
-            test = _test;
-            if (test is { State: LiveTestState.Running }) test.BeginDrain(reason, engine.CaptureTest());
-            _engine = null;
-            _test = null;
-            _cts?.Cancel();
-            StartedUtc = null;
+            if (_test is { State: LiveTestState.Running } test) test.BeginDrain(reason, _engine.CaptureTest());
+            (_engine, _test, cts, StartedUtc) = (null, null, _cts, null);
         }
+        cts?.Cancel();
         _tracker.OnLog(LogLevel.Info, "Bot durduruldu: " + reason);
         _tracker.OnBot(false, "Bot durdu: " + reason, _capabilities());
     }
@@ -212,16 +208,14 @@ public sealed class BotRuntime : IConditionModeSource
         engine.StopRequested += reason => Stop(engine, reason);
         engine.DisconnectRequested += reason => DisconnectRequested?.Invoke(reason);
         BotEngine? previous;
-        Task before;
-        CancellationTokenSource cts = new();
+        CancellationTokenSource? old, cts = new();
         lock (_gate)
         {
-            previous = _engine;
-            _cts?.Cancel();
-            (_engine, _test, _cts, before) = (engine, test, cts, _loop);
-            StartedUtc = DateTime.UtcNow;
+            (previous, old, _engine, _test, _cts, StartedUtc) = (_engine, _cts, engine, test, cts, DateTime.UtcNow);
+            var before = _loop;
             _loop = Task.Run(() => RunAsync(engine, session, before, once, onceName, cts.Token));
         }
+        old?.Cancel();
         engine.InheritTarget(previous?.CurrentTarget);
         if (walk is not null) engine.RequestWalk(walk, stopWhenDone: previous is null);
         var what = onceName ?? (trace ? $"takip ('{settings.Trace.Name}')" : walk is not null && previous is null ? "yalnız yürüyüş" : "av");
@@ -237,10 +231,10 @@ public sealed class BotRuntime : IConditionModeSource
         var run = once is null ? engine.RunAsync(ct) : OnceAsync(engine, once, onceName!, ct);
         try
         {
-            while (!run.IsCompleted)
+            while (!run.IsCompleted && !ct.IsCancellationRequested)
             {
                 await Task.WhenAny(run, Task.Delay(500, ct)).ConfigureAwait(false);
-                if (!ReferenceEquals(_game.Session, session) || session.Actions.Closed)
+                if (!ct.IsCancellationRequested && (!ReferenceEquals(_game.Session, session) || session.Actions.Closed))
                     Stop(engine, "oyun oturumu kapandı (dünyadan çıkıldı)");
             }
             await run.ConfigureAwait(false);

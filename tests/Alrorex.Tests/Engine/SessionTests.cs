@@ -2,12 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using Alrorex.Engine.Game;
 using Alrorex.Engine.Session;
-using Alrorex.GameData;
 using Alrorex.Shared;
 using Alrorex.Shared.Game;
 using Alrorex.Shared.Ipc;
 using Alrorex.Stubs.ClientFolder;
-using GameServer;
 using Xunit;
 
 namespace Alrorex.Tests.Engine;
