@@ -126,10 +126,10 @@ public sealed partial class AccountPickupFilterViewModel : ObservableObject, IAc
 
     public IReadOnlyList<PickupSearchKind> KindFilters { get; } =
     [
-        new PickupSearchKind("Tüm türler", null, PickupSmartKind.Any),
-        .. PickupGroups.All.Select(g => new PickupSearchKind(PickupGroupNames.Label(g), g, PickupSmartKind.Group)),
-        new PickupSearchKind("Aksesuar", null, PickupSmartKind.Accessory),
-        new PickupSearchKind("Diğer (grupsuz)", null, PickupSmartKind.Ungrouped),
+        new PickupSearchKind("Tüm türler", null, PickupSearchKind.All),
+        .. PickupGroups.All.Select(g => new PickupSearchKind(PickupGroupNames.Label(g), g, PickupSearchKind.OnlyGroup)),
+        new PickupSearchKind("Aksesuar", null, PickupSearchKind.Accessory),
+        new PickupSearchKind("Diğer (grupsuz)", null, PickupSearchKind.Other),
     ];
 
     /// <summary>
@@ -449,7 +449,7 @@ public sealed partial class AccountPickupFilterViewModel : ObservableObject, IAc
         var countText = string.Create(
             Tr,
             $"{Rows.Count:N0} / {_allRows.Count:N0} kural gösteriliyor");
-        if (kind.Special != PickupSmartKind.Any && RefsAvailable != true)
+        if (kind.Special != PickupSearchKind.All && RefsAvailable != true)
         {
             // Tür filtreleri Media.pk2 dizinine dayanır; okunamadıysa satırlar bilinmiyor diye dışarıda
             // kaldığı için boş liste "eşleşme yok" gibi okunmasın.

@@ -398,7 +398,7 @@ public sealed partial class AccountProxyViewModel : ObservableObject, IAccountPa
         // Offered only when the profile has a proxy of its own. For Custom with a matching Entry,
         // the entry already exists and is only linked. Diverged always offers a new library entry.
         if ((_link.Kind == ProxyLinkKind.Custom || _link.Kind == ProxyLinkKind.Diverged) &&
-            profile.ProxyKind != ProxyKind.Direct)
+            profile.ProxyKind != ProxyKind.None)
         {
             CanLinkProfileProxy = true;
             LinkProfileProxyText = _link.Kind == ProxyLinkKind.Custom && _link.Entry is { } same
@@ -1033,7 +1033,7 @@ public sealed partial class AccountProxyViewModel : ObservableObject, IAccountPa
         }
 
         // Direct profiles are not tested. LastResult is cleared so no stale result stays attached.
-        if (profile.ProxyKind == ProxyKind.Direct)
+        if (profile.ProxyKind == ProxyKind.None)
         {
             HasTestResult = true;
             LastResult = null;

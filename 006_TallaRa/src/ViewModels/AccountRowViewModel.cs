@@ -145,20 +145,19 @@ public sealed partial class AccountRowViewModel : ObservableObject
         {
             SessionState.InGame => (MainStatusKind.InGame, "Oyunda", InGameDetail(status)),
             SessionState.Queued => (MainStatusKind.Queued, "Sırada", "Agent giriş kuyruğu"),
-            SessionState.ServerQueued => (MainStatusKind.Queued, "Sırada",
+            SessionState.WaitingServerQueue => (MainStatusKind.Queued, "Sırada",
                 status.QueueInfo is { } q ? Trim(q.Replace("Sunucu giriş sırası: ", string.Empty)) : "sunucu sırası bekleniyor"),
-            SessionState.Starting or SessionState.Launching or
-                SessionState.Patching or SessionState.LoggingIn or SessionState.AwaitingGameProcess or
-                SessionState.Fsd =>
+            SessionState.Starting or SessionState.ConnectingProxy or SessionState.ConnectingGateway or
+                SessionState.Authenticating or SessionState.SelectingCharacter or SessionState.EnteringWorld =>
                 (MainStatusKind.Connecting, "Bağlanıyor", SessionStateText.ToTurkish(status.State)),
             SessionState.Reconnecting =>
                 (MainStatusKind.Connecting, "Bağlanıyor",
                     status.StateDetail is { Length: > 0 } d ? $"yeniden bağlanıyor ({Trim(d)})" : "yeniden bağlanıyor"),
-            SessionState.Closing => (MainStatusKind.Closed, "Kapanıyor", string.Empty),
+            SessionState.Stopping => (MainStatusKind.Closed, "Kapanıyor", string.Empty),
             SessionState.Stopped => (MainStatusKind.Closed, "Kapalı",
                 string.IsNullOrEmpty(status.LastError) ? string.Empty : Trim(status.LastError)),
-            SessionState.Failed => (MainStatusKind.Error, "Hata", Trim(status.LastError ?? status.StateDetail ?? string.Empty)),
-            SessionState.NeedsAttention => (MainStatusKind.Error, "Hata",
+            SessionState.Error => (MainStatusKind.Error, "Hata", Trim(status.LastError ?? status.StateDetail ?? string.Empty)),
+            SessionState.WaitingUserAction => (MainStatusKind.Error, "Hata",
                 $"kullanıcı işlemi bekliyor — {Trim(status.LastError ?? status.StateDetail ?? string.Empty)}"),
             SessionState.Stale => (MainStatusKind.Unknown, "Güncel değil", string.Empty),
             _ => (MainStatusKind.Unknown, SessionStateText.ToTurkish(status.State), string.Empty),
@@ -287,6 +286,9 @@ public sealed partial class AccountRowViewModel : ObservableObject
     /// counts: an old Worker's 0 would be indistinguishable from "fine".
     /// </summary>
     public int? Disconnects => DisconnectsKnown ? _session!.Status.Disconnects : null;
+
+    /// <summary>Kopma sayısı oturum görüntüsüyle gelir; görüntü yoksa bilinmez.</summary>
+    public bool DisconnectsKnown => _session is not null;
     public string DcText => Disconnects is { } d ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : "—";
     public bool HasDisconnects => Disconnects is > 0;
 
@@ -313,6 +315,9 @@ public sealed partial class AccountRowViewModel : ObservableObject
     /// ("last movement/skill/attack").
     /// </summary>
     public System.DateTime? LastActivityUtc => _session?.Status.LastActivityUtc;
+
+    /// <summary>Worker son etkinliği bildirdi mi.</summary>
+    public bool HasActivity => LastActivityUtc is not null;
 
     /// <summary>Relative time for the grid; kept apart from the in-game duration column.</summary>
     public string LastActivityAgo => LastActivityUtc is { } last
@@ -451,7 +456,7 @@ public sealed partial class AccountRowViewModel : ObservableObject
 
     /// <summary>True while login or game automation is attempting or holding a character session.</summary>
     public bool IsActive => _session?.Status.State is { } s
-        && (SessionStateText.IsConnecting(s) || s is SessionState.InGame or SessionState.Closing);
+        && (SessionStateText.IsConnecting(s) || s is SessionState.InGame or SessionState.Stopping);
 
     /// <summary>
     /// `UtcNow` is read on every call, so the result can turn true between two reads without any
@@ -519,10 +524,10 @@ public sealed partial class AccountRowViewModel : ObservableObject
             ? "Kapalı"
             : $"Kapalı — {Trim(s.LastError)}",
         SessionState.Queued => "Kuyrukta",
-        SessionState.ServerQueued =>
+        SessionState.WaitingServerQueue =>
             s.QueueInfo is { } q ? $"Sırada — {Trim(q.Replace("Sunucu giriş sırası: ", string.Empty))}" : "Sunucu/Sıra Bekleniyor",
-        SessionState.Failed => $"Hata — {Trim(s.LastError ?? s.StateDetail ?? string.Empty)}",
-        SessionState.NeedsAttention => $"Kullanıcı İşlemi Bekliyor — {Trim(s.LastError ?? s.StateDetail ?? string.Empty)}",
+        SessionState.Error => $"Hata — {Trim(s.LastError ?? s.StateDetail ?? string.Empty)}",
+        SessionState.WaitingUserAction => $"Kullanıcı İşlemi Bekliyor — {Trim(s.LastError ?? s.StateDetail ?? string.Empty)}",
         SessionState.Reconnecting => $"Yeniden Bağlanıyor{(s.StateDetail is { } d ? " (" + d + ")" : string.Empty)}",
         _ => SessionStateText.ToTurkish(s.State),
     };
@@ -580,9 +585,9 @@ public sealed partial class AccountRowViewModel : ObservableObject
             return s.State switch
             {
                 SessionState.InGame => RowTone.Good,
-                SessionState.Failed => RowTone.Bad,
-                SessionState.Reconnecting or SessionState.NeedsAttention => RowTone.Warning,
-                SessionState.Queued or SessionState.ServerQueued => RowTone.Queue,
+                SessionState.Error => RowTone.Bad,
+                SessionState.Reconnecting or SessionState.WaitingUserAction => RowTone.Warning,
+                SessionState.Queued or SessionState.WaitingServerQueue => RowTone.Queue,
                 SessionState.Stopped => RowTone.Closed,
                 // Connecting, closing and the remaining states keep the generic Busy tone.
                 _ => RowTone.Busy,
@@ -636,9 +641,9 @@ public sealed partial class AccountRowViewModel : ObservableObject
     {
         get
         {
-            // Only the first `LoginToGame` timing counts. The decimal separator follows the
+            // Only the first `NetworkTotal` timing counts. The decimal separator follows the
             // current culture, so 1234 ms shows as "1.23 sn" or "1,23 sn".
-            var t = _session?.Status.Timings?.FirstOrDefault(timing => timing.Stage == LoginStage.LoginToGame);
+            var t = _session?.Status.Timings?.FirstOrDefault(timing => timing.Stage == LoginStage.NetworkTotal);
             return t is null ? "—" : $"{t.DurationMs / 1000.0:0.00} sn";
         }
     }

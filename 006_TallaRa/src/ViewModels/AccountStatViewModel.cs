@@ -142,7 +142,7 @@ public sealed partial class AccountStatViewModel : ObservableObject, IAccountPan
             c = s2.Summary;
             source = StatSourceKind.Stored;
             summary = "Kayıtlı istatistik · son bilinen özet (Manager kaydı)";
-            if (s is not null && s.State == SessionState.Attached)
+            if (s is not null && s.State == SessionState.InGame)
             {
                 notes.Add("Bu oturumun Worker'ı özet göndermiyor (eski Worker sürümü olabilir): kayıtlı son değerler gösteriliyor.");
             }
@@ -160,7 +160,7 @@ public sealed partial class AccountStatViewModel : ObservableObject, IAccountPan
             {
                 source = StatSourceKind.None;
                 summary = "Veri yok · bu karakter için canlı ya da kayıtlı özet yok";
-                if (s is not null && s.State == SessionState.Attached)
+                if (s is not null && s.State == SessionState.InGame)
                 {
                     notes.Add("Karakter oyunda ama Worker bu oturumda özet göndermedi (eski Worker sürümü olabilir).");
                 }
@@ -199,15 +199,15 @@ public sealed partial class AccountStatViewModel : ObservableObject, IAccountPan
         notes.Add(BotRunTimeNote);
         notes.Add(DisconnectNote);
         return new StatView(
-            Source: source,
-            CharacterName: characterName,
-            Title: title,
-            Summary: summary,
+            Kind: source,
+            Title: characterName,
+            Subtitle: title,
+            SourceText: summary,
             UpdatedPrefix: source == StatSourceKind.Live ? "Güncellendi" : "Son güncelleme",
             DataUtc: c?.Utc is { } utc && utc != default ? utc : null,
             Fields: Fields(c).Append(activity).ToArray(),
             Counters: Counters(c, dc, lastDc),
-            Progress: Progress(c),
+            ExpProgress: Progress(c),
             Notes: notes);
     }
 

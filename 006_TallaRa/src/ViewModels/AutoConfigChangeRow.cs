@@ -30,9 +30,9 @@ public sealed partial class AutoConfigChangeRow : ObservableObject
     /// </summary>
     public string StateText => Change.State switch
     {
-        AutoConfigChangeState.Changed => Change.Optional ? "isteğe bağlı" : "uygulanacak",
-        AutoConfigChangeState.BlockedManual => "korunacak (elle değiştirilmiş)",
-        AutoConfigChangeState.Preserved => "korunuyor (Koru)",
+        AutoConfigChangeState.Apply => Change.Optional ? "isteğe bağlı" : "uygulanacak",
+        AutoConfigChangeState.Customized => "korunacak (elle değiştirilmiş)",
+        AutoConfigChangeState.Kept => "korunuyor (Koru)",
         _ => "değişiklik yok"
     };
 

@@ -39,7 +39,7 @@ public static class BuffViewLogic
     {
         // A duration that is not Known becomes null, so callers cannot tell an unknown duration
         // from a missing raw value.
-        var d = BuffDuration.FromWire(raw);
+        var d = BuffDuration.FromWire(raw, null);
         return d.Known ? d.Ms : null;
     }
 
@@ -49,7 +49,7 @@ public static class BuffViewLogic
     /// </summary>
     public static string DurationText(BuffDuration d) => !d.Known
         ? UnknownDuration
-        : d.Kind == BuffDurationKind.Clamped
+        : d.Kind == BuffDurationKind.AtLeast
             ? "en az " + FormatSpan(TimeSpan.FromMilliseconds(d.Ms!.Value))
             : FormatSpan(TimeSpan.FromMilliseconds(d.Ms!.Value));
 
@@ -63,7 +63,7 @@ public static class BuffViewLogic
         BuffRemainingKind.Exact => FormatSpan(c.Remaining!.Value),
         BuffRemainingKind.AtMost => "en çok " + FormatSpan(c.Remaining!.Value),
         BuffRemainingKind.AtLeast => "en az " + FormatSpan(c.Remaining!.Value),
-        BuffRemainingKind.Expired => Expired,
+        BuffRemainingKind.Overdue => Expired,
         _ => UnknownDuration,
     };
 
@@ -76,7 +76,7 @@ public static class BuffViewLogic
         RemainingText(
             BuffTiming.Evaluate(
                 startedUtc, startKnown: false,
-                BuffDuration.FromWire(rawDurationMs), nowUtc));
+                BuffDuration.FromWire(rawDurationMs, null), nowUtc));
 
     /// <summary>
     /// Sayacın bittiği an, yerelde <c>gg.AA SS:dd</c>; üst sınırsa
@@ -249,19 +249,19 @@ public static class BuffViewLogic
         string? signedLabel = d.Raw is int s ? s.ToString("N0", Tr) : null;
         switch (d.Kind)
         {
-            case BuffDurationKind.Known:
+            case BuffDurationKind.Exact:
                 if (d.Wrapped)
                     notes.Add(
                         $"Süre verisi (SkillData \"dura\") işaretli 32 bitte taşmış: ham {signedLabel}, "
                         + $"işaretsiz {d.Ms!.Value.ToString("N0", Tr)} ms okundu.");
                 break;
-            case BuffDurationKind.Resolved:
+            case BuffDurationKind.Reconstructed:
                 notes.Add(
                     $"Süre 32 bite sığmıyor (ham {signedLabel ?? "?"}): "
                     + $"{d.Ms!.Value.ToString("N0", Tr)} ms = {FormatSpan(TimeSpan.FromMilliseconds(d.Ms!.Value))} "
                     + "olarak çözüldü (tam saat kuralı; veride doğrudan yazmaz).");
                 break;
-            case BuffDurationKind.Clamped:
+            case BuffDurationKind.AtLeast:
                 notes.Add(
                     $"Süre 32 bite sığmıyor (ham {signedLabel}), çözülemedi: "
                     + $"en az {d.Ms!.Value.ToString("N0", Tr)} ms.");

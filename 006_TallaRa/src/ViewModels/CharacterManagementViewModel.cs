@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Alrorex.GameData;
-using TallaRa.Models;
 using TallaRa.Services;
 using TallaRa.Views;
 

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Game.Inventory;
-using Alrorex.Shared.Networking.Realtime.Downstream;
 
 namespace TallaRa.ViewModels;
 
@@ -56,7 +54,7 @@ public sealed class GuildStorageBook
         // Outside Front or Back membership, or with no storage in view, the existing Record is
         // kept, not cleared.
         if (w.Character is { } me
-            && w.Guild is { } g && g.Membership is GuildMembership.Front or GuildMembership.Back
+            && w.Guild is { } g && g.Membership is GuildMembership.Own
             && g.Storage is { } s)
         {
             string print = PrintOf(s);

@@ -282,7 +282,7 @@ public static class CosInventoryLogic
                 Array.Empty<CosItemRow>());
         }
 
-        if (guild.Membership == GuildMembership.NotMember)
+        if (guild.Membership == GuildMembership.NoGuild)
         {
             // Within GuildTexts.InfoGrace after the world loaded, NotMember may only mean guild
             // data hasn't arrived yet. The texts then say "waiting" instead of "not a member".
@@ -299,7 +299,7 @@ public static class CosInventoryLogic
         }
 
         // Any membership other than Member that reaches this point gets the parse-error title.
-        var isMember = guild.Membership == GuildMembership.Member;
+        var isMember = guild.Membership == GuildMembership.Own;
         var guildName = guild.Name.Length > 0 ? guild.Name : "(adı okunamadı)";
         var title = stale + (isMember
             ? $"Guild: {guildName}{(guild.Level > 0 ? $" · Sv {guild.Level}" : string.Empty)} · kimlik {guild.GuildId} · üye: {character.Name}"
@@ -403,7 +403,7 @@ public static class CosInventoryLogic
     public static (string Text, bool Denied) Access(GuildView g, string? dataNote)
     {
         // An unreadable guild record or a missing self entry yields "unknown", never a denial.
-        if (g.Membership == GuildMembership.UnreadableData)
+        if (g.Membership == GuildMembership.OwnSnapshotUnavailable)
             return ("bilinmiyor — guild verisi ayrıştırılamadı (yetkiniz okunamadı)", false);
         var me = g.Members.FirstOrDefault(m => m.IsSelf);
         if (me is null)

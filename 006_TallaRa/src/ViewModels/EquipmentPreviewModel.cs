@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TallaRa.Services;
-using TallaRa.Services.Ops;
-using Alrorex.Shared.Formatting;
 using Alrorex.Shared.Game;
 
 namespace TallaRa.ViewModels;
@@ -51,6 +49,9 @@ public sealed class EquipmentPreviewModel : ObservableObject
         // -1 until the first Show supplies a real version.
         Version = -1;
     }
+
+    /// <summary>Veri gelmeden gösterilen boş önizleme: simge yüklemez, işleri olduğu yerde çalıştırır.</summary>
+    public static EquipmentPreviewModel Empty() => new(_ => Task.FromResult<ImageSource?>(null), action => action());
 
     public IReadOnlyList<EquipmentSlotView> Slots { get; }
 

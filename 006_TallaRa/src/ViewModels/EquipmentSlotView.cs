@@ -7,8 +7,6 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alrorex.GameData;
 using TallaRa.Services;
-using TallaRa.Services.Ops;
-using Alrorex.Shared.Domain;
 using Alrorex.Shared.Game;
 
 namespace TallaRa.ViewModels;

@@ -22,10 +22,10 @@ internal static class GuildTexts
         // check before the "not in a guild" conclusion.
         return g.Membership switch
         {
-            GuildMembership.InGuild => g.Members.Count > 0
+            GuildMembership.Own => g.Members.Count > 0
                 ? $"Guild üyesi: {g.Name} · Sv {g.Level} · {g.Members.Count} üye · kaynak {g.Source}"
                 : $"Guild üyesi: {g.Name} (kimlik {g.GuildId}) · üye listesi bu oturumda gelmedi · kaynak {g.Source}",
-            GuildMembership.ParseFailure => $"Guild üyesi, ama guild verisi ayrıştırılamadı ({g.InfoBytes} bayt): {g.ParseError} İçerik gösterilmiyor (biçim tutmadı).",
+            GuildMembership.OwnSnapshotUnavailable => $"Guild üyesi, ama guild verisi ayrıştırılamadı ({g.InfoBytes} bayt): {g.ParseError} İçerik gösterilmiyor (biçim tutmadı).",
             _ when ch.WorldLoadedUtc is { } loaded && nowUtc - loaded < InfoGrace => "Guild verisi bekleniyor (giriş yeni)…",
             _ => "Bu oturumda guild verisi gelmedi: karakter büyük olasılıkla bir guildde değil (guild üyesi karakterde sunucu her girişte 0x34B3–0x34B4 gönderdi; kayıtlarda 39/39 giriş). Kesin değil: guildsiz karakterin kaydı yok. Bu durum kod eksikliği değildir.",
         };
@@ -34,7 +34,7 @@ internal static class GuildTexts
     public static string Header(GuildView? g)
     {
         // Notice uses the same guard, so header and notice are blank together.
-        if (g == null || g.Membership != GuildMembership.InGuild || g.Members.Count == 0) return string.Empty;
+        if (g == null || g.Membership != GuildMembership.Own || g.Members.Count == 0) return string.Empty;
         // The count excludes offline members and the character itself.
         var online = g.Members.Count(m => !m.Offline && !m.IsSelf);
         // A null InfoUtc formats as an empty time. The sending number appears only from the second
@@ -45,7 +45,7 @@ internal static class GuildTexts
 
     public static string Notice(GuildView? g)
     {
-        if (g == null || g.Membership != GuildMembership.InGuild || g.Members.Count == 0) return string.Empty;
+        if (g == null || g.Membership != GuildMembership.Own || g.Members.Count == 0) return string.Empty;
         if (g.NoticeTitle.Length == 0 && g.Notice.Length == 0) return "Duyuru: yok (boş geldi).";
         // Line breaks become spaces so the notice stays on one line.
         return "Duyuru: " + (g.NoticeTitle.Length > 0 ? g.NoticeTitle + " — " : string.Empty) +

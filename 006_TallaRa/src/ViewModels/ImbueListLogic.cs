@@ -19,7 +19,7 @@ public static class ImbueListLogic
 
     private static ImbueChoice NoneRow() => new(
         NoneKey, ImbueRowKind.None, 0, NoneName, string.Empty, 0, 0, 0,
-        ImbueElement.Other, ImbueAvailability.Off, false, string.Empty, string.Empty,
+        ImbueElement.None, ImbueAvailability.Off, false, string.Empty, string.Empty,
         "Bot el yakma kullanmaz (ayar boş kaydedilir).");
     private static bool HasLive(WorldSnapshot? world) => world is { Skills.Count: > 0 };
     private static IEnumerable<(uint Id, bool Enabled)> LearnedIds(WorldSnapshot world) =>
@@ -83,7 +83,7 @@ public static class ImbueListLogic
         {
             var r = ImbueCatalog.Resolve(refs, saved.SkillId,
                 world.Skills.Select(s => (s.Id, s.Enabled)));
-            if (r.Kind != ImbueResolutionKind.Found)
+            if (r.Kind != ImbueResolutionKind.Ready)
                 rows.Add(SavedRow(refs, saved, r, NotUsableReason(r), ImbueAvailability.NotUsable));
         }
         return rows;
@@ -91,7 +91,7 @@ public static class ImbueListLogic
 
     private static string NotUsableReason(ImbueResolution r) => r.Kind switch
     {
-        ImbueResolutionKind.Unknown => "Media.pk2'de yok — kullanılmaz",
+        ImbueResolutionKind.UnknownSkill => "Media.pk2'de yok — kullanılmaz",
         ImbueResolutionKind.NotImbue => "el yakma değil — kullanılmaz",
         ImbueResolutionKind.Disabled => "oyunda kapalı — kullanılmaz",
         _ => "karakterde yok — kullanılmaz"
@@ -162,7 +162,7 @@ public static class ImbueListLogic
         var s1 = $"Karakterde {all.Count} el yakma ({fams}) · kullanılabilir {all.Count(r => r.Usable)}";
         if (saved is null) return s1 + " · seçim: kapalı.";
         var sel = ImbueCatalog.Resolve(refs, saved.SkillId, world.Skills.Select(s => (s.Id, s.Enabled)));
-        if (sel.Kind == ImbueResolutionKind.Found)
+        if (sel.Kind == ImbueResolutionKind.Ready)
         {
             var e = sel.Effective;
             var s2 = s1 + $" · seçili: {e.Name} sv{e.Level} ({ImbueCatalog.ElementShort(e.ImbueElement)}), MP {e.ConsumeMp}";

@@ -21,4 +21,8 @@ public enum ItemTooltipLineKind
     Note,
     /// <summary>A closing line below the card.</summary>
     Footer,
+    /// <summary>The item's code name and id.</summary>
+    Id,
+    /// <summary>A requirement (level, race, mastery) shown as a pair.</summary>
+    Requirement,
 }

@@ -46,7 +46,7 @@ public static class LureViewLogic
     /// <summary>Merkez satırının etkin duruma göre gerçek metni.</summary>
     public static string CenterText(LureSettings c, BotSettings root)
     {
-        if (c.CenterMode == LureCenterMode.CustomPoint)
+        if (c.CenterMode == LureCenterMode.Custom)
             return c.HasCustomCenter
                 ? $"Özel merkez: X:{c.X!.Value:0.0} Y:{c.Y!.Value:0.0} (bölge {c.Region}" +
                   $"{((c.Region!.Value & 0x8000) != 0 ? ", zindan" : string.Empty)})"
@@ -130,7 +130,7 @@ public static class LureViewLogic
     /// <summary>Hedef seçimi seçenekleri.</summary>
     public static IReadOnlyList<LurePriorityChoice> Priorities { get; } = new[]
     {
-        new LurePriorityChoice(LurePriority.ClosestToCenter, "Merkeze en yakın",
+        new LurePriorityChoice(LurePriority.NearestCenter, "Merkeze en yakın",
             "Merkeze en yakın uygun canavar: kısa yürüyüş, hızlı dönüş."),
         new LurePriorityChoice(LurePriority.ClosestToCharacter, "Bana en yakın", "Karaktere en yakın uygun canavar."),
         new LurePriorityChoice(LurePriority.FarthestFromCenter, "Merkeze en uzak",

@@ -3,4 +3,4 @@ namespace TallaRa.ViewModels;
 /// <summary>
 /// InGame is 0, so a default value reads as in game, not Unknown.
 /// </summary>
-public enum MainStatusKind { InGame, Connecting, Queued, Closed, Error, Unknown }
+public enum MainStatusKind { InGame, Connecting, Queued, Closed, Error, Unknown, Stale }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using System.Windows;
 using Alrorex.GameData;
 
 namespace TallaRa.ViewModels;

@@ -152,11 +152,11 @@ public sealed class SpendRequestTracker
             var act = world is null ? null : world.RecentActions.LastOrDefault(a => a.CommandId == r.CommandId);
             if (act is not null && !act.Success)
             {
-                if (act.Correlation == ActionCorrelation.NoTransmitAttempt)
+                if (act.Correlation == ActionCorrelation.NotSent)
                 {
                     Finish(r, SpendState.NotSent, "Worker göndermedi: " + act.Result);
                 }
-                else if (act.Correlation == ActionCorrelation.ObservedServerOutcome)
+                else if (act.Correlation == ActionCorrelation.Rejected)
                 {
                     r.ErrorCode = act.ErrorCode;
                     // Code names are looked up only for mastery requests.
@@ -166,7 +166,7 @@ public sealed class SpendRequestTracker
                 else
                 {
                     // The outcome could not be tied to this request, so it stays uncertain.
-                    Finish(r, SpendState.Uncertain, act.Correlation == ActionCorrelation.ResultWithoutEffectAck
+                    Finish(r, SpendState.Uncertain, act.Correlation == ActionCorrelation.NoResponse
                         ? "sunucu yanıtı gelmedi (" + act.Result + "); SP harcanmış olabilir, oyunda kontrol edin"
                         : $"sunucu yanıtı bu isteğe tekil bağlanamadı ({act.CorrelationText}: {act.Result}); SP harcanmış olabilir, oyunda kontrol edin");
                 }
@@ -251,7 +251,7 @@ public static class MasteryTreeSample
                     if (s.MasteryLevel1 > unlock) break;
                     // Prerequisites are checked only against what earlier nodes and lines have
                     // already learned, so node and line order affects the result.
-                    if (s.LearnPrerequisites.Any(p => learned.GetValueOrDefault(p.SkillGroup) < p.Level)) break;
+                    if (s.LearnPrerequisites.Any(p => learned.GetValueOrDefault(p.Skill) < p.Level)) break;
                     reached = s.Level;
                 }
                 // The result is keyed by group id, so a later line with the same group overwrites

@@ -91,7 +91,7 @@ public static class MasteryTreeMenu
 
     private static MasteryMenuItem MaxItem(MasteryEntry m, MasteryMenuContext ctx, byte? level)
     {
-        MasteryMenuItem Off(string why) => new(MasteryMenuAction.MasteryMax, "Maksimum seviyeye yükselt", Enabled: false, Direction: why)
+        MasteryMenuItem Off(string why) => new(MasteryMenuAction.MasteryMax, "Maksimum seviyeye yükselt", Enabled: false, ToolTip: why)
         { MasteryId = m.Id, MasteryName = m.Name };
 
         // The order matters: the plan needs both the state and a known level, so those two checks
@@ -123,7 +123,7 @@ public static class MasteryTreeMenu
 
         return new MasteryMenuItem(MasteryMenuAction.MasteryMax,
             string.Create(Tr, $"Maksimum seviyeye yükselt ({plan.Current} → {plan.Reachable}, {plan.TotalCost:N0} SP)"), Enabled: true,
-            Direction: Describe(plan) + " Onay sorulur; adımlar tek tek gönderilir, her adım " +
+            ToolTip: Describe(plan) + " Onay sorulur; adımlar tek tek gönderilir, her adım " +
                        "sunucu onayı ve tam SP düşüşüyle doğrulanır; ret ya da belirsizlikte durur (tekrar denenmez). " + limitText)
         { MasteryId = m.Id, MasteryName = m.Name };
     }
@@ -195,23 +195,23 @@ public static class MasteryTreeMenu
             byte max = maxPlan.Chains[0].Reachable;
             items.Add(new(MasteryMenuAction.SkillMax,
                     $"Maksimum mümkün seviyeye yükselt ({target.Name}: şimdi sv {max} / en üst {target.MaxLevel})",
-                    Enabled: Eev(target) < target.MaxLevel, Direction: PlanText(maxPlan) + " " + SkillGateNote,
-                    Highlighted: RuleFor(target) is { Enabled: true } u && u.TargetLevel == 0)
+                    Enabled: Eev(target) < target.MaxLevel, ToolTip: PlanText(maxPlan) + " " + SkillGateNote,
+                    IsChecked: RuleFor(target) is { Enabled: true } u && u.TargetLevel == 0)
             { Chains = new[] { target }, TargetLevel = 0 });
         }
 
         // Tümünü yükselt: bir beceri ve ona bağlı (onu ön koşul olarak isteyen) aynı ırktaki
         // ya da ırktan bağımsız beceriler en üst seviyeye.
-        List<SkillChain> group = single ? ([chains[0], .. ctx.Catalog.Dependents(chains[0]).Where(d => d.Race == chains[0].Race || d.Race == SkillRace.Any)]) : chains;
+        List<SkillChain> group = single ? ([chains[0], .. ctx.Catalog.Dependents(chains[0]).Where(d => d.Race == chains[0].Race || d.Race == SkillRace.Unknown)]) : chains;
         // With no data every chain counts as unlocked. This list is only used to disable the item
         // when everything is already at max.
         List<SkillChain> unlocked = group.Where(c => noData || Eev(c) < c.MaxLevel).ToList();
-        // A single skill with no dependents of the same race, or of SkillRace.Any, leaves the
+        // A single skill with no dependents of the same race, or of SkillRace.Unknown, leaves the
         // group holding only itself.
         if (single && group.Count == 1)
         {
             items.Add(new(MasteryMenuAction.SkillAll, "Alt becerilerin tamamını yükselt", Enabled: false,
-                Direction: chains[0].Name + " becerisine bağlı (onu ön koşul olarak isteyen) beceri yok."));
+                ToolTip: chains[0].Name + " becerisine bağlı (onu ön koşul olarak isteyen) beceri yok."));
         }
         else if (noData || unlocked.Count == 0)
         {
@@ -225,7 +225,7 @@ public static class MasteryTreeMenu
                 $"Alt becerilerin tamamını yükselt ({group.Count} beceri)", true,
                 (single ? $"{chains[0].Name} ve ona bağlı {group.Count - 1} beceri" : $"{node.Title} grubunun {group.Count} becerisi") +
                 $", en üst seviyeye (ön koşul sırasıyla). {PlanText(allPlan)} {SkillGateNote}",
-                Highlighted: group.All(c => RuleFor(c) is { Enabled: true, TargetLevel: 0 }))
+                IsChecked: group.All(c => RuleFor(c) is { Enabled: true, TargetLevel: 0 }))
             { Chains = group, TargetLevel = 0 });
         }
 
@@ -235,7 +235,7 @@ public static class MasteryTreeMenu
         // With none, the item is disabled.
         items.Add(new(MasteryMenuAction.SkillAutoOff, single || selected.Count == 0 ? "Otomatik yükseltmeyi kapat" : $"Otomatik yükseltmeyi kapat ({selected.Count} beceri)",
             selected.Count > 0,
-            Direction: selected.Count > 0 ? "Seçim kaldırılır: " + string.Join(", ", selected.Select(c => c.Name)) + ". Kalıcı olması için 'Ayarları Kaydet'." : "Otomatik yükseltme (plan) zaten kapalı.")
+            ToolTip: selected.Count > 0 ? "Seçim kaldırılır: " + string.Join(", ", selected.Select(c => c.Name)) + ". Kalıcı olması için 'Ayarları Kaydet'." : "Otomatik yükseltme (plan) zaten kapalı.")
         { Chains = selected });
 
         // Returns 0 both when there is no live state and when the group has no learned entry, so

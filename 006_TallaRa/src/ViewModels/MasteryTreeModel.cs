@@ -294,7 +294,7 @@ public sealed class MasteryTreeModel
                 node.LevelText = k.LevelText;
                 node.LevelLabel = $"— sv {k.Current}/{k.Max}";
                 node.StateText = k.StateText;
-                node.SupportText = k.State == SkillLearnState.AlreadyLearned ? string.Empty : k.Decision.Support.Short;
+                node.SupportText = k.State == SkillLearnState.Maxed ? string.Empty : k.Decision.Support.Short;
                 node.Supported = k.Decision.Support.Supported;
                 node.ResultText = SpendResultText.Short(skillResult);
                 node.ResultTone = SpendResultText.Tone(skillResult);
@@ -505,29 +505,29 @@ public sealed class MasteryTreeModel
     /// öğrenilebilir durumda hazır/işlem gerekli ayrımını belirler.</summary>
     public static MasteryNodeTone ToneOf(SkillLearnCheck k) => k.State switch
     {
-        SkillLearnState.AlreadyLearned => MasteryNodeTone.Done,
-        SkillLearnState.CanLearnNow => k.Decision.Support.Supported ? MasteryNodeTone.Ready : MasteryNodeTone.NeedsOperation,
-        SkillLearnState.OverCap => MasteryNodeTone.Warn,
-        SkillLearnState.CurrentLimitReached or SkillLearnState.MasteryLevelTooLow
+        SkillLearnState.Maxed => MasteryNodeTone.Done,
+        SkillLearnState.PrerequisitesMet => k.Decision.Support.Supported ? MasteryNodeTone.Learnable : MasteryNodeTone.MetUnsupported,
+        SkillLearnState.NotEnoughSp => MasteryNodeTone.Warn,
+        SkillLearnState.MissingPrerequisite or SkillLearnState.WrongRace or SkillLearnState.MasteryTooLow
             or SkillLearnState.Unknown => MasteryNodeTone.Blocked,
         _ => MasteryNodeTone.Unknown,
     };
 
     public static MasteryNodeTone ToneOf(MasteryLevelCheck k) => k.State switch
     {
-        MasteryLevelState.MaximumReached or MasteryLevelState.InsufficientPoints
-            or MasteryLevelState.ConditionsNotMet => MasteryNodeTone.Blocked,
-        MasteryLevelState.OverLimit => MasteryNodeTone.Warn,
-        MasteryLevelState.CanUpgradeNow or MasteryLevelState.AlreadyEntered
-            => k.Decision.Support.Supported ? MasteryNodeTone.Ready : MasteryNodeTone.NeedsOperation,
+        MasteryLevelState.AtCharacterLevel or MasteryLevelState.NotEnoughSp
+            or MasteryLevelState.ClassLimit => MasteryNodeTone.Blocked,
+        MasteryLevelState.TotalLimit => MasteryNodeTone.Warn,
+        MasteryLevelState.Ready or MasteryLevelState.LimitUnknown
+            => k.Decision.Support.Supported ? MasteryNodeTone.Learnable : MasteryNodeTone.MetUnsupported,
         _ => MasteryNodeTone.Unknown,
     };
 
     public static MasteryNodeTone ToneOf(SpendDecision d) => d.Verdict switch
     {
-        PrereqVerdict.Met => MasteryNodeTone.Done,
-        PrereqVerdict.WillBeMet => d.Support.Supported ? MasteryNodeTone.Ready : MasteryNodeTone.NeedsOperation,
-        PrereqVerdict.Unmet => MasteryNodeTone.Blocked,
+        PrereqVerdict.Done => MasteryNodeTone.Done,
+        PrereqVerdict.Met => d.Support.Supported ? MasteryNodeTone.Learnable : MasteryNodeTone.MetUnsupported,
+        PrereqVerdict.NotMet => MasteryNodeTone.Blocked,
         _ => MasteryNodeTone.Unknown,
     };
 
@@ -559,7 +559,7 @@ public sealed class MasteryTreeModel
         };
         // A missing Next means the next level is absent from SkillData. A missing Cost is reported
         // as 0 in the data.
-        if (k.State == SkillLearnState.AlreadyLearned)
+        if (k.State == SkillLearnState.Maxed)
             lines.Add("En üst seviye öğrenilmiş.");
         else if (k.Next is null)
             lines.Add($"Sıradaki seviye ({k.Current + 1}) SkillData'da yok: bedel ve koşullar bilinmiyor.");

@@ -1,6 +1,4 @@
 using Alrorex.Shared.Bot;
-using Alrorex.Shared.Data;
-using Alrorex.Shared.UI;
 
 namespace TallaRa.ViewModels;
 

@@ -59,19 +59,19 @@ public static class MonsterPreferenceLogic
 {
     /// <summary>Strongest-first, matching the order ranked defaults ship in.</summary>
     public static readonly IReadOnlyList<MonsterPreference> MenuOrder =
-        [MonsterPreference.Greater, MonsterPreference.Regular, MonsterPreference.Pass];
+        [MonsterPreference.Prefer, MonsterPreference.Normal, MonsterPreference.Ignore];
 
     public static (MonsterPreferenceRule? Rule, string Status) AddType(
         IList<MonsterPreferenceRule> rules, RarityChoice type, MonsterPreference preference)
     {
         // Duplicates are checked only within the same kind. A type rule and a monster rule for a
         // monster of that rarity can both be present.
-        if (rules.Any(x => x.Kind == MonsterRuleKind.Type && x.Rarity == type.Rarity))
+        if (rules.Any(x => x.Kind == MonsterRuleKind.Rarity && x.Rarity == type.Rarity))
             return (null, $"'{type.Name}' zaten listede.");
 
         var rule = new MonsterPreferenceRule
         {
-            Kind = MonsterRuleKind.Type,
+            Kind = MonsterRuleKind.Rarity,
             Rarity = type.Rarity,
             Name = type.Name,
             Preference = preference,

@@ -117,7 +117,7 @@ public sealed partial class MonsterSearchViewModel : ObservableObject
             // Records are immutable, so a copy with only Listed changed replaces the old row.
             MonsterSearchRow updated = rows[i] with
             {
-                Listed = rules.FirstOrDefault(r => r.Kind == MonsterRuleKind.Preferred && r.MonsterId == id) is { } rule
+                Listed = rules.FirstOrDefault(r => r.Kind == MonsterRuleKind.Monster && r.MonsterId == id) is { } rule
                     ? MonsterPreferenceText.Label(rule.Preference) : string.Empty,
             };
             // This must be checked before the assignment, because rows[i] no longer holds the old

@@ -206,11 +206,11 @@ public sealed class NearbyPlayersModel
             }
             // A row is reused only if both the id and the name match. A reused id with a different
             // name gets a new row.
-            var row = existing.TryGetValue(e.UniqueId, out var old) && string.Equals(old.Name, e.Name, StringComparison.Ordinal)
+            var player = existing.TryGetValue(e.UniqueId, out var old) && string.Equals(old.Name, e.Name, StringComparison.Ordinal)
                 ? old
                 : new PlayerRow(e.UniqueId, e.Name);
-            row.Update(e, me);
-            next.Add(row);
+            player.Update(e, me);
+            next.Add(player);
         }
 
         // Yakınlar üstte. Mesafesiz en sonda.

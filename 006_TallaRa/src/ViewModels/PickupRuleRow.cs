@@ -11,7 +11,7 @@ namespace TallaRa.ViewModels;
 /// One row of the Pickup grid. Wraps the rule so WPF edits flow straight
 /// into the same object the bot serializes.
 /// </summary>
-public sealed class PickupRuleRow(PickupRule rule, GameData.RefItem? item, Action<PickupRuleRow, string> changed) : ObservableObject
+public sealed class PickupRuleRow(PickupRule rule, RefItem? item, Action<PickupRuleRow, string> changed) : ObservableObject
 {
     /// <summary>
     /// Called after every user edit with an empty message, or with a conflict message when Clear
@@ -20,7 +20,7 @@ public sealed class PickupRuleRow(PickupRule rule, GameData.RefItem? item, Actio
     private readonly Action<PickupRuleRow, string> _changed = changed;
 
     /// <summary>Rarity-aware icon/name/level details; rows are refreshed in bulk after ref loading.</summary>
-    public GameData.RefItem? Ref { get; private set; } = item;
+    public RefItem? Ref { get; private set; } = item;
     public string Summary { get; private set; } = string.Empty;
 
     public PickupRule Rule { get; } = rule;
@@ -32,7 +32,7 @@ public sealed class PickupRuleRow(PickupRule rule, GameData.RefItem? item, Actio
 
     // Icon/name/level details finish loading after the rule list is ready;
     // this updates the bound row in place without changing edits or selection.
-    internal void Refresh(GameData.RefItem? item, string summary)
+    internal void Refresh(RefItem? item, string summary)
     {
         Ref = item;
         Summary = summary;

@@ -135,6 +135,20 @@ namespace TallaRa.ViewModels
             SetHeader(true, false, Title, Subtitle, OutOfViewText, Detail);
         }
 
+        /// <summary>Seçim kalktı: yuvalar ve diğer eşyalar boşalır, başlık "Oyuncu seçin"e döner.</summary>
+        public void Clear()
+        {
+            _shownId = null;
+            _shownName = string.Empty;
+            _shownParsed = false;
+            _shownItems = null;
+            _pending.Clear();
+            foreach (var slot in Slots) slot.Clear();
+            Others.Clear();
+            OnPropertyChanged(nameof(HasOthers));
+            SetHeader(false, false, NoSelectionText, string.Empty, string.Empty, string.Empty);
+        }
+
         /// <summary>Every icon load this panel started since the last rebuild.</summary>
         public Task IconsSettled() => Task.WhenAll(_pending.ToArray());
 

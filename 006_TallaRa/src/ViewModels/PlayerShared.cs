@@ -44,14 +44,14 @@ public static class MasteryPreview
         string costText = cost is { } known
             ? string.Format(Tr, "{0}: {1:N0} SP", next, known)
             : costs != null ? $"{next}: bedel bilinmiyor (LevelData'da yok)" : $"{next}: bedel bilinmiyor (Media.pk2 yüklenmedi)";
-        // For NotEnough the shortfall is cost minus SP, so a cost of 1200 with SP 500 shows "eksik
+        // For NotEnoughSp the shortfall is cost minus SP, so a cost of 1200 with SP 500 shows "eksik
         // 700". Other states reuse the decision text or the cost.
         string why = check.State switch
         {
-            MasteryLevelState.AheadOfCharacter => $"karakter seviyesinde ({characterLevel}): yükseltilemez",
-            MasteryLevelState.MasteryCap or MasteryLevelState.PrereqSkill => "yükseltilemez: " + check.Decision.PrereqText,
-            MasteryLevelState.CostUnknown or MasteryLevelState.InvalidTable => "bedel bilinmiyor: uygunluk hesaplanamaz",
-            MasteryLevelState.NotEnough => string.Format(Tr, "SP yetersiz: {0:N0} / {1:N0} (eksik {2:N0})",
+            MasteryLevelState.AtCharacterLevel => $"karakter seviyesinde ({characterLevel}): yükseltilemez",
+            MasteryLevelState.TotalLimit or MasteryLevelState.ClassLimit => "yükseltilemez: " + check.Decision.PrereqText,
+            MasteryLevelState.CostUnknown => "bedel bilinmiyor: uygunluk hesaplanamaz",
+            MasteryLevelState.NotEnoughSp => string.Format(Tr, "SP yetersiz: {0:N0} / {1:N0} (eksik {2:N0})",
                 skillPoints, cost, (uint)cost.GetValueOrDefault() - skillPoints),
             _ => string.Format(Tr, "SP yeterli: {0:N0} ≥ {1:N0}", skillPoints, cost),
         };

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Alrorex.Shared.Models;
 
 namespace TallaRa.ViewModels;
 

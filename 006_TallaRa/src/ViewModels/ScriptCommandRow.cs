@@ -10,9 +10,9 @@ public sealed record ScriptCommandRow(
     /// <summary>Status-badge colour: supported green, a documented gap amber, unsupported red.</summary>
     public string StatusColor => Support switch
     {
-        ScriptSupport.Implemented  => "#FF1B7F2A",
-        ScriptSupport.PartialProbe => "#FFB26A00",
-        ScriptSupport.Rejected     => "#FFC00000",
+        ScriptSupport.Supported  => "#FF1B7F2A",
+        ScriptSupport.Partial => "#FFB26A00",
+        ScriptSupport.OutOfScope     => "#FFC00000",
         _                          => "#FF707070",
     };
 

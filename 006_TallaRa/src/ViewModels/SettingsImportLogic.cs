@@ -117,7 +117,7 @@ public static class SettingsImportLogic
     public static string RepairText(RepairMode m) => m switch
     {
         RepairMode.WeaponsOrShield => "silah/kalkan düşünce",
-        RepairMode.AnyEquipment => "donanım düşünce",
+        RepairMode.All => "donanım düşünce",
         _ => "yapma",
     };
 
@@ -285,11 +285,11 @@ public static class SettingsImportLogic
     }
 
     /// <summary>
-    /// Example: TopUp mode, TargetAmount 50, FromLevel 30, Once and enabled give "her turda ×50,
+    /// Example: PerVisit mode, TargetAmount 50, FromLevel 30, Once and enabled give "her turda ×50,
     /// Lv30+, bir kez".
     /// </summary>
     static string BuyFlags(BuyItem b) =>
-        $"{(b.Mode == BuyMode.TopUp ? "her turda" : "stoka tamamla")} ×{b.TargetAmount}"
+        $"{(b.Mode == BuyMode.PerVisit ? "her turda" : "stoka tamamla")} ×{b.TargetAmount}"
         + (b.FromLevel > 0 ? $", Lv{b.FromLevel}+" : string.Empty) + (b.Once ? ", bir kez" : string.Empty)
         + (b.Enabled ? string.Empty : ", satır kapalı");
 

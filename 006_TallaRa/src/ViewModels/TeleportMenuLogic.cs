@@ -69,11 +69,11 @@ public static class TeleportMenuLogic
 
     /// <summary>Karakterin o NPC'ye göre durumu.</summary>
     public static TeleportSituation SituationOf(CharacterView c, EntityView npc) => new(
-        Online: true,
+        CharacterKnown: true,
         Alive: c.Alive, Teleporting: c.Teleporting, Level: c.Level, Gold: c.Gold,
         Region: c.Region, X: c.X, Y: c.Y,
-        NpcLocationKnown: true,
-        NpcUniqueId: npc.UniqueId, NpcRefId: npc.RefId, NpcKind: npc.Kind,
+        NpcPresent: true,
+        NpcUid: npc.UniqueId, NpcRefId: npc.RefId, NpcKind: npc.Kind,
         NpcRegion: npc.Region, NpcX: npc.X, NpcY: npc.Y);
 
     /// <summary>

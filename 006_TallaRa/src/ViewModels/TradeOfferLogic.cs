@@ -37,12 +37,12 @@ internal static class TradeOfferLogic
 
     /// <summary>A request is still a request (WAITING_OTHER) or an answered window.</summary>
     public static bool IsActive(TradeState s) =>
-        s is TradeState.Waiting or TradeState.Executed or TradeState.Locked or TradeState.BothLocked;
+        s is TradeState.RequestSent or TradeState.Completed or TradeState.OneLocked or TradeState.BothLocked;
 
     /// <summary>The window's content is live: the game sends every content change only in
     /// these states (server_trade.c).</summary>
     public static bool WindowOpen(TradeView? t) =>
-        t is not null && t.State is TradeState.Executed or TradeState.Locked or TradeState.BothLocked;
+        t is not null && t.State is TradeState.Completed or TradeState.OneLocked or TradeState.BothLocked;
 
     /// <summary>Two observations belong to the same trade: a new session opens with a new
     /// StartedUtc and a different partner even before the worker has reset.</summary>
@@ -187,11 +187,11 @@ internal static class TradeOfferLogic
                 if (!s.PlayerVisible)
                     return $"seçili oyuncu ({player}) artık görüş alanında değil: Yenile ile listeyi güncelleyin";
                 return active ? "süren bir takas var; önce iptal edin" : null;
-            case TradeCommandKind.Accept:
+            case TradeCommandKind.AcceptRequest:
                 if (s.TargetRequest is null)
                     return "bekleyen takas isteği seçilmedi";
                 return active ? "süren bir takas var; önce iptal edin" : null;
-            case TradeCommandKind.Decline:
+            case TradeCommandKind.DeclineRequest:
                 // Decline does not depend on an active trade, only on a selected request.
                 return s.TargetRequest is null ? "bekleyen takas isteği seçilmedi" : null;
             case TradeCommandKind.Cancel:
@@ -205,7 +205,7 @@ internal static class TradeOfferLogic
         var problem = t!.MyOfferProblem is not null || t.TheirOfferProblem is not null;
         switch (kind)
         {
-            case TradeCommandKind.OfferItem:
+            case TradeCommandKind.AddItem:
                 if (t.MyLocked)
                     return "teklifiniz kilitli: eşya eklenemez";
                 if (!s.BagSelected)
@@ -215,11 +215,11 @@ internal static class TradeOfferLogic
                 return t.MyItems.Count >= WindowSlots
                     ? $"takas penceresi dolu ({WindowSlots} yer)"
                     : null;
-            case TradeCommandKind.OfferRemove:
+            case TradeCommandKind.RemoveItem:
                 if (t.MyLocked)
                     return "teklifiniz kilitli: eşya çıkarılamaz";
                 return s.MyItemSelected ? null : "teklifinizden bir eşya seçin";
-            case TradeCommandKind.OfferGold:
+            case TradeCommandKind.SetGold:
                 return t.MyLocked ? "teklifiniz kilitli: altın değiştirilemez" : GoldProblem(s.GoldInput, s.AvailableGold, t);
             case TradeCommandKind.Lock:
                 if (t.MyLocked)
@@ -273,7 +273,7 @@ internal static class TradeOfferLogic
     public static string? DeclineAllBlock(TradeUiState s)
     {
         // Uses the Decline gate, since decline-all issues declines.
-        if (s.Gate(TradeCommandKind.Decline) is { } policy)
+        if (s.Gate(TradeCommandKind.DeclineRequest) is { } policy)
             return policy;
         if (!s.Live)
             return "canlı oyun verisi yok";
@@ -286,7 +286,7 @@ internal static class TradeOfferLogic
     /// offer is unlocked: a lock freezes gold with the whole offer, so editing while
     /// locked could never submit.</summary>
     public static bool GoldEditable(TradeUiState s) =>
-        s.Gate(TradeCommandKind.OfferGold) is null && s.Live && WindowOpen(s.Trade) && !s.Trade!.MyLocked;
+        s.Gate(TradeCommandKind.SetGold) is null && s.Live && WindowOpen(s.Trade) && !s.Trade!.MyLocked;
 
     /// <summary>What an observation changed in the window's content. Each side is compared
     /// by items, gold, whether the gold is known and the problem verdict; a revision

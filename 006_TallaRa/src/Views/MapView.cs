@@ -717,7 +717,7 @@ public sealed class MapView : FrameworkElement {
             if (area.HasCenter) {
                 Point center = ToScreen(area.X!.Value, area.Y!.Value, f);
                 dc.DrawEllipse(active ? Brushes.LimeGreen : selected ? Brushes.Gold : Brushes.Silver, ThinBlackPen, center, 3, 3);
-                string label = area.Name + (active ? " (etkin)" : string.Empty) + (area.CenterSource == PointSource.Map ? " · harita" : string.Empty);
+                string label = area.Name + (active ? " (etkin)" : string.Empty) + (area.CenterSource == PointSource.MapClick ? " · harita" : string.Empty);
                 Text(dc, label, new Point(center.X + 6, center.Y + 3), Brushes.Black, 11, true);
                 Text(dc, label, new Point(center.X + 5, center.Y + 2), active ? Brushes.PaleGreen : selected ? Brushes.Gold : Brushes.Gainsboro, 11, true);
             }

@@ -1,0 +1,4 @@
+namespace TallaRa.ViewModels;
+
+/// <summary>Proxy sekmesindeki durum metinlerinin rengi.</summary>
+public enum ProxyTone { Neutral, Good, Warning, Bad, Dim }
