@@ -30,6 +30,8 @@ public sealed partial class MainViewModel : ObservableObject
     private HashSet<string>? _logScope;
     private bool _uiVisible = true;
     private bool _rebuildingTree;
+    /// <summary>Tablonun kapsamı: seçili grup ya da bilgisayar düğümü (hesap düğümü seçilince kapsam değişmez).</summary>
+    private TreeNodeViewModel? _scope;
 
     public MainViewModel(ManagerDatabase data, ManagerHub hub, RemoteAgentListener listener)
     {
@@ -141,6 +143,7 @@ public sealed partial class MainViewModel : ObservableObject
             AccountPanelVisible = true;
             return;
         }
+        _scope = value;
         ApplyScope();
     }
 
@@ -148,6 +151,7 @@ public sealed partial class MainViewModel : ObservableObject
     public void ShowAll()
     {
         SelectedNode = null;
+        _scope = null;
         SearchText = string.Empty;
         StatusFilter = null;
         ApplyScope();
@@ -158,7 +162,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private bool InScope(AccountRowViewModel row)
     {
-        switch (SelectedNode)
+        switch (_scope)
         {
             case GroupNodeViewModel group when !group.Accounts.Contains(row):
             case ComputerNodeViewModel computer when row.Profile.ComputerId != computer.Computer.Id:
@@ -176,7 +180,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void ApplyScope()
     {
         AccountsView.Refresh();
-        ScopeTitle = SelectedNode switch
+        ScopeTitle = _scope switch
         {
             GroupNodeViewModel group => group.Title,
             ComputerNodeViewModel computer => computer.Title,
@@ -352,6 +356,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var node in Flatten(TreeRoots).Where(n => n is not AccountNodeViewModel))
             _expanded[KeyOf(node)] = node.IsExpanded;
         var selectedKey = SelectedNode is null ? null : KeyOf(SelectedNode);
+        var scopeKey = _scope is null ? null : KeyOf(_scope);
 
         TreeRoots.Clear();
         var byComputer = Computers.Count > 1;
@@ -367,11 +372,12 @@ public sealed partial class MainViewModel : ObservableObject
             : Accounts;
         AddGroups(TreeRoots, rest, null);
 
+        _scope = scopeKey is null ? null : Flatten(TreeRoots).FirstOrDefault(n => KeyOf(n) == scopeKey);
         if (selectedKey is not null)
         {
             var again = Flatten(TreeRoots).FirstOrDefault(n => KeyOf(n) == selectedKey);
             if (again is not null) again.IsSelected = true;
-            // Seçili düğüm yeni ağaçta yeni bir nesnedir; kapsam ona taşınır (panel yeniden seçilmez).
+            // Seçili düğüm yeni ağaçta yeni bir nesnedir; seçim ona taşınır (panel yeniden seçilmez).
             _rebuildingTree = true;
             try { SelectedNode = again; }
             finally { _rebuildingTree = false; }
