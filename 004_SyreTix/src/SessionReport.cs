@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Alrorex.Engine.Session;
-using Alrorex.Engine.State;
 using Alrorex.Shared;
 using Alrorex.Shared.Ipc;
 

@@ -1,10 +1,8 @@
 using Alrorex.Engine.Bot;
 using Alrorex.Engine.Game;
-using Alrorex.Engine.Protocol;
 using Alrorex.Engine.Session;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
-using Alrorex.Shared.Gameplay;
 using Alrorex.Shared.Ipc;
 
 namespace SyreTix;
@@ -97,14 +95,14 @@ internal sealed class ConditionHost : IConditionActions, IDisposable
                     return new(true, "Bot zaten çalışıyor.");
                 }
 
-                _bot.Handle(BotAction.Start, null, new CommandSource(Summary: "Worker › Genel Koşullar › Botu başlat"));
+                _bot.Handle(BotAction.Start, null, new CommandSource(null, "Worker › Genel Koşullar › Botu başlat"));
                 // Success is judged from Running straight after Handle. On failure the tracker's
                 // bot state goes into the message.
                 return new(_bot.Running, _bot.Running ? "Bot başlatıldı." : $"Bot başlatılamadı: {_tracker.Status.BotState}");
 
             case ConditionActionKind.StopBot:
                 // Stop is always reported as success, whatever the bot does with it.
-                _bot.Handle(BotAction.Stop, null, new CommandSource(Summary: "Worker › Genel Koşullar › Botu durdur"));
+                _bot.Handle(BotAction.Stop, null, new CommandSource(null, "Worker › Genel Koşullar › Botu durdur"));
                 return new(true, "Botu Durdur gönderildi (canlı test sürüyorsa güvenli sonlandırma).");
 
             case ConditionActionKind.ReturnToTown:
@@ -114,7 +112,7 @@ internal sealed class ConditionHost : IConditionActions, IDisposable
                     return new(false, "Bot çalışırken 'Şehre dön' eylemi uygulanmaz (dönüş kuralını ya da 'Botu durdur' + 'Şehre dön' sırasını kullanın).");
                 }
 
-                _bot.Handle(BotAction.ReturnTown, null, new CommandSource(Summary: "Worker › Genel Koşullar › Şehre dön"));
+                _bot.Handle(BotAction.ReturnTown, null, new CommandSource(null, "Worker › Genel Koşullar › Şehre dön"));
                 return new(true, "Şehre dön istendi; sonuç ışınlanmayla loga yazılır.");
 
             case ConditionActionKind.UseItem:
@@ -146,7 +144,7 @@ internal sealed class ConditionHost : IConditionActions, IDisposable
 
                 return await session.Actions.UseItemAsync(slotByte, ct, $"Koşul: {wanted}").ConfigureAwait(false);
 
-            case ConditionActionKind.PartyCall:
+            case ConditionActionKind.ChatParty:
                 if (session is not { World.Ready: true })
                 {
                     return new(false, "Oyun oturumu yok.");

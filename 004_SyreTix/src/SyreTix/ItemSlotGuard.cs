@@ -17,7 +17,7 @@ internal static class ItemSlotGuard
     {
         // The store safety rule runs before the expected-item check, so a store request can be
         // refused even when no expected item id was sent.
-        if (action == GameAction.StoreItem && a.Slot is { } e0
+        if (action == GameAction.StorageDeposit && a.Slot is { } e0
             && ItemSafety.Refusal(s.World, PickupAssetAction.Store, e0) is { } unsafeStore)
         {
             var unsafeOutcome = new ActionOutcome(false, unsafeStore) { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.None } };
@@ -34,8 +34,8 @@ internal static class ItemSlotGuard
         var spec = action switch
         {
             GameAction.UseItem     => ("Eşya kullan", false),
-            GameAction.StoreItem   => ("Depola", false),
-            GameAction.TakeItem    => ("Depodan al", true),
+            GameAction.StorageDeposit => ("Depola", false),
+            GameAction.StorageWithdraw => ("Depodan al", true),
             GameAction.SummonPet   => ("Pet çağır", false),
             _ => ((string, bool)?)null,
         };
@@ -74,9 +74,9 @@ internal static class ItemSlotGuard
 
         // A null reason means the slot still holds the expected item id.
         if (reason is null) return null;                       // eşleşiyor — olduğu gibi gönder
-        var refused = new ActionOutcome(false, reason, detail: expectedDetail) { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.None } };
+        var refused = new ActionOutcome(false, reason, Before: expectedDetail) { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.None } };
         s.World.RecordAction(spec.Value.Item1, $"{expectedText} ({(spec.Value.Item2 ? "depo yeri" : "yer")} {slot})",
-            reason, false, detail: expectedDetail, trace: refused.Trace);
+            reason, false, before: expectedDetail, trace: refused.Trace);
         return refused;
     }
 

@@ -168,7 +168,7 @@ internal sealed class ManagedWorker : ICharacterChooser
             // The hello goes out before _agent is published, so no queued message from the send
             // loop can reach the agent ahead of it.
             await channel.SendAsync(new WorkerHelloMessage(_sessionId, _identity.Pid, _identity.StartTimeUtc,
-                OwnsGame: _run is not null, ProfileOwnerId: _tracker?.Status.ProfileId), _shutdown.Token).ConfigureAwait(false);
+                LoginStarted: _run is not null, ProfileId: _tracker?.Status.ProfileId), _shutdown.Token).ConfigureAwait(false);
             _agent = channel;
             // Geç bağlanan aracıya kaçırdığı günlükleri, ardından durumu gönder.
             var attachTracker = _tracker;
@@ -279,9 +279,9 @@ internal sealed class ManagedWorker : ICharacterChooser
         catch (Exception licenseFailure)
         {
             var invalidLicense = new SessionError(ErrorCode.WorkerStartFailed,
-                $"Worker lisans denetimi başarısız: {licenseFailure.Message}", Retryable: true, StatusKnown: true);
+                $"Worker lisans denetimi başarısız: {licenseFailure.Message}", Permanent: true, Certain: true);
             tracker.OnError(invalidLicense);
-            tracker.OnState(SessionState.StatusFailed, invalidLicense.Message);
+            tracker.OnState(SessionState.Error, invalidLicense.Message);
             // A completed _run makes later Start calls ignored and switches the accept loop to the
             // finished-linger deadline.
             _run = Task.FromResult(new SessionOutcome(OutcomeKind.StatusFailure, invalidLicense, null, DateTime.UtcNow));
@@ -300,9 +300,9 @@ internal sealed class ManagedWorker : ICharacterChooser
         {
             license.DisposeAsync();
             var conflict = new SessionError(ErrorCode.WorkerStartFailed,
-                "Bu profil için başka bir worker zaten çalışıyor; ikinci oturum açılmadı.", Retryable: true, StatusKnown: true);
+                "Bu profil için başka bir worker zaten çalışıyor; ikinci oturum açılmadı.", Permanent: true, Certain: true);
             tracker.OnError(conflict);
-            tracker.OnState(SessionState.StatusFailed, conflict.Message);
+            tracker.OnState(SessionState.Error, conflict.Message);
             _run = Task.FromResult(new SessionOutcome(OutcomeKind.StatusFailure, conflict, null, DateTime.UtcNow));
             OnFinished(tracker);
             return;

@@ -138,26 +138,28 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                     chat.TypeCode is 2 or 3 or 7:
                     _tracker.OnLog(LogLevel.Info, "Sohbet " + e.Text);
                     break;
-                case WorldEventKind.Player:
-                case WorldEventKind.Combat:
-                case WorldEventKind.Drop:
-                case WorldEventKind.DropRemoved:
+                case WorldEventKind.LevelUp:
+                case WorldEventKind.AttackedByEntity:
+                case WorldEventKind.Spawned when e.Data is EntityKind.Item:
+                case WorldEventKind.Despawned when e.Data is EntityKind.Item:
                 case WorldEventKind.Stats:
-                case WorldEventKind.Skills:
-                case WorldEventKind.Experience:
+                case WorldEventKind.SkillLearned:
+                case WorldEventKind.MasteryChanged:
+                case WorldEventKind.ExpChanged:
                     _tracker.OnSummary(LogLevel.Info, e.Text);
                     break;
-                case WorldEventKind.PlayerState:
+                case WorldEventKind.Died:
+                case WorldEventKind.Revived:
                 case WorldEventKind.Inventory:
-                case WorldEventKind.StorageDeposit:
-                case WorldEventKind.StorageWithdraw:
-                    // Storage deposits are logged at Warning, the other kinds at Info.
-                    _tracker.OnLog(e.Kind == WorldEventKind.StorageDeposit ? LogLevel.Warning : LogLevel.Info, e.Text);
+                    // Storage deposits (the engine's "Depoya kondu" inventory event) are logged at
+                    // Warning, the other kinds at Info.
+                    _tracker.OnLog(e.Text.StartsWith("Depoya kondu", StringComparison.Ordinal) ? LogLevel.Warning : LogLevel.Info, e.Text);
                     break;
             }
 
             // These event kinds can change the alive state, so it is re-read after each.
-            if (e.Kind is WorldEventKind.PlayerState or WorldEventKind.Player or WorldEventKind.Combat)
+            if (e.Kind is WorldEventKind.Died or WorldEventKind.Revived or WorldEventKind.HpMpChanged
+                or WorldEventKind.LevelUp or WorldEventKind.AttackedByEntity)
             {
                 _tracker.OnAlive(session.World.Read(
                     (player, _) => player?.State.Alive));
@@ -314,7 +316,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
             // The cursor moves to the last record handed out, so the next After call starts past
             // it and no record goes out twice.
             _streamSeq = records[^1].Seq;
-            _publish(new PacketBatchMessage(_profileId, tap.Id, records, Bootstrap: false));
+            _publish(new PacketBatchMessage(_profileId, tap.Id, records, Backlog: false));
         }
     }
 
@@ -359,7 +361,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                 .ToList();
             foreach (var chunk in recent.Chunk(PacketBatchSize))
             {
-                _publish(new PacketBatchMessage(_profileId, tap.Id, chunk, Bootstrap: true));
+                _publish(new PacketBatchMessage(_profileId, tap.Id, chunk, Backlog: true));
             }
         }
     }
@@ -395,7 +397,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                 : a.Origin!, a.CommandId, _tracker.Status.SessionNumber);
             s.World.RecordAction($"Canlı test kapısı: {Turkish(message.Action)}",
                 DescribeArgs(a), gated, false,
-                Trace: new ActionTraceInfo { Correlation = ActionCorrelation.None });
+                trace: new ActionTraceInfo { Correlation = ActionCorrelation.None });
             _tracker.OnSummary(LogLevel.Warning, $"Eylem {Turkish(message.Action)}: gönderilmedi — {gated}");
             return;
         }
@@ -426,7 +428,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                     s.World.RecordAction("Taxi defteri",
                         a.Taxi is { } t ? $"{t.Kind} {t.Name} {t.Amount}" : "-",
                         taxiResult.Message, taxiResult.Success,
-                        Trace: new Engine.Game.ActionTraceInfo
+                        trace: new ActionTraceInfo
                         {
                             Correlation = ActionCorrelation.None,
                             CorrelationNote = "oyuna paket gönderilmez (yalnız worker'daki defter)"
@@ -701,7 +703,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
             _tracker.OnSummary(LogLevel.Warning, $"Paket gönderimi reddedildi: {publicFailure}");
             return;
         }
-        var name = PacketNames.Describe(opcode);
+        var name = PacketNames.Describe(opcode, false);
         // The send is reported at Warning level in the summary; the full hex goes only to the
         // detail log.
         _tracker.OnSummary(LogLevel.Warning,
