@@ -313,15 +313,15 @@ public sealed partial class BotWindowViewModel
 
     private string StallSalesHistoryPath() => Path.Combine(AppPaths.Manager, $"stall-sales-{Row.Id:N}.json");
 
-    public string StallOpenTip => StallCommandTip(StallCommandKind.OpenStore, "Satış listesindeki eşyalarla tezgâhı kur ve satışa aç (Worker her eşyayı yeniden denetler).");
+    public string StallOpenTip => StallCommandTip(StallCommandKind.Open, "Satış listesindeki eşyalarla tezgâhı kur ve satışa aç (Worker her eşyayı yeniden denetler).");
 
-    public string StallCloseTip => StallCommandTip(StallCommandKind.CloseStore, "Tezgâhı kaldır (kullanıcı kapattı olarak kaydedilir; otomatik tezgâh kuralına göre yeniden açılmaz).");
+    public string StallCloseTip => StallCommandTip(StallCommandKind.Close, "Tezgâhı kaldır (kullanıcı kapattı olarak kaydedilir; otomatik tezgâh kuralına göre yeniden açılmaz).");
 
-    public string StallPauseTip => StallCommandTip(StallCommandKind.PauseStore, "Satışı durdur: tezgâh kurulu kalır, düzenleme kipine geçer.");
+    public string StallPauseTip => StallCommandTip(StallCommandKind.Pause, "Satışı durdur: tezgâh kurulu kalır, düzenleme kipine geçer.");
 
-    public string StallTitleTip => StallCommandTip(StallCommandKind.SetStoreTitle, "Açık tezgâhın başlığını değiştir (kapalıysa başlık açılışta kullanılır).");
+    public string StallTitleTip => StallCommandTip(StallCommandKind.SetTitle, "Açık tezgâhın başlığını değiştir (kapalıysa başlık açılışta kullanılır).");
 
-    public string StallRemoveTip => StallCommandTip(StallCommandKind.RemoveStoreItem, "Seçili tezgâh yerini kaldır.");
+    public string StallRemoveTip => StallCommandTip(StallCommandKind.RemoveItem, "Seçili tezgâh yerini kaldır.");
 
     private string StallCommandTip(StallCommandKind kind, string action)
     {
@@ -343,7 +343,7 @@ public sealed partial class BotWindowViewModel
 
     private bool CanOpenStall()
     {
-        if (!IsInGame || !StallCommandAllowed(StallCommandKind.OpenStore)) return false;
+        if (!IsInGame || !StallCommandAllowed(StallCommandKind.Open)) return false;
         var stall = World?.Stall;
         // Opening stays possible while the stall is paused (open but not selling). It is blocked
         // only when it is already open and selling, or when the list is empty or the title is
@@ -355,28 +355,28 @@ public sealed partial class BotWindowViewModel
 
     private bool CanCloseStall()
     {
-        if (!IsInGame || !StallCommandAllowed(StallCommandKind.CloseStore)) return false;
+        if (!IsInGame || !StallCommandAllowed(StallCommandKind.Close)) return false;
         var stall = World?.Stall;
         return stall is { State: StallState.Open or StallState.Opening };
     }
 
     private bool CanPauseStall()
     {
-        if (!IsInGame || !StallCommandAllowed(StallCommandKind.PauseStore)) return false;
+        if (!IsInGame || !StallCommandAllowed(StallCommandKind.Pause)) return false;
         var stall = World?.Stall;
         return stall is { State: StallState.Open, Selling: true };
     }
 
     private bool CanSetStallTitle()
     {
-        if (!IsInGame || !StallCommandAllowed(StallCommandKind.SetStoreTitle)) return false;
+        if (!IsInGame || !StallCommandAllowed(StallCommandKind.SetTitle)) return false;
         var stall = World?.Stall;
         return stall is { State: StallState.Open };
     }
 
     private bool CanRemoveLiveStallItem(StallItemView? item)
     {
-        if (!IsInGame || !StallCommandAllowed(StallCommandKind.RemoveStoreItem) || item is null) return false;
+        if (!IsInGame || !StallCommandAllowed(StallCommandKind.RemoveItem) || item is null) return false;
         var stall = World?.Stall;
         return stall is { State: StallState.Open };
     }
@@ -468,7 +468,7 @@ public sealed partial class BotWindowViewModel
             return Task.CompletedTask;
         }
         return SendStall(
-            new StallCommand(StallCommandKind.OpenStore) { Title = Settings.Stall.Title.Trim(), Items = items, Protection = StallProtection.From(Settings) },
+            new StallCommand(StallCommandKind.Open) { Title = Settings.Stall.Title.Trim(), Items = items, Protection = StallProtection.From(Settings) },
             $"Tezgâhı aç ({items.Count} yer)",
             "Manager › Tezgâh › Tezgâhı aç");
     }
@@ -476,20 +476,20 @@ public sealed partial class BotWindowViewModel
     [RelayCommand(CanExecute = nameof(CanCloseStall))]
     private Task CloseStall()
     {
-        return SendStall(new StallCommand(StallCommandKind.CloseStore), "Tezgâhı kapat", "Manager › Tezgâh › Tezgâhı kapat");
+        return SendStall(new StallCommand(StallCommandKind.Close), "Tezgâhı kapat", "Manager › Tezgâh › Tezgâhı kapat");
     }
 
     [RelayCommand(CanExecute = nameof(CanPauseStall))]
     private Task PauseStall()
     {
-        return SendStall(new StallCommand(StallCommandKind.PauseStore), "Satışı durdur", "Manager › Tezgâh › Satışı durdur");
+        return SendStall(new StallCommand(StallCommandKind.Pause), "Satışı durdur", "Manager › Tezgâh › Satışı durdur");
     }
 
     [RelayCommand(CanExecute = nameof(CanSetStallTitle))]
     private Task SetStallTitle()
     {
         return SendStall(
-            new StallCommand(StallCommandKind.SetStoreTitle) { Title = Settings.Stall.Title.Trim() },
+            new StallCommand(StallCommandKind.SetTitle) { Title = Settings.Stall.Title.Trim() },
             "Tezgâh başlığı: '" + Settings.Stall.Title.Trim() + "'",
             "Manager › Tezgâh › Başlığı değiştir");
     }
@@ -499,7 +499,7 @@ public sealed partial class BotWindowViewModel
     {
         if (item is null) return Task.CompletedTask;
         return SendStall(
-            new StallCommand(StallCommandKind.RemoveStoreItem) { StallSlot = item.StallSlot },
+            new StallCommand(StallCommandKind.RemoveItem) { StallSlot = item.StallSlot },
             $"Tezgâhtan çıkar: {item.Name} (yer {item.StallSlot})",
             "Manager › Tezgâh › Seçili yeri çıkar");
     }

@@ -237,7 +237,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                 }
                 // If a player was invited several times, the last answered invite decides the role
                 // text.
-                var outgoingInvite = outgoing.LastOrDefault(o => o.State == PartyOutgoingInviteState.Answered
+                var outgoingInvite = outgoing.LastOrDefault(o => o.State != PartyOutgoingInviteState.Pending
                     && string.Equals(o.Player, m.Name, StringComparison.OrdinalIgnoreCase));
                 string role;
                 if (!isMe)
@@ -267,7 +267,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
         // Only the newest unanswered invite per player is shown. It is skipped once that name is
         // already a member row.
-        foreach (var invite in outgoing.Where(o => o.State != PartyOutgoingInviteState.Answered).GroupBy(o => o.PlayerUniqueId).Select(g => g.Last()))
+        foreach (var invite in outgoing.Where(o => o.State == PartyOutgoingInviteState.Pending).GroupBy(o => o.PlayerUniqueId).Select(g => g.Last()))
         {
             if (rows.Any(r => string.Equals(r.Name, invite.Player, StringComparison.OrdinalIgnoreCase)))
             {
@@ -416,7 +416,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         _answeredPartyInvite = (invite.PlayerUniqueId, invite.Utc);
         OnPropertyChanged(nameof(HasPartyInvite));
         OnPropertyChanged(nameof(PartyInviteText));
-        return SendParty(GameAction.AcceptPartyInvite, new GameActionArgs { Accept = accept, TargetId = invite.PlayerUniqueId },
+        return SendParty(GameAction.RespondInvite, new GameActionArgs { Accept = accept, TargetId = invite.PlayerUniqueId },
             accept ? $"Parti davetini kabul et ({invite.Player})" : $"Parti davetini reddet ({invite.Player})",
             "Parti", accept
                 ? new PartyOpCheck(TimeSpan.FromSeconds(10), w => w.Party is null ? null : "partiye katılındı (sunucu parti verisi geldi)", false)
@@ -463,7 +463,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         }
 
         var memberId = row.MemberId;
-        return SendParty(GameAction.KickPartyMember, new GameActionArgs { TargetId = row.MemberId, Text = row.Name },
+        return SendParty(GameAction.KickParty, new GameActionArgs { TargetId = row.MemberId, Text = row.Name },
             "Partiden at: " + row.Name, "Parti",
             new PartyOpCheck(TimeSpan.FromSeconds(10), w => w.Party is not null && w.Party.Members.All(m => m.MemberId != memberId)
                 ? row.Name + " artık partide değil (0x3864)"

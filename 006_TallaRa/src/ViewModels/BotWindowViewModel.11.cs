@@ -43,10 +43,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             // Under ByList, a leader-list match also grants acceptance, but not an invite. A
             // same-computer match grants either one whatever the policy is.
             bool willAccept = p.Accept == AcceptPolicy.All
-                              || (p.Accept == AcceptPolicy.ByList && (accept is not null || leader is not null))
+                              || (p.Accept == AcceptPolicy.ListOnly && (accept is not null || leader is not null))
                               || (p.AcceptSameComputerAccounts && sameComputer is not null);
             bool willInvite = p.Invite == InvitePolicy.All
-                              || (p.Invite == InvitePolicy.ByList && invite is not null)
+                              || (p.Invite == InvitePolicy.ListOnly && invite is not null)
                               || (p.InviteSameComputerAccounts && sameComputer is not null);
 
             const string Sep = " · ";
@@ -185,7 +185,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
         // Every verifier passed in returns null until the snapshot shows the expected state, then
         // returns a success text. The check window is 45 seconds.
-        return SendParty(GameAction.PartyCommand, new GameActionArgs { Matching = command }, label, "Arama", new PartyOpCheck(
+        return SendParty(GameAction.PartyMatching, new GameActionArgs { Matching = command }, label, "Arama", new PartyOpCheck(
             TimeSpan.FromSeconds(45), verified, sentIsFinal));
     }
 
@@ -272,7 +272,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         PartyMatchingRequestView request = World?.PartyExtras?.MatchingRequest;
         return request is null
             ? NoSelection("Bekleyen katılım isteği yok.")
-            : Matching(new PartyMatchingCommand { Op = accept ? PartyMatchingOp.AcceptRequest : PartyMatchingOp.RefuseRequest, RequestId = request.RequestId, RequestType = request.RequestType }, $"Katılım isteği #{request.RequestId}: {(accept ? "kabul" : "ret")}", sentIsFinal: true);
+            : Matching(new PartyMatchingCommand { Op = accept ? PartyMatchingOp.AcceptRequest : PartyMatchingOp.RejectRequest, RequestId = request.RequestId, RequestType = request.RequestType }, $"Katılım isteği #{request.RequestId}: {(accept ? "kabul" : "ret")}", sentIsFinal: true);
     }
 
     public bool PetPickupRequestSupported => false;
@@ -314,7 +314,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         PetItemView item = SelectedPetItem;
         if (item is null) { GameActionMessage = "Önce listeden pet eşyasını seçin."; return Task.CompletedTask; }
-        return SendItemActionAsync(GameAction.SetPetCall, new GameActionArgs { Slot = item.Slot, ExpectedItemId = item.ItemId }, $"Pet çağır: {item.PetName ?? item.Name} (yer {item.Slot})", "Manager › Pet (Çağır)");
+        return SendItemActionAsync(GameAction.SummonPet, new GameActionArgs { Slot = item.Slot, ExpectedItemId = item.ItemId }, $"Pet çağır: {item.PetName ?? item.Name} (yer {item.Slot})", "Manager › Pet (Çağır)");
     }
 
     [RelayCommand]
@@ -328,7 +328,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             GameActionMessage = PickPetStatus is { Dead: false } ? "Toplama peti zaten çağrılmış." : "Çantada çağrılabilir toplama peti eşyası yok (çağrılmış ya da ölü).";
             return Task.CompletedTask;
         }
-        return SendItemActionAsync(GameAction.SetPetCall, new GameActionArgs { Slot = item.Slot, ExpectedItemId = item.ItemId }, $"Toplama peti çağır: {(string.IsNullOrEmpty(item.PetName) ? item.Name : item.PetName)} (yer {item.Slot})", "Manager › Pet › Toplama (Çağır)");
+        return SendItemActionAsync(GameAction.SummonPet, new GameActionArgs { Slot = item.Slot, ExpectedItemId = item.ItemId }, $"Toplama peti çağır: {(string.IsNullOrEmpty(item.PetName) ? item.Name : item.PetName)} (yer {item.Slot})", "Manager › Pet › Toplama (Çağır)");
     }
 
     [RelayCommand]
@@ -337,14 +337,14 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // A command fired without a parameter falls back to the growth pet.
         pet ??= GrowthPet;
         if (pet is null) { GameActionMessage = "Geri gönderilecek pet yok."; return Task.CompletedTask; }
-        return SendGame(GameAction.UnSummon, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Name);
+        return SendGame(GameAction.UnsummonPet, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Name);
     }
 
     [RelayCommand]
     private Task UnsummonPetStatus(PetStatusView pet)
     {
         if (pet is null) { GameActionMessage = "Önce listeden geri gönderilecek peti seçin."; return Task.CompletedTask; }
-        return SendGame(GameAction.UnSummon, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Kind + " " + pet.Name);
+        return SendGame(GameAction.UnsummonPet, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Kind + " " + pet.Name);
     }
 
     [RelayCommand]
@@ -352,6 +352,6 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         PetStatusView pet = PickPetStatus;
         if (pet is null) { GameActionMessage = "Çağrılmış toplama peti yok."; return Task.CompletedTask; }
-        return SendGame(GameAction.UnSummon, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Kind + " " + pet.Name);
+        return SendGame(GameAction.UnsummonPet, new GameActionArgs { TargetId = pet.UniqueId }, "Geri gönder: " + pet.Kind + " " + pet.Name);
     }
 }

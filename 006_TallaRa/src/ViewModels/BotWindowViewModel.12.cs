@@ -201,7 +201,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             return;
         }
         // The choice list is built once off the UI thread, and later searches reuse it.
-        _items ??= await Task.Run(() => BuildChoices(refs));
+        if (_items.Count == 0) _items = await Task.Run(() => BuildChoices(refs));
         matches = SearchPickupChoices(_items, refs, text, kind, PickupSearchDegree).ToList();
         PickupSearchResults.Clear();
         // At most 300 rows are shown, but the status reports the full count. For example, 1250

@@ -27,7 +27,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         var c = w.Character!;
         var bag = PickupBag.From(
             (int)w.InventoryCapacity,
-            w.Inventory.Select(i => (i.Slot, i.RefId, i.Quantity)),
+            w.Inventory.Select(i => (i.Slot, i.ItemId, i.Amount)),
             refs.Item);
         // With no player JID, 0 is passed to the filter.
         uint jid = w.PlayerJid ?? 0;
@@ -36,9 +36,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         {
             // Items with an empty skip reason (the wanted ones) come first, then higher priority,
             // then nearer items.
-            foreach (var d in w.PickupGround.Select(v => PickupFilter.Evaluate(
-                    settings, v, refs.Item(v.RefId), bag, jid, v.RamainSecond))
-                .OrderBy(x => x.Skip.Length).ThenByDescending(x => x.Priority).ThenBy(x => x.Item.Distance))
+            foreach (var d in w.PickupGround.Select(v => PickupFilter.Evaluate(settings, refs.Item, bag, jid,
+                    new PickupGroundItem(v.UniqueId, v.RefId, v.OwnerJid, v.Rarity, Math.Sqrt(Math.Pow(v.X - c.X, 2) + Math.Pow(v.Y - c.Y, 2)))))
+                .OrderBy(x => x.Skip?.Length ?? 0).ThenByDescending(x => x.Priority).ThenBy(x => x.Item.Distance))
                 rows.Add(new PickupGroundRow(d.Item.UniqueId, d.Name, d.Ref?.Icon ?? string.Empty,
                     $"{d.Item.Distance:0}", d.OwnershipText, DecisionText(d), d.Wanted));
             // The entity fallback below is never mixed into these rows.
@@ -125,7 +125,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                 var dispatcher = SW.Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
                 _nearby = new NearbyPlayersModel(
                     new PlayerEquipmentPanel(
-                        path => Task.Run(() => ItemIcons.Get(path)),
+                        path => Task.Run<System.Windows.Media.ImageSource?>(() => ItemIcons.Get(path)),
                         action => dispatcher.BeginInvoke(action),
                         new ItemTooltipSourceProvider(
                             () => _sampleTooltipRefs ?? _refs,
@@ -281,8 +281,8 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         UiStats.List("oyuncular", outcome.Sync);
         PlayersNotice = outcome.Selection switch
         {
-            PlayerSelectionChange.Gone => $"Seçili oyuncu '{outcome.PreviousName}' yeni listede yok; seçim kaldırıldı.",
-            PlayerSelectionChange.SessionChanged => $"Oturum değişti: liste yeni oturumdan kuruldu; önceki seçim ('{outcome.PreviousName}') kaldırıldı.",
+            PlayerSelectionChange.Missing => $"Seçili oyuncu '{outcome.PreviousName}' yeni listede yok; seçim kaldırıldı.",
+            PlayerSelectionChange.Session => $"Oturum değişti: liste yeni oturumdan kuruldu; önceki seçim ('{outcome.PreviousName}') kaldırıldı.",
             _ => string.Empty,
         };
         OnPropertyChanged(nameof(SelectedPlayer));
@@ -324,7 +324,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         var list = Nearby;
         RefreshPlayerList();
         // The first row with equipment is selected. If there is none, the selection becomes null.
-        list.Select(list.Rows.FirstOrDefault(row => row.EquipmentPlaces.Count > 0));
+        list.Select(list.Rows.FirstOrDefault(row => row.Entity.EquipmentItems.Count > 0));
         OnPropertyChanged(nameof(SelectedPlayer));
         OnPropertyChanged(nameof(PlayersSummary));
         // Simge çözümü arka planda sürüyor; çekim anında "bekliyor" gibi

@@ -444,7 +444,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // the totals.
         var guide = ScriptCommands.All.Where(c => ScriptCommands.GuideNames.Contains(c.Name)).ToList();
         return $"phBot kılavuzundaki {guide.Count} komut: {guide.Count(c => c.Support == ScriptSupport.Supported)} destekli, " +
-            $"{guide.Count(c => c.Support == ScriptSupport.Partial)} kısmen, {guide.Count(c => c.Support == ScriptSupport.Unproven)} kanıt yok, " +
+            $"{guide.Count(c => c.Support == ScriptSupport.Partial)} kısmen, {guide.Count(c => c.Support == ScriptSupport.NoEvidence)} kanıt yok, " +
             $"{guide.Count(c => c.Support == ScriptSupport.OutOfScope)} kapsam dışı. Kanıtı olmayan komutun paketi tahmin edilmez.";
     }
 
@@ -488,7 +488,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                 ScrollTypeRows.Add(new ScrollRuleRow(
                     new ScrollRule { ItemId = item.ItemId, Name = item.Name, Enabled = true },
                     item,
-                    hasLiveData: true) { Source = ScrollCatalog.TypeLabel(type) });
+                    refsLoaded: true) { Source = ScrollCatalog.TypeLabel(type) });
             }
         }
 

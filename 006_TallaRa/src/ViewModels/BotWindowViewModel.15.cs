@@ -167,7 +167,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                     i.Worn,
                     i.DurabilityKnown,
                     i.DurabilitySource,
-                    i.OptLevel))]);
+                    i.OptLevel))], []);
                 var magicByItemSlot = envs.GroupBy(i => i.Slot).ToDictionary(g => g.Key, g => g.First().MagicOptions);
                 return StallPlanner.ManualRefusal(refs, protection.ToSettings(), planState, new TownItem(item.Slot, item.ItemId, item.Amount, item.Durability, item.DurabilityMax, item.Worn, item.DurabilityKnown, item.DurabilitySource, item.OptLevel), magicByItemSlot);
             }
@@ -253,7 +253,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // matched by ApplyStatResults.
         _statWatch = (id, label, DateTime.UtcNow);
         StatManualResult = $"{label}: gönderiliyor (boş puan {character.StatPoints}).";
-        var result = await SendGame(GameAction.SetStatPoint, new GameActionArgs { Accept = strength },
+        var result = await SendGame(GameAction.IncreaseStat, new GameActionArgs { Accept = strength },
             label, "Manager › Koruma › Stat Puanları (elle, onaylı)", id);
         if (!result.Accepted)
         {

@@ -8,11 +8,9 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alrorex.GameData;
-using TallaRa.Protection;
 using TallaRa.Services;
 using Alrorex.Shared;
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Protocol;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfDragDrop = System.Windows.DragDrop;
 using WpfDataObject = System.Windows.DataObject;
@@ -136,10 +134,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             // new time is logged again.
             foreach (var request in value.TradeRequests)
                 if (_tradeRequestsSeen.Add((request.PlayerUid, request.Utc)))
-                    _main.AddManagerLog(LogLevel.Information, Row.ProfileName,
+                    _main.AddManagerLog(LogLevel.Info, Row.ProfileName,
                         $"Takas isteği geldi: {request.PlayerName} — yanıt gönderilmez (takas isteği biçimleri ALROREX'da doğrulanmadı).");
             if (shown != null && ShouldLogTrade(_tradeLogged, shown))
-                _main.AddManagerLog(shown.State == TradeState.Failed ? LogLevel.Warning : LogLevel.Information,
+                _main.AddManagerLog(shown.State == TradeState.Failed ? LogLevel.Warning : LogLevel.Info,
                     Row.ProfileName,
                     $"Takas ({shown.PartnerName}): {TradeStateText(shown.State)} — {shown.LastEvent}");
         }
@@ -193,10 +191,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // For example, if logged is (T, Open) and shown is (T, Complete), this logs. Shown (T,
         // Complete) again does not log. A new start T2 in AwaitingResponse does not log, but T2 in
         // Open does.
-        var ended = shown.State is TradeState.Complete or TradeState.Cancelled or TradeState.Failed;
+        var ended = shown.State is TradeState.Completed or TradeState.Cancelled or TradeState.Failed;
         if (logged is { } l && l.Started == shown.StartedUtc)
             return ended && l.State != shown.State;
-        return ended || shown.State is TradeState.Open or TradeState.Locked or TradeState.BothLocked;
+        return ended || shown.State is TradeState.WindowOpen or TradeState.OneLocked or TradeState.BothLocked;
     }
 
     // Typed get/set — a ComboBox must not be data-bound to SelectedTradePlayer: ItemsSource
@@ -390,11 +388,11 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     public static string TradeStateText(TradeState s) => s switch
     {
-        TradeState.AwaitingResponse => "istek gönderildi, yanıt bekleniyor",
-        TradeState.Open => "takas penceresi açık",
-        TradeState.Locked => "bir taraf kilitledi",
+        TradeState.RequestSent => "istek gönderildi, yanıt bekleniyor",
+        TradeState.WindowOpen => "takas penceresi açık",
+        TradeState.OneLocked => "bir taraf kilitledi",
         TradeState.BothLocked => "iki taraf kilitledi, son onay bekleniyor",
-        TradeState.Complete => "TAMAMLANDI (sunucu doğruladı)",
+        TradeState.Completed => "TAMAMLANDI (sunucu doğruladı)",
         TradeState.Cancelled => "iptal edildi",
         TradeState.Failed => "başarısız",
         _ => "takas yok",
@@ -451,7 +449,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     // No flags while the request still awaits a response.
     public string TradeFlagsText =>
-        DisplayedTrade is { } f && f.State != TradeState.AwaitingResponse
+        DisplayedTrade is { } f && f.State != TradeState.RequestSent
             ? $"Siz: {TradeMyFlags}   │   Karşı taraf: {TradeTheirFlags}"
             : string.Empty;
 
@@ -493,7 +491,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     // Offered-gold rows stay empty before the window opens, instead of a false
     // "Teklifteki altın: 0".
-    private bool TradeHasOffer(TradeView t) => t != null && t.State != TradeState.AwaitingResponse;
+    private bool TradeHasOffer(TradeView t) => t != null && t.State != TradeState.RequestSent;
 
     public string TradeMyGoldText => DisplayedTrade is { } t && TradeHasOffer(t)
         ? $"Teklifteki altın: {GoldText(t.MyGold, t.MyGoldKnown, theirs: false)}"
@@ -541,7 +539,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             return "Takas penceresi açık değil.";
         // Before the window opens there is no offer list, so this state gets its own text instead
         // of "no items".
-        if (t.State == TradeState.AwaitingResponse)
+        if (t.State == TradeState.RequestSent)
             return "İstek yanıt bekliyor; pencere açılmadı.";
         return WindowOpen(t)
             ? $"{who} eşya yok."

@@ -3,10 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TallaRa.Bridge;
-using Alrorex.GameData.Items;
-using Alrorex.GameData.Motions;
-using Alrorex.GameData.Skills;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
 using Alrorex.Shared.Ipc;
@@ -74,12 +70,12 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     public string TradeRequestTip => TradeTip(TradeBlock(TradeCommandKind.Request),
         "Takas İste: seçili oyuncuya takas isteği gönderir (Worker, görülen ad/kimlik değiştiyse göndermez)");
 
-    public bool CanTradeAccept => TradeBlock(TradeCommandKind.Accept) is null;
-    public string TradeAcceptTip => TradeTip(TradeBlock(TradeCommandKind.Accept),
+    public bool CanTradeAccept => TradeBlock(TradeCommandKind.AcceptRequest) is null;
+    public string TradeAcceptTip => TradeTip(TradeBlock(TradeCommandKind.AcceptRequest),
         "İsteği Kabul Et: seçili gelen takas isteğini kabul eder");
 
-    public bool CanTradeDecline => TradeBlock(TradeCommandKind.Decline) is null;
-    public string TradeDeclineTip => TradeTip(TradeBlock(TradeCommandKind.Decline),
+    public bool CanTradeDecline => TradeBlock(TradeCommandKind.DeclineRequest) is null;
+    public string TradeDeclineTip => TradeTip(TradeBlock(TradeCommandKind.DeclineRequest),
         "İsteği Reddet: seçili gelen takas isteğini reddeder");
 
     public bool CanTradeDeclineAll => TradeOfferLogic.DeclineAllBlock(TradeUi()) is null;
@@ -166,9 +162,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         var request = TargetRequest();
         if (request is null)
-            return RefuseTrade("Takas isteğini kabul", TradeBlock(TradeCommandKind.Accept) ?? "bekleyen istek yok");
+            return RefuseTrade("Takas isteğini kabul", TradeBlock(TradeCommandKind.AcceptRequest) ?? "bekleyen istek yok");
         return SendTrade(
-            new TradeCommand(TradeCommandKind.Accept) { TargetUid = request.PlayerUid, TargetName = request.PlayerName },
+            new TradeCommand(TradeCommandKind.AcceptRequest) { TargetUid = request.PlayerUid, TargetName = request.PlayerName },
             "Takas isteğini kabul: " + request.PlayerName,
             "'" + request.PlayerName + "' oyuncusunun takas isteği kabul edilecek. Devam edilsin mi?");
     }
@@ -178,14 +174,26 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         var request = TargetRequest();
         if (request is null)
-            return RefuseTrade("Takas isteğini ret", TradeBlock(TradeCommandKind.Decline) ?? "bekleyen istek yok");
+            return RefuseTrade("Takas isteğini ret", TradeBlock(TradeCommandKind.DeclineRequest) ?? "bekleyen istek yok");
         return SendTrade(
-            new TradeCommand(TradeCommandKind.Decline) { TargetUid = request.PlayerUid, TargetName = request.PlayerName },
+            new TradeCommand(TradeCommandKind.DeclineRequest) { TargetUid = request.PlayerUid, TargetName = request.PlayerName },
             "Takas isteğini ret: " + request.PlayerName);
     }
 
     [RelayCommand]
-    private async Task TradeDeclineAll() => await TradeFeature.DeclineAllTradeRequestsAsync();
+    private async Task TradeDeclineAll()
+    {
+        if (TradeOfferLogic.DeclineAllBlock(TradeUi()) is { } block)
+        {
+            await RefuseTrade("Bütün takas isteklerini ret", block);
+            return;
+        }
+        // Her bekleyen istek ayrı bir ret komutudur; sonuçları eylem kaydından ayrı ayrı gelir.
+        foreach (var request in World!.TradeRequests.ToList())
+            await SendTrade(
+                new TradeCommand(TradeCommandKind.DeclineRequest) { TargetUid = request.PlayerUid, TargetName = request.PlayerName },
+                "Takas isteğini ret: " + request.PlayerName);
+    }
 
     [RelayCommand]
     private Task TradeCancel()
@@ -554,7 +562,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     internal static string SourceText(PointSource s) => s switch
     {
         PointSource.Live => "canlı",
-        PointSource.Map => "haritadan",
+        PointSource.MapClick => "haritadan",
         _ => "metinden",
     };
 

@@ -344,7 +344,7 @@ public sealed partial class BotWindowViewModel
             Y = liveY,
             Z = live.Moving ? null : live.Z,
             Region = liveRegion,
-            Source = PointSource.LiveCharacter,
+            Source = PointSource.Live,
         });
         // RecordedUtc is stored in UTC.
         route.RecordedUtc = DateTime.UtcNow;
@@ -502,7 +502,7 @@ public sealed partial class BotWindowViewModel
         area.X = live.X;
         area.Y = live.Y;
         area.Z = live.Z;
-        area.CenterSource = PointSource.LiveCharacter;
+        area.CenterSource = PointSource.Live;
         // Taking the centre live also moves ownership to this character.
         area.Owner = live.Name;
         area.OwnerServer = live.Server;

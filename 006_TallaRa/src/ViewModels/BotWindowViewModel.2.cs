@@ -24,10 +24,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 	public static System.Collections.Generic.IEnumerable<AttackLogView> FilterAttackLog(System.Collections.Generic.IEnumerable<AttackLogView> all, string filter) => filter switch
 	{
 		"Benim eylemlerim" => all.Where(e => e.Kind == AttackLogKind.MyAction),
-		"Bana yapılanlar" => all.Where(e => e.Kind == AttackLogKind.IncomingHit),
-		"Başka oyuncular" => all.Where(e => e.Kind == AttackLogKind.OtherHit),
-		"Ölümler" => all.Where(e => e.Kind == AttackLogKind.MyDeath),
-		"Ret / yanıtsız" => all.Where(e => e.Kind != AttackLogKind.Decision && e.Correlation is ActionCorrelation.ServerRejected or ActionCorrelation.NoResponse or ActionCorrelation.IrrelevantError),
+		"Bana yapılanlar" => all.Where(e => e.Kind == AttackLogKind.Received),
+		"Başka oyuncular" => all.Where(e => e.Kind == AttackLogKind.OtherPlayer),
+		"Ölümler" => all.Where(e => e.Kind == AttackLogKind.Death),
+		"Ret / yanıtsız" => all.Where(e => e.Kind != AttackLogKind.Decision && e.Correlation is ActionCorrelation.Rejected or ActionCorrelation.NoResponse or ActionCorrelation.Unmatched),
 		"Kararlar" => all.Where(e => e.Kind == AttackLogKind.Decision),
 		_ => all,
 	};
@@ -70,8 +70,8 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 		// filtered).
 		var filtered = FilterAttackLog(all, AttackLogFilter).Count();
 		AttackLogStatus = all.Count > 0
-			? $"{all.Count} kayıt (worker en çok {AttackLogCapacity} tutar){(AttackLogFilter == AttackFilterAll ? string.Empty : $", süzgeçte {filtered}")}, gösterilen {System.Math.Min(AttackLogShown, filtered)} (en yeni üstte) · benim {all.Count(e => e.Kind == AttackLogKind.MyAction)} · bana {all.Count(e => e.Kind == AttackLogKind.IncomingHit)} · " +
-			  $"başka oyuncu {all.Count(e => e.Kind == AttackLogKind.OtherHit)} · ölüm {all.Count(e => e.Kind == AttackLogKind.MyDeath)} · karar {all.Count(e => e.Kind == AttackLogKind.Decision)}"
+			? $"{all.Count} kayıt (worker en çok {AttackLogCapacity} tutar){(AttackLogFilter == AttackFilterAll ? string.Empty : $", süzgeçte {filtered}")}, gösterilen {System.Math.Min(AttackLogShown, filtered)} (en yeni üstte) · benim {all.Count(e => e.Kind == AttackLogKind.MyAction)} · bana {all.Count(e => e.Kind == AttackLogKind.Received)} · " +
+			  $"başka oyuncu {all.Count(e => e.Kind == AttackLogKind.OtherPlayer)} · ölüm {all.Count(e => e.Kind == AttackLogKind.Death)} · karar {all.Count(e => e.Kind == AttackLogKind.Decision)}"
 			: "Henüz kayıt yok: bot ya da Manager'dan gönderilen saldırı/beceri istekleri, bana yapılan saldırılar ve ölümler burada görünür.";
 	}
 
@@ -81,7 +81,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 	/// </summary>
 	[RelayCommand]
 	private Task ClearAttackLog()
-		=> SendGame(GameAction.ClearLogs, new GameActionArgs(), "Saldırı Kaydı'nı temizle", "Manager › Saldırı › Saldırı Kaydı (Temizle)");
+		=> SendGame(GameAction.ClearAttackLog, new GameActionArgs(), "Saldırı Kaydı'nı temizle", "Manager › Saldırı › Saldırı Kaydı (Temizle)");
 
 	[RelayCommand]
 	private void ExportAttackLog()
@@ -247,7 +247,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 				parts.Add("Çin silahı: " + (_refs?.MasteryName(auto.WeaponMastery) ?? $"uzmanlık {auto.WeaponMastery}"));
 			// Any non-default build other than Strength is shown as INT.
 			if (auto.Build != default)
-				parts.Add("tür: " + (auto.Build == ChineseBuild.Strength ? "STR" : "INT"));
+				parts.Add("tür: " + (auto.Build == ChineseBuild.PureStr ? "STR" : "INT"));
 			if (auto.Force != default)
 				parts.Add("Güç öğesi: " + AutoConfigurator.ForceElementName(auto.Force));
 			if (auto.EuPrimaryMastery != 0u)

@@ -42,13 +42,13 @@ public sealed partial class BotWindowViewModel
             }
             else if (value.Value == ConditionSubject.TimeOfDay)
             {
-                BuilderOp = CompareOps.First(o => o.Value == CompareOp.GreaterOrEqual);
+                BuilderOp = CompareOps.First(o => o.Value == CompareOp.Ge);
                 // The invariant culture keeps the "HH:mm" shape whatever the locale, e.g. "14:05".
                 BuilderValue = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
             }
             else if (value.Value == ConditionSubject.HpPercent)
             {
-                BuilderOp = CompareOps.First(o => o.Value == CompareOp.Less);
+                BuilderOp = CompareOps.First(o => o.Value == CompareOp.Lt);
                 BuilderValue = "50";
             }
             if (!ConditionClause.NeedsArgument(value.Value))

@@ -8,8 +8,6 @@ using Alrorex.GameData;
 using TallaRa.Services;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Presence;
-using Alrorex.Shared.Protocol;
 
 namespace TallaRa.ViewModels;
 
@@ -91,13 +89,13 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // Race gating for the hints: non-EU gets weapon mastery, build and force. EU gets primary
         // and secondary mastery. A primary weapon applies to every race except Chinese.
         // UseAutoConfigSuggestion follows the same rules.
-        if (a.Race != SkillRace.EU && a.SuggestedMastery != 0) hints.Add($"silah {refs.MasteryName(a.SuggestedMastery)}");
-        if (a.Race != SkillRace.EU && a.SuggestedBuild != ChineseBuild.Auto)
-            hints.Add($"tür {(a.SuggestedBuild == ChineseBuild.StrAcc ? "STR" : "INT")}"
+        if (a.Race != SkillRace.European && a.SuggestedMastery != 0) hints.Add($"silah {refs.MasteryName(a.SuggestedMastery)}");
+        if (a.Race != SkillRace.European && a.SuggestedBuild != ChineseBuild.Auto)
+            hints.Add($"tür {(a.SuggestedBuild == ChineseBuild.PureStr ? "STR" : "INT")}"
                       + (facts.StatsKnown ? $" (STR {facts.Str}, INT {facts.Int})" : string.Empty));
-        if (a.Race != SkillRace.EU && a.SuggestedForce != ForceElement.None)
+        if (a.Race != SkillRace.European && a.SuggestedForce != ForceElement.None)
             hints.Add($"Güç öğesi {AutoConfigurator.ForceElementName(a.SuggestedForce)}");
-        if (a.Race == SkillRace.EU && a.SuggestedPrimaryMastery != 0)
+        if (a.Race == SkillRace.European && a.SuggestedPrimaryMastery != 0)
             hints.Add($"birincil uzmanlık {refs.MasteryName(a.SuggestedPrimaryMastery)}"
                       + (a.SuggestedSecondaryMastery != 0 ? $", ikincil {refs.MasteryName(a.SuggestedSecondaryMastery)}" : string.Empty));
         if (a.Race != SkillRace.Chinese && a.SuggestedWeapon != 0)
@@ -110,6 +108,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         NotifyAutoConfigSelection();
         AutoConfigMessage = "Karakter okundu (ayar değişmedi).";
     }
+
+    /// <summary>Bu türden bir silah çantadaysa " · çantada" (silah: T2 1, T3 6, tür T4).</summary>
+    private string BagNote(byte weaponType) =>
+        World?.Inventory.Any(i => i.Slot >= 13 && i.T2 == 1 && i.T3 == 6 && i.T4 == weaponType) == true ? " · çantada" : string.Empty;
 
     /// <summary>Birincil silah listesini analizdeki silah türlerinden yeniden kurar; seçili birincil
     /// uzmanlığa uyan silahlar önce gelir.</summary>
@@ -134,7 +136,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             PrimaryWeaponChoices.Clear();
             foreach (var t in weapons)
                 PrimaryWeaponChoices.Add(new Choice<byte>(t.Type,
-                    $"{t.Name}{a.BagNote(t.Type)}{(t.Equipped ? " · kuşanılmış" : string.Empty)} ({t.Skills} beceri)"));
+                    $"{t.Name}{BagNote(t.Type)}{(t.Equipped ? " · kuşanılmış" : string.Empty)} ({t.Skills} beceri)"));
         }
         finally { _autoChoiceSync--; }
         // The list was replaced, so the bound selection is re-read to resync it with the new
@@ -214,7 +216,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     }
 
     /// <summary>Alım listesindeki etkin eşyalarda HP ve MP iksiri olup olmadığını yazar.</summary>
-    internal static string BuyPotionNote(RefData refs, Shared.Bot.BotSettings s)
+    internal static string BuyPotionNote(RefData refs, BotSettings s)
     {
         // Only enabled buy entries count. OfType keeps results that are a PotionKind, so entries
         // without a potion kind are dropped.
@@ -223,7 +225,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             .OfType<PotionKind>().ToHashSet();
         // Only Heal and Mana are checked. Example: a list holding only healing potions yields
         // "alım listesinde" plus the Mana name plus "yok".
-        var missing = new[] { PotionKind.Heal, PotionKind.Mana }.Where(k => !kinds.Contains(k))
+        var missing = new[] { PotionKind.Hp, PotionKind.Mp }.Where(k => !kinds.Contains(k))
             .Select(AutoConfigurator.PotionKindName).ToList();
         return missing.Count == 0 ? "alım listesinde HP/MP iksiri var" : "alım listesinde " + string.Join(" ve ", missing) + " yok";
     }
@@ -234,10 +236,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         var a = _autoAnalysis;
         if (a is null) { AutoConfigMessage = "Önce 'Karakteri oku'."; return; }
-        if (a.Race != SkillRace.EU && a.SuggestedMastery != 0) Settings.AutoConfig.WeaponMastery = a.SuggestedMastery;
-        if (a.Race != SkillRace.EU && a.SuggestedBuild != ChineseBuild.Auto) Settings.AutoConfig.Build = a.SuggestedBuild;
-        if (a.Race != SkillRace.EU && a.SuggestedForce != ForceElement.None) Settings.AutoConfig.Force = a.SuggestedForce;
-        if (a.Race == SkillRace.EU && a.SuggestedPrimaryMastery != 0)
+        if (a.Race != SkillRace.European && a.SuggestedMastery != 0) Settings.AutoConfig.WeaponMastery = a.SuggestedMastery;
+        if (a.Race != SkillRace.European && a.SuggestedBuild != ChineseBuild.Auto) Settings.AutoConfig.Build = a.SuggestedBuild;
+        if (a.Race != SkillRace.European && a.SuggestedForce != ForceElement.None) Settings.AutoConfig.Force = a.SuggestedForce;
+        if (a.Race == SkillRace.European && a.SuggestedPrimaryMastery != 0)
         {
             Settings.AutoConfig.EuPrimaryMastery = a.SuggestedPrimaryMastery;
             // The secondary is copied even when it is 0, which clears an earlier manual secondary
@@ -268,7 +270,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                           && !AutoConfigurator.IsOtherRace(s, race) && AutoConfigurator.IsWeaponSkill(s))
             && choices.WeaponMastery == 0 && choices.PrimaryWeapon == 0)
         {
-            AutoConfigMessage = race == SkillRace.EU
+            AutoConfigMessage = race == SkillRace.European
                 ? "Birincil silahı seçin (ya da 'Öneriyi kullan')."
                 : "Silah dalını seçin (ya da 'Öneriyi kullan').";
             return null;
@@ -352,7 +354,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// <summary>
     /// Only one undo step is held. Each apply overwrites the previous before/after pair.
     /// </summary>
-    private void RememberUndo(string beforeJson, Shared.Bot.BotSettings applied, string what)
+    private void RememberUndo(string beforeJson, BotSettings applied, string what)
     {
         _undoJson = beforeJson;
         _appliedJson = applied.ToJson();
@@ -373,7 +375,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     {
         // SameComputerCharacters is emptied, so two settings that differ only in that list compare
         // equal.
-        var s = Shared.Bot.BotSettings.FromJson(json);
+        var s = BotSettings.FromJson(json);
         s.Party.SameComputerCharacters = new();
         return s.ToJson();
     }

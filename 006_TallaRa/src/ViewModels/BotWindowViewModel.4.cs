@@ -414,7 +414,7 @@ namespace TallaRa.ViewModels
             var reach = args.ChatType switch { (byte)1 => "Genel", (byte)2 => "Özel Mesaj", (byte)4 => "Party", (byte)5 => "Guild", { } o => ChatSender.TypeName(o), null => "?" };
             // The receiver is added only for chat type 2, and a missing type is named as type 0.
             var what = $"Sohbet ({ChatSender.TypeName(args.ChatType ?? 0)}{(args.ChatType == 2 ? " → " + args.Receiver : string.Empty)})";
-            return SendGame(Alrorex.Shared.Ipc.GameAction.SendChat, args, what, "Manager › Sohbet › " + reach,
+            return SendGame(Alrorex.Shared.Ipc.GameAction.Chat, args, what, "Manager › Sohbet › " + reach,
                 commandId);
         }
 
@@ -493,7 +493,7 @@ namespace TallaRa.ViewModels
         public string BuilderArgumentHint => BuilderSubject?.Value switch
         {
             ConditionSubject.ItemCount => "Eşya adı ya da kod adı (çantadaki adla)",
-            ConditionSubject.HasBuff => "Buff adı, beceri kod adı ya da zincir kodu (Buff listesindeki adla)",
+            ConditionSubject.BuffActive => "Buff adı, beceri kod adı ya da zincir kodu (Buff listesindeki adla)",
             ConditionSubject.DistanceToPoint => "Nokta: X,Y (dünya koordinatı; Konum satırındaki X ve Y)",
             _ => "Bu koşul ek bilgi istemez",
         };
@@ -513,7 +513,7 @@ namespace TallaRa.ViewModels
         {
             ConditionActionKind.Notify => "Bildirim metni",
             ConditionActionKind.UseItem => "Eşya adı ya da kod adı (çantadaki ilk yığın kullanılır)",
-            ConditionActionKind.PartyChat => "Parti sohbetine gidecek metin (en çok 200 karakter)",
+            ConditionActionKind.ChatParty => "Parti sohbetine gidecek metin (en çok 200 karakter)",
             ConditionActionKind.Wait => "Bekleme (ms, 100–600000)",
             ConditionActionKind.SwitchProfile => "Profil adı (Otomatik Yapılandırma › Profiller)",
             _ => "Bu eylem değer istemez",

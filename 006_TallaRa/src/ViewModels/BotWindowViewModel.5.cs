@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
@@ -11,9 +12,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
-using Alrorex.Shared.Farm;
 using Alrorex.Shared.Game;
-using Alrorex.Shared.Geometry;
 
 namespace TallaRa.ViewModels;
 
@@ -86,9 +85,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // ever separates X from Y. For example, 3553.4 and 2075.6 give "3553,2076".
         IEnumerable<string> source = BuilderSubject?.Value switch
         {
-            ConditionSubject.HasItem => (World?.Inventory ?? []).Select(i => i.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase),
-            ConditionSubject.HasBuff => (World?.Buffs ?? []).Select(b => b.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase),
-            ConditionSubject.HasPoint => World?.Character is not { } character
+            ConditionSubject.ItemCount => (World?.Inventory ?? []).Select(i => i.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase),
+            ConditionSubject.BuffActive => (World?.Buffs ?? []).Select(b => b.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase),
+            ConditionSubject.DistanceToPoint => World?.Character is not { } character
                 ? []
                 : [string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{character.X:0},{character.Y:0}")],
             _ => [],
@@ -109,7 +108,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             ConditionActionKind.UseItem => (World?.Inventory ?? [])
                 .Select(i => i.Name)
                 .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase),
-            ConditionActionKind.LoadProfile => ProfileNamesOnDisk(),
+            ConditionActionKind.SwitchProfile => ProfileNamesOnDisk(),
             ConditionActionKind.Wait => ["500", "1000", "3000", "10000"],
             _ => [],
         };
@@ -140,7 +139,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         }
 
         // The point must parse here too, rather than being saved in a form nothing will ever read back.
-        if (subject.Value == ConditionSubject.HasPoint && ConditionValues.ParsePoint(argument) == null)
+        if (subject.Value == ConditionSubject.DistanceToPoint && ConditionValues.ParsePoint(argument) == null)
         {
             ConditionMessage = "If: nokta X,Y biçiminde olmalı (ör. 3553,2075).";
             return;
@@ -149,7 +148,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         _pendingIf.Add(new ConditionClause
         {
             Subject = subject.Value,
-            Op = BuilderOp?.Value ?? CompareOp.Equal,
+            Op = BuilderOp?.Value ?? CompareOp.Eq,
             Value = value,
             Argument = ConditionClause.NeedsArgument(subject.Value) ? argument : string.Empty,
             Or = _pendingIf.Count > 0 && BuilderJoinIndex == 1,
@@ -605,7 +604,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     }
 
     /// <summary>Whether a close was recorded and it is of a kind that needs attention.</summary>
-    public bool LastCloseUnexpected => Status?.LastClose is { } close && close.Kind != Alrorex.Shared.ConnectionCloseKind.AtServer;
+    public bool LastCloseUnexpected => Status?.LastClose is { } close && close.Kind != Alrorex.Shared.ConnectionCloseKind.LocalLogout;
 
     public SnapshotCollection<CosItemRow> PetTabRows { get; }
     public SnapshotCollection<CosItemRow> CaravanTabRows { get; }

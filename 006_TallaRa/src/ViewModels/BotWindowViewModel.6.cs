@@ -182,9 +182,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// `== true` turns a missing World into false. At least one return scroll in the bag is
     /// required.
     /// </summary>
-    public bool CanReturnToTown => IsInGame && World?.Inventory.Any(i => i.Kind == ItemKind.ReturnScroll) == true;
+    public bool CanReturnToTown => IsInGame && World?.Inventory.Any(i => i.Kind == "Dönüş parşömeni") == true;
 
-    [RelayCommand] private Task CancelGameAction() => SendGame(GameAction.Cancel, new GameActionArgs(), "Süren eylemi iptal et", "Manager › Süren eylemi iptal et (düğme)");
+    [RelayCommand] private Task CancelGameAction() => SendGame(GameAction.CancelAction, new GameActionArgs(), "Süren eylemi iptal et", "Manager › Süren eylemi iptal et (düğme)");
 
     /// <summary>
     /// Accepted only means the engine took the request. The message says this, and the result is
@@ -220,7 +220,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // Set before sending so CheckArrival can clear it when the server position reaches the
         // target.
         PendingTarget = new System.Windows.Point(x, y);
-        return SendGame(GameAction.MoveTo, new GameActionArgs { X = (float)x, Y = (float)y },
+        return SendGame(GameAction.Walk, new GameActionArgs { X = (float)x, Y = (float)y },
             $"Yürü → X:{x:0.0} Y:{y:0.0} ({distance:0} birim)", origin);
     }
 
@@ -235,14 +235,14 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // at least 1, because Math.Clamp throws when max < min, for example on a stack amount of
         // 0. Examples: requesting 50 from a stack of 20 sends 20; requesting 0 sends 1.
         var amount = Math.Clamp(DepositAmount, 1, Math.Max(1, item.Amount));
-        return SendItemActionAsync(GameAction.DepositItem,
+        return SendItemActionAsync(GameAction.StorageDeposit,
             new GameActionArgs { Slot = item.Slot, Amount = amount, ExpectedItemId = item.ItemId },
             $"Depola: {item.Name} ×{amount} (yer {item.Slot})",
             "Manager › Envanter › Çanta (Seçiliden depoya koy)");
     }
 
     public Task WithdrawAsync(ItemView item) =>
-        SendItemActionAsync(GameAction.WithdrawItem,
+        SendItemActionAsync(GameAction.StorageWithdraw,
             new GameActionArgs { Slot = item.Slot, ExpectedItemId = item.ItemId },
             $"Depodan al: {item.Name} ×{item.Amount} (depo yeri {item.Slot})",
             "Manager › Envanter › Depo (Depodan al)");
@@ -251,7 +251,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         SendGame(action, new GameActionArgs { TargetId = e.UniqueId }, $"{action}: {e.Name}", $"Manager › Harita (sağ tık: {action})");
 
     public Task CastSkillAsync(SkillView s, uint? target) =>
-        SendGame(GameAction.CastSkill, new GameActionArgs { SkillId = s.Id, TargetId = target }, "Beceri: " + s.Name, "Manager › Beceri kullan");
+        SendGame(GameAction.Cast, new GameActionArgs { SkillId = s.Id, TargetId = target }, "Beceri: " + s.Name, "Manager › Beceri kullan");
 
     [RelayCommand] private Task ToggleSit() => SendGame(GameAction.ToggleSit, new GameActionArgs(), "Otur/kalk", "Manager › Otur/kalk (düğme)");
 
@@ -331,7 +331,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         {
             TownDetection = "Şehir: canlı konum yok (oturum dünyada değil).";
             // With no position the stop list is emptied, not left showing the last plan.
-            UiStats.List("sehir", ScrollViewLogic.SyncList(TownStops, Array.Empty<TownStopRow>()) ? ListSync.Synced : ListSync.Unchanged);
+            UiStats.List("sehir", ScrollViewLogic.SyncList(TownStops, Array.Empty<TownStopRow>()) ? ListSync.InPlace : ListSync.Unchanged);
             TownNotes = string.Empty;
             return;
         }
@@ -348,7 +348,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         var rows = plan.Stops.Select(stop => new TownStopRow(stop.Needed, TownPlanner.Describe(_refs, stop))).ToList();
         // SyncList insert/move/remove + alan güncellemesiyle eşzamanlar: satır bloğu her planda yok edilip
         // yeniden üretilmiyordu (keşfedilen sınır 5). Tıkla-geç (VirtualizingStackPanel) sürer.
-        UiStats.List("sehir", ScrollViewLogic.SyncList(TownStops, rows) ? ListSync.Synced : ListSync.Unchanged);
+        UiStats.List("sehir", ScrollViewLogic.SyncList(TownStops, rows) ? ListSync.InPlace : ListSync.Unchanged);
         TownNotes = plan.Notes.Count == 0 ? string.Empty : "Notlar:" + Environment.NewLine + string.Join(Environment.NewLine, plan.Notes.Select(n => "• " + n));
     }
 
@@ -364,7 +364,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     [RelayCommand] private async Task ReturnToTown()
     {
-        var result = await _main.Hub.SendBotAsync(Row.Profile, BotAction.ReturnToTown, null, CommandOrigin.BotButton("Şehre Dön"));
+        var result = await _main.Hub.SendBotAsync(Row.Profile, BotAction.ReturnTown, null, CommandOrigin.BotButton("Şehre Dön"));
         GameActionMessage = result.Accepted ? "Şehre dön: gönderildi; dönüş parşömeni sonucu ve ışınlanma logda." : "Şehre dön: " + result.Message;
     }
 
@@ -387,7 +387,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             // The checks run in order: reachability first, then no status or Idle, and Stale
             // overrides any live state.
             if (!Row.ComputerReachable) return "Bilgisayara erişilemiyor";
-            if (Status is not { State: not SessionState.Idle } s) return "Bağlantı yok";
+            if (Status is not { State: not SessionState.Stopped } s) return "Bağlantı yok";
             // Kaybolmuş pencere yeniden denenmeden "Oturum başlatılıyor (ana oyun)" yazmaya devam ediyordu.
             return Row.IsStale ? SessionStateText.ToTurkish(SessionState.Stale) : SessionStateText.ToTurkish(s.State);
         }
@@ -434,10 +434,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             if (list.Count == 0) return "Henüz ölçüm yok. Bağlan'a basınca her aşama monotonik saatle ölçülür.";
             // Without a Completed entry the attempt is unfinished or failed, and the other stages
             // are summed. Queue time is shown in whole seconds, so 125400 ms reads as "125".
-            var total = list.FirstOrDefault(x => x.Stage == LoginStage.Completed);
-            var charList = list.FirstOrDefault(x => x.Stage == LoginStage.WaitingCharList);
+            var total = list.FirstOrDefault(x => x.Stage == LoginStage.NetworkTotal);
+            var charList = list.FirstOrDefault(x => x.Stage == LoginStage.CharacterList);
             return total is null
-                ? $"Deneme sürüyor veya başarısız oldu; ölçülen aşamaların toplamı {list.Where(x => x.Stage != LoginStage.Completed).Sum(x => x.DurationMs):N0} ms."
+                ? $"Deneme sürüyor veya başarısız oldu; ölçülen aşamaların toplamı {list.Where(x => x.Stage != LoginStage.NetworkTotal).Sum(x => x.DurationMs):N0} ms."
                 : $"Toplam (ağ): {total.DurationMs:N0} ms{(charList is null ? string.Empty : $"; sunucu sırası ayrıca {charList.DurationMs / 1000.0:N0} sn")}.";
         }
     }

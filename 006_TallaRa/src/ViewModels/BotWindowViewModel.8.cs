@@ -104,7 +104,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         var outcome = await _masteryTree.Requests.SendAsync(request, async r =>
         {
             // ExpectedLevel carries the level the step starts from.
-            var ack = await SendGame(GameAction.MasteryLevelUp,
+            var ack = await SendGame(GameAction.LevelMastery,
                 new GameActionArgs { SkillId = r.RequestId, ExpectedLevel = r.BeforeLevel },
                 $"Uzmanlık +1: {r.Label}", origin, r.CommandId);
             return (ack.Accepted, ack.Message);
@@ -142,7 +142,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         };
         var ack = (await _masteryTree.Requests.SendAsync(request, async r =>
         {
-            var result = await SendGame(GameAction.SkillLearn, new GameActionArgs { SkillId = r.RequestId },
+            var result = await SendGame(GameAction.LearnSkill, new GameActionArgs { SkillId = r.RequestId },
                 $"Beceri öğren: {r.Label}", "Manager › Uzmanlık ağacı (Beceri öğren, onaylı)", r.CommandId);
             return (result.Accepted, result.Message);
         })).Item2;
@@ -327,10 +327,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         {
             trinaz.IsExpanded = true;
             var skills = trinaz.SkillNodes().ToList();
-            // Preference order: learned, then submenu, then available, then any skill.
-            firstSkill = skills.FirstOrDefault(n => n.SkillCheck?.State == SkillLearnState.Learned)
-                         ?? skills.FirstOrDefault(n => n.SkillCheck?.State == SkillLearnState.Submenu)
-                         ?? skills.FirstOrDefault(n => n.SkillCheck?.State == SkillLearnState.Available)
+            // Preference order: learned, then available, then any skill.
+            firstSkill = skills.FirstOrDefault(n => n.SkillCheck?.Current > 0)
+                         ?? skills.FirstOrDefault(n => n.SkillCheck?.State == SkillLearnState.PrerequisitesMet)
                          ?? skills.FirstOrDefault();
             if (firstSkill is not null) { firstSkill.IsSelected = true; SelectedTreeNode = firstSkill; }
         }

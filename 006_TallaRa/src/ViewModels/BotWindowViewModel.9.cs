@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -8,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using TallaRa.Data;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
-using Alrorex.Shared.Extraction;
 using Alrorex.Shared.Game;
 using Alrorex.Shared.Ipc;
 

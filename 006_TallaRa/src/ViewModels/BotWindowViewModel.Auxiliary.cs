@@ -170,7 +170,7 @@ public sealed partial class BotWindowViewModel
     [RelayCommand(CanExecute = nameof(CanLeaveUnion))]
     private void UnionLeave()
     {
-        var refusal = UnionPartyProtocol.ClosedReason(UnionPartyOp.Disband);
+        var refusal = UnionPartyProtocol.ClosedReason(UnionPartyOp.Disperse);
         // When the protocol gives no reason, a fixed explanation is shown instead.
         UnionMessage = "Dağıt / Ayrıl: " + (refusal ?? "istek bu sürümde Worker'a bağlı değil; gönderilmedi.");
     }

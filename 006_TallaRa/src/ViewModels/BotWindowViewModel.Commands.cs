@@ -4,11 +4,7 @@ using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Alrorex.GameData;
-using TallaRa.Debug;
-using TallaRa.Internals;
-using TallaRa.Models;
 using TallaRa.Services;
-using TallaRa.Windows;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
 using Alrorex.Shared.Ipc;
@@ -20,100 +16,85 @@ namespace TallaRa.ViewModels;
 /// </summary>
 public sealed partial class BotWindowViewModel
 {
-    [RelayCommand] private void AddResurrectSkill()
+    [RelayCommand]
+    private void AddResurrectSkill()
     {
-        // With no options there is nothing to create. CreateSkill may still return null, which is
-        // checked below.
-        if (ResurrectSkillOptions.Count == 0)
-            return;
-
-        var first = ResurrectionSkillEditor.CreateSkill(ResurrectSkillOptions);
-        if (first is not null)
-        {
-            ResurrectionSkillsView.Add(first);
-            SelectedResurrectSkill = first;
-        }
+        if (SelectedAvailableResurrect is not { } choice) { ResurrectListStatus = "Önce soldaki listeden bir diriltme becerisi seçin."; return; }
+        Settings.Resurrect.Skills.Add(new SkillRef(choice.Skill.Id, choice.Skill.Name));
+        RefreshSkillLists();
+        SettingsMessage = $"{choice.Skill.Name} diriltme listesine eklendi. Kaydetmeyi unutmayın.";
     }
 
-    [RelayCommand] private void RemoveResurrectSkill()
+    [RelayCommand]
+    private void RemoveResurrectSkill()
     {
-        if (SelectedResurrectSkill is null)
-            return;
-        var removed = SelectedResurrectSkill;
-        ResurrectionSkillsView.Remove(removed);
-        // After removal, the selection moves to the first remaining skill, or null when the list
-        // is empty.
-        SelectedResurrectSkill = ResurrectionSkillsView.FirstOrDefault();
+        if (SelectedResurrectSkill is not { } skill || !SkillListLogic.RemoveSame(Settings.Resurrect.Skills, skill)) return;
+        RefreshSkillLists();
+        SelectedResurrectSkill = ResurrectSkillList.FirstOrDefault();
+        SettingsMessage = $"{skill.Name} diriltme listesinden çıkarıldı. Kaydetmeyi unutmayın.";
     }
 
-    [RelayCommand] private void AddHealSkill()
+    [RelayCommand]
+    private void AddResurrectPlayer()
     {
-        if (HealSkillOptions.Count == 0)
-            return;
-
-        var first = ResurrectionSkillEditor.CreateSkill(HealSkillOptions);
-        if (first is not null)
-        {
-            HealSkillsView.Add(first);
-            SelectedHealSkill = first;
-        }
+        // Yazılan ad önce gelir; kutu boşsa yakındakiler listesinde seçili ad.
+        var name = (string.IsNullOrWhiteSpace(NewResurrectPlayer) ? SelectedNearbyPlayer : NewResurrectPlayer)?.Trim();
+        if (string.IsNullOrEmpty(name) || Settings.Resurrect.Players.Contains(name, StringComparer.OrdinalIgnoreCase)) return;
+        Settings.Resurrect.Players.Add(name);
+        NewResurrectPlayer = string.Empty;
+        RefreshSkillLists();
+        SettingsMessage = $"'{name}' diriltilecek oyunculara eklendi. Kaydetmeyi unutmayın.";
     }
 
-    [RelayCommand] private void RemoveHealSkill()
+    [RelayCommand]
+    private void RemoveResurrectPlayer()
     {
-        if (SelectedHealSkill is null)
-            return;
-        var removed = SelectedHealSkill;
-        HealSkillsView.Remove(removed);
-        // Same rule as for resurrect skills: first remaining entry, or null.
-        SelectedHealSkill = HealSkillsView.FirstOrDefault();
+        if (SelectedResurrectPlayer is not { Length: > 0 } name) return;
+        Settings.Resurrect.Players.Remove(name);
+        RefreshSkillLists();
+        SelectedResurrectPlayer = ResurrectPlayers.FirstOrDefault();
     }
 
-    [RelayCommand] private void MoveHealSkillUp()
+    [RelayCommand]
+    private void AddHealSkill()
     {
-        // -1 moves the selected skill up one place, and 1 moves it down.
-        MoveTargetedSkill(HealSkillsView, SelectedHealSkill, Alrorex.Shared.Play.ResurrectionSkillScope.Heal, -1);
+        if (SelectedAvailableHeal is not { } choice) { HealListStatus = "Önce soldaki listeden bir iyileştirme becerisi seçin."; return; }
+        Settings.Healing.Skills.Add(new SkillRef(choice.Skill.Id, choice.Skill.Name));
+        RefreshSkillLists();
+        SelectedHealSkill = HealSkillList.LastOrDefault();
+        SettingsMessage = $"{choice.Skill.Name} iyileştirme listesine eklendi. Kaydetmeyi unutmayın.";
     }
 
-    [RelayCommand] private void MoveHealSkillDown()
+    [RelayCommand]
+    private void RemoveHealSkill()
     {
-        MoveTargetedSkill(HealSkillsView, SelectedHealSkill, Alrorex.Shared.Play.ResurrectionSkillScope.Heal, 1);
+        if (SelectedHealSkill is not { } skill || !SkillListLogic.RemoveSame(Settings.Healing.Skills, skill)) return;
+        RefreshSkillLists();
+        SelectedHealSkill = HealSkillList.FirstOrDefault();
     }
 
-    [RelayCommand] private void AddResurrectPlayer()
-    {
-        // A selected option's name wins. If it is blank, the current target is used, or else
-        // GetBySource(1). Either way it must be an allied player with a non-empty name, or nothing
-        // is added.
-        var name = SelectedResurrectPlayerOption?.Name.Trim() ?? "";
-        if (name.Length == 0)
-        {
-            if (Game is null)
-                return;
-            var target = Game.Targeting.Target ?? Game.Entities.GetBySource(1);
-            if (target is null || !target.IsPlayerAlly)
-                return;
-            name = target.Name.Trim();
-            if (name.Length == 0)
-                return;
-        }
-        // Upsert, so adding a name that is already listed does not create a duplicate row.
-        _eventHandlerService.UpsertResurrectionTargetPlayerRow(ResurrectionPlayersView, name, 10000);
-        RefreshResurrectionPlayerOptions();
-    }
+    [RelayCommand]
+    private void MoveHealSkillUp() => MoveSkill(Settings.Healing.Skills, SelectedHealSkill, "up");
 
-    [RelayCommand] private void RemoveResurrectPlayer()
-    {
-        if (SelectedResurrectPlayer is null)
-            return;
-        ResurrectionPlayersView.Remove(SelectedResurrectPlayer);
-        // Same rule: first remaining player, or null.
-        SelectedResurrectPlayer = ResurrectionPlayersView.FirstOrDefault();
-    }
+    [RelayCommand]
+    private void MoveHealSkillDown() => MoveSkill(Settings.Healing.Skills, SelectedHealSkill, "down");
 
     // Parti buff kuralı + oyuncu listesi düzenleme komutları (Ayarlar › SKİLL).
 
-    [RelayCommand] private void AddPartyBuffRule() => PartyBuffPage.AddPartyBuffRule();
+    [RelayCommand]
+    private void AddPartyBuffRule()
+    {
+        if (SelectedAvailablePartyBuff is not { } choice)
+        {
+            SettingsMessage = "Önce soldaki listeden bir parti buff becerisi seçin.";
+            return;
+        }
+        var rule = new PartyBuffRule { Skill = new SkillRef(choice.Skill.Id, choice.Skill.Name) };
+        Settings.PartyBuffs.Rules.Add(rule);
+        RefreshPartyBuffLists();
+        SelectedPartyBuffRule = PartyBuffRuleRows.FirstOrDefault(r => ReferenceEquals(r.Rule, rule));
+        SettingsMessage = $"{choice.Skill.Name} parti buff'ı eklendi; şimdi oyuncu ekleyin. Kaydetmeyi unutmayın.";
+    }
 
     [RelayCommand]
     private void RemovePartyBuffRule()
@@ -262,11 +243,11 @@ public sealed partial class BotWindowViewModel
         }
         // SetReturn asks a different question and uses a different title. ExpectedFee is formatted
         // with tr-TR grouping (12500 → "12.500"), and a null fee leaves that spot empty.
-        string question = command.Kind == TeleportCommandKind.SetReturn
+        string question = command.Kind == TeleportCommandKind.DesignateRecall
             ? $"Dönüş noktası {command.NpcName} NPC'sinin noktası olarak belirlensin mi? (Haritadaki nokta kullanılmaz.)"
             : $"{command.NpcName} ile {command.DestinationName} hedefine ışınlanılsın mı? Ücret: {command.ExpectedFee?.ToString("N0", CultureInfo.GetCultureInfo("tr-TR"))} altın (Media.pk2). Gerçek oyunda altın harcanır ve karakter ışınlanır; sonuç yalnız sunucu yanıtıyla doğrulanır.";
         // TeleportAsk must be assigned before a send. It is invoked with no null check.
-        bool ok = this.TeleportAsk!.Invoke(question, command.Kind == TeleportCommandKind.SetReturn ? "Ana Şehir Ayarla" : "Teleport");
+        bool ok = this.TeleportAsk!.Invoke(question, command.Kind == TeleportCommandKind.DesignateRecall ? "Ana Şehir Ayarla" : "Teleport");
         if (!ok)
         {
             this.GameActionMessage = $"{entry.Label}: gönderilmedi — kullanıcı vazgeçti.";

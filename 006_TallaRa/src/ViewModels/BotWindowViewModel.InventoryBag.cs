@@ -56,15 +56,15 @@ partial class BotWindowViewModel
             RaiseBagTable();
         // The timeout stops only on a refresh-type result, and only when no request is still
         // pending.
-        if (result is BagSnapshotResult.Refreshed
-            or BagSnapshotResult.Forced
-            or BagSnapshotResult.Truncated
+        if (result is BagSnapshotResult.Applied
+            or BagSnapshotResult.NotReady
+            or BagSnapshotResult.OtherSession
             && !_bag.IsPending)
             StopBagTimeout();
         ApplyWatchedItemActions(value);
-        // Ignored and Invalid snapshots raise the seven notifications only if the state tuple
+        // Ignored and None snapshots raise the seven notifications only if the state tuple
         // actually changed.
-        RaiseBagState(onlyIfChanged: result is BagSnapshotResult.Ignored or BagSnapshotResult.Invalid);
+        RaiseBagState(onlyIfChanged: result is BagSnapshotResult.Ignored or BagSnapshotResult.None);
     }
 
     internal Guid? BeginBagRefreshForTests() => _bag.Begin(BagCtx, DateTime.UtcNow);
@@ -97,7 +97,7 @@ partial class BotWindowViewModel
         {
             result = await _main.Hub.SendGameAsync(
                 Row.Profile,
-                GameAction.OpenInventory,
+                GameAction.RefreshInventory,
                 new GameActionArgs { Origin = BagRefreshOrigin },
                 id);
         }

@@ -22,7 +22,7 @@ partial class BotWindowViewModel
         {
             _sessionNotesLoaded = true;
             foreach (LogEntry entry in _allLogs)
-                ObserveSessionNote(entry, reveal: false);
+                ObserveSessionNote(entry, live: false);
         }
         // A new presenter is built with the current filters. LogGeneration increases with each
         // rebuild.
@@ -53,7 +53,7 @@ partial class BotWindowViewModel
         _allLogs.Add(entry);
         if (_allLogs.Count > MaxStoredLogs)
             _allLogs.RemoveRange(0, _allLogs.Count - MaxStoredLogs);
-        ObserveSessionNote(entry, reveal: true);
+        ObserveSessionNote(entry, live: true);
         if (ViewState != BotWindowViewState.Visible)
         {
             if (_rebuildLogsWhenShown) return;

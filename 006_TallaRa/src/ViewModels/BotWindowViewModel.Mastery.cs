@@ -299,7 +299,7 @@ public sealed partial class BotWindowViewModel
         var policy = entries.Count == 0 ? string.Empty
             : $"Ağaç: {MasteryTreeModel.RaceText(race)} uzmanlıkları Media.pk2'den ({entries.Count} uzmanlık, {entries.Sum(m => m.Chains.Count())} beceri zinciri: {string.Join(", ", entries.Select(m => $"{m.Name} {m.Id}"))}). " +
               $"Seviyeler karakter verisinden (0x3013) ve 0xB0A2 güncellemesinden. {limit}" +
-              (race == SkillRace.Europe
+              (race == SkillRace.European
                   ? " Avrupa sınıf kısıtı: en çok 2 sınıf (SRO Avrupa kuralı; ALROREX'da canlı Avrupa karakteriyle doğrulanmadı)." : string.Empty);
         // With no state, the total is empty. For example, a limit of 120 gives "/120".
         var total = this._masteryTree.Limit is { } max

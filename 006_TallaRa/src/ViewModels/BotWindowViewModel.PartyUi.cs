@@ -83,7 +83,7 @@ namespace TallaRa.ViewModels
                 if (existing.Members.Any(m =>
                         m.Name.Equals(who.Name, StringComparison.OrdinalIgnoreCase)))
                     return NoSelection(who.Name + " zaten partide.");
-                PartyExtraView? existingExtras = World.PartyExtras;
+                PartyExtrasView? existingExtras = World.PartyExtras;
                 if (!AmPartyLeader && existingExtras?.PartyType is { } existingType
                     && (existingType & 4) == 0)
                     return NoSelection("Lider siz değilsiniz ve parti türü üyelerin "
@@ -110,11 +110,11 @@ namespace TallaRa.ViewModels
             // The send counts as verified once the server's pending invite carries the target's
             // name, ignoring case. The wait lasts up to 40 s, and false means a
             // sent-without-response record does not end it.
-            return SendParty(GameAction.PartyInvite,
+            return SendParty(GameAction.InviteParty,
                 new GameActionArgs { TargetId = who.UniqueId, PartyType = partyType },
                 "Parti daveti: " + name!,
                 "Parti", new PartyOpCheck(TimeSpan.FromSeconds(40),
-                    w => PartyPendingInvite(w) is { Name: var pendingName }
+                    w => PartyPendingInvite(w) is { Player: var pendingName }
                          && pendingName.Equals(name, StringComparison.OrdinalIgnoreCase)
                             ? "sunucuda henüz yanıtlanmamış parti davetleri arasında"
                             : null,
@@ -212,13 +212,13 @@ namespace TallaRa.ViewModels
                 // SentIsFinal.
                 string? finalFailure = authoritative.Correlation switch
                 {
-                    ActionCorrelation.SkippedSafety => "gönderilmedi — " + authoritative.Result,
-                    ActionCorrelation.ServerFailed => "sunucu reddetti — " + authoritative.Result,
-                    ActionCorrelation.ResponseGap => "yanıt alınamadı — " + authoritative.Result,
-                    ActionCorrelation.Success when op.Check.Verified is null
+                    ActionCorrelation.NotSent => "gönderilmedi — " + authoritative.Result,
+                    ActionCorrelation.Rejected => "sunucu reddetti — " + authoritative.Result,
+                    ActionCorrelation.NoResponse => "yanıt alınamadı — " + authoritative.Result,
+                    ActionCorrelation.Accepted when op.Check.Verified is null
                         => ActionTraceText.Outcome(authoritative.Success, authoritative.Correlation)
                             + " — " + authoritative.Result,
-                    ActionCorrelation.SentNoResponse when op.Check.SentIsFinal
+                    ActionCorrelation.Unmatched when op.Check.SentIsFinal
                         => "gönderildi; bu işlemin sunucu yanıtı yok — " + authoritative.Result,
                     _ => null,
                 };
@@ -265,8 +265,8 @@ namespace TallaRa.ViewModels
 
         public bool PartyAcceptListed
         {
-            get => Settings.Party.AcceptRadio == AcceptPolicy.List;
-            set { if (value) { Settings.Party.SetAcceptRadio(AcceptPolicy.List); RaisePartyOptions(); } }
+            get => Settings.Party.AcceptRadio == AcceptPolicy.ListOnly;
+            set { if (value) { Settings.Party.SetAcceptRadio(AcceptPolicy.ListOnly); RaisePartyOptions(); } }
         }
 
         public bool PartyInviteEnabled
@@ -283,8 +283,8 @@ namespace TallaRa.ViewModels
 
         public bool PartyInviteListed
         {
-            get => Settings.Party.InviteRadio == InvitePolicy.List;
-            set { if (value) { Settings.Party.SetInviteRadio(InvitePolicy.List); RaisePartyOptions(); } }
+            get => Settings.Party.InviteRadio == InvitePolicy.ListOnly;
+            set { if (value) { Settings.Party.SetInviteRadio(InvitePolicy.ListOnly); RaisePartyOptions(); } }
         }
 
         public bool PartyLeaveRule
@@ -295,23 +295,23 @@ namespace TallaRa.ViewModels
 
         public bool PartyLeaderNotListed
         {
-            get => Settings.Party.LeaderMode == PartyLeaderMode.NotListed;
-            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.NotListed; RaisePartyOptions(); }
+            get => Settings.Party.LeaderMode == PartyLeaderMode.Both;
+            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.Both; RaisePartyOptions(); }
         }
         public bool PartyLeaderInArea
         {
-            get => Settings.Party.LeaderMode == PartyLeaderMode.InArea;
-            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.InArea; RaisePartyOptions(); }
+            get => Settings.Party.LeaderMode == PartyLeaderMode.TrainingArea;
+            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.TrainingArea; RaisePartyOptions(); }
         }
         public bool PartyLeaderOutsideArea
         {
-            get => Settings.Party.LeaderMode == PartyLeaderMode.OutsideArea;
-            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.OutsideArea; RaisePartyOptions(); }
+            get => Settings.Party.LeaderMode == PartyLeaderMode.OutsideTrainingArea;
+            set { if (value) Settings.Party.LeaderMode = PartyLeaderMode.OutsideTrainingArea; RaisePartyOptions(); }
         }
 
         public bool PartyLeaderLegacyVisible
         {
-            get => Settings.Party.LeaderMode == PartyLeaderMode.InArea;
+            get => Settings.Party.LeaderMode == PartyLeaderMode.TrainingArea;
         }
 
         public bool PartyExpShared

@@ -87,7 +87,7 @@ internal static class UnionTexts
     {
         // Only a verified membership inside a union party yields members; a blank Source counts as
         // unverified. An unknown group number also gives an empty list.
-        if (world?.Character is null || world.UnionParty is not { Membership: UnionMembershipState.InFormerParty or UnionMembershipState.LeadsUnionParty } union
+        if (world?.Character is null || world.UnionParty is not { Membership: UnionMembershipState.UnionMember or UnionMembershipState.InUnion } union
             || string.IsNullOrWhiteSpace(union.Source))
         {
             return [];
@@ -114,9 +114,9 @@ internal static class UnionTexts
         // Any state not listed falls back to the same unknown text as a missing source.
         return uv.Membership switch
         {
-            UnionMembershipState.NotInUnionParty => "Birlik partisinde değilsiniz (" + uv.Source + ").",
-            UnionMembershipState.InFormerParty => "Birlik partisindesiniz; lider başka bir parti (" + uv.Source + ").",
-            UnionMembershipState.LeadsUnionParty => "Birlik partisinin lideri sizin partiniz (" + uv.Source + ").",
+            UnionMembershipState.NoUnion => "Birlik partisinde değilsiniz (" + uv.Source + ").",
+            UnionMembershipState.UnionMember => "Birlik partisindesiniz; lider başka bir parti (" + uv.Source + ").",
+            UnionMembershipState.InUnion => "Birlik partisinin lideri sizin partiniz (" + uv.Source + ").",
             _ => "Birlik partisi üyeliği: bilinmiyor — sunucunun birlik partisi paketleri ALROREX'da çözülmedi. Bu, birlikte olmadığınız anlamına gelmez.",
         };
     }

@@ -219,7 +219,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private string _saveMessage = string.Empty;
 
     // Settings tab.
-    [ObservableProperty] private BotSettings _settings = BotSettings.CreateDefault();
+    [ObservableProperty] private BotSettings _settings = new();
     [ObservableProperty] private string _settingsMessage = string.Empty;
 
     // Item search.
@@ -233,6 +233,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private bool _buyOnce;
     [ObservableProperty] private bool _onlyTownBuyable;
     [ObservableProperty] private int _buyModeIndex;
+    [ObservableProperty] private BuyItem? _selectedBuyItem;
 
     // New training area form.
     [ObservableProperty] private string _newAreaName = "yeni alan";
@@ -430,7 +431,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// Starts as Inactive to match the "kapalı" text on the line above. Set these two together so
     /// they never disagree.
     /// </summary>
-    [ObservableProperty] private MasteryAutoState _masteryAutoStatusState = MasteryAutoState.Inactive;
+    [ObservableProperty] private MasteryAutoState _masteryAutoStatusState = MasteryAutoState.None;
     // The attack-skill block's compact line (rule count + live status);
     // kept separate from _masteryAutoStatus.
     [ObservableProperty] private string _skillAutoStatus = string.Empty;
@@ -466,7 +467,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private MasteryTreeNode? _selectedTreeNode;
     [ObservableProperty] private string _masteryDetailTitle = "Ağaç hazır değil: karakter bölümü açıldığında kurulur.";
     [ObservableProperty] private string _masteryDetailSubtitle = string.Empty;
-    [ObservableProperty] private string _masteryDetailIcon = SkillNodeIcon.Mastery;
+    [ObservableProperty] private string _masteryDetailIcon = string.Empty;
     [ObservableProperty] private string _masteryDetailText = string.Empty;
     [ObservableProperty] private string _masteryVerdictText = string.Empty;
     [ObservableProperty] private MasteryNodeTone _masteryVerdictTone = MasteryNodeTone.Unknown;
@@ -542,7 +543,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     public const string NotificationOptionsNote =
         "Yalnız motorun gerçekten algıladığı olaylar listelenir; algılanmayanlar (simya, görev, GM görünmesi, kendi tezgâh satışı) gösterilmez. Kapatılan bildirim listede görünmez, pencereyi yakıp söndürmez ve uyarı sesi çalmaz; motor olayı yine işler (sayaçlar, koruma, koşullar, Ses bölümü etkilenmez). Günlük süzgeçleri yalnız kullanıcı günlüğünü (özet görünüm) süzer; ret/hata satırları ayrıca seçilmedikçe görünür kalır, Ayrıntılı log ve dosya değişmez. Kalıcı olması için 'Ayarları Kaydet'.";
 
-    [ObservableProperty] private string _notificationFilter = string.Empty;
+    [ObservableProperty] private string _notificationFilter = NotificationFeed.AllKinds;
     [ObservableProperty] private string _notificationAttention = string.Empty;
     private DateTime _lastNotificationUtc;
     private SessionNotificationLog? _sessionNotes;
@@ -662,7 +663,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private string _pickupStatus = string.Empty;
     [ObservableProperty] private string _pickupSearchText = string.Empty;
     [ObservableProperty] private int _pickupSearchDegree = 7;
-    private PickupSearchKind _pickupSearchType = PickupSearchKind.Name;
+    private PickupSearchKind? _pickupSearchType;
     private readonly ObservableCollection<PickupEzRow> _pickupEzRows = new();
     private bool _ezLoaded;
     private int _ezSync;
@@ -828,7 +829,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// A single nullable tuple, so at most one stat request is watched at a time. That matches the
     /// rule that the next point waits for the previous confirmation.
     /// </summary>
-    private (Guid Id, string Kind, DateTime SentUtc)? _statWatch;
+    private (Guid Id, string Label, DateTime SentUtc)? _statWatch;
 
     /// <summary>
     /// Each listed split sums to 3, and STR is filled before INT within a cycle. Example: 7 points
@@ -840,7 +841,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
     [ObservableProperty] private string _statPreviewSample = "0";
     [ObservableProperty] private string _statPreviewStatus = "—";
-    [ObservableProperty] private string _statScopeText = StatScope.Text;
+    [ObservableProperty] private string _statScopeText = StatPointPreview.ScopeText(null, null);
     private string _statPreviewKey = string.Empty;
     private string _statCyclePath = string.Empty;
 
@@ -897,16 +898,15 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     [ObservableProperty] private string? _selectedPartyBuffNearbyName = string.Empty;
     [ObservableProperty] private string _partyBuffListStatus = string.Empty;
     private PartyBuffRule? _shownPlayersRule;
-    private (Guid, string)? _teleportPending;
+    private (Guid Id, string Label)? _teleportPending;
 
     // Town preview.
     [ObservableProperty] private string _townPreviewDetection = string.Empty;
     [ObservableProperty] private string _townPreviewSummary = string.Empty;
     /// <summary>
-    /// TownNotes runs as a field initializer, before the constructor body. It must stay static,
-    /// because initializers cannot use the instance.
+    /// Empty until the first town preview is built.
     /// </summary>
-    [ObservableProperty] private string _townPreviewNotes = TownNotes(TownConfig.Default());
+    [ObservableProperty] private string _townPreviewNotes = string.Empty;
 
     // Last town preview read.
     private DateTime _lastTownPreviewUtc;
@@ -918,24 +918,24 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     private byte? _tradeSelectedMySlot;
     private byte? _tradeSelectedBagSlot;
     private bool _tradeSyncing;
-    private (uint Id, string Name)? _tradePicked;
+    private (uint Uid, string Name)? _tradePicked;
     private TradeView? _tradeShown;
     private TradeView? _tradeLast;
     private TradeView? _tradeLost;
-    private TradeOfferChange _tradeTheirChange = TradeOfferChange.None;
-    private TradeOfferChange _tradeMyChange = TradeOfferChange.None;
+    private TradeOfferChange? _tradeTheirChange;
+    private TradeOfferChange? _tradeMyChange;
     private string _tradeResult = string.Empty;
 
     /// <summary>
     /// Each pending trade request is kept with its id, key and send time, and there can be several
     /// at once.
     /// </summary>
-    private readonly List<(Guid Id, string Key, DateTime SentUtc)> _tradePending = new();
+    private readonly List<(Guid CommandId, string Gesture, DateTime Utc)> _tradePending = new();
     /// <summary>
     /// ValueTuple equality compares both values. The same player id with a new spawn time is a
     /// separate entry, so a player who reappears counts as new.
     /// </summary>
-    private readonly HashSet<(uint Id, DateTime SpawnedUtc)> _tradeRequestsSeen = new();
+    private readonly HashSet<(uint PlayerUid, DateTime Utc)> _tradeRequestsSeen = new();
     private (DateTime SpawnedUtc, TradeState State)? _tradeLogged;
     private bool _tradeObserved;
     private string _tradeGoldInput = "1000000";

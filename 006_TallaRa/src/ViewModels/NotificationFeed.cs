@@ -13,6 +13,9 @@ public static class NotificationFeed
     /// </summary>
     public const string AllKinds = "Tümü";
 
+    /// <summary>Süzgeç kutusunun seçenekleri: Tümü ve katalogdaki her tür.</summary>
+    public static IReadOnlyList<string> Filters { get; } = [AllKinds, .. NotificationCatalog.AllKinds];
+
     public static IReadOnlyList<NotificationView> Visible(IReadOnlyList<NotificationView> world,
         IReadOnlyList<NotificationView> session, NotificationSettings settings, ChatSettings? chat, string filter)
     {

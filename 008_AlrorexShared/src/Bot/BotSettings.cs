@@ -32,16 +32,16 @@ public sealed record BotSettings
     public PartySettings Party { get; init; } = new();
 
     // --- Toplama / filtre ---
-    public PickupSettings Pickup { get; init; } = new();
+    public PickupSettings Pickup { get; set; } = new();
 
     // --- Giriş ---
-    public LoginAutomation Login { get; init; } = new();
+    public LoginAutomation Login { get; set; } = new();
 
     // --- Anlık denetim ---
-    public LiveTestSettings LiveTest { get; init; } = new();
+    public LiveTestSettings LiveTest { get; set; } = new();
 
     // --- Bildirimler ---
-    public NotificationSettings Notifications { get; init; } = new();
+    public NotificationSettings Notifications { get; set; } = new();
 
     // --- Pet ---
     public PetSettings Pet { get; init; } = new();
@@ -53,7 +53,7 @@ public sealed record BotSettings
     public TraceSettings Trace { get; init; } = new();
 
     // --- Genel koşullar ---
-    public ConditionSettings Conditions { get; init; } = new();
+    public ConditionSettings Conditions { get; set; } = new();
 
     // --- Koruma / Berserk ---
     public BerserkSettings Berserk { get; init; } = new();
@@ -107,7 +107,7 @@ public sealed record BotSettings
     public MovementSettings Movement { get; init; } = new();
 
     // --- Log filtresi ---
-    public LogFilterSettings LogFilters { get; init; } = new();
+    public LogFilterSettings LogFilters { get; set; } = new();
 
     // --- Tezgâh ---
     public StallSettings Stall { get; init; } = new();

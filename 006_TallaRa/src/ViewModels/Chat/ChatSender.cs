@@ -292,10 +292,10 @@ public sealed class ChatSender : IChatSender
         // accepted.
         return a.Correlation switch
         {
-            ActionCorrelation.Success => (ChatSendState.Accepted, a.Result + suffix),
-            ActionCorrelation.ServerRejection => (ChatSendState.Rejected, a.Result + suffix),
+            ActionCorrelation.Accepted => (ChatSendState.Accepted, a.Result + suffix),
+            ActionCorrelation.Rejected => (ChatSendState.Rejected, a.Result + suffix),
             ActionCorrelation.NoResponse => (ChatSendState.NoReply, a.Result + suffix),
-            ActionCorrelation.ClientRefused => (ChatSendState.NotSent, a.Result + suffix),
+            ActionCorrelation.NotSent => (ChatSendState.NotSent, a.Result + suffix),
             _ => (
                 ChatSendState.NoReply,
                 "Sonuç bu isteğe tekil bağlanamadı (ilişkilendirilemedi; kabul sayılmadı): " + a.Result

@@ -34,7 +34,7 @@ public partial class PrivateMessagesView : UserControl
         IsVisibleChanged += (_, _) => UpdateVisibility();
         // ItemCollection raises this both for added messages and when ItemsSource is replaced,
         // which is a conversation switch.
-        MessageList.Items.CollectionChanged += OnMessagesChanged;
+        ((System.Collections.Specialized.INotifyCollectionChanged)MessageList.Items).CollectionChanged += OnMessagesChanged;
         // Fires after every layout pass. It costs little because TryScrollToEnd returns at once
         // unless a scroll is pending.
         MessageList.LayoutUpdated += (_, _) => TryScrollToEnd();
