@@ -71,7 +71,7 @@ internal static class DevilSpiritData
 /// <summary>Stat puanı isteğinin sonucu ve otomatik dağıtımın son kaydı.</summary>
 internal static class StatPointViewLogic
 {
-    /// <summary>Elle gönderilen stat isteğinin sonucu bu süre eylem kaydında beklenir.</summary>
+    /// <summary>Elle gönderilen stat isteğinin sonucu bu süre eylem kaydında beklenir; motorun eylem adı "STR +1" / "INT +1".</summary>
     public static readonly TimeSpan ManualWatch = TimeSpan.FromSeconds(30);
 
     public static string ResultText(ActionView a) => a.Correlation == ActionCorrelation.Accepted
@@ -79,7 +79,7 @@ internal static class StatPointViewLogic
         : $"{a.Kind}: {a.CorrelationText} — {a.Result} (eylem kaydı #{a.Id}; tamamlanmış sayılmadı)";
 
     public static string LastAutoText(WorldSnapshot? world) =>
-        world?.RecentActions.LastOrDefault(a => a.CommandId is null && a.Kind.StartsWith("Stat", StringComparison.Ordinal)) is { } a
+        world?.RecentActions.LastOrDefault(a => a.CommandId is null && a.Kind is "STR +1" or "INT +1") is { } a
             ? $"Son otomatik: {a.Local:HH:mm:ss} {a.Kind} — {a.CorrelationText}"
             : "—";
 }

@@ -37,12 +37,12 @@ internal static class TradeOfferLogic
 
     /// <summary>A request is still a request (WAITING_OTHER) or an answered window.</summary>
     public static bool IsActive(TradeState s) =>
-        s is TradeState.RequestSent or TradeState.Completed or TradeState.OneLocked or TradeState.BothLocked;
+        s is TradeState.RequestSent or TradeState.WindowOpen or TradeState.OneLocked or TradeState.BothLocked;
 
     /// <summary>The window's content is live: the game sends every content change only in
     /// these states (server_trade.c).</summary>
     public static bool WindowOpen(TradeView? t) =>
-        t is not null && t.State is TradeState.Completed or TradeState.OneLocked or TradeState.BothLocked;
+        t is not null && t.State is TradeState.WindowOpen or TradeState.OneLocked or TradeState.BothLocked;
 
     /// <summary>Two observations belong to the same trade: a new session opens with a new
     /// StartedUtc and a different partner even before the worker has reset.</summary>
