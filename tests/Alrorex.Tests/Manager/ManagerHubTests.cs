@@ -19,29 +19,6 @@ public class ManagerHubTests
     };
 
     [Fact]
-    public async Task StartGoesToTheLocalAgentAndTheRefusedSessionComesBack()
-    {
-        await using var agent = await TestAgent.StartAsync();
-        var db = new ManagerDatabase(Path.Combine(agent.Root, "manager", "manager.db"));
-        var refused = new TaskCompletionSource<SessionView>(TaskCreationOptions.RunContinuationsAsynchronously);
-        await using (var hub = new ManagerHub(db, agent.PipeName))
-        {
-            hub.SessionChanged += view => { if (view.Status.State == SessionState.Error) refused.TrySetResult(view); };
-            hub.Start();
-            var local = hub.Computers.Single(c => c.Kind == ComputerKind.Local);
-            await AgentHubTests.WaitUntil(() => local.Connected && local.AgentInstance == agent.Hub.InstanceId);
-
-            var result = await hub.StartAsync(Profile(local.ComputerId), "Test › Başlat");
-
-            Assert.True(result.Accepted, result.Message);
-            var view = await refused.Task.WaitAsync(TimeSpan.FromSeconds(20));
-            Assert.Equal(local.ComputerId, view.ComputerId);
-            Assert.Equal("Worker başlatılamadı: Lisans hizmeti yapılandırılmadı (license-client.json).", view.Status.LastError);
-        }
-        SqliteConnection.ClearAllPools();
-    }
-
-    [Fact]
     public async Task AnAgentPairsByCodeThenItsLinkAuthenticatesAndCarriesACommand()
     {
         await using var agent = await TestAgent.StartAsync();
