@@ -152,7 +152,7 @@ internal sealed class WorkerHost
             .ConfigureAwait(false);
     }
 
-    private async Task StartLicensedAsync(
+    internal async Task StartLicensedAsync(
         ProcessStartInfo info,
         SessionProfile profile,
         Alrorex.Shared.Licensing.DeviceAuthorization authorization,

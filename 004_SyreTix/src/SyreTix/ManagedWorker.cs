@@ -316,6 +316,7 @@ internal sealed class ManagedWorker : ICharacterChooser
         // Bot, eylem yetkisini oyun tarafının yetenek kümesinden okur.
         var bot = new BotRuntime(tracker, () => game.Capabilities, game);
         _bot = bot;
+        bot.SwitchProfile = name => ProfileSwitch.Execute(bot, tracker, name);
 
         game.BotRunning = () => bot.Running;
 

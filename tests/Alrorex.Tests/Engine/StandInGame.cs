@@ -46,7 +46,7 @@ public sealed class StandInGame : IAsyncDisposable
         LivenessInterval = TimeSpan.FromMilliseconds(200), LogoutTimeout = TimeSpan.FromSeconds(5),
     };
 
-    public SessionSupervisor Supervisor(SessionProfile profile, StatusTracker tracker, Host? host = null, ushort? gatePort = null) =>
+    public SessionSupervisor Supervisor(SessionProfile profile, StatusTracker tracker, IGameHost? host = null, ushort? gatePort = null) =>
         new(profile, tracker, Short,
             dir => GameClientInfoReader.Read(dir, Pk2Archive.DefaultPassword) is var info && gatePort is { } port ? info with { GatePort = port } : info,
             gameHost: host, accountLocks: new FileAccountLockProvider(Path.Combine(_root, "kilit")));

@@ -1,0 +1,71 @@
+using Alrorex.Engine.Bot;
+using Alrorex.Engine.Session;
+using Alrorex.Shared;
+using Alrorex.Shared.Bot;
+using Alrorex.Shared.Ipc;
+using Alrorex.Stubs.ClientFolder;
+using Alrorex.Tests.Engine;
+using SyreTix;
+using Xunit;
+
+namespace Alrorex.Tests.Worker;
+
+/// <summary>
+/// Lisans denetiminin arkasında, ManagedWorker.Start'ın DeviceLicense'tan sonra kurduğu gibi: StatusTracker,
+/// WorkerGameHost, BotRuntime, ConditionHost ve SessionSupervisor, her test için yeni bir stand-in'e karşı.
+/// </summary>
+public sealed class WorkerSessionTests
+{
+    [Fact]
+    public async Task ManagerActionsTheBotAndAConditionRuleActOnTheStandIn()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        using var stop = new CancellationTokenSource();
+        // Alp at half HP; potions without a cooldown, so the rule's potion follows the manager's at once.
+        await using var standIn = new StandInGame(world =>
+            (world["accounts"]![0]!["characters"]![0]!["hp"], world["rules"]!["potionCooldownMs"]) = (500, 0));
+        var profile = standIn.Profile();
+        var tracker = new StatusTracker(profile, 5000);
+        var game = new WorkerGameHost(profile, tracker, _ => { });
+        var bot = new BotRuntime(tracker, () => game.Capabilities, game);
+        game.BotRunning = () => bot.Running;
+        game.TestGate = (action, args) => bot.GateGameCommand(action, args);
+        game.Attached += _ => bot.OnWorldAttached();
+        using var conditions = new ConditionHost(game, bot, tracker);
+        var (_, inGame) = StandInGame.Watch(tracker, s => s.State == SessionState.InGame);
+        var run = standIn.Supervisor(profile, tracker, game).RunAsync(stop.Token);
+        try
+        {
+            await inGame.WaitAsync(timeout.Token);
+            var session = game.Session!;
+            int Potions() => session.World.Snapshot().Inventory.Single(i => i.ItemId == ClientFolderWriter.HpPotionId).Amount;
+            Task Act(GameAction action, GameActionArgs args) => game.ExecuteAsync(new WorkerGameMessage(action, args)).WaitAsync(timeout.Token);
+
+            // Manager game actions: a walk from (60, 50), an HP potion from slot 17 (heals 200), a whisper to Alp himself.
+            await Act(GameAction.Walk, new GameActionArgs { X = 64, Y = 53 });
+            await StandInGame.Until(() => session.World.Snapshot().Character is { X: > 63.5f, Y: > 52.5f }, timeout.Token);
+            await Act(GameAction.UseItem, new GameActionArgs { Slot = 17 });
+            await StandInGame.Until(() => session.World.Snapshot().Character.Hp == 700 && Potions() == 9, timeout.Token);
+            await Act(GameAction.Chat, new GameActionArgs { ChatType = 2, Receiver = "Alp", Text = "merhaba" });
+            await StandInGame.Until(() => session.World.Snapshot().Chat.Any(c => c is { Sender: "Alp", Message: "merhaba", Outgoing: false }), timeout.Token);
+
+            // The bot starts; a rule that holds only while it runs (HP 70% < 80%) drinks a potion by its code.
+            var rule = new ConditionRule
+            {
+                If = [new ConditionClause { Subject = ConditionSubject.HpPercent, Op = CompareOp.Lt, Value = 80 }],
+                Then = [new ConditionAction { Kind = ConditionActionKind.UseItem, Argument = "ITEM_ETC_HP_POTION_01" }],
+                RunWhen = ConditionBotModes.Running,
+            };
+            bot.Handle(BotAction.Start, new BotSettings { Conditions = new() { Rules = [rule] } }, new CommandSource(null, "test"));
+            Assert.True(bot.Running);
+            Assert.True(tracker.Status.BotRunning);
+            await StandInGame.Until(() => session.World.Snapshot().Character.Hp == 900 && Potions() == 8, timeout.Token);
+        }
+        finally
+        {
+            stop.Cancel();
+            await run.WaitAsync(TimeSpan.FromSeconds(20));
+            game.Dispose();
+        }
+    }
+}
