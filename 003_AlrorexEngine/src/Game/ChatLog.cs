@@ -23,19 +23,5 @@ internal sealed class ChatLog
         => string.Concat(text.Select(ch => char.IsControl(ch) ? ' ' : ch)).Trim();
 
     /// <summary>Sohbet türünün (0x3026/0x7025 tür baytı) gösterim adı.</summary>
-    public static string TypeName(byte type) => type switch
-    {
-        1 => "Genel",
-        2 => "Fısıltı",
-        3 => "GM",
-        4 => "Parti",
-        5 => "Guild",
-        6 => "Global",
-        7 => "Duyuru",
-        9 => "Tezgâh",
-        11 => "Birlik",
-        13 => "NPC",
-        16 => "Akademi",
-        _ => $"tür {type}",
-    };
+    public static string TypeName(byte type) => ChatView.TypeName(type);
 }

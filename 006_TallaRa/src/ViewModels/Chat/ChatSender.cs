@@ -325,21 +325,7 @@ public sealed class ChatSender : IChatSender
     }
 
     /// <summary>GGF_CHAT türünün gösterim adı.</summary>
-    public static string TypeName(byte type) => type switch
-    {
-        1 => "Genel",
-        2 => "Fısıltı",
-        3 => "GM",
-        4 => "Parti",
-        5 => "Guild",
-        6 => "Global",
-        7 => "Duyuru",
-        9 => "Tezgâh",
-        11 => "Birlik",
-        13 => "NPC",
-        16 => "Akademi",
-        _ => $"tür {type}",
-    };
+    public static string TypeName(byte type) => ChatView.TypeName(type);
 
     /// <summary>Gönderim durumunun gösterim metni.</summary>
     public static string StateText(ChatSendState state) => state switch
