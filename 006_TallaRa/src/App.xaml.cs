@@ -60,9 +60,10 @@ public partial class App : Application
         };
         var data = new ManagerDatabase(AppPaths.ManagerDb);
         _hub = new ManagerHub(data);
-        _hub.Start();
-
         _listener = new RemoteAgentListener(_hub, data, ManagerCertificate.LoadOrCreate());
+        // Manager günlüğü hub'a bağlantılar açılmadan abone olur; ilk notlar ve Agent'ın günlük birikimi kaçmaz.
+        var vm = new MainViewModel(data, _hub, _listener);
+        _hub.Start();
         // The listener always exists, but it only listens when the setting is exactly "1". The
         // port falls back to 47815.
         if (data.GetSetting("remote_enabled") == "1")
@@ -70,7 +71,6 @@ public partial class App : Application
             _listener.Start(data.GetInt("remote_port", 47815));
         }
 
-        var vm = new MainViewModel(data, _hub, _listener);
         var window = new MainWindow(vm);
         MainWindow = window;
         var screenshot = e.Args.SkipWhile(a => a != "--screenshot").Skip(1).FirstOrDefault();

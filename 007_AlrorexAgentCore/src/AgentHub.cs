@@ -389,7 +389,9 @@ public sealed class AgentHub : IAsyncDisposable
                         {
                             link.Subscribed = true;
                             link.Enqueue(CreateHelloAck());
-                            foreach (var chunk in _logs.After(hello.LastLogSequence).Chunk(200)) link.Enqueue(new LogBatchMessage(chunk));
+                            // Başka bir Agent örneğinin sırası buradaki günlükte geçmez: günlük baştan gider.
+                            var after = hello.AgentInstance == InstanceId ? hello.LastLogSequence : 0;
+                            foreach (var chunk in _logs.After(after).Chunk(200)) link.Enqueue(new LogBatchMessage(chunk));
                             link.Enqueue(new SessionSnapshotMessage(Sessions));
                             foreach (var world in LastWorlds()) link.Enqueue(world);
                         }

@@ -544,6 +544,8 @@ internal sealed class WorkerHost
 
     public async Task StopAsync(string reason, TimeSpan timeout, CommandSource? source = null)
     {
+        // Kuyruktaki giriş için worker yok: kuyruktan çıkar, durum Durduruldu; pompa onu atlar.
+        if (Queued) { CancelQueued(reason); return; }
         bool delivered = await SendToWorkerAsync(new WorkerStopMessage(reason) { CommandId = source?.CommandId, Origin = source?.Origin }).ConfigureAwait(false);
         // A handle is looked up by identity only when delivery failed and none is held. A
         // delivered stop with no handle just detaches.

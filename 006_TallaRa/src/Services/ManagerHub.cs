@@ -266,8 +266,8 @@ public sealed class ManagerHub : IAsyncDisposable
         ComputerChanged?.Invoke(computer);
         try
         {
-            // Merhaba: elimizdeki son günlük sırası; Agent sonrasını, oturum görüntüsünü ve son dünyaları gönderir.
-            await channel.SendAsync(new AgentAttachMessage(string.Empty, Interlocked.Read(ref computer.LastLogSequence)), cancellationToken)
+            // Merhaba: elimizdeki son günlük sırası ve onu veren Agent örneği; Agent sonrasını, oturum görüntüsünü ve son dünyaları gönderir.
+            await channel.SendAsync(new AgentAttachMessage(string.Empty, Interlocked.Read(ref computer.LastLogSequence), computer.AgentInstance), cancellationToken)
                 .ConfigureAwait(false);
             while (await channel.ReceiveAsync(cancellationToken).ConfigureAwait(false) is { } message)
             {

@@ -152,7 +152,12 @@ public sealed partial class AccountEditViewModel : ObservableObject, IAccountPan
         }
 
         var profile = AccountFormLogic.Apply(stored, values, numbers, _newPassword, _newSecondaryPassword);
-        Services.Db.UpsertProfile(profile);
+        try { Services.Db.UpsertProfile(profile); }
+        catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT
+        {
+            Message = "Kaydedilmedi: Bu profil adı zaten kullanılıyor.";
+            return "Bu profil adı zaten kullanılıyor.";
+        }
 
         var login = Login();
         if (login != _loadedLogin)

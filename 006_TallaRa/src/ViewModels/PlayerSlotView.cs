@@ -60,6 +60,12 @@ public sealed class PlayerSlotView : ObservableObject
     public PlayerSlotKind Kind => Info.Kind;
     /// <summary>Short caption, shown when there is no item.</summary>
     public string Caption => Info.Caption;
+    /// <summary>The caption the shared cell template shows.</summary>
+    public string ShortCaption => Info.Caption;
+    /// <summary>The caption shows while no item fills the slot.</summary>
+    public bool ShowCaption => Item is null;
+    /// <summary>An equipped item in the unit info carries no stack amount, so the cell shows none.</summary>
+    public string AmountText => string.Empty;
     /// <summary>What is known about the slot.</summary>
     public PlayerSlotState State { get; private set; }
     /// <summary>The item occupying it, when there is one.</summary>
@@ -200,7 +206,7 @@ public sealed class PlayerSlotView : ObservableObject
     }
 
     /// <summary>
-    /// Mark, PlusText, IsFilled, Rare and ToolTipText are computed from other state, so they are
+    /// Mark, PlusText, IsFilled, Rare, ShowCaption and ToolTipText are computed from other state, so they are
     /// raised here too. Dimmed is raised only by SetDimmed.
     /// </summary>
     private void RaiseAll()
@@ -213,6 +219,7 @@ public sealed class PlayerSlotView : ObservableObject
         OnPropertyChanged(nameof(IconLoading));
         OnPropertyChanged(nameof(IsFilled));
         OnPropertyChanged(nameof(Rare));
+        OnPropertyChanged(nameof(ShowCaption));
         OnPropertyChanged(nameof(Mark));
         OnPropertyChanged(nameof(PlusText));
         OnPropertyChanged(nameof(ToolTipText));

@@ -29,9 +29,10 @@ public sealed record AuthResultMessage(bool Ok, string Message) : IpcMessage;
 
 /// <summary>
 /// Agent re-attaching after a disconnect: presents its token and the sequence number of the last
-/// log entry it holds, so the manager knows the log position the agent reached.
+/// log entry it holds, so the manager knows the log position the agent reached. A manager also names
+/// the agent instance that sequence came from.
 /// </summary>
-public sealed record AgentAttachMessage(string Token, long LastLogSequence) : IpcMessage;
+public sealed record AgentAttachMessage(string Token, long LastLogSequence, Guid? AgentInstance = null) : IpcMessage;
 
 /// <summary>First message on a worker's pipe; the worker blocks on the reply before attaching to a console.</summary>
 public sealed record WorkerHelloMessage(

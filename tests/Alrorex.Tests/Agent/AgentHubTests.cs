@@ -3,6 +3,7 @@ using System.Text.Json;
 using Alrorex.Agent.Core;
 using Alrorex.Shared;
 using Alrorex.Shared.Ipc;
+using Alrorex.Shared.Licensing;
 using Xunit;
 
 namespace Alrorex.Tests.Agent;
@@ -22,6 +23,44 @@ public class AgentHubTests
         Assert.Equal(1, agent.Hub.ConnectedManagers);
         await manager.Channel.SendAsync(new PingMessage(42));
         Assert.Equal(42, (await manager.WaitFor<PongMessage>()).Ticks);
+    }
+
+    [Fact]
+    public async Task AManagerWhoseLastSequenceIsFromAnotherAgentInstanceGetsTheLogFromTheStart()
+    {
+        await using var agent = await TestAgent.StartAsync();
+        await using var manager = await agent.ConnectAsync(new AgentAttachMessage(string.Empty, 1000, Guid.NewGuid()));
+
+        var replayed = await manager.WaitFor<LogBatchMessage>();
+
+        Assert.StartsWith("Agent başlatıldı", replayed.Entries[0].Message);
+    }
+
+    [Fact]
+    public async Task StopTakesAQueuedSessionOutOfTheQueueAndItCanBeStartedAgain()
+    {
+        var root = TestAgent.NewRoot();
+        // The first launch waits here, before the licence check refuses it, so the second start stays in the queue.
+        using var launchGate = new ManualResetEventSlim();
+        var options = TestAgent.Options(root) with { OpenLicensing = () => { launchGate.Wait(TimeSpan.FromSeconds(30)); return LicenseClient.Open(); } };
+        await using (var agent = await TestAgent.StartAsync(root, options))
+        {
+            await using var manager = await agent.ConnectAsync();
+            Assert.True((await manager.Execute(new StartSessionCommand(Guid.NewGuid(), TestAgent.Profile()))).Accepted);
+            var queued = TestAgent.Profile("Hesap-02");
+            Assert.True((await manager.Execute(new StartSessionCommand(Guid.NewGuid(), queued))).Accepted);
+
+            Assert.True((await manager.Execute(new StopSessionCommand(Guid.NewGuid(), queued.ProfileId))).Accepted);
+            var stopped = agent.Hub.Sessions.Single(s => s.ProfileId == queued.ProfileId);
+            Assert.Equal((SessionState.Stopped, "Manager durdurdu"), (stopped.State, stopped.StateDetail));
+            var again = await manager.Execute(new StartSessionCommand(Guid.NewGuid(), queued));
+
+            Assert.True(again.Accepted, again.Message);
+            launchGate.Set();
+            // The new start is launched from the queue and meets the licence check.
+            await WaitUntil(() => agent.Hub.Sessions.Single(s => s.ProfileId == queued.ProfileId).State == SessionState.Error);
+        }
+        Directory.Delete(root, recursive: true);
     }
 
     [Fact]

@@ -59,13 +59,13 @@ internal sealed class TestAgent : IAsyncDisposable
         ServerName = "Sunucu", SilkroadDirectory = "/oyun",
     };
 
-    /// <summary>Connects like a manager and says hello.</summary>
-    public async Task<ManagerClient> ConnectAsync()
+    /// <summary>Connects like a manager and says hello (by default a manager with no log yet).</summary>
+    public async Task<ManagerClient> ConnectAsync(AgentAttachMessage? hello = null)
     {
         var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await pipe.ConnectAsync(10000);
         var client = new ManagerClient(new FramedJsonChannel(pipe));
-        await client.Channel.SendAsync(new AgentAttachMessage(string.Empty, 0));
+        await client.Channel.SendAsync(hello ?? new AgentAttachMessage(string.Empty, 0));
         return client;
     }
 

@@ -1,6 +1,7 @@
 using Alrorex.Shared;
 using Microsoft.Data.Sqlite;
 using TallaRa.Data;
+using TallaRa.ViewModels;
 using Xunit;
 
 namespace Alrorex.Tests.Manager;
@@ -43,6 +44,39 @@ public class ManagerDatabaseTests
             Assert.Contains("false", reopened.GetBotSettingsHistoryJson(profile.Id, history.Id));
             var link = new ProxyLibraryStore(reopened).LinkOf(loaded);
             Assert.Equal((ProxyLinkKind.Linked, entry.Id), (link.Kind, link.Entry.Id));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void TheAccountPanelRefusesAProfileNameAlreadyInUse()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "alrorex-manager-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var db = new ManagerDatabase(Path.Combine(dir, "manager.db"));
+            ProfileRecord Stored(string name)
+            {
+                var p = new ProfileRecord
+                {
+                    Name = name, ComputerId = Guid.NewGuid(), Username = "oyuncu", ServerName = "Sunucu", CharacterName = "Kahraman",
+                    PasswordProtected = SecretProtector.Protect("parola"),
+                };
+                db.UpsertProfile(p);
+                return p;
+            }
+            Stored("Hesap-01");
+            var panel = new AccountEditViewModel(new AccountPanelServices(db, null!));
+            panel.Load(new AccountRowViewModel(Stored("Hesap-02"), "PC"));
+
+            panel.ProfileName = "Hesap-01";
+
+            Assert.Equal("Bu profil adı zaten kullanılıyor.", panel.SaveForSwitch());
+            Assert.Equal("Kaydedilmedi: Bu profil adı zaten kullanılıyor.", panel.Message);
         }
         finally
         {
