@@ -92,17 +92,18 @@ public sealed class BotTrainingTests
         var (tracker, bot, session, run) = await StartAsync(game, settings, stop.Token, timeout.Token);
 
         // No HP potion left: the return scroll takes Alp to town (45, 45) and, with the town tour off, the bot stops.
-        await StandInGame.Until(() => !bot.Running, timeout.Token);
+        // The stop clears Running before it writes the bot state, so the test waits for the state.
+        await StandInGame.Until(() => tracker.Status.BotState?.Contains("HP iksiri 0") == true, timeout.Token);
+        Assert.False(bot.Running);
         var me = session.World.Snapshot().Character;
         Assert.Equal((45f, 45f), (MathF.Round(me.X), MathF.Round(me.Y)));
         Assert.Equal(1, Bag(session, ClientFolderWriter.ReturnScrollId));
-        Assert.Contains("HP iksiri 0", tracker.Status.BotState);
 
         bot.Handle(BotAction.Start, Training());
         Assert.True(bot.Running);
         stop.Cancel();
         await run.WaitAsync(timeout.Token);
-        await StandInGame.Until(() => !bot.Running, timeout.Token);
-        Assert.Contains("dünyadan çıkıldı", tracker.Status.BotState);
+        await StandInGame.Until(() => tracker.Status.BotState?.Contains("dünyadan çıkıldı") == true, timeout.Token);
+        Assert.False(bot.Running);
     }
 }
