@@ -152,7 +152,8 @@ public class AgentHubTests
             Assert.Equal(run, Volatile.Read(ref attaches));
         }
         stop.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => worker);
+        // The stand-in worker ends either cancelled or, when the last agent closed its pipe first, on its own.
+        try { await worker; } catch (OperationCanceledException) { }
         Directory.Delete(root, recursive: true);
     }
 
