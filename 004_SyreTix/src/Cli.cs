@@ -45,7 +45,15 @@ internal static class Cli
                 Console.WriteLine($"Gizli bilgiler yazıldı: {CliProfile.SecretsPath(profilePath)}");
                 return 0;
             case "run" when profilePath is not null:
-                return await RunAsync(CliProfile.Load(profilePath), Number("--minutes"), Number("--ingame-minutes")).ConfigureAwait(false);
+                SessionProfile profile;
+                try { profile = CliProfile.Load(profilePath); }
+                catch (Exception e) when (e is FileNotFoundException or InvalidDataException)
+                {
+                    Console.WriteLine(e.Message);
+                    return 2;
+                }
+
+                return await RunAsync(profile, Number("--minutes"), Number("--ingame-minutes")).ConfigureAwait(false);
             default:
                 Console.WriteLine(Usage);
                 return 2;

@@ -25,6 +25,8 @@ public static class ClientFolderWriter
     public const uint AggressiveMonsterId = 1934;
     public const uint PotionNpcId = 2000;
     public const string PotionNpcCode = "NPC_CH_POTION";
+    public const uint WarehouseNpcId = 2003;
+    public const string WarehouseNpcCode = "NPC_CH_WAREHOUSE";
     public const uint GateAId = 2001;
     public const uint GateBId = 2002;
     public const uint TeleportA = 1;
@@ -74,6 +76,7 @@ public static class ClientFolderWriter
                 Text("SN_MOB_CH_MANGNYANG", "Mangnyang"),
                 Text("SN_MOB_CH_BEAR", "Ayı"),
                 Text("SN_NPC_CH_POTION", "Şifacı"),
+                Text("SN_NPC_CH_WAREHOUSE", "Depocu"),
                 Text("SN_NPC_CH_GATE_A", "Geçit (Doğu)"),
                 Text("SN_NPC_CH_GATE_B", "Geçit (Batı)")))
             .Add(TextData + "TextData_Equip&Skill.txt", "textdata_equip&skilldata.txt\r\n")
@@ -107,6 +110,7 @@ public static class ClientFolderWriter
                     (46, 16), (47, 60), (57, 26), (59, 300)),
                 Row(100, (1, PlayerModelId), (2, "CHAR_CH_MAN_ADVENTURER"), (5, "SN_CHAR_CH_MAN_ADVENTURER"), (9, 1), (10, 1)),
                 Row(100, (1, PotionNpcId), (2, PotionNpcCode), (5, "SN_NPC_CH_POTION"), (9, 1), (10, 2), (11, 2)),
+                Row(100, (1, WarehouseNpcId), (2, WarehouseNpcCode), (5, "SN_NPC_CH_WAREHOUSE"), (9, 1), (10, 2), (11, 2)),
                 Row(100, (1, GateAId), (2, "NPC_CH_GATE_A"), (5, "SN_NPC_CH_GATE_A"), (9, 1), (10, 2), (11, 2)),
                 Row(100, (1, GateBId), (2, "NPC_CH_GATE_B"), (5, "SN_NPC_CH_GATE_B"), (9, 1), (10, 2), (11, 2))))
             .Add(TextData + "SkillData.txt", "skilldata_5000.txt\r\n")
@@ -137,7 +141,8 @@ public static class ClientFolderWriter
             .Add(TextData + "refshopgoods.txt", Table(Row(5, (0, 1), (2, "STORE_CH_POTION_TAB1"), (3, "PACKAGE_ITEM_ETC_HP_POTION_01"), (4, 0))))
             .Add(TextData + "refscrapofpackageitem.txt", Table(Row(7, (0, 1), (2, "PACKAGE_ITEM_ETC_HP_POTION_01"), (3, "ITEM_ETC_HP_POTION_01"))))
             // NPC konumu: nesne, bölge, bölge içi x, yükseklik, z (onda bir birim).
-            .Add(TextData + "npcpos.txt", Table(Row(5, (0, PotionNpcId), (1, (int)Region), (2, 500), (4, 500))))
+            .Add(TextData + "npcpos.txt", Table(Row(5, (0, PotionNpcId), (1, (int)Region), (2, 500), (4, 500)),
+                Row(5, (0, WarehouseNpcId), (1, (int)Region), (2, 550), (4, 500))))
             .Add(TextData + "teleportdata.txt", Table(
                 Row(16, (0, 1), (1, TeleportA), (2, "GATE_A"), (3, "NPC_CH_GATE_A"), (4, GateAId), (5, "SN_NPC_CH_GATE_A"),
                     (6, (int)Region), (7, 1000), (9, 1000), (10, 50), (11, 1)),

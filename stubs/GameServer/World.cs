@@ -421,6 +421,8 @@ internal sealed class World
     {
         if (!_npcs.TryGetValue(uid, out var npc) || !npc.Def.Talk.Contains(option)) { Send(Reply(0xB046, NoNpc)); return; }
         _talking = uid;
+        // Depo seçeneği (3) depo penceresini açar; depo verisi (0x7038) oturumda bir kez istenir.
+        if (option == 3) _storageNpc = uid;
         Send(new Packet(0xB046).WriteByte(1).WriteByte(option));
     }
 

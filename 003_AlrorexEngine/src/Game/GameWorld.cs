@@ -297,6 +297,8 @@ public sealed partial class GameWorld
                     case 0x30BF: OnStateUpdate(p, raise); break;
                     case 0x3056: OnExperience(p, raise); break;
                     case 0x304E: OnPoints(p, raise); break;
+                    // An accepted STR/INT point spends one free point; 0x304E carries no stat-point kind.
+                    case 0xB050 or 0xB051: if (p.ReadByte() == 1 && _player is { StatPoints: > 0 }) _player.StatPoints--; break;
                     case 0x303D: OnStats(p, raise); break;
                     case 0xB0BD: OnBuffAdd(p, raise); break;
                     case 0xB072: OnBuffRemove(p, raise); break;

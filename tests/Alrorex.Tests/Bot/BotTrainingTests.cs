@@ -106,4 +106,19 @@ public sealed class BotTrainingTests
         await StandInGame.Until(() => tracker.Status.BotState?.Contains("dünyadan çıkıldı") == true, timeout.Token);
         Assert.False(bot.Running);
     }
+
+    [Fact]
+    public async Task Bot_spends_every_free_stat_point_in_its_STR_INT_ratio()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+        using var stop = new CancellationTokenSource();
+        // Alp has three free points, STR 40 and INT 25; the ratio 2 STR + 1 INT spends all three.
+        await using var game = new StandInGame();
+        var settings = new BotSettings { StatPoints = new() { AutoAdd = true, Str = 2, Int = 1 } };
+        var (_, _, session, run) = await StartAsync(game, settings, stop.Token, timeout.Token);
+
+        await StandInGame.Until(() => session.World.Snapshot().Character is { StatPoints: 0, Str: 42, Int: 26 }, timeout.Token);
+        stop.Cancel();
+        await run.WaitAsync(timeout.Token);
+    }
 }

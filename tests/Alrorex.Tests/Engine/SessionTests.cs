@@ -41,8 +41,8 @@ public sealed class SessionTests : IAsyncLifetime
         var session = await host.Attached.Task.WaitAsync(timeout.Token);
         var me = session.World.Snapshot().Character;
         Assert.Equal(("Alp", 5000UL), (me.Name, me.Gold));
-        // The stand-in's group spawn after 0x3012: the potion NPC, three Mangnyang and two bears.
-        await StandInGame.Until(() => session.World.Snapshot().Entities.Count == 6, timeout.Token);
+        // The stand-in's group spawn after 0x3012: the potion NPC, the warehouse NPC, three Mangnyang and two bears.
+        await StandInGame.Until(() => session.World.Snapshot().Entities.Count == 7, timeout.Token);
         Assert.Equal(2, session.World.Snapshot().Entities.Count(e => e.RefId == ClientFolderWriter.AggressiveMonsterId));
         // An MP potion: 0xB04C and the amount left reach the snapshot.
         var used = await session.Actions.UseItemAsync(18, timeout.Token);

@@ -36,7 +36,7 @@ public sealed class ReferenceDataTests(ClientFolderFixture folder) : IClassFixtu
             Assert.Equal(300, refs.MasterySp[3]);
             Assert.Equal("Jangan", refs.ZoneName(ClientFolderWriter.Region));
             Assert.Equal(ClientFolderWriter.HpPotionId, Assert.Single(refs.ShopsByNpc[ClientFolderWriter.PotionNpcCode]).Item.Id);
-            Assert.Equal((50f, 50f), Assert.Single(refs.NpcSpots) is var spot ? (spot.X, spot.Y) : default);
+            Assert.Equal((50f, 50f), refs.NpcSpots.Single(n => n.Id == ClientFolderWriter.PotionNpcId) is var spot ? (spot.X, spot.Y) : default);
             Assert.Equal(2, refs.TeleportRows.Count);
             Assert.Equal(ClientFolderWriter.StrScrollId, Assert.Single(ScrollCatalog.All(refs)).ItemId);
         }

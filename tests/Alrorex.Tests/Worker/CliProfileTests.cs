@@ -41,4 +41,22 @@ public class CliProfileTests
         Assert.Contains("parola içermemeli", refused.Message);
         Directory.Delete(dir, recursive: true);
     }
+
+    [Fact]
+    public async Task RunWithoutTheSecretsFilePrintsTheMessageAndFails()
+    {
+        var dir = Directory.CreateTempSubdirectory("alrorex-cli-").FullName;
+        var path = Path.Combine(dir, "hesap.json");
+        CliProfile.WriteTemplate(path);
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        int code;
+        try { code = await Cli.Main(["run", "--profile", path]); }
+        finally { Console.SetOut(console); }
+
+        Assert.NotEqual(0, code);
+        Assert.Contains($"Gizli bilgi dosyası yok: {CliProfile.SecretsPath(path)}", output.ToString());
+        Directory.Delete(dir, recursive: true);
+    }
 }

@@ -49,6 +49,15 @@ public sealed class WorkerSessionTests
             await Act(GameAction.Chat, new GameActionArgs { ChatType = 2, Receiver = "Alp", Text = "merhaba" });
             await StandInGame.Until(() => session.World.Snapshot().Chat.Any(c => c is { Sender: "Alp", Message: "merhaba", Outgoing: false }), timeout.Token);
 
+            // Storage at the warehouse NPC beside the potion seller: the MP potions (slot 18) go in and come back out.
+            int BagMp() => session.World.Snapshot().Inventory.Where(i => i.ItemId == ClientFolderWriter.MpPotionId).Sum(i => i.Amount);
+            await Act(GameAction.StorageDeposit, new GameActionArgs { Slot = 18, Amount = 5 });
+            var stored = session.World.StorageSnapshot().Items.Values.Single(i => i.ItemId == ClientFolderWriter.MpPotionId);
+            Assert.Equal((5, 0), (stored.Amount, BagMp()));
+            await Act(GameAction.StorageWithdraw, new GameActionArgs { Slot = stored.Slot });
+            Assert.Equal(5, BagMp());
+            Assert.DoesNotContain(session.World.StorageSnapshot().Items.Values, i => i.ItemId == ClientFolderWriter.MpPotionId);
+
             // The bot starts; a rule that holds only while it runs (HP 70% < 80%) drinks a potion by its code.
             var rule = new ConditionRule
             {
