@@ -268,7 +268,8 @@ public sealed partial class BotEngine
         {
             if (ev.Kind != WorldEventKind.Despawned || ev.UniqueId != uid) return;
             Interlocked.CompareExchange(ref vanished, Environment.TickCount64, 0);
-            watch.Cancel();
+            // A despawn raised after the pickup has ended finds the source disposed and does nothing.
+            try { watch.Cancel(); } catch (ObjectDisposedException) { }
         }
         // Subscribed before the request goes out so a disappearance during the send is caught. The
         // finally block always unsubscribes.

@@ -149,12 +149,14 @@ public sealed class BotRuntime : IConditionModeSource
         _tracker.OnBot(Running, "Bot ayarları okunamadı: " + problem, _capabilities());
     }
 
-    /// <summary>Oyun oturumu dünyaya bağlandı: scroll sonuçları yeni oturum için silinir; bekleyen başlatma oturum
-    /// 'Oyunda' durumuna geçince yapılır (bağlanma o durumdan önce gelir).</summary>
+    /// <summary>Oyun oturumu dünyaya bağlandı: scroll sonuçları yeni oturum için silinir; bekleyen başlatma ve giriş
+    /// sonrası seçenekler (<see cref="LoginAutomation"/>) oturum 'Oyunda' durumuna geçince yapılır (bağlanma o durumdan
+    /// önce gelir).</summary>
     public void OnWorldAttached()
     {
         _scrolls.Reset();
-        lock (_gate) if (_pending is null) return;
+        var login = Settings.Login;
+        lock (_gate) if (_pending is null && !login.ReturnToTownAfterLogin && !login.StartBotAfterLogin && !login.TraceAfterLogin) return;
         if (_tracker.Status.State == SessionState.InGame) { StartPending(); return; }
         Action<SessionStatus>? onStatus = null;
         onStatus = s =>
@@ -170,7 +172,12 @@ public sealed class BotRuntime : IConditionModeSource
     {
         (bool Trace, WalkRequest? Walk)? pending;
         lock (_gate) (pending, _pending) = (_pending, null);
-        if (pending is { } p) Start(p.Trace, p.Walk, null, "oyuna girilince");
+        var login = Settings.Login;
+        if (login.StartBotAfterLogin || login.TraceAfterLogin) pending ??= (login.TraceAfterLogin, null);
+        if (!login.ReturnToTownAfterLogin) { if (pending is { } p) Start(p.Trace, p.Walk, null, "oyuna girilince"); return; }
+        // Başlatma şehre dönüş bittikten sonra yapılır (OnceAsync); durdurma komutu onu da siler.
+        lock (_gate) _pending = pending;
+        Start(false, null, (e, ct) => e.ReturnToTownAsync(ct), "oyuna girilince", "Şehre dön");
     }
 
     /// <summary>Yeni motor kurar ve döngüsünü başlatır (çalışan varsa onun yerine). <paramref name="once"/> verilirse
@@ -251,6 +258,9 @@ public sealed class BotRuntime : IConditionModeSource
     {
         var o = await work(engine, ct).ConfigureAwait(false);
         _tracker.OnLog(o.Success ? LogLevel.Info : LogLevel.Warning, $"{name}: {o.Message}");
+        (bool Trace, WalkRequest? Walk)? next;
+        lock (_gate) (next, _pending) = (_pending, null);
         Stop(engine, $"{name} bitti");
+        if (next is { } n) Start(n.Trace, n.Walk, null, $"{name} bittikten sonra");
     }
 }

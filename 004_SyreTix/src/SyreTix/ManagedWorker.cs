@@ -330,12 +330,12 @@ internal sealed class ManagedWorker : ICharacterChooser
         // Aracı bağlı değilken canlı akış üretilmez.
         game.CanStream = () => _agent is not null;
 
-        // Profilde kayıtlı bot ayarları varsa bot bunlarla başlatılır; ayrıştırılamazsa
-        // sorun bildirilir.
+        // Profilde kayıtlı bot ayarları varsa bota verilir; bot, giriş sonrası seçeneklerle ya da
+        // komutla başlar. Ayrıştırılamazsa sorun bildirilir.
         if (!string.IsNullOrWhiteSpace(profile.BotSettingsJson))
         {
             if (BotSettings.TryFromJson(profile.BotSettingsJson, out var startupBotSettings, out var settingsProblem))
-                bot.Handle(BotAction.Start, startupBotSettings);
+                bot.Handle(BotAction.UpdateSettings, startupBotSettings);
             else
                 bot.ReportSettingsProblem(settingsProblem);
         }

@@ -37,6 +37,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
     private DateTime _lastStatsSaveUtc;
     private DateTime _captureUntilUtc = DateTime.MinValue;
     private readonly StatsStore _statsStore;
+    private readonly DurabilityStore _durabilityStore;
     private const int PacketBatchSize = 400;
     /// <summary>
     /// Guards the tap id, the cursor and the lease end, shared by the tick loop and Capture
@@ -56,6 +57,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
         _publish = publish;
         _profileId = profile.ProfileId;
         _statsStore = new StatsStore(profile.ProfileId.ToString("N"));
+        _durabilityStore = new DurabilityStore(profile.ProfileId.ToString("N"));
         JournalDirectory = Path.Combine(AppPaths.Root, "reports", "oyun-kayitlari");
         // Loaded off the constructor's thread. Awaiters go through GetRefDataAsync.
         _refData = Task.Run(() =>
@@ -126,6 +128,8 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
         // Baseline with the persisted totals so a freshly attached engine (or a new worker)
         // shows the account's lifetime numbers instead of starting from zero.
         session.World.LoadStatsTotals(_statsStore.Load());
+        // Önceki oturumlarda öğrenilen dayanıklılık azamileri yüklenir; yeni öğrenilenler dosyaya yazılır.
+        session.World.AttachDurabilityMemory(_durabilityStore);
         // Attach can follow Attach without a Detach, so the previous watcher is dropped first.
         _notificationWatcher?.Dispose();
         _notificationWatcher = NotificationWatcher.Attach(session.World);

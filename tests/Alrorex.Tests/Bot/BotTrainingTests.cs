@@ -39,21 +39,23 @@ public sealed class BotTrainingTests
         Training = new() { Enabled = true, RouteFromTown = false, RouteOnStartInTown = false, ActiveIndex = 0, Areas = [new TrainingArea { Name = "Mangnyang", Region = Region, X = 100, Y = 60, Radius = 30 }] },
     };
 
-    /// <summary>Oturum 'Oyunda'; bot ManagedWorker'daki gibi dünyaya bağlanınca bekleyen başlatmayı yapar.</summary>
+    /// <summary>Oturum 'Oyunda'; bot ManagedWorker'daki gibi dünyaya bağlanınca bekleyen başlatmayı yapar. Kayıtlı
+    /// ayarlar ManagedWorker'daki gibi <see cref="BotAction.UpdateSettings"/> ile verilirse yalnız giriş sonrası seçenekler
+    /// botu başlatır.</summary>
     private static async Task<(StatusTracker Tracker, BotRuntime Bot, GameSession Session, Task<SessionOutcome> Run)> StartAsync(
-        StandInGame game, BotSettings settings, CancellationToken stop, CancellationToken timeout)
+        StandInGame game, BotSettings settings, CancellationToken stop, CancellationToken timeout, BotAction how = BotAction.Start)
     {
         var profile = game.Profile();
         var tracker = new StatusTracker(profile);
         var host = game.NewHost();
         var bot = new BotRuntime(tracker, () => host.Session?.World is { Ready: true } ? EngineCapability.All : EngineCapability.None, host);
         host.WorldAttached += bot.OnWorldAttached;
-        bot.Handle(BotAction.Start, settings);
+        bot.Handle(how, settings);
         var (_, inGame) = StandInGame.Watch(tracker, s => s.State == SessionState.InGame);
         var run = game.Supervisor(profile, tracker, host).RunAsync(stop);
         await inGame.WaitAsync(timeout);
         var session = await host.Attached.Task.WaitAsync(timeout);
-        await StandInGame.Until(() => bot.Running, timeout);
+        if (how == BotAction.Start) await StandInGame.Until(() => bot.Running, timeout);
         return (tracker, bot, session, run);
     }
 
@@ -120,5 +122,31 @@ public sealed class BotTrainingTests
         await StandInGame.Until(() => session.World.Snapshot().Character is { StatPoints: 0, Str: 42, Int: 26 }, timeout.Token);
         stop.Cancel();
         await run.WaitAsync(timeout.Token);
+    }
+
+    [Fact]
+    public async Task Stored_settings_start_nothing_while_the_after_login_options_start_the_bot_or_return_to_town()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        async Task Login(LoginAutomation login, Func<StatusTracker, BotRuntime, GameSession, Task> check)
+        {
+            using var stop = new CancellationTokenSource();
+            await using var game = new StandInGame(Alp(hp: 1000, hpPotions: 5));
+            var (tracker, bot, session, run) = await StartAsync(game, Training() with { Login = login }, stop.Token, timeout.Token, BotAction.UpdateSettings);
+            await check(tracker, bot, session);
+            stop.Cancel();
+            await run.WaitAsync(timeout.Token);
+        }
+
+        // Nothing ticked: the bot never starts in the session (checked once the session has ended).
+        StatusTracker? idle = null;
+        await Login(new(), (tracker, _, _) => { idle = tracker; return Task.CompletedTask; });
+        Assert.DoesNotContain(idle!.Logs.After(0), e => e.Message.StartsWith("Bot başladı", StringComparison.Ordinal));
+        // "Botu başlat": training starts after login.
+        await Login(new() { StartBotAfterLogin = true }, (_, bot, _) => StandInGame.Until(() => bot.Running, timeout.Token));
+        // "Şehre dön": one return scroll takes Alp from (96, 60) to town (45, 45).
+        await Login(new() { ReturnToTownAfterLogin = true }, (_, _, session) => StandInGame.Until(() =>
+            session.World.Snapshot().Character is { X: > 44.5f and < 45.5f, Y: > 44.5f and < 45.5f }
+            && Bag(session, ClientFolderWriter.ReturnScrollId) == 1, timeout.Token));
     }
 }

@@ -1,10 +1,14 @@
 using Alrorex.Engine.Bot;
+using Alrorex.Engine.Game;
 using Alrorex.Engine.Session;
+using Alrorex.GameData;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
+using Alrorex.Shared.Game;
 using Alrorex.Shared.Ipc;
 using Alrorex.Stubs.ClientFolder;
 using Alrorex.Tests.Engine;
+using Alrorex.Tests.GameData;
 using SyreTix;
 using Xunit;
 
@@ -76,5 +80,31 @@ public sealed class WorkerSessionTests
             await run.WaitAsync(TimeSpan.FromSeconds(20));
             game.Dispose();
         }
+    }
+
+    [Fact]
+    public async Task ADurabilityMaximumLearnedInOneSessionIsTheEvidenceInTheNext()
+    {
+        using var client = new ClientFolderFixture();
+        var refs = RefDataLoader.Load(client.Directory, client.Cache);
+        var profile = new SessionProfile { ProfileId = Guid.NewGuid(), ProfileName = "dayaniklilik", SilkroadDirectory = client.Directory };
+        var game = new WorkerGameHost(profile, new StatusTracker(profile), _ => { });
+        GameWorld Attach(uint swordDurability)
+        {
+            var session = new GameSession(refs, "Deneme", (_, _) => Task.CompletedTask, null!, _ => { });
+            var me = new PlayerData { UniqueId = 1, Name = "Alp", InventoryCapacity = 45 };
+            me.Inventory[6] = new ItemData { Slot = 6, ItemId = ClientFolderWriter.SwordId, Durability = swordDurability, Ref = refs.Items[ClientFolderWriter.SwordId] };
+            session.World.LoadPlayerForTests(me);
+            game.Attach(session);
+            return session.World;
+        }
+
+        // The town tour's repair check: an accepted repair leaves the worn sword at 20, so 20 is its maximum.
+        var first = Attach(20);
+        await first.CompleteRepairCheckAsync(first.BeginRepairCheck(), true, TimeSpan.Zero, CancellationToken.None);
+        // A new session (a relogin or a new worker) with the sword worn down to 12.
+        var next = Attach(12).DurabilityOf(6)!;
+        Assert.Equal((20u, DurabilitySource.RepairUnchanged), (next.Max, next.Source));
+        game.Dispose();
     }
 }
