@@ -39,7 +39,7 @@ public class WorkerLaunchTests
         Assert.Equal("Worker lisans denetimi başarısız: Lisans hizmeti yapılandırılmadı (license-client.json).", failed.Status.StateDetail);
         Assert.Equal(host.Identity!.Pid, failed.Status.WorkerPid);
         // The worker ends once its final status has reached the agent, which then drops it from the registry.
-        await AgentHubTests.WaitUntil(() => host.Exited);
+        await AgentHubTests.WaitUntil(() => agent.Hub.Registry.Load().All(e => e.SessionId != host.SessionId));
         await manager.WaitFor<SessionStatusMessage>(m => m.Status.ProfileId == profile.ProfileId && m.Status is { State: SessionState.Error, WorkerRunning: false });
     }
 }
