@@ -204,9 +204,9 @@ public static class NavMeshFormats
         var data = readFile(path);
         if (data is null) return null;
 
-        // Only the last character picks the format. Any path ending in 'd', 'r' or 's' takes that
-        // branch, whatever its full extension.
-        switch (char.ToLowerInvariant(path[^1]))
+        // A path ending in .res takes the resource branch. Otherwise the last character picks the
+        // format: any path ending in 'd', 'r' or 's' takes that branch, whatever its full extension.
+        switch (path.EndsWith(".res", StringComparison.OrdinalIgnoreCase) ? 'r' : char.ToLowerInvariant(path[^1]))
         {
             case 'd':
             {
