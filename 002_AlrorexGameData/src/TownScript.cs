@@ -30,7 +30,7 @@ public sealed record TownScript(
     /// The set of regions this route's walk steps pass through. Empty when the script has no
     /// walk steps.
     /// </summary>
-    public IReadOnlySet<ushort> Regions => field ??= Steps
+    public IReadOnlySet<ushort> Regions => Steps
         .Where(s => s.Kind == TownStepKind.Walk)
         .Select(s => TownScripts.RegionOf(s.X, s.Y))
         .ToHashSet();
