@@ -159,6 +159,7 @@ public sealed partial class BotEngine
         // ToDictionary throws if two judged drops share a UniqueId, so each ground entity is
         // assumed to appear once in the view.
         var byUid = judged.ToDictionary(x => x.Item.UniqueId, x => x.Item);
+        if (_dropWalk?.Target is { } walked && !byUid.ContainsKey(walked)) _dropWalk = null;
         // Drops pass on in the priority order from Order, and only if their 15 s ignore window has
         // expired and no Avoid monster is within AvoidDistance. While a drop walk is active, only
         // its target is kept, so the walk is never abandoned for another drop.

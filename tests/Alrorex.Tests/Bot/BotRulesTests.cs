@@ -136,6 +136,32 @@ public sealed class BotRulesTests(ClientFolderFixture client) : IClassFixture<Cl
         Assert.Equal(expected == 0 ? [] : [expected], picked);
     }
 
+    // Engel arkasındaki iksire yürünürken iksir yerden kalkar: yürüyüş bırakılır ve açıktaki yeni iksir toplanır.
+    [Fact]
+    public async Task Pickup_leaves_a_drop_walk_whose_drop_vanished_and_takes_the_next_drop()
+    {
+        var settings = new BotSettings
+        {
+            Pickup = new() { Enabled = true, Rules = [new PickupRule { ItemId = ClientFolderWriter.HpPotionId, Pickup = true }] },
+            Movement = new() { CollisionDetection = true },
+        };
+        var (engine, session, sent) = Offline(settings, (me, w) =>
+        {
+            me.Motion.Source = GamePosition.FromWorld(-5, 0);
+            w.AddEntityForTests(At(new EntityData { UniqueId = 9, Kind = EntityKind.Item, RefId = ClientFolderWriter.HpPotionId, Name = "İksir" }, 5, 0));
+        }, P(0xB021, 1, 0, 0, 0, 0), P(0xB074, 2, 5, 0));
+        Navigator.ContextOf(session).Map = new Wall(20);
+
+        await engine.TickAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+        session.World.Handle(P(0x3016, 9, 0, 0, 0));
+        session.World.AddEntityForTests(At(new EntityData { UniqueId = 8, Kind = EntityKind.Item, RefId = ClientFolderWriter.HpPotionId, Name = "İksir" }, -5, 5));
+        await engine.TickAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+
+        uint[] picked;
+        lock (sent) picked = [.. sent.Where(p => p.Opcode == 0x7074 && p.GetBytes()[1] == 2).Select(p => BitConverter.ToUInt32(p.GetBytes(), 3))];
+        Assert.Equal([8u], picked);
+    }
+
     private sealed class Actions : IConditionActions
     {
         public readonly List<string> Done = [];
