@@ -604,7 +604,7 @@ public static class AlrorexParsers
             var maskId = p.ReadUInt();
             var mt = refs.TypeOf(maskId) ?? throw new GameParseException($"Oyuncu maske kimliği {maskId} referansta yok; grubun kalanı atlandı.");
             var ct = refs.Char(e.RefId);
-            if (mt.TypeId1 == ct.T1 || mt.TypeId2 == ct.T2)
+            if (mt.TypeId1 == ct.T1 && mt.TypeId2 == ct.T2)
             {
                 p.ReadByte();
                 var mtCount = p.ReadByte();
