@@ -217,7 +217,7 @@ public sealed partial class GameWorld
                     var window = active is { WindowOpen: false } && active.PartnerUid == ctx.PartnerUid ? active : null;
                     // These results end nothing. The window notice from the server decides the
                     // outcome.
-                    if (result is TradeResultKind.SentNoReply or TradeResultKind.Unmatched)
+                    if (result is TradeResultKind.SentNoReply or TradeResultKind.Unmatched or TradeResultKind.Accepted)
                     {
                         text = active is { WindowOpen: true } ? "Takas penceresi açık." : "Pencere bildirimi bekleniyor.";
                         break;
