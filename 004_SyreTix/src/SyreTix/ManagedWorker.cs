@@ -48,6 +48,12 @@ internal sealed class ManagedWorker : ICharacterChooser
     /// </summary>
     private volatile FramedJsonChannel? _agent;
 
+    /// <summary>
+    /// Held by the send loop while it drains and sends, and by the attach replay, so no live entry
+    /// reaches the agent ahead of the replay: the agent drops entries at or below its last sequence.
+    /// </summary>
+    private readonly SemaphoreSlim _sendGate = new(1, 1);
+
     // Geç bağlanan aracıya gönderilmek üzere saklanan son dünya karesi.
     private WorldSnapshotMessage? _lastWorld;
     private StatusTracker? _tracker;
@@ -152,6 +158,7 @@ internal sealed class ManagedWorker : ICharacterChooser
     {
         // The pipe is disposed by the accept loop, not by the channel.
         var channel = new FramedJsonChannel(pipe, ownsStream: false);
+        var replaying = false;
         try
         {
             // El sıkışma sabit süreyle sınırlıdır.
@@ -169,6 +176,8 @@ internal sealed class ManagedWorker : ICharacterChooser
             // loop can reach the agent ahead of it.
             await channel.SendAsync(new WorkerHelloMessage(_sessionId, _identity.Pid, _identity.StartTimeUtc,
                 LoginStarted: _run is not null, ProfileId: _tracker?.Status.ProfileId), _shutdown.Token).ConfigureAwait(false);
+            await _sendGate.WaitAsync(_shutdown.Token).ConfigureAwait(false);
+            replaying = true;
             _agent = channel;
             // Geç bağlanan aracıya kaçırdığı günlükleri, ardından durumu gönder.
             var attachTracker = _tracker;
@@ -190,6 +199,8 @@ internal sealed class ManagedWorker : ICharacterChooser
                     ScheduleShutdown();
                 }
             }
+            replaying = false;
+            _sendGate.Release();
 
             while (!_shutdown.IsCancellationRequested)
             {
@@ -252,6 +263,7 @@ internal sealed class ManagedWorker : ICharacterChooser
             // bağlantıyı silmesin.
             if (ReferenceEquals(_agent, channel))
                 _agent = null;
+            if (replaying) _sendGate.Release();
             await channel.DisposeAsync().ConfigureAwait(false);
         }
     }
@@ -402,6 +414,7 @@ internal sealed class ManagedWorker : ICharacterChooser
         // ends the loop during shutdown.
         while (await reader.WaitToReadAsync().ConfigureAwait(false))
         {
+            await _sendGate.WaitAsync().ConfigureAwait(false);
             SessionStatus? status = null;
             WorldSnapshotMessage? world = null;
             // Each flush takes at most about 200 log entries or 16 packet batches. Only the latest
@@ -431,7 +444,8 @@ internal sealed class ManagedWorker : ICharacterChooser
             // replayed from the tracker on reconnect, and the last world snapshot from _lastWorld,
             // but packet batches are not kept.
             var agent = _agent;
-            if (agent is not null)
+            if (agent is null) _sendGate.Release();
+            else
             {
                 try
                 {
@@ -449,6 +463,7 @@ internal sealed class ManagedWorker : ICharacterChooser
                         await agent.SendAsync(batch, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException) { }
+                finally { _sendGate.Release(); }
             }
             // The 50 ms pause limits flushes to about 20 per second and lets messages accumulate
             // into larger batches.
