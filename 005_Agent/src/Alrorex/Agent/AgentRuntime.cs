@@ -9,6 +9,7 @@ internal sealed class AgentRuntime : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly List<RemoteManagerLink> _links = new();
     private readonly List<Task> _tasks = new();
+    private readonly List<(PairedManager Manager, RemoteManagerLink Link, CancellationTokenSource Cts)> _linkRuns = new();
 
     public AgentRuntime(AgentOptions options)
     {
@@ -54,15 +55,23 @@ internal sealed class AgentRuntime : IAsyncDisposable
         // links change.
         config.Save(Options.ConfigPath);
         Options = Options with { Config = config };
+        foreach (var old in _linkRuns.Where(r => r.Manager.ManagerId == manager.ManagerId).ToList())
+        {
+            old.Cts.Cancel();
+            _links.Remove(old.Link);
+            _linkRuns.Remove(old);
+        }
         StartLink(manager);
         Hub.AgentLog(LogLevel.Info, "-", $"Manager ile eşleştirildi: {manager.Host}:{manager.Port}.");
     }
 
     private void StartLink(PairedManager manager)
     {
+        var linkCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
         var link = new RemoteManagerLink(Hub, manager);
         _links.Add(link);
-        _tasks.Add(Task.Run(() => link.RunAsync(_cts.Token)));
+        _linkRuns.Add((manager, link, linkCts));
+        _tasks.Add(Task.Run(() => link.RunAsync(linkCts.Token)));
     }
 
     public async ValueTask DisposeAsync()
