@@ -505,7 +505,7 @@ public sealed partial class BotWindowViewModel
         area.CenterSource = PointSource.Live;
         // Taking the centre live also moves ownership to this character.
         area.Owner = live.Name;
-        area.OwnerServer = live.Server;
+        area.OwnerServer = live.Server ?? string.Empty;
         var polyNote = area.Shape == AreaShape.Polygon && TrainingGeometry.PolygonProblem(area) is { } polyNote1
             ? " Poligon: " + polyNote1 : string.Empty;
         TrainingMessage = FormattableString.Invariant(
