@@ -323,6 +323,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         // that new preview produced a plan.
         if (_autoPlan is null || _autoPreviewBase != Settings.ToJson())
         {
+            _autoPlan = null;
             await PreviewAutoConfig(); // silah seçimi/ayar değiştiyse önce yeni önizleme gösterilir
             if (_autoPlan is not null)
                  AutoConfigMessage = "Önce farklar gösterildi (seçim ya da ayar önizlemeden sonra değişmişti). Satırları kontrol edip yeniden 'Yapılandır'.";
