@@ -187,7 +187,8 @@ public static class BuffViewLogic
 
     /// <summary>
     /// Aktif buff listesini kalıcı satır koleksiyonuna uygular. Satır sayısı
-    /// aynıysa ve her satır sırasıyla aynı buffa aitse yerinde yalnız
+    /// aynıysa, her satır sırasıyla aynı buffa aitse ve ad, etki, simge ve süre
+    /// metinleri değişmemişse yerinde yalnız
     /// <c>RemainingText</c> güncellenir ve <c>false</c> döner; aksi halde
     /// koleksiyon baştan kurulur ve <c>true</c> döner.
     /// </summary>
@@ -198,7 +199,11 @@ public static class BuffViewLogic
     {
         var next = ActiveBuffRows(buffs, refs, nowUtc);
         // Rows are compared pairwise in order, so the same buffs in a new order force a rebuild.
-        if (rows.Count == next.Count && rows.Zip(next).All(p => p.First.SameBuff(p.Second)))
+        if (rows.Count == next.Count && rows.Zip(next).All(p => p.First.SameBuff(p.Second)
+                && p.First.Name == p.Second.Name
+                && p.First.EffectText == p.Second.EffectText
+                && p.First.Icon == p.Second.Icon
+                && p.First.DurationText == p.Second.DurationText))
         {
             // Only the remaining time is refreshed here; names, effects and notes keep the values
             // from when the rows were built.
