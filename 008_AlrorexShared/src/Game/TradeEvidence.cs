@@ -84,7 +84,7 @@ public static class TradeEvidence
         new(TradeCommandKind.AcceptRequest, "Takas isteğini kabul et",
             "C→S 0x3080 [1][1] → S→C 0x3085 [UID] ya da 0xB081 [1][UID]",
             "Objects\\AcceptanceRequest.cs Accept() (türsüz; parti/diriltme kabulüyle aynı bayt)", string.Empty,
-            AlrorexVerified: true, ProductionBuilder: false,
+            AlrorexVerified: false, ProductionBuilder: false,
             "0x3080 [1][1] tür taşımaz (aynı anda bekleyen parti/diriltme daveti varsa hangisine uygulanacağı belirsiz); " +
             "takas isteği türü (0x3080 tür 1) OasisBot'ta tanımlı değil; ALROREX kayıtlarında örnek yok."),
         new(TradeCommandKind.DeclineRequest, "Takas isteğini reddet",
