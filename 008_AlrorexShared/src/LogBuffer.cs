@@ -149,6 +149,7 @@ public sealed class RotatingFileLog : IDisposable
             return;
         }
         _writer?.Dispose();
+        _writer = null;
         _currentDay = today;
         var i = 0;
         while (true)
