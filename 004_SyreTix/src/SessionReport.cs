@@ -38,7 +38,7 @@ internal sealed record SessionReport(
     bool XigncodeChallengeSeen,
     /// <summary>Evidence that promoted the session to InGame; null = never verified in-world.</summary>
     string? Evidence,
-    /// <summary>null when no GameDurationMinutes gate was requested.</summary>
+    /// <summary>null when neither --minutes nor --ingame-minutes was given.</summary>
     bool? DurationTestPassed,
     string Note,
     IReadOnlyList<StateTransition> Timeline,
@@ -81,7 +81,7 @@ internal sealed record SessionReport(
             inGame += (next - timeline[i].Utc).TotalSeconds;
         }
 
-        var st = tracker.Status;
+        var status = tracker.Status;
         // The in-world gate takes precedence; without it the overall requested minutes serve as
         // the threshold.
         var threshold = inGameMinutes ?? minutes;
@@ -96,7 +96,7 @@ internal sealed record SessionReport(
         // what actually accumulated); only the *gate* requires a single
         // record, so the verdict cannot be satisfied by seconds that never
         // belonged to one applied world.
-        var uninterrupted = st.SessionNumber <= 1;
+        var uninterrupted = status.SessionNumber <= 1;
         // The gate allows five seconds of slack and also needs a single session, e.g. 15 minutes
         // passes from 895 in-world seconds on; with no threshold the verdict stays null rather
         // than false.
@@ -119,20 +119,20 @@ internal sealed record SessionReport(
         return new SessionReport(
             $"SyreTix {typeof(Cli).Assembly.GetName().Version}", startedUtc, ended,
             minutes, profile.ProfileName, profile.ComputerName,
-            st.ServerName ?? profile.ServerName,
+            status.ServerName ?? profile.ServerName,
             tracker.Character?.Name ?? profile.CharacterName,
             tracker.Redactor.Redact(profile.Proxy.Display),
             outcome.Kind.ToString(), outcome.Error is { } e ? tracker.Redactor.Redact(e.Display) : null,
             TimeSpan.FromSeconds(Math.Round(inGame)).ToString(),
             Math.Round(inGame, 1), firstInGame,
-            st.LastServerDataUtc, st.LastServerDataUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),
-            st.SessionNumber, st.XigncodeChallengeSeen,
+            status.LastServerDataUtc, status.LastServerDataUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),
+            status.SessionNumber, status.XigncodeChallengeSeen,
             tracker.Character?.Evidence,
             passed,
             "Bu rapor gerçek motor olaylarından üretilir; parola içermez. 'Oyunda' yalnız karakter verisi ve 0x3012 sonrası sunucu paketiyle doğrulandığında yazılır. Süreler monotonik saatle ölçülür; sunucu giriş sırası 'Toplam (ağ)' süresine katılmaz.",
             timeline, tracker.Errors,
             inGameMinutes,
-            attempts, st.Servers);
+            attempts, status.Servers);
     }
 }
 

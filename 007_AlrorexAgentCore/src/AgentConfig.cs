@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Alrorex.Shared;
 using Alrorex.Shared.Ipc;
+using Alrorex.Shared.Remote;
 
 namespace Alrorex.Agent.Core;
 
@@ -14,7 +15,7 @@ public sealed record PairedManager
 
     public string Host { get; init; } = string.Empty;
 
-    public int Port { get; init; } = 47815;
+    public int Port { get; init; } = RemoteSecurity.DefaultPort;
 
     public string Fingerprint { get; init; } = string.Empty;
 

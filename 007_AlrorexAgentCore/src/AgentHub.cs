@@ -80,18 +80,18 @@ public sealed class AgentHub : IAsyncDisposable
         // The fingerprint covers the command serialized as its runtime type, so derived-type
         // fields count. Reusing a CommandId with different content gives a different hash.
         var fingerprint = Fingerprint(command);
-        var r = await _commands.ExecuteAsync(command.CommandId, fingerprint, () => DispatchAsync(command, via)).ConfigureAwait(false);
-        if (r.Duplicate)
+        var result = await _commands.ExecuteAsync(command.CommandId, fingerprint, () => DispatchAsync(command, via)).ConfigureAwait(false);
+        if (result.Duplicate)
         {
-            // A conflicting reuse is told apart from a plain repeat only by this exact text from
-            // CommandCache. If that text differs, a conflict is logged at Debug as a repeat.
-            if (r.Message == "Aynı komut kimliği farklı içerikle yeniden kullanıldı; ikinci komut güvenlik nedeniyle reddedildi.")
+            // A conflicting reuse is told apart from a plain repeat only by the message text, which
+            // CommandCache sets to CommandCache.ConflictMessage.
+            if (result.Message == CommandCache.ConflictMessage)
                 // Güvenlik sınırı: aynı kimlik farklı içerikle yeniden kullanıldı.
                 AgentLog(LogLevel.Warning, "-", $"Çakışan komut kimliği reddedildi ({command.GetType().Name}); {Trace(command, via)}.");
             else
                 AgentLog(LogLevel.Debug, "-", $"Tekrar iletilen komut ({command.GetType().Name}) tek kez uygulandı; {Trace(command, via)}.");
         }
-        return r;
+        return result;
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class AgentHub : IAsyncDisposable
     {
         StartSessionCommand start => Start(start.CommandId, start.Profile, Trace(start, via)),
         StopSessionCommand stop => await StopAsync(stop, via).ConfigureAwait(false),
-        RestartSessionCommand r => await RestartAsync(r, via).ConfigureAwait(false),
+        RestartSessionCommand restart => await RestartAsync(restart, via).ConfigureAwait(false),
         KillClientCommand kill => new CommandResultMessage(kill.CommandId, false, "Kill Client bu sürümde desteklenmiyor: motor yalnız doğrudan clientless oturum açar, grafik istemci yönetmez.", false),
         StopAllCommand all => await StopAllAsync(Source(all), $"Tümünü durdur ({Trace(all, via)})").ConfigureAwait(false),
         BotCommand bot => await ForwardBotAsync(bot, via).ConfigureAwait(false),

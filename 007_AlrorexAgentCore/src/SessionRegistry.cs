@@ -41,8 +41,7 @@ internal sealed class SessionRegistry
                 return Array.Empty<RegistryEntry>();
             try
             {
-                var json = File.ReadAllText(_path);
-                return JsonSerializer.Deserialize<List<RegistryEntry>>(json, FramedJsonChannel.JsonOptions)
+                return JsonSerializer.Deserialize<List<RegistryEntry>>(File.ReadAllText(_path), FramedJsonChannel.JsonOptions)
                        ?? new List<RegistryEntry>();
             }
             catch (JsonException)
@@ -68,8 +67,7 @@ internal sealed class SessionRegistry
         {
             var list = Load().ToList();
             change(list);
-            var dir = Path.GetDirectoryName(_path)!;
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             var json = JsonSerializer.Serialize(list, FramedJsonChannel.JsonOptions);
 
             for (var attempt = 1; ; attempt++)

@@ -307,8 +307,7 @@ internal sealed class WorkerHost
                     .ConfigureAwait(false);
                 using var helloCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                 helloCts.CancelAfter(TimeSpan.FromSeconds(10));
-                var msg = await channel.ReceiveAsync(helloCts.Token).ConfigureAwait(false);
-                if (msg is not WorkerHelloMessage hello)
+                if (await channel.ReceiveAsync(helloCts.Token).ConfigureAwait(false) is not WorkerHelloMessage hello)
                 {
                     throw new InvalidDataException("Worker merhaba mesajı gelmedi.");
                 }

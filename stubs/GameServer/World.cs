@@ -60,8 +60,8 @@ internal sealed class World
     private sealed record Drop(uint Uid, RefItemDef Ref, int Amount, byte Plus, float X, float Y, uint? OwnerJid, uint DroppedBy);
 
     private readonly StandIn _server;
-    private readonly WorldFile _w;
-    private readonly PlayerState _p;
+    private readonly WorldFile _worldFile;
+    private readonly PlayerState _player;
     private readonly AgentSession _session;
     private readonly List<Packet> _out = [];
     private readonly List<(long Due, Action Run)> _timers = [];
@@ -82,16 +82,16 @@ internal sealed class World
 
     public World(StandIn server, PlayerState player, AgentSession session)
     {
-        (_server, _w, _p, _session) = (server, server.World, player, session);
+        (_server, _worldFile, _player, _session) = (server, server.World, player, session);
         _uid = _nextUid++;
-        if (_p.Hp <= 0) (_p.Hp, _p.X, _p.Y) = (Math.Max(1, _p.MaxHp / 2), _w.Town.X, _w.Town.Y);
-        foreach (var n in _w.Npcs) { var uid = _nextUid++; _npcs[uid] = new Npc(uid, _w.Char(n.Ref), n); }
-        foreach (var s in _w.Monsters)
+        if (_player.Hp <= 0) (_player.Hp, _player.X, _player.Y) = (Math.Max(1, _player.MaxHp / 2), _worldFile.Town.X, _worldFile.Town.Y);
+        foreach (var n in _worldFile.Npcs) { var uid = _nextUid++; _npcs[uid] = new Npc(uid, _worldFile.Char(n.Ref), n); }
+        foreach (var s in _worldFile.Monsters)
             for (int i = 0; i < s.Count; i++)
             {
                 // Canavarlar doğma noktasının çevresine eşit aralıkla dizilir; yeniden doğan aynı yere gelir.
                 double a = 2 * Math.PI * i / s.Count;
-                var mob = new Mob(_nextUid++, _w.Char(s.Ref), s, s.X + s.Radius * (float)Math.Cos(a), s.Y + s.Radius * (float)Math.Sin(a));
+                var mob = new Mob(_nextUid++, _worldFile.Char(s.Ref), s, s.X + s.Radius * (float)Math.Cos(a), s.Y + s.Radius * (float)Math.Sin(a));
                 _mobs[mob.Uid] = mob;
             }
     }
@@ -108,7 +108,7 @@ internal sealed class World
         return packets;
     }
 
-    private void At(long delayMs, Action run) => _timers.Add((Now + delayMs, run));
+    private void After(long delayMs, Action run) => _timers.Add((Now + delayMs, run));
 
     /// <summary>Zamanı gelen işleri ve canavarların saldırılarını yürütür; oturum döngüsü sık sık çağırır.</summary>
     public void Tick()
@@ -144,16 +144,16 @@ internal sealed class World
         return p.WriteUShort(region).WriteFloat(ox).WriteFloat(0).WriteFloat(oy).WriteShort(0);
     }
 
-    private float RunSpeed => _p.Def.RunSpeed / 10f;
+    private float RunSpeed => _player.Def.RunSpeed / 10f;
 
     /// <summary>Karakterin şimdiki yeri; yürüyüşte kaynaktan hedefe koşu hızıyla ilerler.</summary>
     private (float X, float Y) Position()
     {
-        if (_moveStart == 0) return (_p.X, _p.Y);
-        float total = Distance(_p.X, _p.Y, _toX, _toY), done = RunSpeed * (Now - _moveStart) / 1000f;
-        if (done >= total) { (_p.X, _p.Y, _moveStart) = (_toX, _toY, 0); return (_p.X, _p.Y); }
+        if (_moveStart == 0) return (_player.X, _player.Y);
+        float total = Distance(_player.X, _player.Y, _toX, _toY), done = RunSpeed * (Now - _moveStart) / 1000f;
+        if (done >= total) { (_player.X, _player.Y, _moveStart) = (_toX, _toY, 0); return (_player.X, _player.Y); }
         float t = done / total;
-        return (_p.X + (_toX - _p.X) * t, _p.Y + (_toY - _p.Y) * t);
+        return (_player.X + (_toX - _player.X) * t, _player.Y + (_toY - _player.Y) * t);
     }
 
     /// <summary>0xB021: [uid][1][hedef bölge, s16 x, s16 yükseklik, s16 y][1][kaynak bölge, s16 x×10, f32 yükseklik, s16 y×10].</summary>
@@ -177,7 +177,7 @@ internal sealed class World
         float d = Distance(cx, cy, x, y);
         if (d <= stopShort + 0.1f) return 0;
         float t = (d - stopShort) / d;
-        (_p.X, _p.Y, _toX, _toY, _moveStart) = (cx, cy, cx + (x - cx) * t, cy + (y - cy) * t, Now);
+        (_player.X, _player.Y, _toX, _toY, _moveStart) = (cx, cy, cx + (x - cx) * t, cy + (y - cy) * t, Now);
         Send(Movement(_uid, Destination(_toX, _toY), cx, cy));
         return (long)((d - stopShort) / RunSpeed * 1000);
     }
@@ -220,24 +220,24 @@ internal sealed class World
     /// beceriler, görevler, benzersiz kimlik, konum, durum, ad, iş alanları, FF FF00 FF00 işareti, JID.</summary>
     private byte[] CharacterData()
     {
-        var c = _p.Def;
-        var d = new Packet(0x3013).WriteUInt((uint)Environment.TickCount).WriteUInt(c.Model).WriteByte(c.Scale)
-            .WriteByte(_p.Level).WriteByte(_p.Level).WriteULong((ulong)_p.Exp).WriteUInt(0).WriteULong(_p.Gold)
-            .WriteUInt(_p.SkillPoints).WriteUShort(_p.StatPoints).WriteByte(_p.Berserk).WriteUInt(0).WriteInt(_p.Hp).WriteInt(_p.Mp)
+        var c = _player.Def;
+        var packet = new Packet(0x3013).WriteUInt((uint)Environment.TickCount).WriteUInt(c.Model).WriteByte(c.Scale)
+            .WriteByte(_player.Level).WriteByte(_player.Level).WriteULong((ulong)_player.Exp).WriteUInt(0).WriteULong(_player.Gold)
+            .WriteUInt(_player.SkillPoints).WriteUShort(_player.StatPoints).WriteByte(_player.Berserk).WriteUInt(0).WriteInt(_player.Hp).WriteInt(_player.Mp)
             .WriteByte(0).WriteByte(0).WriteUShort(0).WriteUInt(0).WriteByte(0).WriteByte(0)
             .WriteByte(0).WriteUInt(0).WriteByte(0).WriteUInt(0).WriteByte(0).WriteUShort(0);
-        WriteItems(d, c.InventoryCapacity, _p.Inventory);
-        d.WriteByte(5).WriteByte(0).WriteByte(0).WriteByte(0).WriteByte(0);
-        foreach (var (id, level) in _p.Masteries) d.WriteByte(1).WriteUInt(id).WriteByte(level);
-        d.WriteByte(2).WriteByte(0);
-        foreach (var skill in c.Skills) d.WriteByte(1).WriteUInt(skill).WriteBool(true);
-        d.WriteByte(2).WriteUShort(0).WriteByte(0).WriteByte(0).WriteUInt(0).WriteUInt(_uid);
+        WriteItems(packet, c.InventoryCapacity, _player.Inventory);
+        packet.WriteByte(5).WriteByte(0).WriteByte(0).WriteByte(0).WriteByte(0);
+        foreach (var (id, level) in _player.Masteries) packet.WriteByte(1).WriteUInt(id).WriteByte(level);
+        packet.WriteByte(2).WriteByte(0);
+        foreach (var skill in c.Skills) packet.WriteByte(1).WriteUInt(skill).WriteBool(true);
+        packet.WriteByte(2).WriteUShort(0).WriteByte(0).WriteByte(0).WriteUInt(0).WriteUInt(_uid);
         var (x, y) = Position();
-        WritePosition(d, x, y).WriteBool(false).WriteByte(0).WriteByte(0).WriteShort(0);
-        WriteState(d, !_dead, _motion, c.WalkSpeed, c.RunSpeed).WriteString(c.Name).WriteString("")
+        WritePosition(packet, x, y).WriteBool(false).WriteByte(0).WriteByte(0).WriteShort(0);
+        WriteState(packet, !_dead, _motion, c.WalkSpeed, c.RunSpeed).WriteString(c.Name).WriteString("")
             .WriteByte(0).WriteByte(0).WriteByte(0).WriteByte(1).WriteULong(0).WriteByte(0).WriteBool(false).WriteBool(false).WriteByte(0)
             .WriteUInt(0).WriteByte(0).WriteByte(0);
-        return d.WriteByte(0xFF).WriteUShort(0xFF).WriteUShort(0xFF).WriteULong(0).WriteUInt(c.Jid).WriteBool(false).GetBytes();
+        return packet.WriteByte(0xFF).WriteUShort(0xFF).WriteUShort(0xFF).WriteULong(0).WriteUInt(c.Jid).WriteBool(false).GetBytes();
     }
 
     /// <summary>0x34A5, 4000 baytlık 0x3013 parçaları, 0x34A6.</summary>
@@ -296,12 +296,12 @@ internal sealed class World
 
     private static Packet State(uint uid, byte kind, byte value) => new Packet(0x30BF).WriteUInt(uid).WriteByte(kind).WriteByte(value);
 
-    private Packet Gold() => new Packet(0x304E).WriteByte(1).WriteULong(_p.Gold);
+    private Packet Gold() => new Packet(0x304E).WriteByte(1).WriteULong(_player.Gold);
 
     /// <summary>0x303D: fiziksel/büyü saldırı, savunmalar, isabet, blok, azami HP/MP, STR, INT.</summary>
-    private Packet Stats() => new Packet(0x303D).WriteUInt((uint)_p.Attack).WriteUInt((uint)_p.Attack).WriteUInt((uint)_p.Attack)
-        .WriteUInt((uint)_p.Attack).WriteUShort((ushort)_p.Defense).WriteUShort((ushort)_p.Defense).WriteUShort(100).WriteUShort(100)
-        .WriteInt(_p.MaxHp).WriteInt(_p.MaxMp).WriteUShort(_p.Str).WriteUShort(_p.Int);
+    private Packet Stats() => new Packet(0x303D).WriteUInt((uint)_player.Attack).WriteUInt((uint)_player.Attack).WriteUInt((uint)_player.Attack)
+        .WriteUInt((uint)_player.Attack).WriteUShort((ushort)_player.Defense).WriteUShort((ushort)_player.Defense).WriteUShort(100).WriteUShort(100)
+        .WriteInt(_player.MaxHp).WriteInt(_player.MaxMp).WriteUShort(_player.Str).WriteUShort(_player.Int);
 
     /// <summary>0xB070: [1][1][0][beceri][yapan][eylem][0][hedef][0][ayrıntı]; vuruşta ayrıntı 1 ve tek satır:
     /// [1][1][hedef][etki 0x01, öldürdüyse 0x81][0][3 bayt hasar][i32 0].</summary>
@@ -350,7 +350,7 @@ internal sealed class World
             // Parti, pet ve ayrılma isteklerine oyun da ayrıca yanıt vermez; bu dünyada ne parti ne pet var.
             case 0x3080 or 0x7061 or 0x7063 or 0x70C6 or 0x7116: break;
             default:
-                Console.WriteLine($"[Agent] {_p.Def.Name}: desteklenmeyen paket 0x{p.Opcode:X4} {p.ToHex(24)}");
+                Console.WriteLine($"[Agent] {_player.Def.Name}: desteklenmeyen paket 0x{p.Opcode:X4} {p.ToHex(24)}");
                 // Bu dünyada karşılığı olmayan istek (parti daveti, ışınlanma, tezgâh, guild deposu...) oyunun yanıt
                 // opcode'uyla reddedilir.
                 if ((p.Opcode & 0xF000) == 0x7000) Send(Reply((ushort)(p.Opcode + 0x4000), NotAllowed));
@@ -370,8 +370,8 @@ internal sealed class World
     private void Logout(byte mode)
     {
         if (mode is not (1 or 2)) { Send(Reply(0xB005, NotAllowed)); return; }
-        Send(new Packet(0xB005).WriteByte(1).WriteByte(_w.Rules.LogoutSeconds));
-        At(_w.Rules.LogoutSeconds * 1000L, () => { Send(new Packet(0x300A)); Closed = true; });
+        Send(new Packet(0xB005).WriteByte(1).WriteByte(_worldFile.Rules.LogoutSeconds));
+        After(_worldFile.Rules.LogoutSeconds * 1000L, () => { Send(new Packet(0x300A)); Closed = true; });
     }
 
     private void Move(Packet p)
@@ -384,7 +384,7 @@ internal sealed class World
             // Yön hareketi bu dünyada karakteri durdurur: yanıt [uid][0][0][açı] ve kaynak konum.
             p.ReadByte();
             short angle = p.ReadShort();
-            (_p.X, _p.Y, _moveStart) = (cx, cy, 0);
+            (_player.X, _player.Y, _moveStart) = (cx, cy, 0);
             var (region, ox, oy) = Region(cx, cy);
             Send(new Packet(0xB021).WriteUInt(_uid).WriteByte(0).WriteByte(0).WriteShort(angle).WriteByte(1).WriteUShort(region)
                 .WriteShort((short)MathF.Round(ox * 10)).WriteFloat(0).WriteShort((short)MathF.Round(oy * 10)));
@@ -396,7 +396,7 @@ internal sealed class World
         if ((to & 0x8000) != 0) { rx = p.ReadInt(); p.ReadInt(); ry = p.ReadInt(); }
         else { rx = p.ReadShort(); p.ReadShort(); ry = p.ReadShort(); }
         var (x, y) = WorldOf(to, rx, ry);
-        (_p.X, _p.Y, _toX, _toY, _moveStart) = (cx, cy, x, y, Now);
+        (_player.X, _player.Y, _toX, _toY, _moveStart) = (cx, cy, x, y, Now);
         Send(Movement(_uid, destination, cx, cy));
     }
 
@@ -432,8 +432,8 @@ internal sealed class World
     {
         if (!_npcs.TryGetValue(uid, out var npc) || !npc.Def.Talk.Contains(3)) return;
         _storageNpc = uid;
-        Send(new Packet(0x3047).WriteULong(_p.StorageGold));
-        Send(WriteItems(new Packet(0x3049), _w.Rules.StorageCapacity, _p.Storage));
+        Send(new Packet(0x3047).WriteULong(_player.StorageGold));
+        Send(WriteItems(new Packet(0x3049), _worldFile.Rules.StorageCapacity, _player.Storage));
         Send(new Packet(0x3048));
     }
 
@@ -452,12 +452,12 @@ internal sealed class World
         if (kind != 1) return;
         switch (p.ReadByte())
         {
-            case 1: p.ReadByte(); StartAttack(p.ReadUInt(), _w.Rules.NormalAttackSkill, true); break;
+            case 1: p.ReadByte(); StartAttack(p.ReadUInt(), _worldFile.Rules.NormalAttackSkill, true); break;
             case 2: p.ReadByte(); Pickup(p.ReadUInt()); break;
             case 4:
                 uint skill = p.ReadUInt();
                 uint? target = p.ReadByte() == 1 ? p.ReadUInt() : null;
-                if (_w.Skill(skill) is { BuffMs: > 0 } buff) CastBuff(buff);
+                if (_worldFile.Skill(skill) is { BuffMs: > 0 } buff) CastBuff(buff);
                 else StartAttack(target ?? 0, skill, false);
                 break;
             default: Send(ActionRejected(NotAllowed)); break;
@@ -468,8 +468,8 @@ internal sealed class World
     /// 0xB074 [1][1]; menzil dışındaki hedefe sunucu karakteri yürütür, sonra vurur.</summary>
     private void StartAttack(uint target, uint skillId, bool normal)
     {
-        var skill = _w.Skill(skillId);
-        if (_dead || _loading || skill is null || (!normal && !_p.Def.Skills.Contains(skillId)) || skill.Mp > _p.Mp)
+        var skill = _worldFile.Skill(skillId);
+        if (_dead || _loading || skill is null || (!normal && !_player.Def.Skills.Contains(skillId)) || skill.Mp > _player.Mp)
         { Send(CastRejected(SkillUnusable)); return; }
         if (!_mobs.TryGetValue(target, out var mob) || mob.Dead) { Send(CastRejected(InvalidTarget)); return; }
         if (_cooldowns.GetValueOrDefault(skillId) > Now) { Send(CastRejected(SkillBusy)); return; }
@@ -485,12 +485,12 @@ internal sealed class World
         var (x, y) = Position();
         if (Distance(x, y, mob.X, mob.Y) > skill.Range)
         {
-            At(WalkTo(mob.X, mob.Y, skill.Range * 0.8f), () => Hit(mob, skill, repeat, seq));
+            After(WalkTo(mob.X, mob.Y, skill.Range * 0.8f), () => Hit(mob, skill, repeat, seq));
             return;
         }
-        if (skill.Mp > _p.Mp) { Send(CastRejected(SkillUnusable)); return; }
-        if (skill.Mp > 0) { _p.Mp -= skill.Mp; Send(Status(_uid, null, _p.Mp)); }
-        int damage = Math.Max(1, _p.Attack * Math.Max(skill.Damage, 1) / 100 - mob.Ref.Defense);
+        if (skill.Mp > _player.Mp) { Send(CastRejected(SkillUnusable)); return; }
+        if (skill.Mp > 0) { _player.Mp -= skill.Mp; Send(Status(_uid, null, _player.Mp)); }
+        int damage = Math.Max(1, _player.Attack * Math.Max(skill.Damage, 1) / 100 - mob.Ref.Defense);
         mob.Hp = Math.Max(0, mob.Hp - damage);
         mob.Aggro = true;
         uint action = _actionId++;
@@ -498,22 +498,22 @@ internal sealed class World
         Send(Status(mob.Uid, mob.Hp, null));
         Send(new Packet(0xB071).WriteByte(1).WriteUInt(action).WriteUInt(mob.Uid).WriteByte(0));
         if (mob.Hp == 0) { Kill(mob); Send(ActionEnd()); }
-        else if (repeat) At(_p.Def.AttackMs, () => Hit(mob, skill, true, seq));
+        else if (repeat) After(_player.Def.AttackMs, () => Hit(mob, skill, true, seq));
     }
 
     /// <summary>Kendine buff: 0xB074 [1][1], 0xB070 (hedef karakter), 0xB0BD [uid][beceri][jeton]; süre dolunca 0xB072 [1][jeton].</summary>
     private void CastBuff(RefSkillDef skill)
     {
-        if (_dead || _loading || !_p.Def.Skills.Contains(skill.Id) || skill.Mp > _p.Mp) { Send(CastRejected(SkillUnusable)); return; }
+        if (_dead || _loading || !_player.Def.Skills.Contains(skill.Id) || skill.Mp > _player.Mp) { Send(CastRejected(SkillUnusable)); return; }
         if (_cooldowns.GetValueOrDefault(skill.Id) > Now) { Send(CastRejected(SkillBusy)); return; }
         _cooldowns[skill.Id] = Now + skill.CooldownMs;
-        _p.Mp -= skill.Mp;
+        _player.Mp -= skill.Mp;
         uint token = _buffToken++, action = _actionId++;
         Send(ActionAck());
         Send(Cast(skill.Id, _uid, action, _uid, null, false));
-        Send(Status(_uid, null, _p.Mp));
+        Send(Status(_uid, null, _player.Mp));
         Send(new Packet(0xB0BD).WriteUInt(_uid).WriteUInt(skill.Id).WriteUInt(token));
-        At(skill.BuffMs, () => Send(new Packet(0xB072).WriteByte(1).WriteUInt(token)));
+        After(skill.BuffMs, () => Send(new Packet(0xB072).WriteByte(1).WriteUInt(token)));
     }
 
     /// <summary>Ölüm: 0x30BF [uid][0][2], 0x3056 [uid][i64 EXP], berserk puanı; düşenler hemen yere gelir, ceset
@@ -523,19 +523,19 @@ internal sealed class World
         mob.Dead = true;
         mob.Aggro = false;
         Send(State(mob.Uid, 0, 2));
-        _p.Exp += mob.Ref.Exp;
+        _player.Exp += mob.Ref.Exp;
         Send(new Packet(0x3056).WriteUInt(mob.Uid).WriteULong((ulong)mob.Ref.Exp));
-        if (_p.Berserk < 5) Send(new Packet(0x304E).WriteByte(4).WriteByte(++_p.Berserk));
+        if (_player.Berserk < 5) Send(new Packet(0x304E).WriteByte(4).WriteByte(++_player.Berserk));
         for (int i = 0; i < mob.Spawn.Drops.Count; i++)
         {
             var drop = mob.Spawn.Drops[i];
-            SpawnDrop(_w.Item(drop.Item), drop.Amount, drop.Plus, mob.X + i, mob.Y, _p.Def.Jid, mob.Uid);
+            SpawnDrop(_worldFile.Item(drop.Item), drop.Amount, drop.Plus, mob.X + i, mob.Y, _player.Def.Jid, mob.Uid);
         }
-        At(_w.Rules.CorpseMs, () =>
+        After(_worldFile.Rules.CorpseMs, () =>
         {
             _mobs.Remove(mob.Uid);
             Send(new Packet(0x3016).WriteUInt(mob.Uid));
-            At(mob.Spawn.RespawnSeconds * 1000L, () =>
+            After(mob.Spawn.RespawnSeconds * 1000L, () =>
             {
                 var born = new Mob(_nextUid++, mob.Ref, mob.Spawn, mob.HomeX, mob.HomeY);
                 _mobs[born.Uid] = born;
@@ -550,7 +550,7 @@ internal sealed class World
         var drop = new Drop(_nextUid++, reference, amount, plus, x, y, owner, droppedBy);
         _drops[drop.Uid] = drop;
         if (_ready) Send(WriteDrop(new Packet(0x3015), drop).WriteByte(0).WriteUInt(droppedBy));
-        At(_w.Rules.DropMs, () => { if (_drops.Remove(drop.Uid)) Send(new Packet(0x3016).WriteUInt(drop.Uid)); });
+        After(_worldFile.Rules.DropMs, () => { if (_drops.Remove(drop.Uid)) Send(new Packet(0x3016).WriteUInt(drop.Uid)); });
     }
 
     /// <summary>Toplama: eşya PickupRange içinde ve çantada yer olmalı, yoksa 0xB074 [2][u16 kod]. Kabulde [1][1];
@@ -558,18 +558,18 @@ internal sealed class World
     private void Pickup(uint uid)
     {
         var (x, y) = Position();
-        if (_dead || _loading || !_drops.TryGetValue(uid, out var drop) || Distance(x, y, drop.X, drop.Y) > _w.Rules.PickupRange)
+        if (_dead || _loading || !_drops.TryGetValue(uid, out var drop) || Distance(x, y, drop.X, drop.Y) > _worldFile.Rules.PickupRange)
         { Send(ActionRejected(NoItem)); return; }
         if (!drop.Ref.IsGold && SlotFor(drop.Ref, drop.Amount) is null) { Send(ActionRejected(NoRoom)); return; }
         Send(ActionAck());
         int seq = ++_seq;
-        At(WalkTo(drop.X, drop.Y, 0.5f), () =>
+        After(WalkTo(drop.X, drop.Y, 0.5f), () =>
         {
             if (seq != _seq || !_drops.ContainsKey(uid)) { Send(ActionEnd()); return; }
             var reply = new Packet(0xB034).WriteByte(1).WriteByte(6);
             if (drop.Ref.IsGold)
             {
-                _p.Gold += (ulong)drop.Amount;
+                _player.Gold += (ulong)drop.Amount;
                 Send(reply.WriteByte(254).WriteUInt((uint)drop.Amount));
                 Send(Gold());
             }
@@ -589,19 +589,19 @@ internal sealed class World
     private byte? SlotFor(RefItemDef reference, int amount)
     {
         if (reference.IsStackable)
-            foreach (var item in _p.Inventory.Values)
+            foreach (var item in _player.Inventory.Values)
                 if (item.Slot >= FirstBagSlot && item.Ref == reference && item.Amount + amount <= reference.MaxStack) return item.Slot;
         foreach (var free in FreeSlots()) return free;
         return null;
     }
 
     private IEnumerable<byte> FreeSlots() =>
-        Enumerable.Range(FirstBagSlot, Math.Max(0, _p.Def.InventoryCapacity - FirstBagSlot)).Select(i => (byte)i).Where(s => !_p.Inventory.ContainsKey(s));
+        Enumerable.Range(FirstBagSlot, Math.Max(0, _player.Def.InventoryCapacity - FirstBagSlot)).Select(i => (byte)i).Where(s => !_player.Inventory.ContainsKey(s));
 
     private Item Place(RefItemDef reference, byte slot, int amount, byte plus)
     {
-        if (_p.Inventory.TryGetValue(slot, out var stack)) { stack.Amount += amount; return stack; }
-        return _p.Inventory[slot] = new Item(reference, slot, amount, plus);
+        if (_player.Inventory.TryGetValue(slot, out var stack)) { stack.Amount += amount; return stack; }
+        return _player.Inventory[slot] = new Item(reference, slot, amount, plus);
     }
 
     // ---- canavarlar --------------------------------------------------------------------------
@@ -615,9 +615,9 @@ internal sealed class World
         foreach (var mob in _mobs.Values.Where(m => !m.Dead))
         {
             float d = Distance(x, y, mob.X, mob.Y);
-            if (!mob.Aggro && mob.Ref.Aggressive && d <= _w.Rules.AggroRange) mob.Aggro = true;
+            if (!mob.Aggro && mob.Ref.Aggressive && d <= _worldFile.Rules.AggroRange) mob.Aggro = true;
             if (!mob.Aggro || mob.NextAttack > Now) continue;
-            if (d > _w.Rules.LeashRange) { mob.Aggro = false; continue; }
+            if (d > _worldFile.Rules.LeashRange) { mob.Aggro = false; continue; }
             if (d > 2)
             {
                 float t = (d - 1) / d;
@@ -627,12 +627,12 @@ internal sealed class World
                 (mob.X, mob.Y) = (tx, ty);
                 continue;
             }
-            int damage = Math.Max(1, mob.Ref.Attack - _p.Defense);
-            _p.Hp = Math.Max(0, _p.Hp - damage);
+            int damage = Math.Max(1, mob.Ref.Attack - _player.Defense);
+            _player.Hp = Math.Max(0, _player.Hp - damage);
             mob.NextAttack = Now + mob.Ref.AttackMs;
-            Send(Cast(_w.Rules.MonsterAttackSkill, mob.Uid, _actionId++, _uid, damage, _p.Hp == 0));
-            Send(Status(_uid, _p.Hp, null));
-            if (_p.Hp == 0) { Die(); return; }
+            Send(Cast(_worldFile.Rules.MonsterAttackSkill, mob.Uid, _actionId++, _uid, damage, _player.Hp == 0));
+            Send(Status(_uid, _player.Hp, null));
+            if (_player.Hp == 0) { Die(); return; }
         }
     }
 
@@ -649,9 +649,9 @@ internal sealed class World
     private void Revive(byte kind)
     {
         if (!_dead) return;
-        (_dead, _p.Hp) = (false, Math.Max(1, _p.MaxHp / 2));
+        (_dead, _player.Hp) = (false, Math.Max(1, _player.MaxHp / 2));
         Send(State(_uid, 0, 1));
-        Send(Status(_uid, _p.Hp, null));
+        Send(Status(_uid, _player.Hp, null));
         if (kind == 1) GoToTown();
     }
 
@@ -662,23 +662,23 @@ internal sealed class World
     /// [1][yer][u16 kalan][i32 tür kimliği], ardından HP/MP 0x3057 ya da kasabaya dönüş.</summary>
     private void UseItem(byte slot, int tid)
     {
-        if (_dead || _loading || !_p.Inventory.TryGetValue(slot, out var item) || item.Ref.Tid != tid) { Send(Reply(0xB04C, NoItem)); return; }
+        if (_dead || _loading || !_player.Inventory.TryGetValue(slot, out var item) || item.Ref.Tid != tid) { Send(Reply(0xB04C, NoItem)); return; }
         var r = item.Ref;
         bool potion = r.Heal > 0 || r.HealMp > 0;
         if (!potion && r.TownMs <= 0) { Send(Reply(0xB04C, NotAllowed)); return; }
         if (potion && _potionReady > Now) { Send(Reply(0xB04C, SkillBusy)); return; }
-        if (potion) _potionReady = Now + _w.Rules.PotionCooldownMs;
-        if (--item.Amount <= 0) _p.Inventory.Remove(slot);
+        if (potion) _potionReady = Now + _worldFile.Rules.PotionCooldownMs;
+        if (--item.Amount <= 0) _player.Inventory.Remove(slot);
         Send(new Packet(0xB04C).WriteByte(1).WriteByte(slot).WriteUShort((ushort)Math.Max(0, item.Amount)).WriteInt(tid));
         if (potion)
         {
-            (_p.Hp, _p.Mp) = (Math.Min(_p.MaxHp, _p.Hp + r.Heal), Math.Min(_p.MaxMp, _p.Mp + r.HealMp));
-            Send(Status(_uid, r.Heal > 0 ? _p.Hp : null, r.HealMp > 0 ? _p.Mp : null));
+            (_player.Hp, _player.Mp) = (Math.Min(_player.MaxHp, _player.Hp + r.Heal), Math.Min(_player.MaxMp, _player.Mp + r.HealMp));
+            Send(Status(_uid, r.Heal > 0 ? _player.Hp : null, r.HealMp > 0 ? _player.Mp : null));
         }
         else
         {
             int seq = ++_seq;
-            At(r.TownMs, () => { if (seq == _seq) GoToTown(); });
+            After(r.TownMs, () => { if (seq == _seq) GoToTown(); });
         }
     }
 
@@ -691,15 +691,15 @@ internal sealed class World
         foreach (var mob in _mobs.Values) mob.Aggro = false;
         Send(new Packet(0x34B5));
         int arrival = ++_arrivals;
-        At(3000, () => { if (_loading && arrival == _arrivals) ArriveInTown(); });
+        After(3000, () => { if (_loading && arrival == _arrivals) ArriveInTown(); });
     }
 
     private void ArriveInTown()
     {
-        (_p.X, _p.Y, _loading) = (_w.Town.X, _w.Town.Y, false);
+        (_player.X, _player.Y, _loading) = (_worldFile.Town.X, _worldFile.Town.Y, false);
         SendCharacterData();
         int arrival = _arrivals;
-        At(2000, () => { if (arrival == _arrivals) Ready(); });
+        After(2000, () => { if (arrival == _arrivals) Ready(); });
     }
 
     // ---- envanter ---------------------------------------------------------------------------
@@ -709,7 +709,7 @@ internal sealed class World
     private Packet Inventory(Packet p)
     {
         byte op = p.ReadByte();
-        var bag = _p.Inventory;
+        var bag = _player.Inventory;
         var ok = new Packet(0xB034).WriteByte(1).WriteByte(op);
         switch (op)
         {
@@ -717,7 +717,7 @@ internal sealed class World
             {
                 byte from = p.ReadByte(), to = p.ReadByte();
                 ushort amount = p.ReadUShort();
-                if (!bag.TryGetValue(from, out var source) || from == to || to >= _p.Def.InventoryCapacity || amount > source.Amount)
+                if (!bag.TryGetValue(from, out var source) || from == to || to >= _player.Def.InventoryCapacity || amount > source.Amount)
                     return Reply(0xB034, NoItem);
                 if (!bag.TryGetValue(to, out var target))
                 {
@@ -737,20 +737,20 @@ internal sealed class World
                 byte from = p.ReadByte(), to = p.ReadByte();
                 if (_storageNpc is null || p.ReadUInt() != _storageNpc) return Reply(0xB034, NoNpc);
                 if (!bag.Remove(from, out var item)) return Reply(0xB034, NoItem);
-                if (to >= _w.Rules.StorageCapacity || _p.Storage.ContainsKey(to)) { bag[from] = item; return Reply(0xB034, NoRoom); }
+                if (to >= _worldFile.Rules.StorageCapacity || _player.Storage.ContainsKey(to)) { bag[from] = item; return Reply(0xB034, NoRoom); }
                 item.Slot = to;
-                _p.Storage[to] = item;
+                _player.Storage[to] = item;
                 return ok.WriteByte(from).WriteByte(to);
             }
             case 3:
             {
                 byte from = p.ReadByte(), to = p.ReadByte();
                 if (_storageNpc is null || p.ReadUInt() != _storageNpc) return Reply(0xB034, NoNpc);
-                if (!_p.Storage.TryGetValue(from, out var item)) return Reply(0xB034, NoItem);
+                if (!_player.Storage.TryGetValue(from, out var item)) return Reply(0xB034, NoItem);
                 if (bag.TryGetValue(to, out var stack) && stack.Ref == item.Ref && stack.Amount + item.Amount <= item.Ref.MaxStack) stack.Amount += item.Amount;
-                else if (to < FirstBagSlot || to >= _p.Def.InventoryCapacity || bag.ContainsKey(to)) return Reply(0xB034, NoRoom);
+                else if (to < FirstBagSlot || to >= _player.Def.InventoryCapacity || bag.ContainsKey(to)) return Reply(0xB034, NoRoom);
                 else { item.Slot = to; bag[to] = item; }
-                _p.Storage.Remove(from);
+                _player.Storage.Remove(from);
                 return ok.WriteByte(from).WriteByte(to);
             }
             case 7:
@@ -768,13 +768,13 @@ internal sealed class World
                 uint npcUid = p.ReadUInt();
                 if (!_npcs.TryGetValue(npcUid, out var npc) || npc.Def.Shop.FirstOrDefault(s => s.Tab == tab && s.Slot == index) is not { } entry)
                     return Reply(0xB034, NoNpc);
-                var r = _w.Item(entry.Item);
+                var r = _worldFile.Item(entry.Item);
                 if (amount == 0 || (r.IsStackable && amount > r.MaxStack)) return Reply(0xB034, NotAllowed);
                 var cells = FreeSlots().Take(r.IsStackable ? 1 : amount).ToList();
                 if (cells.Count < (r.IsStackable ? 1 : amount)) return Reply(0xB034, NoRoom);
                 ulong cost = (ulong)(r.Price * amount);
-                if (cost > _p.Gold) return Reply(0xB034, NoGold);
-                _p.Gold -= cost;
+                if (cost > _player.Gold) return Reply(0xB034, NoGold);
+                _player.Gold -= cost;
                 foreach (var cell in cells) bag[cell] = new Item(r, cell, r.IsStackable ? amount : 1);
                 Send(ok.WriteByte(tab).WriteByte(index).WriteUShort(amount).WriteByte((byte)cells.Count).WriteBytes(cells.ToArray()));
                 return Gold();
@@ -787,7 +787,7 @@ internal sealed class World
                 if (slot < FirstBagSlot || !bag.TryGetValue(slot, out var item) || amount == 0 || amount > item.Amount) return Reply(0xB034, NoItem);
                 ulong gain = (ulong)(item.Ref.SellPrice * amount);
                 if ((item.Amount -= amount) <= 0) bag.Remove(slot);
-                _p.Gold += gain;
+                _player.Gold += gain;
                 Send(ok.WriteByte(slot).WriteUShort(amount).WriteUInt((uint)gain).WriteByte(0));
                 return Gold();
             }
@@ -815,7 +815,7 @@ internal sealed class World
             return;
         }
         Send(new Packet(0xB025).WriteByte(1).WriteByte(type).WriteByte(index));
-        if (target is not null) target.Deliver(new Packet(0x3026).WriteByte(2).WriteString(_p.Def.Name).WriteString(message));
+        if (target is not null) target.Deliver(new Packet(0x3026).WriteByte(2).WriteString(_player.Def.Name).WriteString(message));
         else foreach (var other in _server.Sessions().Where(s => s != _session && s.CharacterName is not null))
             other.Deliver(new Packet(0x3026).WriteByte(1).WriteUInt(_uid).WriteString(message));
     }
@@ -825,7 +825,7 @@ internal sealed class World
     {
         if (_dead) return;
         _motion = value == 4 ? (_motion == 4 ? (byte)0 : (byte)4) : value;
-        if (_motion == 4) { _seq++; (_p.X, _p.Y) = Position(); _moveStart = 0; }
+        if (_motion == 4) { _seq++; (_player.X, _player.Y) = Position(); _moveStart = 0; }
         Send(State(_uid, 1, _motion));
     }
 
@@ -833,21 +833,21 @@ internal sealed class World
     /// BerserkMs boyunca; değilse [2][u16 kod].</summary>
     private void Berserk()
     {
-        if (_p.Berserk < 5 || _dead) { Send(Reply(0xB0A7, NotAllowed)); return; }
-        _p.Berserk = 0;
+        if (_player.Berserk < 5 || _dead) { Send(Reply(0xB0A7, NotAllowed)); return; }
+        _player.Berserk = 0;
         Send(new Packet(0xB0A7).WriteByte(1));
         Send(new Packet(0x304E).WriteByte(4).WriteByte(0));
         Send(State(_uid, 4, 1));
-        At(_w.Rules.BerserkMs, () => Send(State(_uid, 4, 0)));
+        After(_worldFile.Rules.BerserkMs, () => Send(State(_uid, 4, 0)));
     }
 
     /// <summary>0x7050/0x7051: boş stat puanı varsa STR/INT +1, azami HP/MP +10, yanıt [1] ve yeni 0x303D.</summary>
     private void IncreaseStat(bool strength)
     {
         ushort reply = strength ? (ushort)0xB050 : (ushort)0xB051;
-        if (_p.StatPoints == 0) { Send(Reply(reply, NotAllowed)); return; }
-        _p.StatPoints--;
-        if (strength) { _p.Str++; _p.MaxHp += 10; } else { _p.Int++; _p.MaxMp += 10; }
+        if (_player.StatPoints == 0) { Send(Reply(reply, NotAllowed)); return; }
+        _player.StatPoints--;
+        if (strength) { _player.Str++; _player.MaxHp += 10; } else { _player.Int++; _player.MaxMp += 10; }
         Send(new Packet(reply).WriteByte(1));
         Send(Stats());
     }
@@ -856,14 +856,14 @@ internal sealed class World
     /// bedel karşılanıyorsa 0xB0A2 [1][uzmanlık][yeni seviye] ve 0x304E [2][kalan SP]; değilse [2][u16 kod].</summary>
     private void LevelMastery(uint id)
     {
-        int index = _p.Masteries.FindIndex(m => m.Id == id);
-        byte next = index < 0 ? (byte)0 : (byte)(_p.Masteries[index].Level + 1);
-        uint cost = _w.Rules.MasterySp.GetValueOrDefault(next);
-        if (index < 0 || next > _p.Level || cost == 0 || cost > _p.SkillPoints) { Send(Reply(0xB0A2, NotAllowed)); return; }
-        _p.SkillPoints -= cost;
-        _p.Masteries[index] = (id, next);
+        int index = _player.Masteries.FindIndex(m => m.Id == id);
+        byte next = index < 0 ? (byte)0 : (byte)(_player.Masteries[index].Level + 1);
+        uint cost = _worldFile.Rules.MasterySp.GetValueOrDefault(next);
+        if (index < 0 || next > _player.Level || cost == 0 || cost > _player.SkillPoints) { Send(Reply(0xB0A2, NotAllowed)); return; }
+        _player.SkillPoints -= cost;
+        _player.Masteries[index] = (id, next);
         Send(new Packet(0xB0A2).WriteByte(1).WriteUInt(id).WriteByte(next));
-        Send(new Packet(0x304E).WriteByte(2).WriteUInt(_p.SkillPoints));
+        Send(new Packet(0x304E).WriteByte(2).WriteUInt(_player.SkillPoints));
     }
 
     /// <summary>0x703E [NPC][1][yer] ya da [NPC][2]: onarım yapan NPC'de eksik dayanıklılıklar dolar (her eşya için 0x3052
@@ -871,7 +871,7 @@ internal sealed class World
     private void Repair(uint npcUid, byte mode, byte? slot)
     {
         if (!_npcs.TryGetValue(npcUid, out var npc) || !npc.Def.Repair) { Send(Reply(0xB03E, NoNpc)); return; }
-        var items = _p.Inventory.Values.Where(i => i.Ref.IsEquip && (mode == 2 || i.Slot == slot)).ToList();
+        var items = _player.Inventory.Values.Where(i => i.Ref.IsEquip && (mode == 2 || i.Slot == slot)).ToList();
         if (items.Count == 0) { Send(Reply(0xB03E, NoItem)); return; }
         Send(new Packet(0xB03E).WriteByte(1));
         foreach (var item in items.Where(i => i.Durability < i.Ref.Durability))

@@ -14,10 +14,6 @@ namespace SyreTix;
 /// </summary>
 internal sealed class ConditionHost : IConditionActions, IDisposable
 {
-    /// <summary>
-    /// UseItem searches only slots at or above this value.
-    /// </summary>
-    private const byte InventoryFirstSlot = 17;
     private const byte PartyChatType = 4;
 
     private readonly WorkerGameHost _game;
@@ -126,7 +122,7 @@ internal sealed class ConditionHost : IConditionActions, IDisposable
                 // The lowest matching slot wins. With matches in slots 30 and 22, slot 22 is used.
                 // If there is no player, the result is null and the item counts as missing.
                 var useSlot = session.World.Read((pl, _) => pl?.Inventory.Values
-                    .Where(i => i.Slot >= InventoryFirstSlot && i.Ref is not null &&
+                    .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is not null &&
                         (string.Equals(i.Ref.Name, wanted, StringComparison.OrdinalIgnoreCase) ||
                          string.Equals(i.Ref.Code, wanted, StringComparison.OrdinalIgnoreCase)))
                     .OrderBy(i => i.Slot).Select(i => (byte?)i.Slot).FirstOrDefault());

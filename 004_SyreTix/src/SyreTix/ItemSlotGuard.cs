@@ -17,11 +17,11 @@ internal static class ItemSlotGuard
     {
         // The store safety rule runs before the expected-item check, so a store request can be
         // refused even when no expected item id was sent.
-        if (action == GameAction.StorageDeposit && a.Slot is { } e0
-            && ItemSafety.Refusal(s.World, PickupAssetAction.Store, e0) is { } unsafeStore)
+        if (action == GameAction.StorageDeposit && a.Slot is { } depositSlot
+            && ItemSafety.Refusal(s.World, PickupAssetAction.Store, depositSlot) is { } storeRefusal)
         {
-            var unsafeOutcome = new ActionOutcome(false, unsafeStore) { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.None } };
-            s.World.RecordAction("Depola", $"yer {e0}", unsafeStore, false, trace: unsafeOutcome.Trace);
+            var unsafeOutcome = new ActionOutcome(false, storeRefusal) { Trace = new ActionTraceInfo { Correlation = ActionCorrelation.None } };
+            s.World.RecordAction("Depola", $"yer {depositSlot}", storeRefusal, false, trace: unsafeOutcome.Trace);
             return unsafeOutcome;
         }
 
@@ -55,8 +55,8 @@ internal static class ItemSlotGuard
             }
             else
             {
-                var taken = s.World.StorageSnapshot().Item3;
-                var item = taken.TryGetValue(slot, out var t) ? t : null;
+                var storedItems = s.World.StorageSnapshot().Items;
+                var item = storedItems.TryGetValue(slot, out var t) ? t : null;
                 reason = Compare($"Depo yeri {slot}{Locative(slot)}",
                                  expectedItemId, expectedText, item, "Depo listesini kontrol edin.");
                 expectedDetail = Describe(item);

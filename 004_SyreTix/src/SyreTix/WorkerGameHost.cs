@@ -228,12 +228,11 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
 
                 _publishedRevision = revision;
                 _lastPublishUtc = DateTime.UtcNow;
-                var full = session.World.Snapshot();
                 // Adds the host-side scroll, taxi and training views that the world snapshot
                 // doesn't hold.
                 _publish(new WorldSnapshotMessage(
                     _profileId,
-                    full with
+                    session.World.Snapshot() with
                     {
                         ScrollUses = ScrollUses?.Invoke() ?? Array.Empty<ScrollUseView>(),
                         Taxi = TaxiViews?.Invoke() ?? Array.Empty<TaxiCustomerView>(),
@@ -360,7 +359,7 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
         {
             // The backlog is capped at 20,000 records and kept to Seq <= cursor. The live stream
             // only sends Seq > cursor, so the two never overlap.
-            var recent = tap.Last(Math.Min(backlog, 20_000))
+            var recent = tap.Last(Math.Min(backlog, PacketTap.MaxRecords))
                 .Where(r => r.Seq <= _streamSeq)
                 .ToList();
             foreach (var chunk in recent.Chunk(PacketBatchSize))
@@ -528,8 +527,8 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                             x => _tracker.OnSummary(LogLevel.Info, x)).WalkToRoleAsync("DoStorage", t)).ConfigureAwait(false),
                 GameAction.StorageDeposit or GameAction.StorageWithdraw when BotRunning?.Invoke() == true =>
                     new ActionOutcome(false, "Bot çalışırken elle depo işlemi yapılmaz (şehir turu/avlanma ile çakışmasın); önce Botu Durdur.", 0),
-                GameAction.Chat when a is { ChatType: { } ct, Text: { } txt } =>
-                    await s.Actions.SendChatAsync(ct, a.Receiver, txt, token).ConfigureAwait(false),
+                GameAction.Chat when a is { ChatType: { } chatType, Text: { } text } =>
+                    await s.Actions.SendChatAsync(chatType, a.Receiver, text, token).ConfigureAwait(false),
                 GameAction.LevelMastery when a.SkillId is { } sk =>
                     await s.Actions.LevelMasteryAsync(sk, token, a.ExpectedLevel).ConfigureAwait(false),
                 GameAction.LearnSkill when a.SkillId is { } sk =>
@@ -538,8 +537,8 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
                     await s.Actions.SummonPetAsync(slot, token).ConfigureAwait(false),
                 GameAction.UnsummonPet when a.TargetId is { } unique =>
                     await s.Actions.UnsummonPetAsync(unique, token).ConfigureAwait(false),
-                GameAction.IncreaseStat when a.Accept is { } str =>
-                    await s.Actions.IncreaseStatAsync(str, token).ConfigureAwait(false),
+                GameAction.IncreaseStat when a.Accept is { } strength =>
+                    await s.Actions.IncreaseStatAsync(strength, token).ConfigureAwait(false),
                 GameAction.KickParty when a.TargetId is { } targetId =>
                     await s.Actions.KickPartyMemberAsync(targetId, a.Text, token).ConfigureAwait(false),
                 GameAction.PartyMatching when !PartyMatchingGate.ProductionAvailable =>
@@ -698,13 +697,13 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
 
         // Limited to 10 s. This path doesn't take _actionGate, so it can run alongside a manual
         // action.
-        using var timer = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
-        timer.CancelAfter(TimeSpan.FromSeconds(10));
-        var publicFailure = await s.InjectAsync(opcode, bytes, a.Encrypted ?? false,
-            timer.Token).ConfigureAwait(false);
-        if (publicFailure is not null)
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        var refusal = await s.InjectAsync(opcode, bytes, a.Encrypted ?? false,
+            timeout.Token).ConfigureAwait(false);
+        if (refusal is not null)
         {
-            _tracker.OnSummary(LogLevel.Warning, $"Paket gönderimi reddedildi: {publicFailure}");
+            _tracker.OnSummary(LogLevel.Warning, $"Paket gönderimi reddedildi: {refusal}");
             return;
         }
         var name = PacketNames.Describe(opcode, false);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Alrorex.Agent.Core;
 using Alrorex.Shared;
 using Alrorex.Shared.Ipc;
+using Alrorex.Shared.Remote;
 
 namespace Alrorex.Agent;
 
@@ -116,12 +117,12 @@ internal sealed class StatusForm : Form
         // Refreshes every 2 seconds. The timer is stopped on closing so ticks don't reach a closed
         // form.
         _timer = new System.Windows.Forms.Timer { Interval = 2000 };
-        _timer.Tick += (_, _) => Refresh_();
+        _timer.Tick += (_, _) => RefreshView();
         _timer.Start();
-        Refresh_();
+        RefreshView();
     }
 
-    private void Refresh_()
+    private void RefreshView()
     {
         var linkText = string.Join(", ", _runtime.Links.Select(l => $"{l.Endpoint}: {l.State}"));
         // An empty linkText means no manager is paired, shown as "eşleştirilmedi".
@@ -173,7 +174,7 @@ internal sealed class PairForm : Form
 
         var host = new TextBox { Left = 150, Top = 20, Width = 270 };
         // Port input is limited to 1–65535.
-        var port = new NumericUpDown { Left = 150, Top = 55, Width = 100, Minimum = 1, Maximum = 65535, Value = 47815 };
+        var port = new NumericUpDown { Left = 150, Top = 55, Width = 100, Minimum = 1, Maximum = 65535, Value = RemoteSecurity.DefaultPort };
         var code = new TextBox { Left = 150, Top = 90, Width = 150, CharacterCasing = CharacterCasing.Upper };
         var help = new Label
         {
