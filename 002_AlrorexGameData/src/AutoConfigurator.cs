@@ -81,12 +81,12 @@ public sealed record AutoConfigFacts
             Str = ch.Str,
             Int = ch.Int,
             StatsKnown = ch.Str > 0 || ch.Int > 0,
-            EquippedWeaponId = world.Equipment.FirstOrDefault(static i => i.Slot == 6)?.ItemId,
+            EquippedWeaponId = world.Equipment.FirstOrDefault(static i => i.Slot == PickupFilterPlan.WeaponSlot)?.ItemId,
             ShieldEquipped = world.Equipment.Any(static i => i.Slot == 7 && i.T3 == 4),   // Type3 4 = shield
             Level = ch.Level,
             DisabledSkillIds = world.Skills.Where(static s => !s.Enabled).Select(static s => s.Id).ToHashSet(),
             // Kind from the ref item first; the live T2/T3/T4 are only a fallback.
-            Potions = world.Inventory.Where(static i => i.Slot >= 17).Select(i => (i, kind: AutoConfigurator.PotionKindOf(refs.Item(i.ItemId))
+            Potions = world.Inventory.Where(static i => i.Slot >= PickupFilterPlan.FirstBagSlot).Select(i => (i, kind: AutoConfigurator.PotionKindOf(refs.Item(i.ItemId))
                 ?? AutoConfigurator.PotionKindOf(i.T2, i.T3, i.T4))).Where(static x => x.kind.HasValue)
                 .Select(x => new PotionStock(x.kind!.Value, x.i.ItemId, refs.Item(x.i.ItemId)?.Name ?? x.i.Name, x.i.Amount)).ToList()
         };
@@ -301,9 +301,9 @@ public static partial class AutoConfigurator {
     /// race of its learned skills.
     /// </summary>
     public static SkillRace DetectRace(RefData refs, AutoConfigFacts f) {
-        var role = SkillCharacterState.RaceOf(f.ModelCountry, f.ModelCode);
-        if (role != SkillRace.Unknown) {
-            return role;
+        var modelRace = SkillCharacterState.RaceOf(f.ModelCountry, f.ModelCode);
+        if (modelRace != SkillRace.Unknown) {
+            return modelRace;
         }
         var eu = 0;
         var cn = 0;
@@ -438,7 +438,7 @@ public static partial class AutoConfigurator {
 
         ChineseBuild build = ChineseBuild.Auto;
         if (race != SkillRace.European) {
-            var strMastery = Math.Max(f.MasteryLevels.GetValueOrDefault(ForceMastery),
+            var forceMasteryLevel = Math.Max(f.MasteryLevels.GetValueOrDefault(ForceMastery),
                 f.MasteryLevels.GetValueOrDefault(HealForceMastery));
             // This is the highest level among the learned weapon masteries, or 0 when there are
             // none.
@@ -449,8 +449,8 @@ public static partial class AutoConfigurator {
             if (f.StatsKnown && f.Str != f.Int) {
                 build = f.Str > f.Int ? ChineseBuild.PureStr : ChineseBuild.PureMentality;
             }
-            else if (strMastery != weaponMastery) {
-                build = strMastery > weaponMastery ? ChineseBuild.PureMentality : ChineseBuild.PureStr;
+            else if (forceMasteryLevel != weaponMastery) {
+                build = forceMasteryLevel > weaponMastery ? ChineseBuild.PureMentality : ChineseBuild.PureStr;
             }
             if (!f.StatsKnown) {
                 notes.Add("STR/INT henüz gelmedi: tür önerisi uzmanlık seviyelerinden.");
@@ -515,17 +515,17 @@ public static partial class AutoConfigurator {
             // only one European mastery exists.
             secondary = euMasteries.Where(o => o.Id != primary)
                 .OrderByDescending(o => o.Level).ThenByDescending(o => o.Skills).ThenBy(o => o.Id).FirstOrDefault()?.Id ?? 0;
-            var tope = euMasteries.FirstOrDefault();
-            if (tope is not null) {
-                var wt = string.Join("/", tope.Weapons.Select(t => WeaponTypeName(refs, t)));
-                if (equippedType != 0 && !tope.MatchesEquipped) {
+            var topMastery = euMasteries.FirstOrDefault();
+            if (topMastery is not null) {
+                var weaponNames = string.Join("/", topMastery.Weapons.Select(t => WeaponTypeName(refs, t)));
+                if (equippedType != 0 && !topMastery.MatchesEquipped) {
                     notes.Add($"Kuşanılmış silah ({WeaponTypeName(refs, equippedType)}) hiçbir Avrupa uzmanlığının öğrenilmiş becerisine uymuyor; " +
-                              $"{tope.Name} silahları: {wt}.");
+                              $"{topMastery.Name} silahları: {weaponNames}.");
                 }
                 // The primary weapon is the equipped one when it matches the top mastery.
                 // Otherwise it is that mastery's most-used weapon, or 0 when it has none, which
                 // skips the secondary check.
-                var primaryWeapon = tope.MatchesEquipped ? equippedType : tope.Weapons.FirstOrDefault();
+                var primaryWeapon = topMastery.MatchesEquipped ? equippedType : topMastery.Weapons.FirstOrDefault();
                 if (euMasteries.FirstOrDefault(o => o.Id == secondary) is { } sec && primaryWeapon != 0) {
                     var secSkills = active.Where(s => s.Mastery1 == (int)sec.Id).ToList();
                     // These are weapon skills of the secondary mastery that cannot be used with

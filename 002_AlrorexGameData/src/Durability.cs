@@ -49,7 +49,7 @@ public static class Durability
     /// the tolerance.
     /// </summary>
     public static bool ConsistentWithEstimate(uint now, uint? estimate) =>
-        estimate is not { } e || (uint)now + Tolerance(e) >= e;
+        estimate is not { } e || now + Tolerance(e) >= e;
 
     /// <summary>Bir eşyanın gözlenen dayanıklılığını, görülen en yüksek değer ve tahmini max ile
     /// birleştirip bir sayıya çevirir.</summary>

@@ -17,13 +17,13 @@ public static class GameDataCache
         var source = new FileInfo(pk2);
         if (cacheDirectory is null || !source.Exists)
         {
-            return new Result(GameClientInfoReader.Read(silkroadDirectory, "169841"), false, "önbelleksiz okuma");
+            return new Result(GameClientInfoReader.Read(silkroadDirectory, Pk2Archive.DefaultPassword), false, "önbelleksiz okuma");
         }
 
         // SV.T is a tiny, frequently replaced client-state file compared with
         // Media.pk2. Gate it independently so the common "no patch" launch does
         // not pay a full index parse to prove what it already knows.
-        var clientVersion = GameClientInfoReader.ReadVersion(silkroadDirectory, "169841");
+        var clientVersion = GameClientInfoReader.ReadVersion(silkroadDirectory, Pk2Archive.DefaultPassword);
         var file = Path.Combine(cacheDirectory, "gamedata-" + Hash(pk2) + ".json");
         try
         {
@@ -45,7 +45,7 @@ public static class GameDataCache
         {
         }
 
-        var info = GameClientInfoReader.Read(silkroadDirectory, "169841");
+        var info = GameClientInfoReader.Read(silkroadDirectory, Pk2Archive.DefaultPassword);
         try
         {
             Directory.CreateDirectory(cacheDirectory);

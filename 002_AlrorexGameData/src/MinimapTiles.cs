@@ -21,7 +21,7 @@ public sealed class MinimapTiles : IDisposable
 
     public MinimapTiles(string silkroadDirectory)
     {
-        _pk2 = Pk2Archive.Open(Path.Combine(silkroadDirectory, "Media.pk2"), "169841");
+        _pk2 = Pk2Archive.Open(Path.Combine(silkroadDirectory, "Media.pk2"), Pk2Archive.DefaultPassword);
     }
 
     /// <summary>

@@ -28,20 +28,20 @@ public static class PickupFilter
         bool allowsStore = group.HasValue && PickupGroupNames.AllowsStore(group.Value);
         // Only the first group rule with at least one action selected counts; a group rule with
         // nothing ticked is treated as absent.
-        var grup = group is { } g
+        var groupRule = group is { } g
             ? settings.Groups.FirstOrDefault(x => x.Group == g && x.AnyAction)
             : null;
-        if (grup is null)
+        if (groupRule is null)
             return EffectivePickupRule.Nothing(group);
-        if (OutOfRange(grup, item) is { } reason)
+        if (OutOfRange(groupRule, item) is { } reason)
             return EffectivePickupRule.Nothing(group, reason);
         // Store and guild store pass through only when the group allows storing; withdraw, drop,
         // pick limit and sound are always off for group rules.
         return new EffectivePickupRule(
             PickupRuleSource.Group,
-            grup.Pickup, grup.Pet, grup.Sell,
-            allowsStore && grup.Store, allowsStore && grup.GuildStore, false, false,
-            Math.Max(0, grup.StoreKeep), 0, Math.Clamp(grup.Priority, 0, 9), false, group, null);
+            groupRule.Pickup, groupRule.Pet, groupRule.Sell,
+            allowsStore && groupRule.Store, allowsStore && groupRule.GuildStore, false, false,
+            Math.Max(0, groupRule.StoreKeep), 0, Math.Clamp(groupRule.Priority, 0, 9), false, group, null);
     }
 
     /// <summary>Grup kuralının derece (Min/MaxDegree) ve gerekli seviye (Min/MaxLevel) aralığı eşyaya uyuyor mu;

@@ -61,11 +61,11 @@ public static class PickupFilterPlan
         var pickup = settings.Pickup;
         // The plus-threshold and blue protections apply only to Sell and Drop, so storing or
         // guild-storing such items can still go ahead.
-        bool counts = action is PickupAssetAction.Sell or PickupAssetAction.Drop;
-        if (counts && pickup.KeepPlusFromSale && reference.IsEquip && item.OptLevel >= pickup.KeepPlusMin)
+        bool isSellOrDrop = action is PickupAssetAction.Sell or PickupAssetAction.Drop;
+        if (isSellOrDrop && pickup.KeepPlusFromSale && reference.IsEquip && item.OptLevel >= pickup.KeepPlusMin)
             return $"artısı +{item.OptLevel} ≥ {pickup.KeepPlusMin} olan donanım {verb} (Ayarlar › artı eşiği)";
 
-        if (counts && pickup.ProtectBlue && reference.IsEquip)
+        if (isSellOrDrop && pickup.ProtectBlue && reference.IsEquip)
         {
             // Never a kind guess: no option knowledge means the blue state is
             // unknown, so fail closed — a missed sale is recoverable, a sold blue is not.

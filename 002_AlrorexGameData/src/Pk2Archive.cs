@@ -145,7 +145,7 @@ public sealed class Pk2Archive : IDisposable
             // Each block position may be visited once, and at most MaxBlocksPerFolder blocks are
             // followed, so a looping or corrupt chain throws instead of running forever.
             if (!seenBlocks.Add(blockPosition) || seenBlocks.Count > MaxBlocksPerFolder) throw new InvalidDataException("PK2 blok zinciri döngü içeriyor veya bozuk.");
-            if (blockPosition + 20 * EntrySize > _stream.Length) throw new InvalidDataException("PK2 bloğu arşiv sınırları dışında.");
+            if (blockPosition + EntriesPerBlock * EntrySize > _stream.Length) throw new InvalidDataException("PK2 bloğu arşiv sınırları dışında.");
             byte[] encoded = new byte[EntriesPerBlock * EntrySize];
             lock (_stream) { _stream.Position = blockPosition; _stream.ReadExactly(encoded); }
             byte[] raw = _blowfish is null ? encoded : _blowfish.Decode(encoded) ?? throw new InvalidDataException("PK2 bloğu çözülemedi.");
@@ -168,7 +168,7 @@ public sealed class Pk2Archive : IDisposable
                 long chainPosition = BitConverter.ToInt64(raw, offset + 118);
                 // Only the last of the 20 entries carries the link to the next block of this
                 // folder; zero ends the chain.
-                if (i == 19) nextBlock = chainPosition;
+                if (i == EntriesPerBlock - 1) nextBlock = chainPosition;
                 // Empty slots and the "." and ".." self and parent links are dropped, so listings
                 // never point back up the tree.
                 if (type is Pk2EntryType.Folder or Pk2EntryType.File && name is not "." and not "..")

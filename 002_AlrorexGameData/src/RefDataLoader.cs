@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Alrorex.Shared.Bot;
 
 namespace Alrorex.GameData;
 
@@ -250,7 +251,7 @@ public static class RefDataLoader
     /// <summary>Region offsets (tenths) to world units; a dungeon region (bit 15) keeps its own plane.</summary>
     private static (float X, float Y) World(ushort region, float x, float z) => (region & 0x8000) != 0
         ? (x / 10f, z / 10f)
-        : (((region & 0xFF) - 135) * 192f + x / 10f, ((region >> 8) - 92) * 192f + z / 10f);
+        : (((region & 0xFF) - 135) * TrainingGeometry.RegionUnits + x / 10f, ((region >> 8) - 92) * TrainingGeometry.RegionUnits + z / 10f);
 
     /// <summary>The Turkish text column first; the language columns from 8 fill in when it is empty.</summary>
     private static string? PickText(string[] cols)

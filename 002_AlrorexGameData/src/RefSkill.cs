@@ -140,10 +140,9 @@ public sealed record RefSkill(
         {
             // Targeted casts and non-attack rows are rejected here before the duration is read.
             if (Activity != 1 || TargetRequired || !IsAttack) return false;
-            int? rawDuration = BuffDurationRaw;
             // A null, zero or negative raw value (the wrapped toggle sentinel) all fail, so
             // toggles never count as buffs.
-            return rawDuration is > 0;
+            return BuffDurationRaw is > 0;
         }
     }
 

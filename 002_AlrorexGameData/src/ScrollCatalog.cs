@@ -113,7 +113,7 @@ public static class ScrollCatalog
   public static IReadOnlyList<string> EffectsOf(RefSkill skill)
   {
     // 'dura'
-    var i = Array.IndexOf(skill.Params, 0x64 << 24 | 0x75 << 16 | 0x72 << 8 | 0x61);
+    var i = Array.IndexOf(skill.Params, RefSkill.ParamDuration);
     // Without the duration marker, the skill names no effects, and Resolve then rejects the item.
     if (i < 0)
     {
@@ -244,8 +244,8 @@ public static class ScrollCatalog
   /// occurrence only - a scroll buffing one attribute twice is still one type.
   public static IReadOnlyList<ScrollType> TypesOf(ScrollItem s)
   {
-    // The nullable cast lets OfType drop tags that TypeOfEffect does not map.
-    return s.Effects.Select(e => (ScrollType?)TypeOfEffect(e)).OfType<ScrollType>().Distinct().ToList();
+    // TypeOfEffect returns null for tags it does not map, and OfType drops those nulls.
+    return s.Effects.Select(e => TypeOfEffect(e)).OfType<ScrollType>().Distinct().ToList();
   }
 
   /// The nine scroll types, in display order.

@@ -266,14 +266,14 @@ public static class ScrollCompatibility
             => names.Count == 0 ? "" : label + ": " + string.Join(", ", names.Take(2)) + (names.Count > 2 ? $" +{names.Count - 2}" : "");
         // Each group shows at most two names, then a count: four names give "a, b +2". Empty
         // groups are dropped so no stray separator appears.
-        var short_ = string.Join("; ", new[]
+        var shortText = string.Join("; ", new[]
         {
             Part("kural", byBuff.Where(p => p.pair.Basis == ScrollBasis.DataRule).Select(p => p.name).ToList()),
             Part("gözlem", byBuff.Where(p => p.pair.Basis == ScrollBasis.ObservedTogether).Select(p => p.name).ToList()),
         }.Where(s => s.Length > 0));
         // The name list holds one entry per buff name. The detail keeps every pair, so repeated
         // names still each show their own reason.
-        return new ScrollDecision(ScrollVerdict.Compatible, short_, DetailLines(list), byBuff.Select(p => p.name).ToList())
+        return new ScrollDecision(ScrollVerdict.Compatible, shortText, DetailLines(list), byBuff.Select(p => p.name).ToList())
         { Basis = top };
     }
 

@@ -186,7 +186,7 @@ public static class StallPlanner
 
                 // One line holds at most 65535, so a stack of 70000 lists 65535 even when more is
                 // left.
-                var take = Math.Min(left, Math.Min(stack.Amount, 65535));
+                var take = Math.Min(left, Math.Min(stack.Amount, StallMath.MaxAmount));
                 if (protectedFloor != int.MaxValue)
                 {
                     // The floor is shared by all stacks of the item, so what earlier stacks took
@@ -221,7 +221,7 @@ public static class StallPlanner
                 var total = StallMath.Total(take, rule.Price);
                 // Line totals above 1,000,000,000 are refused, using LineProblem's reason when it
                 // gives one.
-                if (total is not <= 1_000_000_000)
+                if (total is not <= StallMath.MaxSlotPrice)
                 {
                     lines.Add(new StallPlanLine(rule, stack.Slot, 0, null, StallMath.LineProblem(take, rule.Price) ?? "toplam tutar sınır dışı"));
                     continue;

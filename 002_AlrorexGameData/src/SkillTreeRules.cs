@@ -35,13 +35,13 @@ public static class SkillTreeRules
   public static SkillLearnCheck Check(SkillChain chain, SkillCharacterState c, SkillTreeCatalog catalog, RefSkill requested = null)
     {
         var cur = c.LearnedByGroup.GetValueOrDefault(chain.GroupId);
-        byte? mv = c.Masteries.TryGetValue(chain.MasteryId, out var mvv) ? mvv : null;
+        byte? masteryLevel = c.Masteries.TryGetValue(chain.MasteryId, out var level) ? level : null;
         var op = OperationSupport.SkillLearn;
         // This only applies when no level is requested. An explicit request at any level goes
         // through the normal conditions.
         if (requested == null && cur >= chain.MaxLevel)
         {
-            return new SkillLearnCheck(chain, cur, null, null, mv, Array.Empty<PrerequisiteCheck>(), SkillLearnState.Maxed, Array.Empty<string>())
+            return new SkillLearnCheck(chain, cur, null, null, masteryLevel, Array.Empty<PrerequisiteCheck>(), SkillLearnState.Maxed, Array.Empty<string>())
             { Decision = new SpendDecision(SpendOperation.SkillLearn, Array.Empty<SpendCondition>(), op, true) };
         }
         // A null here means the chain has a gap at the next level.
@@ -49,7 +49,7 @@ public static class SkillTreeRules
         if (next == null)
         {
             var gap = new SpendCondition("Seviye verisi", ConditionState.Unknown, $"Seviye {cur + 1} SkillData'da yok (zincir boşluklu): bedel ve koşullar bilinmiyor.", $"sv{cur + 1} verisi yok", Decisive: true);
-            return new SkillLearnCheck(chain, cur, null, null, mv, Array.Empty<PrerequisiteCheck>(), SkillLearnState.Unknown, [gap.Detail])
+            return new SkillLearnCheck(chain, cur, null, null, masteryLevel, Array.Empty<PrerequisiteCheck>(), SkillLearnState.Unknown, [gap.Detail])
             { Decision = new SpendDecision(SpendOperation.SkillLearn, new[] { gap }, op, false) };
         }
 
@@ -69,10 +69,10 @@ public static class SkillTreeRules
             conditions.Add(Met("Önceki seviye", next.Level == 1 ? "ilk seviye (sv1)" : $"sv{cur} öğrenilmiş"));
 
         // Uzmanlık: zincirin kapısı; Mastery2 varsa ikinci kapı. Canlı uzmanlık seviyeleri (0x3013).
-        conditions.Add(MasteryCondition(chain.MasteryId, mv, next.MasteryLevel1, c.Level, catalog));
+        conditions.Add(MasteryCondition(chain.MasteryId, masteryLevel, next.MasteryLevel1, c.Level, catalog));
         // The second mastery gate looks up its own live level, independent of the chain's mastery.
         if (next.Mastery2 > 0)
-            conditions.Add(MasteryCondition((uint)next.Mastery2, c.Masteries.TryGetValue((uint)next.Mastery2, out var cmv) ? cmv : null, next.MasteryLevel2, c.Level, catalog));
+            conditions.Add(MasteryCondition((uint)next.Mastery2, c.Masteries.TryGetValue((uint)next.Mastery2, out var secondMasteryLevel) ? secondMasteryLevel : null, next.MasteryLevel2, c.Level, catalog));
 
         // Beceri ön koşul: LearnPrerequisites → grup → canlı öğrenim derecesi (LearnedByGroup).
         var prereq = next.LearnPrerequisites.Select(p => { var l = c.LearnedByGroup.GetValueOrDefault(p.Skill); return new PrerequisiteCheck(p.Skill, catalog.ChainOfGroup(p.Skill)?.Name ?? $"grup {p.Skill}", p.Level, l, l >= p.Level); }).ToList();
@@ -126,7 +126,7 @@ public static class SkillTreeRules
             : SkillLearnState.PrerequisitesMet;
         // Reasons include decisive Unknown conditions as well as NotMet ones.
         var reasons = conditions.Where(k => k.Decisive && k.State != ConditionState.Met).Select(k => k.Detail).ToList();
-        return new SkillLearnCheck(chain, cur, next, cost, mv, prereq, state, reasons) { Decision = decision };
+        return new SkillLearnCheck(chain, cur, next, cost, masteryLevel, prereq, state, reasons) { Decision = decision };
     }
 
     private static SpendCondition MasteryCondition(uint masteryId, byte? have, byte need, byte characterLevel, SkillTreeCatalog catalog)
@@ -147,34 +147,34 @@ public static class SkillTreeRules
     /// <summary>Bir uzmanlığın SONRAKİ seviyesi bugün açılır mı (kullanıcı denetimi) — SP + Avrupa sınıf kuralı + TOPLAM UZMANLIK SINIRI (sunucu seviyesi).</summary>
     public static MasteryLevelCheck CheckMastery(uint id, SkillCharacterState c, IReadOnlyDictionary<byte, int> costs, string name = null, MasteryLimit limit = null)
     {
-        var nm = string.IsNullOrEmpty(name) ? $"uzmanlık {id}" : name;
+        var displayName = string.IsNullOrEmpty(name) ? $"uzmanlık {id}" : name;
         byte? lvl = c.Masteries.TryGetValue(id, out var v) ? v : null;
         // A cost is looked up only for a known level below 255, so the next-level key still fits
         // in a byte. Zero or negative table entries count as unknown. Example: level 40 reads key
         // 41.
-        int? cost = lvl is < 255 && costs != null && costs.TryGetValue((byte)(lvl.Value + 1), out var c2) && c2 > 0 ? c2 : null;
+        int? cost = lvl is < 255 && costs != null && costs.TryGetValue((byte)(lvl.Value + 1), out var nextCost) && nextCost > 0 ? nextCost : null;
         var conditions = new List<SpendCondition>();
         var classLimitBlocked = false;
         if (lvl == null)
         {
-            conditions.Add(new SpendCondition("Uzmanlık seviyesi", ConditionState.Unknown, nm + " karakter verisinde yok (0x3013): seviye bilinmiyor.", nm + " seviyesi bilinmiyor", Decisive: true));
+            conditions.Add(new SpendCondition("Uzmanlık seviyesi", ConditionState.Unknown, displayName + " karakter verisinde yok (0x3013): seviye bilinmiyor.", displayName + " seviyesi bilinmiyor", Decisive: true));
         }
         else
         {
             var target = lvl.Value + 1;
-            conditions.Add(Met("Uzmanlık seviyesi", $"{nm} {lvl} (0x3013)"));
+            conditions.Add(Met("Uzmanlık seviyesi", $"{displayName} {lvl} (0x3013)"));
             // A mastery may equal the character level but not exceed it. Example: mastery 40 at
             // character Lv41 may rise to 41, while mastery 41 at Lv41 is blocked.
-            conditions.Add((int?)lvl < c.Level ? Met("Karakter seviyesi", $"{nm} {target} ≤ karakter Lv{c.Level}")
-                : new SpendCondition("Karakter seviyesi", ConditionState.NotMet, $"{nm} {lvl} = karakter Lv{c.Level}: uzmanlık karakter seviyesini aşamaz; {target} için karakter Lv{target} gerekli.", $"karakter Lv {c.Level}/{target}", Decisive: true));
+            conditions.Add((int?)lvl < c.Level ? Met("Karakter seviyesi", $"{displayName} {target} ≤ karakter Lv{c.Level}")
+                : new SpendCondition("Karakter seviyesi", ConditionState.NotMet, $"{displayName} {lvl} = karakter Lv{c.Level}: uzmanlık karakter seviyesini aşamaz; {target} için karakter Lv{target} gerekli.", $"karakter Lv {c.Level}/{target}", Decisive: true));
             if (c.Race == SkillRace.European && IsEuropeanClass(id))
             {
                 var otherClasses = c.Masteries.Count(m => m.Value > 0 && m.Key != id && IsEuropeanClass(m.Key));
                 // Avrupa sınıf limiti yalnız yeni sınıf açılırken (seviye 0) uygulanır; seçili sınıfın yükseltilmesi bu kuraldan etkilenmez.
                 classLimitBlocked = lvl == 0 && otherClasses >= EuropeanClassLimit;
                 conditions.Add(!classLimitBlocked
-                    ? Met("Sınıf", lvl > 0 ? $"{nm} seçili sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})" : $"yeni sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})")
-                    : new SpendCondition("Sınıf", ConditionState.NotMet, $"Avrupa karakteri en çok {EuropeanClassLimit} sınıf seçer; seçili sınıf {otherClasses}/{EuropeanClassLimit}: {nm} açılamaz ({EuropeanClassSource}).", $"sınıf {otherClasses}/{EuropeanClassLimit}", Decisive: true));
+                    ? Met("Sınıf", lvl > 0 ? $"{displayName} seçili sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})" : $"yeni sınıf ({otherClasses + 1}/{EuropeanClassLimit}; {EuropeanClassSource})")
+                    : new SpendCondition("Sınıf", ConditionState.NotMet, $"Avrupa karakteri en çok {EuropeanClassLimit} sınıf seçer; seçili sınıf {otherClasses}/{EuropeanClassLimit}: {displayName} açılamaz ({EuropeanClassSource}).", $"sınıf {otherClasses}/{EuropeanClassLimit}", Decisive: true));
             }
             if (cost == null)
                 conditions.Add(new SpendCondition("Bedel", ConditionState.Unknown, costs == null ? "Media.pk2 LevelData yüklenmedi: bedel bilinmiyor; SP yeterliliği söylenemez." : $"Sv{target} SP bedeli LevelData'da yok: bilinmiyor, 0 sayılmaz; SP yeterliliği söylenemez.", "bedel bilinmiyor", Decisive: true));
@@ -227,9 +227,9 @@ public static class SkillTreeRules
     public static MasteryLimit LimitOf(MasterySettings settings, MasteryLimit observed = null)
     {
         // A setting of 0 or less means no configured limit.
-        MasteryLimit mine = settings.TotalLimit > 0 ? new MasteryLimit(settings.TotalLimit, "ayar: sunucu toplam sınırı") : null;
+        MasteryLimit configuredLimit = settings.TotalLimit > 0 ? new MasteryLimit(settings.TotalLimit, "ayar: sunucu toplam sınırı") : null;
         // The stricter limit wins. Example: setting 300 and observed 250 gives the observed 250.
-        return mine != null && observed != null && mine.Value > observed.Value ? observed : mine ?? observed;
+        return configuredLimit != null && observed != null && configuredLimit.Value > observed.Value ? observed : configuredLimit ?? observed;
     }
 
     /// <summary>Otomatik yükseltme planı (bot modülü ve UI önizleme aynı fonksiyon). Kurallar dizisinde yukarıdan aşağı,
@@ -248,26 +248,26 @@ public static class SkillTreeRules
             // picked.
             if (!r.Enabled || r.MasteryId == 0) { rows.Add(new AutoMasteryRow(r, state == null || r.MasteryId == 0 ? null : CheckMastery(r.MasteryId, state, costs, r.Name, limit), AutoMasteryStep.Disabled, "kapalı")); continue; }
             if (state == null) { rows.Add(new AutoMasteryRow(r, null, AutoMasteryStep.NoData, "canlı veri yok")); continue; }
-            var chk = CheckMastery(r.MasteryId, state, costs, r.Name, limit);
-            var cur = chk.Level;
-            if (cur == null) { rows.Add(new AutoMasteryRow(r, chk, AutoMasteryStep.Missing, "karakterde yok")); continue; }
+            var check = CheckMastery(r.MasteryId, state, costs, r.Name, limit);
+            var cur = check.Level;
+            if (cur == null) { rows.Add(new AutoMasteryRow(r, check, AutoMasteryStep.Missing, "karakterde yok")); continue; }
             // Example: Gap 2, mastery 38, character Lv40 gives 38 + 2 ≥ 40, so this rule waits.
-            if (cur + gap >= state.Level) { rows.Add(new AutoMasteryRow(r, chk, AutoMasteryStep.AtGap, gap == 0 ? $"karakter seviyesinde ({cur}/{state.Level})" : $"Gap sınırında ({cur} + {gap} ≥ {state.Level})")); continue; }
+            if (cur + gap >= state.Level) { rows.Add(new AutoMasteryRow(r, check, AutoMasteryStep.AtGap, gap == 0 ? $"karakter seviyesinde ({cur}/{state.Level})" : $"Gap sınırında ({cur} + {gap} ≥ {state.Level})")); continue; }
             // Sınıf sınırı: bu uzmanlık sebebiyle atlanır, alttakilere geçilir.
-            if (chk.State == MasteryLevelState.ClassLimit) { rows.Add(new AutoMasteryRow(r, chk, AutoMasteryStep.NotAllowed, "sınıf kısıtı: " + chk.Decision.Failing.First().Short + " (alttaki uzmanlıklara geçilir)")); continue; }
+            if (check.State == MasteryLevelState.ClassLimit) { rows.Add(new AutoMasteryRow(r, check, AutoMasteryStep.NotAllowed, "sınıf kısıtı: " + check.Decision.Failing.First().Short + " (alttaki uzmanlıklara geçilir)")); continue; }
             // Class-limited rules are skipped before this point, so they never hold the queue for
             // rules below them.
-            if (picked) { rows.Add(new AutoMasteryRow(r, chk, AutoMasteryStep.Behind, "sırada: üstteki uzmanlık önce")); continue; }
+            if (picked) { rows.Add(new AutoMasteryRow(r, check, AutoMasteryStep.Behind, "sırada: üstteki uzmanlık önce")); continue; }
             // The pick is taken even when the row then waits for SP or is blocked. Lower rules
             // stay behind it until it advances.
             picked = true;
-            rows.Add(chk.State switch
+            rows.Add(check.State switch
             {
-                MasteryLevelState.CostUnknown => new AutoMasteryRow(r, chk, AutoMasteryStep.CostUnknown, "SP bedeli bilinmiyor: yükseltilmez"),
-                MasteryLevelState.NotEnoughSp => new AutoMasteryRow(r, chk, AutoMasteryStep.WaitingSp, string.Format(Tr, "SP bekleniyor ({0:N0} / {1:N0})", chk.SkillPoints, chk.Cost)),
-                MasteryLevelState.TotalLimit => new AutoMasteryRow(r, chk, AutoMasteryStep.Blocked, "toplam sınır doldu (" + chk.Decision.Failing.First().Short + ")"),
-                _ => chk.Decision.CanSend ? new AutoMasteryRow(r, chk, AutoMasteryStep.Next, !settings.AnyEnabled ? "otomatik kapalı" : limit == null ? "yükseltilecek (sınır ?)" : "yükseltilecek")
-                    : new AutoMasteryRow(r, chk, AutoMasteryStep.Blocked, chk.Decision.PrereqText),
+                MasteryLevelState.CostUnknown => new AutoMasteryRow(r, check, AutoMasteryStep.CostUnknown, "SP bedeli bilinmiyor: yükseltilmez"),
+                MasteryLevelState.NotEnoughSp => new AutoMasteryRow(r, check, AutoMasteryStep.WaitingSp, string.Format(Tr, "SP bekleniyor ({0:N0} / {1:N0})", check.SkillPoints, check.Cost)),
+                MasteryLevelState.TotalLimit => new AutoMasteryRow(r, check, AutoMasteryStep.Blocked, "toplam sınır doldu (" + check.Decision.Failing.First().Short + ")"),
+                _ => check.Decision.CanSend ? new AutoMasteryRow(r, check, AutoMasteryStep.Next, !settings.AnyEnabled ? "otomatik kapalı" : limit == null ? "yükseltilecek (sınır ?)" : "yükseltilecek")
+                    : new AutoMasteryRow(r, check, AutoMasteryStep.Blocked, check.Decision.PrereqText),
             });
         }
         return rows;
@@ -277,26 +277,26 @@ public static class SkillTreeRules
     /// gönderilemezse <see cref="MasteryMaxPlan.Blocker"/> sebebiyle durur.</summary>
     public static MasteryMaxPlan PlanMasteryMax(uint id, SkillCharacterState c, IReadOnlyDictionary<byte, int> costs, string name = null, MasteryLimit limit = null, byte? target = null)
     {
-        var nm = string.IsNullOrEmpty(name) ? $"uzmanlık {id}" : name;
+        var displayName = string.IsNullOrEmpty(name) ? $"uzmanlık {id}" : name;
         byte? start = c.Masteries.TryGetValue(id, out var s) ? s : null;
-        var tgt = target ?? c.Level;
+        var targetLevel = target ?? c.Level;
         var steps = new List<UpgradeStep>();
         var cs = c;
         MasteryLevelCheck blocker = null;
         // If the mastery is missing from the character, no step is planned and the blocker stays
         // null.
-        while (cs.Masteries.TryGetValue(id, out var lv) && lv < tgt)
+        while (cs.Masteries.TryGetValue(id, out var lv) && lv < targetLevel)
         {
-            var chk = CheckMastery(id, cs, costs, nm, limit);
+            var check = CheckMastery(id, cs, costs, displayName, limit);
             // An unknown cost stops the plan, because SP cannot be deducted safely.
-            if (!chk.Decision.CanSend || chk.Cost is not { } cost) { blocker = chk; break; }
+            if (!check.Decision.CanSend || check.Cost is not { } cost) { blocker = check; break; }
             var to = (byte)(lv + 1);
             steps.Add(new UpgradeStep(lv, to, cost, cs.SkillPoints, cs.SkillPoints - (uint)cost));
             // The record copy gets its own Masteries dictionary, so the simulated level rise does
             // not leak into the caller's state.
             cs = cs with { SkillPoints = cs.SkillPoints - (uint)cost, Masteries = new Dictionary<uint, byte>(cs.Masteries) { [id] = to } };
         }
-        return new MasteryMaxPlan(id, nm, start, tgt, steps, blocker, limit);
+        return new MasteryMaxPlan(id, displayName, start, targetLevel, steps, blocker, limit);
     }
 
     /// <summary>İstek listesi (zincir → hedef sv) için tam YÜKSELTME PLANI. Aynı zincir birden çok istenirse en yüksek hedef
@@ -320,11 +320,11 @@ public static class SkillTreeRules
             // advances and the caller's dictionaries are never modified.
             while (cs.LearnedByGroup.GetValueOrDefault(chain.GroupId) < target)
             {
-                var chk = Check(chain, cs, catalog);
+                var check = Check(chain, cs, catalog);
                 // Planning of this chain stops at the first step that is not fully Passed or has
                 // no known cost. Later chains are still planned with the SP left over.
-                if (chk.Decision.Verdict != PrereqVerdict.Met || chk.Next == null || chk.Cost is not { } cost) { blocker = chk; break; }
-                var next = chk.Next;
+                if (check.Decision.Verdict != PrereqVerdict.Met || check.Next == null || check.Cost is not { } cost) { blocker = check; break; }
+                var next = check.Next;
                 steps.Add(new SkillPlanStep(chain, next, cost, cs.SkillPoints, cs.SkillPoints - (uint)cost));
                 cs = cs with { SkillPoints = cs.SkillPoints - (uint)cost, LearnedByGroup = new Dictionary<int, byte>(cs.LearnedByGroup) { [chain.GroupId] = next.Level } };
             }

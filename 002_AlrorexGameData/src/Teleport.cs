@@ -68,11 +68,11 @@ public sealed class TeleportCatalog
 
         // Владелец — ровно одна строка: если на один объект указывают несколько строк
         // teleportdata, цели неоднозначны и не разбираются.
-        foreach (IGrouping<uint, TeleportDataRow> dup in refs.TeleportRows
+        foreach (IGrouping<uint, TeleportDataRow> rowsForObject in refs.TeleportRows
                      .Where(r => r.AssocRefObjId != 0)
                      .GroupBy(r => r.AssocRefObjId))
         {
-            var owners = dup.ToList();
+            var owners = rowsForObject.ToList();
             var problems = new List<string>();
             if (owners.Count > 1)
             {
@@ -80,7 +80,7 @@ public sealed class TeleportCatalog
                              $"({string.Join(", ", owners.Select(r => $"{r.Id} {r.Code}"))}); hedefler belirsiz");
                 // The first row stands in for the object, with no destinations. Because problems
                 // is non-empty, DestinationsKnown stays false.
-                _byObject[dup.Key] = new Teleporter(dup.Key, owners[0],
+                _byObject[rowsForObject.Key] = new Teleporter(rowsForObject.Key, owners[0],
                     Array.Empty<TeleportDestination>(), problems);
                 continue;
             }
@@ -113,7 +113,7 @@ public sealed class TeleportCatalog
                 destinations.Add(d);
             }
 
-            _byObject[dup.Key] = new Teleporter(dup.Key, point, destinations, problems);
+            _byObject[rowsForObject.Key] = new Teleporter(rowsForObject.Key, point, destinations, problems);
         }
     }
 

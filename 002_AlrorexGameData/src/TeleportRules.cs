@@ -93,7 +93,7 @@ public static class TeleportRules
             // differ. Two non-dungeon regions are measured even if they differ. The limit is 40
             // units, inclusive.
             if (s.Distance is not double d) reasons.Add(new(TeleportReasonScope.Npc, "NPC başka bir düzlemde (zindan/dünya)"));
-            else if (d > 40d) reasons.Add(new(TeleportReasonScope.Npc, TeleportEvidence.FarText(d)));
+            else if (d > TeleportEvidence.MaxNpcDistance) reasons.Add(new(TeleportReasonScope.Npc, TeleportEvidence.FarText(d)));
         }
         // Identity compares the NPC's position with the catalog point, so it needs the NPC to be
         // present.

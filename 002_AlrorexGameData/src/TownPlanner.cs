@@ -29,7 +29,7 @@ public static class TownPlanner
 
         // A region of 0 is passed as null, so the lookup is not filtered by region.
         var location = TownScripts.Locate(scripts, state.X, state.Y,
-            80, state.Region == 0 ? null : state.Region);
+            TownScripts.TownRadius, state.Region == 0 ? null : state.Region);
         // With no matching script, the plan has no stops but still carries the rule notes.
         if (location == null)
             return new TownPlan(null, where, [], notes, null, null);

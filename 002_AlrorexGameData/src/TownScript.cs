@@ -1,4 +1,5 @@
 using System.Globalization;
+using Alrorex.Shared.Bot;
 
 namespace Alrorex.GameData;
 
@@ -63,7 +64,7 @@ public sealed record TownScript(
                     F(line.Arg(0)), F(line.Arg(1)), F(line.Arg(2)), Raw: line.Raw, Script: line),
                 // Bölge hücresi ve bölge içi ofset (onda bir birim): dünya = (hücre - 135|92) * 192 + ofset / 10.
                 "walk" when line.Args.Count == 5 => new TownStep(TownStepKind.Walk, number,
-                    (F(line.Arg(0)) - 135) * 192 + F(line.Arg(2)) / 10, (F(line.Arg(1)) - 92) * 192 + F(line.Arg(3)) / 10,
+                    (F(line.Arg(0)) - 135) * TrainingGeometry.RegionUnits + F(line.Arg(2)) / 10, (F(line.Arg(1)) - 92) * TrainingGeometry.RegionUnits + F(line.Arg(3)) / 10,
                     F(line.Arg(4)), Raw: line.Raw, Script: line),
                 "wait" => new TownStep(TownStepKind.Wait, number,
                     WaitMs: Math.Clamp(int.Parse(line.Arg(0), NumberStyles.Integer, CultureInfo.InvariantCulture), 0, 600_000),

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Alrorex.Shared.Bot;
 
 namespace Alrorex.GameData;
 
@@ -65,8 +66,8 @@ public static class TownScripts
     /// byte and the y cell (y/192 + 92) in the high byte.
     /// </summary>
     public static ushort RegionOf(float x, float y) =>
-        (ushort)((Math.Clamp(92 + (int)Math.Floor(y / 192), 0, 127) << 8) |
-                 Math.Clamp(135 + (int)Math.Floor(x / 192), 0, 255));
+        (ushort)((Math.Clamp(92 + (int)Math.Floor(y / TrainingGeometry.RegionUnits), 0, 127) << 8) |
+                 Math.Clamp(135 + (int)Math.Floor(x / TrainingGeometry.RegionUnits), 0, 255));
 
     /// <summary>
     /// True when two region codes are the same cell or neighbouring cells.

@@ -53,7 +53,7 @@ public static class TrainingRouteCheck
         if (TrainingGeometry.IsDungeonRegion(region)) return RouteZone.Dungeon;
 
         // A point within 80 units of a built-in town script in the same region counts as town.
-        var scripted = TownScripts.Locate(TownScripts.BuiltIn, p.X, p.Y, 80, (ushort)region);
+        var scripted = TownScripts.Locate(TownScripts.BuiltIn, p.X, p.Y, TownScripts.TownRadius, (ushort)region);
         return scripted is not null ? RouteZone.Town : RouteZone.Field;
     }
 

@@ -53,7 +53,7 @@ public sealed class NavMeshCollision : ICollisionMap, IDisposable
     /// <summary>
     /// Navmesh'i istemci dizinindeki Data.pk2'den okur.
     /// </summary>
-    public static NavMeshCollision Open(string silkroadDirectory, string pk2Password = "169841")
+    public static NavMeshCollision Open(string silkroadDirectory, string pk2Password = Pk2Archive.DefaultPassword)
     {
         var path = Path.Combine(silkroadDirectory, "Data.pk2");
         if (!File.Exists(path))
@@ -92,9 +92,9 @@ public sealed class NavMeshCollision : ICollisionMap, IDisposable
     {
         // Keys are compared case-insensitively with '/' turned into '\', so callers may use either
         // separator.
-        var lower = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (k, v) in files) lower[k.Replace('/', '\\')] = v;
-        byte[]? Read(string p) => lower.TryGetValue(p.Replace('/', '\\'), out var v) ? v : null;
+        var normalized = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (k, v) in files) normalized[k.Replace('/', '\\')] = v;
+        byte[]? Read(string p) => normalized.TryGetValue(p.Replace('/', '\\'), out var v) ? v : null;
 
         // Both files are optional here. Without mapinfo every region counts as enabled, and
         // without the object index every instance counts as missing.
@@ -296,8 +296,8 @@ public sealed class NavMeshCollision : ICollisionMap, IDisposable
 
         // Multiplying by 10 and dividing by 20 halves the offset, so tiles are 2 units wide. An
         // offset of 7.3 gives column 3, and a region spans 96 tiles.
-        int col = (int)Math.Floor((x - r.OriginX) * 10 / 20);
-        int row = (int)Math.Floor((y - r.OriginY) * 10 / 20);
+        int col = (int)Math.Floor((x - r.OriginX) * 10 / NavTerrain.TileSize);
+        int row = (int)Math.Floor((y - r.OriginY) * 10 / NavTerrain.TileSize);
 
         // Engelli arazi karosu dolu sayılır.
         return r.Terrain.TileBlocked(col, row)
@@ -434,8 +434,8 @@ public sealed class NavMeshCollision : ICollisionMap, IDisposable
             // shared border belongs to one region only.
             if (x < r.OriginX || y < r.OriginY || x >= r.OriginX + RegionUnits || y >= r.OriginY + RegionUnits)
                 continue;
-            int col = (int)Math.Floor((x - r.OriginX) * 10 / 20);
-            int row = (int)Math.Floor((y - r.OriginY) * 10 / 20);
+            int col = (int)Math.Floor((x - r.OriginX) * 10 / NavTerrain.TileSize);
+            int row = (int)Math.Floor((y - r.OriginY) * 10 / NavTerrain.TileSize);
             if (r.Terrain.TileBlocked(col, row))
                 return frac;
         }

@@ -212,11 +212,11 @@ public static class NavMeshFormats
             {
                 var reader = new Reader(data);
                 reader.Signature(CompoundSignature);
-                var length = reader.I32();
-                if (length <= 0) return null;
+                var pathOffset = reader.I32();
+                if (pathOffset <= 0) return null;
                 // The I32 is an absolute offset to a length-prefixed path, which is followed as
                 // the next file.
-                reader.Seek(length);
+                reader.Seek(pathOffset);
                 return ReadObject(reader.Str(), readFile, depth + 1);
             }
 
@@ -226,9 +226,9 @@ public static class NavMeshFormats
                 reader.Signature(ResourceSignature);
                 // The 28 bytes between the signature and the offset are not read.
                 reader.Skip(28);
-                var length = reader.I32();
-                if (length <= 0) return null;
-                reader.Seek(length);
+                var pathOffset = reader.I32();
+                if (pathOffset <= 0) return null;
+                reader.Seek(pathOffset);
                 return ReadObject(reader.Str(), readFile, depth + 1);
             }
 
@@ -257,11 +257,11 @@ public static class NavMeshFormats
         Span<int> header = stackalloc int[12];
         for (var i = 0; i < header.Length; i++)
             header[i] = reader.I32();
-        var end = header[7];
+        var vertexOffset = header[7];
         var bits = header[11];
-        if (end <= 0) return null;
+        if (vertexOffset <= 0) return null;
 
-        reader.Seek(end);
+        reader.Seek(vertexOffset);
         var vertCount = reader.I32();
         // A vertex record is 13 bytes: X, a dropped height, Z and one byte. Edges are kept as 2D
         // lines.

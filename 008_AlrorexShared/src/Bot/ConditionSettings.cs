@@ -131,9 +131,9 @@ public sealed record ConditionSettings
     /// Not part of Validate.</summary>
     public static void ValidateNewRule(ConditionRule r, List<string> errors)
     {
-        if (r.SendsCommands && r.RepeatSeconds is > 0 and < 5)
+        if (r.SendsCommands && r.RepeatSeconds is > 0 and < ConditionRule.MinCommandRepeatSeconds)
         {
-            errors.Add($"Kural: komut gönderen kuralda tekrar 0 ya da en az {5} sn olmalı (aynı komut sık sık yeniden gönderilmez).");
+            errors.Add($"Kural: komut gönderen kuralda tekrar 0 ya da en az {ConditionRule.MinCommandRepeatSeconds} sn olmalı (aynı komut sık sık yeniden gönderilmez).");
         }
     }
 
@@ -257,8 +257,8 @@ public sealed record ConditionSettings
         var bytes = Profiles.Sum(kv => Encoding.UTF8.GetByteCount(kv.Key) + Encoding.UTF8.GetByteCount(kv.Value ?? string.Empty));
         if (bytes > MaxProfileBytes)
         {
-            // 256 is MaxProfileBytes / 1024 (262144 / 1024); change both together.
-            errors.Add($"Koşullar: gömülü profiller toplam {256} KB'ı aşamaz (şu an {bytes / 1024} KB).");
+            // The limit is shown in KB: MaxProfileBytes / 1024 (262144 / 1024 = 256).
+            errors.Add($"Koşullar: gömülü profiller toplam {MaxProfileBytes / 1024} KB'ı aşamaz (şu an {bytes / 1024} KB).");
         }
         foreach (var (name, json) in Profiles)
         {

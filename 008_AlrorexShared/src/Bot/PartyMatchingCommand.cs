@@ -24,7 +24,7 @@ public sealed record PartyMatchingCommand
         var taxi = party.Taxi;
         // The taxi ad text is used untrimmed. Levels are clamped before the byte cast, so 300
         // becomes 255 and 0 becomes 1 instead of wrapping.
-        var c = new PartyMatchingCommand
+        return new PartyMatchingCommand
         {
             Op = PartyMatchingOp.Post,
             Title = taxi is { Enabled: true, Advertise: true } ? party.Taxi.AdText : party.Matching.Title.Trim(),
@@ -33,6 +33,5 @@ public sealed record PartyMatchingCommand
             MaxLevel = (byte)Math.Clamp(party.Matching.MaxLevel, 1, 255),
             PartyType = party.PartyType,
         };
-        return c;
     }
 }

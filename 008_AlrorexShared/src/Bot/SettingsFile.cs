@@ -35,8 +35,8 @@ public sealed record StallSettings
 			return "adet en az 1 olmalı";
 		if (rule.Price < 1)
 			return "birim fiyat en az 1 altın olmalı (varsayılan fiyat yok)";
-		if (rule.Price > 1_000_000_000UL)
-			return $"birim fiyat {StallMath.Gold(rule.Price)}; bir yer en çok {StallMath.Gold(1_000_000_000UL)} altın olabilir (SilkroadDoc sınırı)";
+		if (rule.Price > StallMath.MaxSlotPrice)
+			return $"birim fiyat {StallMath.Gold(rule.Price)}; bir yer en çok {StallMath.Gold(StallMath.MaxSlotPrice)} altın olabilir (SilkroadDoc sınırı)";
 		return null;
 	}
 

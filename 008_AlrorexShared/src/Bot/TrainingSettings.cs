@@ -119,8 +119,8 @@ public sealed record TrainingSettings : IJsonOnDeserialized
         // Names that differ only in case or surrounding spaces count as duplicates, for example
         // "Yol" and " yol ". RouteNamed returns only the first match, so a duplicate route could
         // never be reached by name.
-        foreach (var grup in Routes.GroupBy(r => r.Name.Trim(), StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
-            e.Add($"Kasılma: '{grup.Key}' adlı birden çok rota var (rota adları benzersiz olmalı).");
+        foreach (var duplicate in Routes.GroupBy(r => r.Name.Trim(), StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+            e.Add($"Kasılma: '{duplicate.Key}' adlı birden çok rota var (rota adları benzersiz olmalı).");
         foreach (var r in Routes)
         {
             if (string.IsNullOrWhiteSpace(r.Name))

@@ -41,14 +41,14 @@ public sealed record TaxiCustomerView(
         var remaining = RemainingSeconds(utc);
         if (remaining > 0) return "ödendi · kalan " + Duration(remaining);
         // A null PaidUntilUtc reads as unpaid, a past one as expired.
-        var since = PaidUntilUtc is null ? "ödenmedi" : "süresi doldu";
-        if (WarnedUtc is not { } warned) return since;
+        var paymentState = PaidUntilUtc is null ? "ödenmedi" : "süresi doldu";
+        if (WarnedUtc is not { } warned) return paymentState;
         // Removal is allowed delayMinutes after the warning, and at exactly that moment the delay
         // counts as over.
         var kickAt = warned.AddMinutes(delayMinutes);
         return kickAt <= utc
-            ? since + " · uyarıldı " + warned.ToLocalTime().ToString("HH:mm") + ", gecikme doldu"
-            : since + " · uyarıldı " + warned.ToLocalTime().ToString("HH:mm") + ", "
+            ? paymentState + " · uyarıldı " + warned.ToLocalTime().ToString("HH:mm") + ", gecikme doldu"
+            : paymentState + " · uyarıldı " + warned.ToLocalTime().ToString("HH:mm") + ", "
                 + Duration((int)(kickAt - utc).TotalSeconds) + " sonra atılabilir";
     }
 }

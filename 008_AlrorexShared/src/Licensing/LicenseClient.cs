@@ -225,8 +225,8 @@ public sealed class LicenseClient
         {
             throw new InvalidDataException("Üyelik yanıtı eksik veya tutarsız.");
         }
-        var account = membership.License;
-        if (account is not null) ValidateStatus(device, account, requireLegacyRefresh: false);
+        var license = membership.License;
+        if (license is not null) ValidateStatus(device, license, requireLegacyRefresh: false);
         // Status mirrors membership.License, so it is cleared when the account has no license.
         SaveDevice(device with
         {
