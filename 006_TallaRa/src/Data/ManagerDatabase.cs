@@ -38,7 +38,7 @@ public sealed class ManagerDatabase
     /// <summary>
     /// This returns the full connection string built in the constructor, not the bare file path.
     /// </summary>
-    public string Path_ => _connectionString;
+    public string ConnectionString => _connectionString;
 
     private SqliteConnection Open()
     {

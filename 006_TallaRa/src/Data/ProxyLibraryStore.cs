@@ -58,12 +58,12 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
     private readonly string _connectionString;
 
     /// <summary>
-    /// Path_ is passed to SqliteConnection as the full connection string.
+    /// ConnectionString is passed to SqliteConnection as the full connection string.
     /// </summary>
     public ProxyLibraryStore(ManagerDatabase db)
     {
         _db = db;
-        _connectionString = db.Path_;
+        _connectionString = db.ConnectionString;
     }
 
     /// <summary>Kütüphanenin bağlı olduğu veritabanı.</summary>
@@ -131,7 +131,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
         var names = new HashSet<string>(entries.Select(e => e.Name), StringComparer.OrdinalIgnoreCase);
 
         // Boş kullanıcı adı null sayılır; kullanıcısız kayıtta şifre taşınmaz.
-        var chips = new List<(string Id, string Kind, string Host, int Port, string? User, byte[]? Pw)>();
+        var profileProxies = new List<(string Id, string Kind, string Host, int Port, string? User, byte[]? Pw)>();
         // This order decides which profile creates an entry and which later profiles reuse it. It
         // also decides which duplicate name gets the " (2)" or " (3)" suffix.
         using (var cmd = Command(c, tx,
@@ -140,7 +140,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
         {
             while (rd.Read())
             {
-                chips.Add((
+                profileProxies.Add((
                     rd.GetString(0), rd.GetString(1), rd.GetString(2), rd.GetInt32(3),
                     rd.IsDBNull(4) ? null : rd.GetString(4),
                     rd.IsDBNull(5) ? null : (byte[])rd[5]));
@@ -148,7 +148,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
         }
 
         var now = Now();
-        foreach (var (id, kind, host, port, user, pw) in chips)
+        foreach (var (id, kind, host, port, user, pw) in profileProxies)
         {
             // A profile that already has an assignment keeps it, even if its columns now match
             // another entry.
@@ -157,12 +157,12 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
             if (ProxyCapabilities.FromProfileKind(profileKind) is not { } protocol) continue;
             // Boş host ya da geçersiz port taşıyan kayıt atlanır.
             if (string.IsNullOrWhiteSpace(host) || port is < 1 or > 65535) continue;
-            var user2 = string.IsNullOrEmpty(user) ? null : user;
+            var username = string.IsNullOrEmpty(user) ? null : user;
             // A password is kept only when there is a user name; otherwise the key and the new
             // entry both carry no password.
-            byte[]? pw2 = user2 is not null && pw is { Length: > 0 } ? pw : null;
+            byte[]? password = username is not null && pw is { Length: > 0 } ? pw : null;
 
-            var ep = Key(protocol, host, port, user2, Fingerprint(pw2));
+            var ep = Key(protocol, host, port, username, Fingerprint(password));
             if (!byEndpoint.TryGetValue(ep, out var linkId))
             {
                 linkId = Guid.NewGuid();
@@ -174,7 +174,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
                 Insert(c, tx, new ProxyLibraryEntry
                 {
                     Id = linkId, Name = name, Protocol = protocol, Host = host, Port = port,
-                    Username = user2, PasswordProtected = pw2, CreatedUtc = now, UpdatedUtc = now,
+                    Username = username, PasswordProtected = password, CreatedUtc = now, UpdatedUtc = now,
                 });
                 byEndpoint[ep] = linkId;
             }
@@ -352,7 +352,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
 
         // This comparison uses the same host, user and password rules as InSync, so editing only
         // the name or changing the case of the host keeps the last test result.
-        var chipChanged = existing.Protocol != entry.Protocol
+        var endpointChanged = existing.Protocol != entry.Protocol
             || !string.Equals(existing.Host, entry.Host, StringComparison.OrdinalIgnoreCase)
             || existing.Port != entry.Port
             || !string.Equals(existing.Username, entry.Username, StringComparison.Ordinal)
@@ -363,7 +363,7 @@ DELETE FROM proxy_assignments WHERE profile_id NOT IN (SELECT id FROM profiles) 
             Name = newName,
             CreatedUtc = existing.CreatedUtc,
             UpdatedUtc = Now(),
-            LastTest = chipChanged ? null : existing.LastTest, // eski endpoint'e ait test anlamsız kalır
+            LastTest = endpointChanged ? null : existing.LastTest, // eski endpoint'e ait test anlamsız kalır
         };
         UpdateRow(conn, tx, entry);
 

@@ -356,29 +356,25 @@ public sealed partial class BotWindowViewModel
     private bool CanCloseStall()
     {
         if (!IsInGame || !StallCommandAllowed(StallCommandKind.Close)) return false;
-        var stall = World?.Stall;
-        return stall is { State: StallState.Open or StallState.Opening };
+        return World?.Stall is { State: StallState.Open or StallState.Opening };
     }
 
     private bool CanPauseStall()
     {
         if (!IsInGame || !StallCommandAllowed(StallCommandKind.Pause)) return false;
-        var stall = World?.Stall;
-        return stall is { State: StallState.Open, Selling: true };
+        return World?.Stall is { State: StallState.Open, Selling: true };
     }
 
     private bool CanSetStallTitle()
     {
         if (!IsInGame || !StallCommandAllowed(StallCommandKind.SetTitle)) return false;
-        var stall = World?.Stall;
-        return stall is { State: StallState.Open };
+        return World?.Stall is { State: StallState.Open };
     }
 
     private bool CanRemoveLiveStallItem(StallItemView? item)
     {
         if (!IsInGame || !StallCommandAllowed(StallCommandKind.RemoveItem) || item is null) return false;
-        var stall = World?.Stall;
-        return stall is { State: StallState.Open };
+        return World?.Stall is { State: StallState.Open };
     }
 
     [RelayCommand]
@@ -389,7 +385,7 @@ public sealed partial class BotWindowViewModel
         if (!choice.Sellable) { StallMessage = $"{choice.Item.Name}: {choice.Problem} — listeye eklenmedi."; return; }
         // One rule per item id. Amount and price are edited in the table instead.
         if (Settings.Stall.Items.Any(r => r.ItemId == choice.Item.ItemId)) { StallMessage = $"{choice.Item.Name} zaten listede; adet/fiyatı tablodan değiştirin."; return; }
-        if (Settings.Stall.Items.Count >= 50) { StallMessage = "Satış listesinde en çok 50 eşya olabilir."; return; }
+        if (Settings.Stall.Items.Count >= StallSettings.MaxRules) { StallMessage = "Satış listesinde en çok 50 eşya olabilir."; return; }
         var draft = new StallRule { ItemId = choice.Item.ItemId, Code = choice.Item.Code, Name = choice.Item.Name, Icon = choice.Item.Icon, Amount = StallNewAmount, Price = StallNewPrice };
         // Checked after the duplicate and size limits, so those messages take precedence.
         if (StallSettings.RuleProblem(draft) is { } problem) { StallMessage = $"{choice.Item.Name}: {problem} — eklenmedi."; return; }
@@ -436,12 +432,12 @@ public sealed partial class BotWindowViewModel
             // Only bag slots 17 and up that pass the item preview are used. Larger stacks come
             // first, then the lower slot, so a rule uses as few lines as possible.
             var stacks = inventory
-                .Where(i => i.ItemId == rule.ItemId && i.Slot >= 17 && StallItemPreview(i) is null)
+                .Where(i => i.ItemId == rule.ItemId && i.Slot >= TradeOfferLogic.FirstBagSlot && StallItemPreview(i) is null)
                 .OrderByDescending(i => i.Amount)
                 .ThenBy(i => i.Slot);
             foreach (var stack in stacks)
             {
-                if (remaining <= 0 || items.Count >= 10) break;
+                if (remaining <= 0 || items.Count >= StallMath.MaxSlots) break;
                 // Each line takes what the rule still needs, limited by the stack and by ushort.
                 // Example: Amount 250 with stacks of 200 and 100 gives lines of 200 and 50.
                 var amount = Math.Min(remaining, Math.Min(stack.Amount, ushort.MaxValue));

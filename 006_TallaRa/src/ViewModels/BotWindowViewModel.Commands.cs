@@ -311,11 +311,11 @@ public sealed partial class BotWindowViewModel
             return null;
         }
         // Worn equipment and bag items go into one list that the planner sees.
-        var worn = world!.Equipment.Concat(world.Inventory)
+        var items = world!.Equipment.Concat(world.Inventory)
             .Select(i => new TownItem(i.Slot, i.ItemId, i.Amount, i.Durability, i.DurabilityMax, i.Worn, i.DurabilityKnown, i.DurabilitySource, i.OptLevel)).ToList();
         // Only slots 17 and up get magic options. GroupBy keeps the first item per slot, so a
         // repeated slot cannot make ToDictionary throw on a duplicate key.
-        var mine = world.Inventory.Where(i => i.Slot >= 17)
+        var magicBySlot = world.Inventory.Where(i => i.Slot >= TradeOfferLogic.FirstBagSlot)
             .GroupBy(i => i.Slot)
             .ToDictionary(g => g.Key, g => g.First().MagicOptions);
         // Storage stays null until it has loaded. Capacity is passed only when storage is known,
@@ -323,8 +323,8 @@ public sealed partial class BotWindowViewModel
         var storage = world.StorageLoaded
             ? world.Storage.Select(i => new TownItem(i.Slot, i.ItemId, i.Amount, null, null, false, true, DurabilitySource.None, i.OptLevel)).ToList()
             : null;
-        return new TownState(c.X, c.Y, c.Region, c.Level, worn, once, world.InventoryFree, storage, c.Gold, progress,
-            storage is null ? null : world.StorageCapacity, null, mine);
+        return new TownState(c.X, c.Y, c.Region, c.Level, items, once, world.InventoryFree, storage, c.Gold, progress,
+            storage is null ? null : world.StorageCapacity, null, magicBySlot);
     }
 
     /// <summary>Overlay satırlarını planla yeniler; canlı durum yoksa boş durur.
@@ -578,8 +578,7 @@ public sealed partial class BotWindowViewModel
         var visible = w.Entities.Where(e => e.Kind == "Player").Select(e => e.UniqueId).ToHashSet();
         // Reverse flips the stored order. Rows come out newest first only if requests are stored
         // oldest first.
-        var rows = w.TradeRequests.Reverse().Select(r => new TradeRequestRow(r.PlayerUid, r.PlayerName, r.Utc, visible.Contains(r.PlayerUid))).ToList();
-        return rows;
+        return w.TradeRequests.Reverse().Select(r => new TradeRequestRow(r.PlayerUid, r.PlayerName, r.Utc, visible.Contains(r.PlayerUid))).ToList();
     }
 
     /// <summary>

@@ -402,9 +402,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         {
             // The cap of 100 applies only when the list grows; replacing an edited rule keeps the
             // count the same.
-            if (rules.Count >= 100)
+            if (rules.Count >= ConditionSettings.MaxRules)
             {
-                ConditionMessage = $"En çok {100} kural olabilir.";
+                ConditionMessage = $"En çok {ConditionSettings.MaxRules} kural olabilir.";
                 return;
             }
 

@@ -321,12 +321,12 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         _masteryTree.Reset();
         RefreshMasteryTree();
         // Örnekte 259 kimlikli uzmanlık satırı (yoksa ilk satır) genişletilir ve bir beceri seçilir.
-        var trinaz = _masteryTree.Roots.FirstOrDefault(r => r.Mastery.Id == 259u) ?? _masteryTree.Roots.FirstOrDefault();
+        var expandedRoot = _masteryTree.Roots.FirstOrDefault(r => r.Mastery.Id == 259u) ?? _masteryTree.Roots.FirstOrDefault();
         MasteryTreeNode? firstSkill = null;
-        if (trinaz is not null)
+        if (expandedRoot is not null)
         {
-            trinaz.IsExpanded = true;
-            var skills = trinaz.SkillNodes().ToList();
+            expandedRoot.IsExpanded = true;
+            var skills = expandedRoot.SkillNodes().ToList();
             // Preference order: learned, then available, then any skill.
             firstSkill = skills.FirstOrDefault(n => n.SkillCheck?.Current > 0)
                          ?? skills.FirstOrDefault(n => n.SkillCheck?.State == SkillLearnState.PrerequisitesMet)

@@ -439,8 +439,8 @@ namespace TallaRa.ViewModels
             if (list.Any(e => e.Equals(entry, StringComparison.OrdinalIgnoreCase)))
                 return $"'{entry}' zaten listede.";
             // The cap of 200 applies to adds only, since an edit does not grow the list.
-            if (replacing is null && list.Count >= 200)
-                return $"Listede en çok {200} girdi olabilir.";
+            if (replacing is null && list.Count >= PartySettings.MaxListEntries)
+                return $"Listede en çok {PartySettings.MaxListEntries} girdi olabilir.";
             string? problem = PartySettings.EntryError(entry);
             return problem is null ? null : "Eklenmedi — " + problem;
         }

@@ -440,11 +440,11 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             SilkroadDirectory = MergeField(SilkroadDirectory, baseF.SilkroadDirectory, current.SilkroadDirectory).Trim(),
             DivisionIndex = Math.Max(0, MergeField(DivisionIndex, baseF.DivisionIndex, current.DivisionIndex)),
             ReloginEnabled = MergeField(ReloginEnabled, baseF.ReloginEnabled, current.ReloginEnabled),
-            ReloginBaseSeconds = Math.Clamp(relBase, 1, 3600),
+            ReloginBaseSeconds = Math.Clamp(relBase, AccountFormLogic.ReloginBaseMin, AccountFormLogic.ReloginBaseMax),
             ReloginMaxDelaySeconds = Math.Clamp(MergeField(ReloginMax, baseF.ReloginMax, current.ReloginMaxDelaySeconds),
-                Math.Max(1, Math.Clamp(relBase, 1, 3600)), 86400),
-            ReloginMaxAttempts = Math.Clamp(MergeField(ReloginAttempts, baseF.ReloginAttempts, current.ReloginMaxAttempts), 0, 1000),
-            KeepAliveSeconds = Math.Clamp(MergeField(KeepAlive, baseF.KeepAlive, current.KeepAliveSeconds), 2, DiagnosticsSeconds),
+                Math.Max(1, Math.Clamp(relBase, AccountFormLogic.ReloginBaseMin, AccountFormLogic.ReloginBaseMax)), AccountFormLogic.ReloginMaxMax),
+            ReloginMaxAttempts = Math.Clamp(MergeField(ReloginAttempts, baseF.ReloginAttempts, current.ReloginMaxAttempts), AccountFormLogic.AttemptsMin, AccountFormLogic.AttemptsMax),
+            KeepAliveSeconds = Math.Clamp(MergeField(KeepAlive, baseF.KeepAlive, current.KeepAliveSeconds), AccountFormLogic.KeepAliveMin, DiagnosticsSeconds),
         };
         // Without an edit here, the proxy settings and password from the current profile stay as
         // they are.

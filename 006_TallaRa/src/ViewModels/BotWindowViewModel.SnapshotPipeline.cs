@@ -572,10 +572,10 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
 
         // Read before RefreshScrollRows, which clears and rebuilds the catalog rows and leaves
         // this row stale.
-        var bagly = row.BagText;
+        var bagText = row.BagText;
         Settings.Scrolls.Rules.Add(new ScrollRule { ItemId = item.ItemId, Name = item.Name, Enabled = true });
         RefreshScrollRows();
-        ScrollMessage = $"'{item.Name}' eklendi ({item.Category}; {bagly}). Kalıcı olması için 'Ayarları Kaydet'.";
+        ScrollMessage = $"'{item.Name}' eklendi ({item.Category}; {bagText}). Kalıcı olması için 'Ayarları Kaydet'.";
     }
 
     /// <summary>

@@ -130,7 +130,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// Slots below 17 are equipped items, so only bag slots are listed.
     /// </summary>
     private IReadOnlyList<StallBagChoice> StallBagChoices(WorldSnapshot? w)
-        => w?.Inventory.Where(i => i.Slot >= 17)
+        => w?.Inventory.Where(i => i.Slot >= TradeOfferLogic.FirstBagSlot)
                 .OrderBy(i => i.Slot)
                 .Select(i => new StallBagChoice(i, StallItemPreview(i))).ToList() ?? [];
 
@@ -140,7 +140,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
     /// </summary>
     private string? StallItemPreview(ItemView item)
     {
-        if (item.Slot < 17)
+        if (item.Slot < TradeOfferLogic.FirstBagSlot)
         {
             return "kuşanılmış eşya satılmaz (kapatılamaz koruma)";
         }
@@ -157,8 +157,8 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             {
                 // When equipment and inventory report the same slot, the first entry wins, so
                 // equipment's magic options take precedence.
-                var envs = world.Equipment.Concat(world.Inventory).ToList();
-                var planState = new TownState(0, 0, 0, world.Character?.Level ?? 0, [.. envs.Select(i => new TownItem(
+                var items = world.Equipment.Concat(world.Inventory).ToList();
+                var planState = new TownState(0, 0, 0, world.Character?.Level ?? 0, [.. items.Select(i => new TownItem(
                     i.Slot,
                     i.ItemId,
                     i.Amount,
@@ -168,7 +168,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                     i.DurabilityKnown,
                     i.DurabilitySource,
                     i.OptLevel))], []);
-                var magicByItemSlot = envs.GroupBy(i => i.Slot).ToDictionary(g => g.Key, g => g.First().MagicOptions);
+                var magicByItemSlot = items.GroupBy(i => i.Slot).ToDictionary(g => g.Key, g => g.First().MagicOptions);
                 return StallPlanner.ManualRefusal(refs, protection.ToSettings(), planState, new TownItem(item.Slot, item.ItemId, item.Amount, item.Durability, item.DurabilityMax, item.Worn, item.DurabilityKnown, item.DurabilitySource, item.OptLevel), magicByItemSlot);
             }
         }

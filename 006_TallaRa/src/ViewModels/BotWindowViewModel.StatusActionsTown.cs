@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alrorex.GameData;
 using TallaRa.Services;
+using TallaRa.Views;
 using Alrorex.Shared;
 using Alrorex.Shared.Bot;
 using Alrorex.Shared.Game;
@@ -136,7 +137,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
                 {
-                    // YOK SAYMA İNCELEMESİ [13/H1]: eskiden sessizdi — kilitli/bozuk Media.pk2'de
+                    // Eskiden sessizdi — kilitli/bozuk Media.pk2'de
                     // harita boş kalıyordu ve logda neden yoktu.
                     GameActionMessage = "Minimap karoları okunamadı: " + ex.Message;
                 }
@@ -213,7 +214,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         }
         // Uzak hedef için sunucu tarafında yolun yarısına kadar gidiyordu (40003'te ölçüldü).
         var distance = Math.Sqrt(Math.Pow(x - me.X, 2) + Math.Pow(y - me.Y, 2));
-        if (distance > 150)
+        if (distance > MapView.SingleMoveLimit)
         {
             return LongMapWalkAsync(x, y, distance, origin);
         }
@@ -312,7 +313,7 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
         }
     }
 
-    /// <summary>Bulunduğu sayfadaki plan (mali plan bunun pahalı olan yarısı) — önbellekle (ayrıntı: ALROREX-REVIEW).</summary>
+    /// <summary>Bulunduğu sayfadaki plan (mali plan bunun pahalı olan yarısı) — önbellekle.</summary>
     private void RefreshTownPlan(bool force = false)
     {
         // Çağrı nedeni (Ayarlar'a/manuelden gidiş): önbellek dikkate alınmaz.

@@ -77,7 +77,7 @@ public sealed partial class BotWindowViewModel
             if (probe is not null)
             {
                 var gap = TrainingRouteCheck.Nearest(shared, probe.X, probe.Y, (int)probe.Region, 0).Distance;
-                if (gap > 150) problems.Add($"rota: karakter rotanın en yakın noktasına {gap:0} birim uzakta (en çok 150); rota bu karakterin bulunduğu yerden yürünemez");
+                if (gap > TrainingRouteCheck.MaxStartDistance) problems.Add($"rota: karakter rotanın en yakın noktasına {gap:0} birim uzakta (en çok 150); rota bu karakterin bulunduğu yerden yürünemez");
             }
         }
         if (problems.Count > 0)
@@ -154,7 +154,7 @@ public sealed partial class BotWindowViewModel
             return;
         }
         // The cap is checked only after the value and areas are valid.
-        if (training.AreaConditions.Count >= 30)
+        if (training.AreaConditions.Count >= TrainingSettings.MaxConditions)
         {
             TrainingMessage = "En çok 30 koşul olabilir.";
             return;

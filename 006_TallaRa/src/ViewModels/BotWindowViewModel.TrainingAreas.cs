@@ -643,9 +643,9 @@ public sealed partial class BotWindowViewModel
                 }
 
                 // New corners are refused once the polygon has 64.
-                if (polyArea.Polygon.Count >= 64)
+                if (polyArea.Polygon.Count >= TrainingSettings.MaxPolygonPoints)
                 {
-                    TrainingMessage = $"Poligon en çok {64} köşe olabilir.";
+                    TrainingMessage = $"Poligon en çok {TrainingSettings.MaxPolygonPoints} köşe olabilir.";
                     return;
                 }
 

@@ -170,9 +170,9 @@ public sealed partial class BotWindowViewModel : ObservableObject, IModuleAvaila
             return;
         }
         // The 50-route limit is checked after the name, so a duplicate name is reported first.
-        if (training.Routes.Count >= 50)
+        if (training.Routes.Count >= TrainingSettings.MaxRoutes)
         {
-            TrainingMessage = $"En çok {50} rota olabilir.";
+            TrainingMessage = $"En çok {TrainingSettings.MaxRoutes} rota olabilir.";
             return;
         }
 

@@ -580,11 +580,11 @@ public static class ItemTooltipBuilder
     /// then the key itself — always cleaned.</summary>
     internal sealed class Texts
     {
-        private readonly ItemDetailsTable? dzq;
+        private readonly ItemDetailsTable? _details;
 
         /// <summary>The lookup over one tooltip's text block, falling back to the canonical
         /// outside map.</summary>
-        public Texts(ItemDetailsTable? details) => dzq = details;
+        public Texts(ItemDetailsTable? details) => _details = details;
 
         /// <summary>The string for a reference key — the pk2 block first, then the canonical map.</summary>
         public string this[string key]
@@ -593,7 +593,7 @@ public static class ItemTooltipBuilder
             {
                 // This lookup never yields null, because the key itself is the last fallback.
                 // Every result, including that bare key, passes through Clean.
-                string? value = dzq?.Texts.GetValueOrDefault(key)
+                string? value = _details?.Texts.GetValueOrDefault(key)
                                 ?? ItemUiText.Fallback.GetValueOrDefault(key)
                                 ?? key;
                 return ItemUiText.Clean(value);

@@ -148,7 +148,7 @@ public static class MasteryTreeMenu
         }
         else
         {
-            string sv = ctx.State is { } s1 ? Eev(chains[0]).ToString(Tr) : "?";
+            string sv = ctx.State is { } s1 ? LearnedLevel(chains[0]).ToString(Tr) : "?";
             title = $"{node.Title} — sv {sv}/{chains[0].MaxLevel}";
         }
 
@@ -157,7 +157,7 @@ public static class MasteryTreeMenu
 
         // İşlemler hangi beceriye uygulanıyor? Tek beceri → kendisi; grup → en üst seviyede
         // olmayan ilk beceri; yoksa işlem satırları açıklamalı olarak kapalıdır.
-        SkillChain? target = single ? chains[0] : chains.FirstOrDefault(c => Eev(c) < c.MaxLevel);
+        SkillChain? target = single ? chains[0] : chains.FirstOrDefault(c => LearnedLevel(c) < c.MaxLevel);
         bool noData = ctx.State is not { };
 
         // Target is null only for a group whose chains are all at MaxLevel. A single skill always
@@ -169,7 +169,7 @@ public static class MasteryTreeMenu
         }
         else
         {
-            byte cur = Eev(target);
+            byte cur = LearnedLevel(target);
             // Clamping keeps the target within the chain. At max level the target equals cur, and
             // the item is disabled by the cur < MaxLevel test.
             SkillUpgradePlan nextPlan = Plan(ctx, new[] { (target, (byte)Math.Min(cur + 1, target.MaxLevel)) });
@@ -195,7 +195,7 @@ public static class MasteryTreeMenu
             byte max = maxPlan.Chains[0].Reachable;
             items.Add(new(MasteryMenuAction.SkillMax,
                     $"Maksimum mümkün seviyeye yükselt ({target.Name}: şimdi sv {max} / en üst {target.MaxLevel})",
-                    Enabled: Eev(target) < target.MaxLevel, ToolTip: PlanText(maxPlan) + " " + SkillGateNote,
+                    Enabled: LearnedLevel(target) < target.MaxLevel, ToolTip: PlanText(maxPlan) + " " + SkillGateNote,
                     IsChecked: RuleFor(target) is { Enabled: true } u && u.TargetLevel == 0)
             { Chains = new[] { target }, TargetLevel = 0 });
         }
@@ -205,7 +205,7 @@ public static class MasteryTreeMenu
         List<SkillChain> group = single ? ([chains[0], .. ctx.Catalog.Dependents(chains[0]).Where(d => d.Race == chains[0].Race || d.Race == SkillRace.Unknown)]) : chains;
         // With no data every chain counts as unlocked. This list is only used to disable the item
         // when everything is already at max.
-        List<SkillChain> unlocked = group.Where(c => noData || Eev(c) < c.MaxLevel).ToList();
+        List<SkillChain> unlocked = group.Where(c => noData || LearnedLevel(c) < c.MaxLevel).ToList();
         // A single skill with no dependents of the same race, or of SkillRace.Unknown, leaves the
         // group holding only itself.
         if (single && group.Count == 1)
@@ -240,7 +240,7 @@ public static class MasteryTreeMenu
 
         // Returns 0 both when there is no live state and when the group has no learned entry, so
         // "unknown" and "unlearned" look the same here. Callers check noData separately.
-        byte Eev(SkillChain c) => ctx.State is { } s ? s.LearnedByGroup.GetValueOrDefault(c.GroupId) : (byte)0;
+        byte LearnedLevel(SkillChain c) => ctx.State is { } s ? s.LearnedByGroup.GetValueOrDefault(c.GroupId) : (byte)0;
         // When several rules share a group id, the last one wins. Mastery rules at line 60 use the
         // first match instead.
         SkillAutoRule? RuleFor(SkillChain c) => ctx.Settings.SkillRules.LastOrDefault(r => r.GroupId == c.GroupId);

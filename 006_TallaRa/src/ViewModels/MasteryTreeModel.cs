@@ -621,7 +621,6 @@ public sealed class MasteryTreeModel
     /// var mı.</summary>
     bool HasAutoRule(MasteryTreeNode n)
     {
-        var rule = Settings?.SkillRules.LastOrDefault(r => r.GroupId == n.Chain!.GroupId) is { Enabled: true };
-        return rule;
+        return Settings?.SkillRules.LastOrDefault(r => r.GroupId == n.Chain!.GroupId) is { Enabled: true };
     }
 }

@@ -47,7 +47,7 @@ public sealed partial class MasteryTreeNode : ObservableObject
     public SkillChainPlan? SkillPlan { get; internal set; }
 
     /// <summary>The skill check's decision, else the mastery check's.</summary>
-    public SpendDecision? Decision => (SpendDecision?)this.SkillCheck?.Decision ?? this.MasteryCheck?.Decision;
+    public SpendDecision? Decision => this.SkillCheck?.Decision ?? this.MasteryCheck?.Decision;
 
     /// <summary>Title and, when set, the level label in one string.</summary>
     public string HeaderText => this.LevelLabel.Length > 0

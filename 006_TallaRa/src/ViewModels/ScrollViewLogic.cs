@@ -174,7 +174,7 @@ public static class ScrollViewLogic
         {
             // A null bag yields null, meaning the amount is unknown, while a known bag yields 0
             // for an absent item, so the planner can tell the two apart.
-            row.UpdateLive(bag?.GetValueOrDefault(row.Rule.ItemId) as int?, activeBuffs,
+            row.UpdateLive(bag?.GetValueOrDefault(row.Rule.ItemId), activeBuffs,
                 memory ?? Array.Empty<ScrollUseView>(), nowUtc ?? DateTime.UtcNow);
         }
     }

@@ -94,10 +94,10 @@ public static class TeleportMenuLogic
         var teleporter = catalog.ForObject(npc.RefId)!;
         var source = teleporter.Point;
         // Invariant culture with no decimals, so 12.6 shows as "13 birim" whatever the UI culture.
-        string the = situation.Distance is { } dist
+        string distanceText = situation.Distance is { } dist
             ? $"{dist.ToString("0", CultureInfo.InvariantCulture)} birim"
             : "mesafe ölçülemedi";
-        string context = $"Teleport NPC'si: {npc.Name} ({npc.Code}) · {source.Name} noktası · {the}";
+        string context = $"Teleport NPC'si: {npc.Name} ({npc.Code}) · {source.Name} noktası · {distanceText}";
 
         // Checked against the first destination only to collect reasons that apply to every
         // destination; destination-scoped ones are dropped so that choice does not leak into the
@@ -108,7 +108,7 @@ public static class TeleportMenuLogic
             .Items.Where(i => i.Scope != TeleportReasonScope.Destination)
             .Select(i => i.Text).Distinct().ToList();
 
-        var enabled = new List<TeleportMenuEntry>();
+        var destinations = new List<TeleportMenuEntry>();
         // Sorted by Turkish culture rules, case-sensitive.
         foreach (var d in teleporter.Destinations.OrderBy(x => x.Point.Name, StringComparer.Create(Tr, ignoreCase: false)))
         {
@@ -139,30 +139,30 @@ public static class TeleportMenuLogic
             };
             // Denied destinations stay listed so their reasons are visible, but they carry no
             // command.
-            enabled.Add(new TeleportMenuEntry(header, verdict.Allowed, why,
+            destinations.Add(new TeleportMenuEntry(header, verdict.Allowed, why,
                 verdict.Allowed ? command : null,
                 $"Teleport: {npc.Name} → {DisplayName(d.Point)} ({d.FeeText})"));
         }
-        TeleportMenuEntry telluk;
+        TeleportMenuEntry teleport;
         if (!teleporter.DestinationsKnown)
         {
-            string id = teleporter.Problems.Count > 0
+            string teleportWhy = teleporter.Problems.Count > 0
                 ? "Bu NPC'nin hedefleri bilinmiyor: " + string.Join("; ", teleporter.Problems)
                 : "Bu NPC'nin hedefleri bilinmiyor";
-            telluk = new TeleportMenuEntry($"{TeleportTitle} · Bu NPC'nin hedefleri bilinmiyor", false, id, null, TeleportTitle);
+            teleport = new TeleportMenuEntry($"{TeleportTitle} · Bu NPC'nin hedefleri bilinmiyor", false, teleportWhy, null, TeleportTitle);
             // With unknown destinations every built entry is dropped, so nothing can be sent from
             // this NPC.
-            enabled.Clear();
+            destinations.Clear();
         }
         else
         {
-            // enabled holds every listed destination; enabledCount counts only the allowed ones,
+            // destinations holds every listed destination; enabledCount counts only the allowed ones,
             // e.g. "5 hedef … 3 hedef gönderilebilir".
-            int enabledCount = enabled.Count(x => x.Enabled);
-            telluk = new TeleportMenuEntry(
-                $"{TeleportTitle} ({enabled.Count})",
+            int enabledCount = destinations.Count(x => x.Enabled);
+            teleport = new TeleportMenuEntry(
+                $"{TeleportTitle} ({destinations.Count})",
                 true,
-                string.Join(Environment.NewLine, new[] { $"{enabled.Count} hedef yalnız bu NPC'nin Media.pk2 bağlarından (teleportlink, kaynak {source.Code}); {enabledCount} hedef gönderilebilir." }.Concat(globalReasons.Select(r => "• " + r))),
+                string.Join(Environment.NewLine, new[] { $"{destinations.Count} hedef yalnız bu NPC'nin Media.pk2 bağlarından (teleportlink, kaynak {source.Code}); {enabledCount} hedef gönderilebilir." }.Concat(globalReasons.Select(r => "• " + r))),
                 null, TeleportTitle);
         }
 
@@ -188,7 +188,7 @@ public static class TeleportMenuLogic
                 : null,
             $"Ana Şehir Ayarla: {npc.Name} ({source.Name})");
 
-        return new TeleportMenu(context, globalReasons, telluk, enabled,
+        return new TeleportMenu(context, globalReasons, teleport, destinations,
             designate,
             "Haritada tıklanan X/Y hiçbir zaman ana şehir ya da hedef sayılmaz; menü karakterin yanındaki gerçek NPC'ye göre kurulur.",
             npc);

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         string.Join('|', AccountGrid.Columns.Where(c => c.Visibility == Visibility.Visible).Select(c => c.Header?.ToString())));
 
     private void OnAccountSelectionChanged(object sender, SelectionChangedEventArgs e) =>
-        _vm.SelectFromGrid(((System.Collections.IList)AccountGrid.SelectedItems).OfType<AccountRowViewModel>().ToList());
+        _vm.SelectFromGrid(AccountGrid.SelectedItems.OfType<AccountRowViewModel>().ToList());
 
     private void OnTreeSelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
@@ -238,8 +238,7 @@ public partial class MainWindow : Window
     /// </summary>
     internal static AccountRowViewModel? TreeAccountAt(DependencyObject? source)
     {
-        var item = FindAncestor<TreeViewItem>(source);
-        return item?.DataContext is AccountNodeViewModel node ? node.Row : null;
+        return FindAncestor<TreeViewItem>(source)?.DataContext is AccountNodeViewModel node ? node.Row : null;
     }
 
     internal static AccountRowViewModel? GridAccountAt(ItemsControl grid, DependencyObject? source)
@@ -451,7 +450,7 @@ public partial class MainWindow : Window
     /// o yoksa menünün kendi verisi.
     /// </summary>
     internal static AccountRowViewModel? RowMenuAccount(ContextMenu menu) =>
-        AccountOf(menu.PlacementTarget is FrameworkElement { DataContext: var belge } ? belge : null)
+        AccountOf(menu.PlacementTarget is FrameworkElement { DataContext: var dataContext } ? dataContext : null)
             ?? AccountOf(menu.DataContext);
 
     private static AccountRowViewModel? AccountOf(object? context) => context switch
