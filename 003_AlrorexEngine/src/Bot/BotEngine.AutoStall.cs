@@ -114,8 +114,8 @@ public sealed partial class BotEngine
             var why = plan.Count == 0
                 ? "satış listesi boş (kullanıcının seçmediği eşya satılmaz)"
                 : string.Join("; ", plan.Select(l => l.Rule.Name + ": " + l.Problem).Distinct().Take(4));
-            // The summary is written once until a plan lists something again; line 211 clears the
-            // flag.
+            // The summary is written once until a plan lists something again; the flag is cleared
+            // right after this block, once a plan has a listable item.
             if (!_stallSoldOutNoted)
             {
                 _stallSoldOutNoted = true;

@@ -485,7 +485,7 @@ public sealed partial class BotEngine
 
     /// <summary>Çantadaki (17. yuvadan itibaren) belirli eşyanın toplam adedi.</summary>
     internal static int BagAmount(PlayerData p, uint itemId) =>
-        p.Inventory.Values.Where(i => i.Slot >= 17 && i.ItemId == itemId && i.Amount > 0).Sum(i => i.Amount);
+        p.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.ItemId == itemId && i.Amount > 0).Sum(i => i.Amount);
 
     /// <summary>
     /// Bir parşömen için kullanım kararı.
@@ -530,7 +530,7 @@ public sealed partial class BotEngine
             .Select(r => (r.ItemId, r.Name, How: "liste"))
             .ToList();
         // Bag items are read the same way as BagAmount: slot 17 and up with a positive amount.
-        var inInventory = p.Inventory.Values.Where(i => i.Slot >= 17 && i.Amount > 0).Select(i => i.ItemId);
+        var inInventory = p.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Amount > 0).Select(i => i.ItemId);
         foreach (var (sc, type) in ScrollCatalog.TypeCandidates(refs, c, inInventory))
         {
             list.Add((sc.ItemId, sc.Name, "tür: " + ScrollCatalog.TypeLabel(type)));

@@ -22,17 +22,23 @@ public sealed partial class BotEngine
     private const string DevilSpiritOrigin = DevilSpiritCatalog.Origin;
     private const string HuntOrigin = "Bot motoru › Saldırı";
     private const string LureNoSkillText = "Lure listesinde karakterin bildiği çekme becerisi yok ve 'beceri yoksa normal saldırıyla çek' kapalı";
-    /// <summary>Yeniden deneme arası (sn): başarısız alan yürüyüşü 15 sn sonra yeniden denenir.</summary>
+    /// <summary>Lure sayımında, bize yakın zamanda vuran canavar için Radius'a eklenen pay (birim).</summary>
     private const int LureLeashMargin = 15;
     /// <summary>Art arda başarısız el yakmadan sonraki ara (sn); <see cref="ImbueRules.SuspendMs"/> ile aynı.</summary>
-    private const int LureApproachHop = ImbueRules.SuspendMs / 1000;
-    /// <summary>Yoklama aralığı (ms), Uzaklaş mesafesinin üst sınırı ve dolaşmada en uzun adım (birim).</summary>
-    private const int ReverseArrivalSlack = 100;
+    private const int ImbueSuspendSeconds = ImbueRules.SuspendMs / 1000;
+    /// <summary>Yanıt beklerken yoklama aralığı (ms).</summary>
+    private const int PollDelayMs = 100;
     private const int LureWalkStaleMs = 3000;
+    /// <summary>Beceri ve eylem tekrarı için en kısa bekleme (ms); süresi bilinmeyen parti buff'ında da bu kullanılır.</summary>
+    private const int ActionCooldownMs = 3000;
     private const int PickupVanishGraceMs = 1000;
+    /// <summary>Normal saldırı tekrarı için bekleme (ms).</summary>
+    private const int NormalAttackCooldownMs = 1000;
     private const int LureObserveWindowMs = 3000;
     private const int PickPetSummonMaxWaitMs = 120_000;
     private const int LureSkillWaitMs = 5000;
+    /// <summary>Saldırı petine iki HGP besleme arasındaki en kısa süre (ms).</summary>
+    private const int HgpFeedIntervalMs = 5000;
     private const double SelfDefenseRange = 30;
     /// <summary>Alan yokken av ve toplama karakterin çevresinde bu yarıçapta yapılır.</summary>
     private const int FreeRadius = 30;
@@ -305,8 +311,8 @@ public sealed partial class BotEngine
     }
 
     internal LiveTestSnapshot CaptureTest() => _s.World.Read((p, _) => new LiveTestSnapshot(DateTime.UtcNow, p?.Hp ?? 0, p?.Mp ?? 0,
-        p is null ? 0 : p.Inventory.Values.Where(i => i.Slot >= 17 && i.Ref is { IsHpPotion: true }).Sum(i => i.Amount),
-        p is null ? 0 : p.Inventory.Values.Where(i => i.Slot >= 17 && i.Ref is { IsReturnScroll: true }).Sum(i => i.Amount)));
+        p is null ? 0 : p.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { IsHpPotion: true }).Sum(i => i.Amount),
+        p is null ? 0 : p.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { IsReturnScroll: true }).Sum(i => i.Amount)));
 
     private void RequestDisconnect(string reason)
     {
@@ -332,7 +338,7 @@ public sealed partial class BotEngine
     internal async Task<ActionOutcome> ReturnToTownAsync(CancellationToken ct)
     {
         var slot = _s.World.Read((p, _) => p?.Inventory.Values
-            .Where(i => i.Slot >= 17 && i.Amount > 0 && i.Ref is { IsReturnScroll: true })
+            .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Amount > 0 && i.Ref is { IsReturnScroll: true })
             .OrderBy(i => string.Equals(i.Ref!.Code, LiveTestGate.NormalReturnScrollCode, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .ThenBy(i => i.Slot).Select(i => (byte?)i.Slot).FirstOrDefault());
         if (slot is not { } s) return new ActionOutcome(false, "Çantada dönüş parşömeni yok.");
@@ -372,7 +378,7 @@ public sealed partial class BotEngine
         ScrollUseCheck? check = null;
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (o.Success && watch.Elapsed < ScrollObserveWindow && (check = ObserveScroll(view, before)) is not { OwnBuffSeen: true })
-            await Task.Delay(ReverseArrivalSlack, ct).ConfigureAwait(false);
+            await Task.Delay(PollDelayMs, ct).ConfigureAwait(false);
         check ??= ObserveScroll(view, before);
         var now = _s.World.Read((p, _) => p?.State.Buffs.Select(b => b.Token).ToHashSet() ?? []);
         var lost = buffs.Where(b => !now.Contains(b.Item1)).Select(b => b.Item2).ToList();
@@ -389,7 +395,7 @@ public sealed partial class BotEngine
            && (c.BuffAllNearby || PartySettings.Matches(rule.Players, e.Name))
            && e.Motion.CurrentEstimate(now).DistanceTo(v.Pos) <= c.Radius
            && !e.State.Buffs.Any(b => b.SkillId == r.Id || b.Ref?.GroupId == r.GroupId)
-           && Ready($"pbuff-{r.Id}-{e.UniqueId}", (int)Math.Min(int.MaxValue, r.BuffDurationMs ?? LureWalkStaleMs));
+           && Ready($"pbuff-{r.Id}-{e.UniqueId}", (int)Math.Min(int.MaxValue, r.BuffDurationMs ?? ActionCooldownMs));
 
     /// <summary>Katılınabilecek ilan: dolu değil, seviye aralığında ve katılma deneme sınırı dolmamış.</summary>
     private bool CanTryJoin(PartyMatchingEntryView e, byte level, DateTime now)

@@ -77,13 +77,13 @@ public sealed partial class BotEngine
         {
             // HGP is on a 0–10000 scale: 2500 gives 25.0 %. The log text uses integer division, so
             // it shows 25.
-            if (cfg.FeedHgp && attack.Hgp is { } h && 100.0 * h / 10000 < cfg.FeedHgpPercent && Ready($"hgp-{attack.UniqueId}", LureSkillWaitMs))
+            if (cfg.FeedHgp && attack.Hgp is { } h && 100.0 * h / CosData.MaxHgp < cfg.FeedHgpPercent && Ready($"hgp-{attack.UniqueId}", HgpFeedIntervalMs))
             {
                 var hgpPotion = v.P.Inventory.Values.FirstOrDefault(i => i.Ref is { IsHgpPotion: true });
                 if (hgpPotion is not null)
                 {
                     Mark($"hgp-{attack.UniqueId}");
-                    await UseForAsync(hgpPotion, attack.UniqueId, $"Pet HGP ({attack.Name}, %{100 * h / 10000})", ct).ConfigureAwait(false);
+                    await UseForAsync(hgpPotion, attack.UniqueId, $"Pet HGP ({attack.Name}, %{100 * h / CosData.MaxHgp})", ct).ConfigureAwait(false);
                     return true;
                 }
             }
@@ -92,7 +92,7 @@ public sealed partial class BotEngine
         }
 
         // Only slots 17 and up are looked at.
-        var petStock = v.P.Inventory.Values.Where(i => i.Slot >= 17 && i.Ref is { IsGrowthPet: true }).ToList();
+        var petStock = v.P.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { IsGrowthPet: true }).ToList();
         var dead = petStock.FirstOrDefault(i => i.PetState == 4);
         if (dead != null)
         {
@@ -177,7 +177,7 @@ public sealed partial class BotEngine
                 continue;
             if (!Ready($"cure-{pet.UniqueId}", 3000))
                 continue;
-            var cure = v.P.Inventory.Values.FirstOrDefault(i => i.Slot >= 17 && IsCosCurePotion(i.Ref));
+            var cure = v.P.Inventory.Values.FirstOrDefault(i => i.Slot >= GameWorld.InventoryFirstSlot && IsCosCurePotion(i.Ref));
             // The potion search is the same for every pet, so when one pet finds none the loop
             // stops for all of them.
             if (cure is null)
@@ -210,10 +210,10 @@ public sealed partial class BotEngine
         {
             if (PetHpPotionRule(_cfg.Potions, pet) is not var (cls, kind))
                 continue;
-            var pot = v.P.Inventory.Values.Where(i => i.Slot >= 17 && i.Ref is { } r && cls(r))
+            var pot = v.P.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { } r && cls(r))
                 .OrderBy(i => i.Slot).FirstOrDefault();
             // The wait is tracked per pet, so one pet's potion does not delay another's.
-            if (pot is null || !Ready($"cos-{pet.UniqueId}", PickupVanishGraceMs))
+            if (pot is null || !Ready($"cos-{pet.UniqueId}", 1000))
                 continue;
             Mark($"cos-{pet.UniqueId}");
             // Integer percent: Hp 450 of 1000 shows 45. PetHpPotionRule has already made sure
@@ -228,7 +228,7 @@ public sealed partial class BotEngine
     internal static (Func<RefItem, bool> Class, string Kind)? PetHpPotionRule(PotionSettings c, CosData pet)
     {
         // Also guarantees MaxHp > 0 for the percentage below and in the caller.
-        if (pet.Dead || pet.Hp <= 0 || pet.MaxHp <= 0 || (pet.BadEffects & 32u) != 0)
+        if (pet.Dead || pet.Hp <= 0 || pet.MaxHp <= 0 || (pet.BadEffects & BadEffectNames.Zombie) != 0)
             return null;
         var (enabled, percent, kind) = pet.T4 switch
         {
@@ -250,13 +250,13 @@ public sealed partial class BotEngine
     private async Task<bool> FeedHgpAsync(View v, int percent, string kind, CancellationToken ct)
     {
         var attack = _s.World.Pets().FirstOrDefault(p => p.T4 == 3 && !p.Dead);
-        if (attack?.Hgp is not { } h || 100.0 * h / 10000 >= percent || !Ready($"hgp-{attack.UniqueId}", LureSkillWaitMs))
+        if (attack?.Hgp is not { } h || 100.0 * h / CosData.MaxHgp >= percent || !Ready($"hgp-{attack.UniqueId}", HgpFeedIntervalMs))
             return false;
         var pot = v.P.Inventory.Values.FirstOrDefault(i => i.Ref is { IsHgpPotion: true });
         if (pot is null)
             return false;
         Mark($"hgp-{attack.UniqueId}");
-        await UseForAsync(pot, attack.UniqueId, $"{kind} ({attack.Name}, %{100 * h / 10000})", ct).ConfigureAwait(false);
+        await UseForAsync(pot, attack.UniqueId, $"{kind} ({attack.Name}, %{100 * h / CosData.MaxHgp})", ct).ConfigureAwait(false);
         return true;
     }
 
@@ -279,7 +279,7 @@ public sealed partial class BotEngine
         }
 
         var stock = v.P.Inventory.Values
-            .Where(i => i.Slot >= 17 && i.Ref is { IsGrabPet: true }
+            .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { IsGrabPet: true }
                         && i.PetState is not (2 or 4))
             .OrderBy(i => i.Slot)
             .FirstOrDefault();
@@ -390,11 +390,11 @@ public sealed partial class BotEngine
             .Where(p => p.T4 == 4)
             .OrderBy(p => p.Dead)
             .FirstOrDefault();
-        var boundPlace = TownRunner.InTown(v.Pos) && !v.Pos.IsDungeon;
+        var inTown = TownRunner.InTown(v.Pos) && !v.Pos.IsDungeon;
         // With no pet, Free is null, so Full is false rather than true.
         var capacity = pet is null
             ? (null, null)
             : _s.World.PetInventorySpace(pet.UniqueId);
-        return new(pet, boundPlace, capacity.Free == 0, capacity.Free, capacity.Capacity);
+        return new(pet, inTown, capacity.Free == 0, capacity.Free, capacity.Capacity);
     }
 }

@@ -91,10 +91,10 @@ public sealed partial class BotEngine
                 movement = LureMovement.Died;
                 detail = "hedef öldü (sunucu durum/hasar paketi)";
             }
-            else if (e.LastAttackedMeUtc is { } slAtt && slAtt >= obs.RequestUtc)
+            else if (e.LastAttackedMeUtc is { } attackedAt && attackedAt >= obs.RequestUtc)
             {
                 movement = LureMovement.Engaged;
-                detail = $"hedef size saldırdı (sunucu eylemi 0xB070, isteğin {(slAtt - obs.RequestUtc).TotalMilliseconds:0} ms sonrası)";
+                detail = $"hedef size saldırdı (sunucu eylemi 0xB070, isteğin {(attackedAt - obs.RequestUtc).TotalMilliseconds:0} ms sonrası)";
             }
             else if (e.Motion.StartedTick > obs.MotionTickBefore && e.Motion.Destination is { } dest)
             {
@@ -222,7 +222,7 @@ public sealed partial class BotEngine
 
     private async Task<bool> MasteryAsync(View v, CancellationToken ct)
     {
-        if (_masteryHalted || !_cfg.Mastery.AnyEnabled || !Ready("mastery", LureWalkStaleMs)) return false;
+        if (_masteryHalted || !_cfg.Mastery.AnyEnabled || !Ready("mastery", ActionCooldownMs)) return false;
 
         // The character already holding this tick's View snapshot is the whole input: class,
         // current mastery levels, the SP balance. No second state is read for planning.
@@ -262,28 +262,28 @@ public sealed partial class BotEngine
         var o = await _s.Actions.LevelMasteryAsync(rule.MasteryId, ct, level).ConfigureAwait(false);
         // These start values mean that a failed request skips the polling loop and leaves the
         // level unchanged.
-        var (now, sp) = (level, spBefore);
+        var (levelNow, sp) = (level, spBefore);
         var watch = Stopwatch.StartNew();
         // Polls for up to 1500 ms until the new level appears and SP has dropped.
         while (o.Success && watch.ElapsedMilliseconds < 1500)
         {
-            (now, sp) = _s.World.Read((p, _) => (
+            (levelNow, sp) = _s.World.Read((p, _) => (
                 p is null ? level : p.Masteries.FirstOrDefault(m => m.Item1 == rule.MasteryId).Item2,
                 p?.SkillPoints ?? spBefore));
-            if (now == to && sp < spBefore) break;
-            await Task.Delay(ReverseArrivalSlack, ct).ConfigureAwait(false);
+            if (levelNow == to && sp < spBefore) break;
+            await Task.Delay(PollDelayMs, ct).ConfigureAwait(false);
         }
 
         // Confirmation needs the exact cost. For example, SP 1000 with cost 300 must read 700; any
         // other drop halts auto-raising.
-        if (o.Success && now == to && spBefore - sp == cost)
+        if (o.Success && levelNow == to && spBefore - sp == cost)
         {
             _summary($"Otomatik uzmanlık: {rule.Name} {level} → {to} (SP {spBefore:N0} → {sp:N0}, bedel {cost:N0}; Gap {_cfg.Mastery.Gap}, karakter seviyesi {v.P.Level}).");
             return true;
         }
         _masteryHalted = true;                             // no intent to retry a state that would not confirm
         _log(LogLevel.Warning, o.Success
-            ? $"Otomatik uzmanlık: {rule.Name} onaylandı ama doğrulanamadı (seviye {level} → {now}, SP {spBefore:N0} → {sp:N0}, beklenen bedel {cost:N0}); otomatik yükseltme durduruldu."
+            ? $"Otomatik uzmanlık: {rule.Name} onaylandı ama doğrulanamadı (seviye {level} → {levelNow}, SP {spBefore:N0} → {sp:N0}, beklenen bedel {cost:N0}); otomatik yükseltme durduruldu."
             : $"Otomatik uzmanlık: {rule.Name} yükseltilemedi ({o.Message}); otomatik yükseltme durduruldu (istek tekrarlanmadı).");
         // This returns true just like the success path does.
         return true;
@@ -385,7 +385,7 @@ public sealed partial class BotEngine
             _lastPartyId = null; _lastPartyNames = null;
             return;
         }
-        var now = party.Members.Select(m => m.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var currentNames = party.Members.Select(m => m.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A roster counts as restored only for the same PartyId with names already recorded. A new
         // party id is baselined again, not compared.
         var restored = _lastPartyId == party.PartyId && _lastPartyNames is not null;
@@ -394,7 +394,7 @@ public sealed partial class BotEngine
         // members as joins.
         if (restored && iLead && TaxiOn(p) && p.Taxi.AddJoiners)
         {
-            foreach (var joined in now.Where(n => !before.Contains(n) && !SameName(n, v.P.Name)))
+            foreach (var joined in currentNames.Where(n => !before.Contains(n) && !SameName(n, v.P.Name)))
             {
                 // A member invited within the last two minutes joined on that invite.
                 if (_invitedAt.TryGetValue(joined, out var invitedAt)
@@ -408,7 +408,7 @@ public sealed partial class BotEngine
             }
         }
         _lastPartyId = party.PartyId;
-        _lastPartyNames = now;
+        _lastPartyNames = currentNames;
     }
 
     // The running party job, or a completed task when there is none.

@@ -60,7 +60,7 @@ public sealed partial class BotEngine
 
     internal static ItemData? PotionFor(PlayerData p, Func<RefItem, bool> fits, bool useGrain, bool preferGrain)
         => p.Inventory.Values
-            .Where(i => i.Slot >= 17 && i.Amount > 0 && i.Ref is { } r && fits(r) && (useGrain || !IsGrain(r)))
+            .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Amount > 0 && i.Ref is { } r && fits(r) && (useGrain || !IsGrain(r)))
             .OrderBy(i => IsGrain(i.Ref!) == preferGrain ? 0 : 1).ThenBy(i => i.Slot).FirstOrDefault();
 
     private static bool IsGrain(RefItem r) => r.Code.Contains("GRAIN", StringComparison.OrdinalIgnoreCase);
@@ -120,16 +120,16 @@ public sealed partial class BotEngine
     private string? ReturnReason(View v)
     {
         var r = _cfg.Return;
-        int Count(Func<RefItem, bool> kind) => v.P.Inventory.Values.Where(i => i.Slot >= 17 && i.Ref is { } x && kind(x)).Sum(i => i.Amount);
+        int Count(Func<RefItem, bool> kind) => v.P.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { } x && kind(x)).Sum(i => i.Amount);
         if (r.HpPotionsLow && Count(x => x.IsHpPotion) is var hp && hp <= r.HpPotionsMin) return $"HP iksiri {hp} (sınır {r.HpPotionsMin})";
         if (r.MpPotionsLow && Count(x => x.IsMpPotion) is var mp && mp <= r.MpPotionsMin) return $"MP iksiri {mp} (sınır {r.MpPotionsMin})";
         if (r.VigorOut && Count(x => x.IsVigorPotion) == 0) return "vigor iksiri bitti";
         if (r.UniversalPillsOut && Count(x => x.IsUniversalPill) == 0) return "universal pill bitti";
         if (r.SpeedDrugOut && Count(x => x.IsSpeedDrug) == 0) return "hız iksiri bitti";
         if (r.ArrowsOut && v.P.Inventory.GetValueOrDefault((byte)6)?.Ref?.Code.Contains("BOW", StringComparison.Ordinal) == true
-            && v.P.Inventory.Values.Where(i => (i.Slot == 7 || i.Slot >= 17) && i.Ref is { IsAmmunition: true }).Sum(i => i.Amount) == 0)
+            && v.P.Inventory.Values.Where(i => (i.Slot == 7 || i.Slot >= GameWorld.InventoryFirstSlot) && i.Ref is { IsAmmunition: true }).Sum(i => i.Amount) == 0)
             return "ok/cıvata bitti";
-        if (r.InventoryFull && v.P.InventoryCapacity - 17 - v.P.Inventory.Keys.Count(k => k >= 17) <= 0) return "çanta dolu";
+        if (r.InventoryFull && v.P.InventoryCapacity - GameWorld.InventoryFirstSlot - v.P.Inventory.Keys.Count(k => k >= GameWorld.InventoryFirstSlot) <= 0) return "çanta dolu";
         if (r.GuildPartyTicket && Count(x => x.Code.Contains("UNION_PARTY_TICKET", StringComparison.Ordinal)) == 0) return "birlik parti bileti bitti";
         if (r.WeaponDurability || r.ShieldDurability || r.ArmorDurability)
             foreach (var (slot, name, now, max) in _s.World.WornEquipment(false))
@@ -146,7 +146,7 @@ public sealed partial class BotEngine
     private async Task<bool> SwapWeaponAsync(View v, CancellationToken ct)
     {
         if (v.P.Inventory.GetValueOrDefault((byte)6) is not { Ref: { IsWeapon: true } worn, Durability: 0 } || !Ready("weapon-swap", 10_000)) return false;
-        var spare = v.P.Inventory.Values.FirstOrDefault(i => i.Slot >= 17 && i.Ref is { IsWeapon: true } r && r.T4 == worn.T4 && i.Durability is not 0);
+        var spare = v.P.Inventory.Values.FirstOrDefault(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Ref is { IsWeapon: true } r && r.T4 == worn.T4 && i.Durability is not 0);
         if (spare is null) return false;
         Mark("weapon-swap");
         var o = await _s.Actions.MoveItemAsync(spare.Slot, 6, 0, ct).ConfigureAwait(false);
@@ -187,7 +187,7 @@ public sealed partial class BotEngine
         {
             var skill = v.P.Skills.FirstOrDefault(s => s.Id == configured.SkillId);
             if (skill is not { Enabled: true, Ref: { IsPassive: false } r } || BuffActive(v.P, r)) continue;
-            if (v.P.Mp < r.ConsumeMp || !Ready($"skill-{skill.Id}", Math.Max(r.ReuseMs, LureWalkStaleMs))) continue;
+            if (v.P.Mp < r.ConsumeMp || !Ready($"skill-{skill.Id}", Math.Max(r.ReuseMs, ActionCooldownMs))) continue;
             Mark($"skill-{skill.Id}");
             var o = await _s.Actions.CastSkillAsync(skill.Id, r.TargetRequired ? v.P.UniqueId : null, ct).ConfigureAwait(false);
             _log(o.Success ? LogLevel.Info : LogLevel.Warning, $"Buff: {r.Name} üzerinde değil, atıldı — {o.Message}");
@@ -356,7 +356,7 @@ public sealed partial class BotEngine
             _lastAttackedUtc = DateTime.UtcNow;
             o = await _s.Actions.CastSkillAsync(skill.Id, target.UniqueId, ct).ConfigureAwait(false);
         }
-        else if (a.UseNormalAttack && _autoAttack != target.UniqueId && Ready("normal-attack", PickupVanishGraceMs))
+        else if (a.UseNormalAttack && _autoAttack != target.UniqueId && Ready("normal-attack", NormalAttackCooldownMs))
         {
             Mark("normal-attack");
             _lastAttackedUtc = DateTime.UtcNow;

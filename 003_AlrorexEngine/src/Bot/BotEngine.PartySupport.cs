@@ -100,8 +100,8 @@ public sealed partial class BotEngine
         // If LeaderId matches no member, leader is null and IsLeader ends up false.
         var leader = party?.Members.FirstOrDefault(m => m.MemberId == party.LeaderId)?.Name;
         // Only items in slot 17 and up are counted, summed by stack amount.
-        var chip = v.P.Inventory.Values
-            .Where(i => i.Slot >= 17
+        var tickets = v.P.Inventory.Values
+            .Where(i => i.Slot >= GameWorld.InventoryFirstSlot
                         && (i.Ref?.Code.Contains("UNION_PARTY_TICKET", StringComparison.Ordinal) ?? false))
             .Sum(i => i.Amount);
         var near = v.Entities
@@ -111,7 +111,7 @@ public sealed partial class BotEngine
         return new UnionContext(
             InParty: party is not null,
             AmPartyLeader: party is not null && string.Equals(leader, v.P.Name, StringComparison.OrdinalIgnoreCase),
-            Tickets: chip,
+            Tickets: tickets,
             VisiblePlayers: near,
             PartyMembers: party?.Members.Select(m => m.Name).ToList() ?? new List<string>());
     }
@@ -140,7 +140,7 @@ public sealed partial class BotEngine
 
         var skill = r.Skills.Select(x => v.P.Skills.FirstOrDefault(s => s.Id == x.SkillId))
             .FirstOrDefault(s => s?.Ref is { IsResurrection: true } && v.P.Mp >= s.Ref.ConsumeMp
-                                 && Ready($"skill-{s.Id}", Math.Max(s.Ref.ReuseMs, LureWalkStaleMs)));
+                                 && Ready($"skill-{s.Id}", Math.Max(s.Ref.ReuseMs, ActionCooldownMs)));
         if (skill?.Ref is null) return false;
 
         Mark("resurrect");
@@ -159,10 +159,10 @@ public sealed partial class BotEngine
         var c = _cfg.Healing;
         if (!c.AnyEnabled || !Ready("heal", 800)) return Task.FromResult(false);
         // The list keeps the configured order, so each FirstOrDefault below picks the
-        // highest-priority usable skill. Cooldown is never shorter than LureWalkStaleMs.
+        // highest-priority usable skill. Cooldown is never shorter than ActionCooldownMs.
         var skills = c.Skills.Select(x => v.P.Skills.FirstOrDefault(s => s.Id == x.SkillId))
             .Where(s => s?.Ref is { HealsHp: true } or { HealsMp: true } && v.P.Mp >= s.Ref.ConsumeMp
-                        && Ready($"skill-{s.Id}", Math.Max(s.Ref.ReuseMs, LureWalkStaleMs)))
+                        && Ready($"skill-{s.Id}", Math.Max(s.Ref.ReuseMs, ActionCooldownMs)))
             .Select(s => s!).ToList();
         if (skills.Count == 0) return Task.FromResult(false);
 
@@ -244,7 +244,7 @@ public sealed partial class BotEngine
             var skill = v.P.Skills.FirstOrDefault(s => s.Id == rule.Skill.SkillId);
             var r = skill?.Ref;
             if (r is null || !r.IsPartyBuff || v.P.Mp < r.ConsumeMp) continue;
-            if (!Ready($"skill-{skill!.Id}", Math.Max(r.ReuseMs, LureWalkStaleMs))) continue;
+            if (!Ready($"skill-{skill!.Id}", Math.Max(r.ReuseMs, ActionCooldownMs))) continue;
 
             var target = v.Entities
                 .Where(e => IsEligibleBuffTarget(e, v, c, r, rule, now))

@@ -120,9 +120,9 @@ public sealed partial class BotEngine
     {
         var c = _cfg.Pickup;
         var area = Area();
-        // Without an area, the search is centred on the player with a radius of 30.
+        // Without an area, the search is centred on the player with a radius of FreeRadius.
         var center = area?.Item1 ?? v.Pos;
-        var radius = area?.Item3 ?? 30;
+        var radius = area?.Item3 ?? FreeRadius;
         var now = Environment.TickCount64;
         var refs = _s.World.Refs;
         // A drop must be inside the area and within the larger of the character and pet search
@@ -151,8 +151,7 @@ public sealed partial class BotEngine
             // Only reached when the filter just added the uid. Add is evaluated last, so wanted or
             // own drops are never recorded here.
             var d = an.Verdict;
-            var ann = NoteText(d);
-            _log(LogLevel.Info, ann);
+            _log(LogLevel.Info, NoteText(d));
         }
 
         var avoiders = AvoidMonsters(v, now);
@@ -199,9 +198,8 @@ public sealed partial class BotEngine
                 continue;
             }
 
-            var surface = _cfg.Movement;
             // Once a drop walk exists, it continues even if BehindObstacle would now be false.
-            if (surface is { CollisionDetection: true, NavigateDrops: true } &&
+            if (_cfg.Movement is { CollisionDetection: true, NavigateDrops: true } &&
                 (_dropWalk is not null ||
                  Navigator.BehindObstacle(_s, v.Pos, item.Motion.Source)))
             {
@@ -396,9 +394,9 @@ public sealed partial class BotEngine
     }
 
     /// <summary>
-    /// Math.Clamp throws ArgumentException if ReverseArrivalSlack is below 10.
+    /// The configured avoid distance, clamped to 10–100.
     /// </summary>
-    private int AvoidDistance => Math.Clamp(_cfg.MonsterPreferences.AvoidDistance, 10, ReverseArrivalSlack);
+    private int AvoidDistance => Math.Clamp(_cfg.MonsterPreferences.AvoidDistance, 10, 100);
 
     /// <summary>Live monsters ruled Avoid, with their current estimated positions.</summary>
     private List<(EntityData Monster, GamePosition Pos)> AvoidMonsters(View v, long now)

@@ -41,7 +41,7 @@ public sealed partial class BotEngine
             return false;
         }
         if (cfg.OnlyWhileTracing && !_trace) return false;
-        if (!Ready("scroll", LureWalkStaleMs)) return false;
+        if (!Ready("scroll", ActionCooldownMs)) return false;
 
         var refs = _s.World.Refs;
         var now = DateTime.UtcNow;
@@ -55,7 +55,7 @@ public sealed partial class BotEngine
             // throws if none matches. The smallest stack is used first, then the lowest slot, so
             // partial stacks run out before full ones.
             var carried = v.P.Inventory.Values
-                .Where(i => i.Slot >= 17 && i.ItemId == itemId && i.Amount > 0)
+                .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.ItemId == itemId && i.Amount > 0)
                 .OrderBy(i => i.Amount).ThenBy(i => i.Slot).First();
             Mark("scroll");
             if (source != "liste")

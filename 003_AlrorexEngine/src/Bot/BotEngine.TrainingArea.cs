@@ -38,7 +38,7 @@ public sealed partial class BotEngine
  // when the request failed.
  while (o.Success && stopwatch.ElapsedMilliseconds < 1_500
    && (after = _s.World.Read((pl, _) => pl?.StatPoints ?? before)) >= before)
-   await Task.Delay(ReverseArrivalSlack, ct).ConfigureAwait(false);
+   await Task.Delay(PollDelayMs, ct).ConfigureAwait(false);
     // Only a drop of exactly one counts. A drop of two or more, or no drop at all, falls through
     // to the halt below, so a point is never counted twice.
     if (o.Success && after == before - 1)
@@ -285,7 +285,7 @@ else
     _areaWalkFailures++;
   _areaWalkRetryTick = Environment.TickCount64 + 15000;
     _log(LogLevel.Warning, $"Kasılma alanına yürünemedi ({_areaWalkFailures}/4): " + NavBridge.Describe(st)
-           + $"; {LureLeashMargin} sn sonra yeniden denenir.");
+           + "; 15 sn sonra yeniden denenir.");
        // Four failed walks in a row stop training. The count resets on arrival or cancel, or once
        // the character is back inside.
        if (_areaWalkFailures >= 4)
@@ -315,8 +315,8 @@ else
   {
     if (now - _idleSince < t.WalkAroundSeconds * 1000L) return false;
       var avoid = AvoidMonsters(v, now);
-      // The hop is capped by both MaxHop and ReverseArrivalSlack.
-      int maxHop = Math.Min(_cfg.Movement.Clamped().MaxHop, ReverseArrivalSlack);
+      // The hop is capped by both MaxHop and 100.
+      int maxHop = Math.Min(_cfg.Movement.Clamped().MaxHop, 100);
       (float X, float Y)? target = default;
     // There are up to 6 random tries. If none lands outside the avoid zones, the idle clock
     // restarts and the next try waits a full idle period.

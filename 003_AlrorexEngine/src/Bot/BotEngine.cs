@@ -190,7 +190,7 @@ public sealed partial class BotEngine
             return skill;
         }
         // The normal attack is only considered when no configured skill is usable.
-        normal = rule.UseNormalAttack && Ready("normal-attack", PickupVanishGraceMs);
+        normal = rule.UseNormalAttack && Ready("normal-attack", NormalAttackCooldownMs);
         why = known == 0 && !rule.UseNormalAttack ? LureNoSkillText
             : reading ?? (rule.UseNormalAttack ? "normal saldırı bekleme süresi" : "beceri hazır değil");
         return null;
@@ -248,13 +248,13 @@ public sealed partial class BotEngine
                     ImbueNote($"fail-{skill.Id}", 10_000, target, $"el yakma kullanılamadı: {skill.Name} sv{skill.Level}", r.Message);
                     if (suspended)
                     {
-                        ImbueNote("suspend", 0, target, $"el yakmaya {LureApproachHop} sn ara verildi",
-                            $"art arda {5} başarısızlık (son: {r.Message}); saldırı sürüyor");
-                        _log(LogLevel.Warning, $"El yakma: {skill.Name} sv{skill.Level} art arda {5} kez kullanılamadı; {LureApproachHop} sn ara (son yanıt: {r.Message}).");
+                        ImbueNote("suspend", 0, target, $"el yakmaya {ImbueSuspendSeconds} sn ara verildi",
+                            $"art arda {ImbueRules.MaxFailures} başarısızlık (son: {r.Message}); saldırı sürüyor");
+                        _log(LogLevel.Warning, $"El yakma: {skill.Name} sv{skill.Level} art arda {ImbueRules.MaxFailures} kez kullanılamadı; {ImbueSuspendSeconds} sn ara (son yanıt: {r.Message}).");
                     }
                 }
                 else if (d.Reason.StartsWith("kayıtlı", StringComparison.Ordinal))
-                    ImbueNote($"level-{skill.Id}", PickPetSummonMaxWaitMs, target,
+                    ImbueNote($"level-{skill.Id}", 120_000, target,
                         $"el yakma: {skill.Name} sv{skill.Level} kullanıldı", d.Reason);
                 // True means a cast was sent, whether or not it succeeded.
                 return true;

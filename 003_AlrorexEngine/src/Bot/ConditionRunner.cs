@@ -265,7 +265,7 @@ public sealed class ConditionRunner : IDisposable
 
             // Envanter (ekipman yuvaları hariç) ad ve kod başına adetler.
             var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (var it in pl.Inventory.Values.Where(x => x.Slot >= 17 && x.Ref is not null))
+            foreach (var it in pl.Inventory.Values.Where(x => x.Slot >= GameWorld.InventoryFirstSlot && x.Ref is not null))
             {
                 counts[it.Ref.Name] = counts.GetValueOrDefault(it.Ref.Name) + it.Amount;
                 counts[it.Ref.Code] = counts.GetValueOrDefault(it.Ref.Code) + it.Amount;
@@ -300,7 +300,7 @@ public sealed class ConditionRunner : IDisposable
                 HpPercent = pl.MaxHp is > 0 ? 100d * pl.Hp / pl.MaxHp.Value : 0d,
                 MpPercent = pl.MaxMp is > 0 ? 100d * pl.Mp / pl.MaxMp.Value : 0d,
                 Level = pl.Level,
-                InventoryFree = Math.Max(0, pl.InventoryCapacity - 17 - pl.Inventory.Keys.Count(k => k >= 17)),
+                InventoryFree = Math.Max(0, pl.InventoryCapacity - GameWorld.InventoryFirstSlot - pl.Inventory.Keys.Count(k => k >= GameWorld.InventoryFirstSlot)),
                 Gold = pl.Gold,
                 ItemCounts = counts,
                 BotElapsedSeconds = botRunning && botStartedUtc is { } started ? (DateTime.UtcNow - started).TotalSeconds : 0d,
@@ -310,7 +310,7 @@ public sealed class ConditionRunner : IDisposable
                 NearbyMonsters = ents.Values.Count(e => e.Kind == EntityKind.Monster && e.State.Alive && e.Motion.CurrentEstimate(now).DistanceTo(pos) <= 50d),
                 PetSummoned = growth is not null,
                 PetHpPercent = growth is not null && growth.MaxHp > 0 ? 100d * growth.Hp / growth.MaxHp : null,
-                PetHgpPercent = growth?.Hgp is { } hgp ? 100d * hgp / 10000d : null,
+                PetHgpPercent = growth?.Hgp is { } hgp ? 100d * hgp / CosData.MaxHgp : null,
                 Mode = mode,
                 PartyMinHpPercent = others is { Count: > 0 } ? others.Min(m => (m.HpMp >> 4) * 10d) : null,
                 X = pos.X,

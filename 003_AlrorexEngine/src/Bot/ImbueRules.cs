@@ -95,7 +95,7 @@ internal static class ImbueRules {
         // Error code 12 always waits 800 ms. Other errors double the wait, capped at 30 s: failure
         // 1 gives 2000, failure 3 gives 8000, and failure 5 gives 32000, cut to 30000. The shift
         // is capped at 10, so 2000 << 10 still fits in an int.
-        int backoff = errorCode == 12 ? BusyBackoffMs : (int)Math.Min(MaxBackoffMs, BaseBackoffMs << Math.Min(state.Failures - 1, 10));
+        int backoff = errorCode == 12 ? BusyBackoffMs : Math.Min(MaxBackoffMs, BaseBackoffMs << Math.Min(state.Failures - 1, 10));
         state.BlockedUntil = now + backoff;
         if (state.Failures < MaxFailures) return false;
         state.SuspendedUntil = now + SuspendMs;

@@ -24,7 +24,7 @@ public static class StorageOps
     {
         var item = s.World.Read((p, _) => p?.Inventory.GetValueOrDefault(bagSlot));
         // Slots below 17 are not part of the bag and are refused like empty ones.
-        if (item is null || bagSlot < 17)
+        if (item is null || bagSlot < GameWorld.InventoryFirstSlot)
             return Fail(s, "Depola", $"yer {bagSlot}", "Çantada bu yerde eşya yok.");
         // Rare items are refused before any walking or opening.
         if (item.Ref?.IsRare == true)
@@ -112,7 +112,7 @@ public static class StorageOps
                 // 30 taken, a stack of 70 qualifies and 71 does not. The lowest slot wins.
                 var merge = s.World.Read((p, _) => p is null ? (byte?)null
                     : p.Inventory.Values
-                        .Where(i => i.Slot >= 17 && i.Slot != free.Value
+                        .Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.Slot != free.Value
                             && i.ItemId == itemId && i.Amount + amount <= maxStack)
                         .OrderBy(i => i.Slot).Select(i => (byte?)i.Slot).FirstOrDefault());
                 if (merge is not null)
@@ -197,14 +197,14 @@ public static class StorageOps
             if (p is null) return (byte?)null;
             // The scan starts at 17, the first bag slot. It returns null when the bag is full or
             // there is no player.
-            for (byte slot = 17; slot < p.InventoryCapacity; slot++)
+            for (byte slot = GameWorld.InventoryFirstSlot; slot < p.InventoryCapacity; slot++)
                 if (!p.Inventory.ContainsKey(slot)) return slot;
             return (byte?)null;
         });
 
     private static int BagCount(GameSession s, uint itemId)
         => s.World.Read((p, _) => p is null ? 0
-            : p.Inventory.Values.Where(i => i.Slot >= 17 && i.ItemId == itemId).Sum(i => i.Amount));
+            : p.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.ItemId == itemId).Sum(i => i.Amount));
 
     private static int StoredCount(GameSession s, uint itemId)
         => s.World.StorageSnapshot().Items.Values.Where(i => i.ItemId == itemId).Sum(i => i.Amount);

@@ -84,7 +84,7 @@ public sealed class TownRunner(
         // is no player.
         var (gold, magicByBag) = _s.World.Read((pl, _) => (
             pl?.Gold,
-            pl?.Inventory.Values.Where(i => i.Slot >= 17).ToDictionary(i => i.Slot, i => i.MagicOptions.Count)));
+            pl?.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot).ToDictionary(i => i.Slot, i => i.MagicOptions.Count)));
         // Capacity stays null until storage has loaded, so "unknown" is not read as zero room.
         int? storageCapacity = _s.World.StorageLoaded ? (int)_s.World.StorageSnapshot().Item1 : null;
         return state with { Gold = gold, OnceProgress = _once.Progress, StorageCapacity = storageCapacity, MagicOptions = magicByBag };
@@ -382,7 +382,7 @@ public sealed class TownRunner(
         // is logged; 60 is not.
         foreach (var rule in _cfg.Pickup.Rules.Where(r => r.Withdraw && r.ItemId != 0 && withdraws.All(w => w.ItemId != r.ItemId)))
         {
-            var inBag = state.Items.Where(i => i.Slot >= 17 && i.ItemId == rule.ItemId).Sum(i => i.Amount);
+            var inBag = state.Items.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.ItemId == rule.ItemId).Sum(i => i.Amount);
             if (rule.WithdrawAmount == 0 || inBag < rule.WithdrawAmount)
                 _log(LogLevel.Info, $"Şehir turu: '{rule.Name}' depoda yok; depodan alınamadı (çantada {inBag}).");
         }
@@ -444,7 +444,7 @@ public sealed class TownRunner(
         var name = refs.Item(planned.ItemId)?.Name ?? planned.ItemId.ToString();
         var current = _s.World.Read<int?>((pl, _) =>
         {
-            if (pl is null || !pl.Inventory.TryGetValue(planned.Slot, out var item) || item.ItemId != planned.ItemId || item.Slot < 17) return null;
+            if (pl is null || !pl.Inventory.TryGetValue(planned.Slot, out var item) || item.ItemId != planned.ItemId || item.Slot < GameWorld.InventoryFirstSlot) return null;
             return item.Amount;
         });
         if (current is not { } inSlot)
@@ -498,7 +498,7 @@ public sealed class TownRunner(
         var name = _s.World.Refs.Item(planned.ItemId)?.Name ?? planned.ItemId.ToString();
         var current = _s.World.Read<int?>((pl, _) =>
         {
-            if (pl is null || !pl.Inventory.TryGetValue(planned.Slot, out var item) || item.ItemId != planned.ItemId || item.Slot < 17) return null;
+            if (pl is null || !pl.Inventory.TryGetValue(planned.Slot, out var item) || item.ItemId != planned.ItemId || item.Slot < GameWorld.InventoryFirstSlot) return null;
             return item.Amount;
         });
         if (current is not { } inSlot)
@@ -553,7 +553,7 @@ public sealed class TownRunner(
             if (pl is null || !pl.Inventory.TryGetValue(planned.Slot, out var item)) return 0;
             // Only non-rare items in bag slots are sold; an item whose Ref is missing counts as 0
             // and is skipped.
-            return item.ItemId == planned.ItemId && item.Slot >= 17 && item.Ref is { IsRare: false } ? item.Amount : 0;
+            return item.ItemId == planned.ItemId && item.Slot >= GameWorld.InventoryFirstSlot && item.Ref is { IsRare: false } ? item.Amount : 0;
         });
         if (current <= 0)
         {
@@ -701,10 +701,10 @@ public sealed class TownRunner(
         else
             _log(LogLevel.Warning, "Onarım isteği kabul edildi ama hiçbir eşyanın dayanıklılığı artmadı (" + goldText + "); yükselme yok.");
         // Slots below 17 are the equipped gear.
-        var unchanged = report.Lines.Where(l => l.Slot < 17 && !l.Raised).ToList();
+        var unchanged = report.Lines.Where(l => l.Slot < InventoryConstants.WearCount && !l.Raised).ToList();
         if (unchanged.Count > 0)
             _log(LogLevel.Info, "Onarımda değişmeyen donanım: " + string.Join("; ", unchanged.Select(l => l.Text)) + ".");
-        foreach (var line in report.Unconfirmed.Where(l => l.Slot < 17))
+        foreach (var line in report.Unconfirmed.Where(l => l.Slot < InventoryConstants.WearCount))
             _log(LogLevel.Warning, "Onarım sonrası azami doğrulanamadı: " + line.Text + ".");
         if (raised.Count > 0 && spent == 0)
             _log(LogLevel.Warning, "Dayanıklılık yükseldi ama altın düşmedi; sunucu ücretsiz onarmış olabilir ya da altın güncellemesi gelmedi.");
@@ -855,7 +855,7 @@ public sealed class TownRunner(
     /// Totals every bag stack of the item, so checks go by item id, not by slot.
     /// </summary>
     private int BagCount(uint itemId) => _s.World.Read((pl, _) =>
-        pl is null ? 0 : pl.Inventory.Values.Where(i => i.Slot >= 17 && i.ItemId == itemId).Sum(i => i.Amount));
+        pl is null ? 0 : pl.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot && i.ItemId == itemId).Sum(i => i.Amount));
 
     private ulong Gold() => _s.World.Read((pl, _) => pl?.Gold ?? 0UL);
 
@@ -865,7 +865,7 @@ public sealed class TownRunner(
     private byte? FreeBagSlot() => _s.World.Read<byte?>((pl, _) =>
     {
         if (pl is null) return null;
-        for (byte slot = 17; slot < pl.InventoryCapacity; slot++)
+        for (byte slot = GameWorld.InventoryFirstSlot; slot < pl.InventoryCapacity; slot++)
             if (!pl.Inventory.ContainsKey(slot)) return slot;
         return null;
     });
@@ -1074,7 +1074,7 @@ public sealed class TownRunner(
                 // Gold is checked before bag room, so being short of gold is reported first.
                 var (gold, freeSlots) = _s.World.Read((pl, _) => (
                     pl?.Gold ?? 0UL,
-                    pl is null ? 0 : Math.Max(0, pl.InventoryCapacity - 17 - pl.Inventory.Keys.Count(k => k >= 17))));
+                    pl is null ? 0 : Math.Max(0, pl.InventoryCapacity - GameWorld.InventoryFirstSlot - pl.Inventory.Keys.Count(k => k >= GameWorld.InventoryFirstSlot))));
                 // A chunk is capped by what is left, by the stack size (at least 1) and by
                 // affordable units. For example, with 250 left, MaxStack 100, price 30 and gold
                 // 2000, the cap is min(250, 100, 2000/30 = 66), so 66.

@@ -294,7 +294,7 @@ public static class AlrorexParsers
                 p.ReadUInt();      // görev kimliği
                 SkipActiveQuest(p);
             }
-            d.ActiveQuests = (byte)activeCount;
+            d.ActiveQuests = activeCount;
             p.ReadByte();
             var repCount = p.ReadUInt();
             for (var k = 0; k < repCount; k++) { p.ReadUInt(); p.ReadUInt(); p.ReadUInt(); }

@@ -12,7 +12,7 @@ public sealed partial class GameActions
         // during this attempt.
         _world.ResetGuildStorage();
 
-        var talk = await TalkAsync(npcUid, 13, ct).ConfigureAwait(false);
+        var talk = await TalkAsync(npcUid, GuildStorageTalkOption, ct).ConfigureAwait(false);
         if (!talk.Success)
         {
             return Done("Guild deposu aç", NameOf(npcUid), new ActionOutcome(false,

@@ -87,7 +87,7 @@ public sealed partial class GameActions
         var res = await TrackAsync(p, "Uzmanlık", name, TimeSpan.FromSeconds(5), ct, reply).ConfigureAwait(false);
         // A rejection without a readable code is shown as "?".
         string message = res.Accepted ? "Sunucu uzmanlık yükseltmesini onayladı (0xB0A2)"
-            : res.Rejected ? "Sunucu reddetti (0xB0A2 hata " + (res.Reply!.Value.ErrorCode is { } makErrorCode ? $"0x{makErrorCode:X4}" : "?") + "; SP yetersiz veya seviye sınırı olabilir)"
+            : res.Rejected ? "Sunucu reddetti (0xB0A2 hata " + (res.Reply!.Value.ErrorCode is { } code ? $"0x{code:X4}" : "?") + "; SP yetersiz veya seviye sınırı olabilir)"
             : NoReply(res, "0xB0A2 gelmedi");
         // Show the state once the client's own SP echoes have landed.
         await Task.Delay(200, ct).ConfigureAwait(false);
@@ -123,13 +123,13 @@ public sealed partial class GameActions
         // A check result wins, then the state problem, then "bilinmiyor".
         string prereq = check is not null ? check.Decision.PrereqLine : stateProblem ?? "bilinmiyor";
 
-        OperationSupport level = OperationSupport.SkillLearn;
+        OperationSupport support = OperationSupport.SkillLearn;
         // Both branches report failure, and the before and after texts are identical because
         // nothing is sent.
         return Task.FromResult(Done("Beceri öğren", name, new ActionOutcome(false,
-            level.Supported
+            support.Supported
                 ? "Gönderilmedi: doğrulanmış istek kurucusu bu sürümde yok. Önkoşul: " + prereq
-                : "Gönderilmedi: " + level.Reason + " Önkoşul: " + prereq,
+                : "Gönderilmedi: " + support.Reason + " Önkoşul: " + prereq,
             0, pointsBefore, pointsBefore) { Trace = NotSent() }));
     }
 

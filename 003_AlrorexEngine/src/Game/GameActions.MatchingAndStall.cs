@@ -353,13 +353,13 @@ public sealed partial class GameActions
                 new TownItem(i.Slot, i.ItemId, i.Amount, i.Durability,
                     MaxSource: DurabilitySource.Unknown) { OptLevel = i.OptLevel }).ToList();
             var options = pl.Inventory.Values.ToDictionary(i => i.Slot, i => i.MagicOptions.Count);
-            var rule = pl.Inventory.GetValueOrDefault(item.BagSlot);
+            var bagItem = pl.Inventory.GetValueOrDefault(item.BagSlot);
             // The slot's item is copied inside the read, so later checks work on one consistent
             // snapshot.
-            var copy = rule == null ? null : new ItemData
+            var copy = bagItem == null ? null : new ItemData
             {
-                Slot = rule.Slot, ItemId = rule.ItemId, Ref = rule.Ref,
-                Amount = rule.Amount, OptLevel = rule.OptLevel,
+                Slot = bagItem.Slot, ItemId = bagItem.ItemId, Ref = bagItem.Ref,
+                Amount = bagItem.Amount, OptLevel = bagItem.OptLevel,
             };
             var state = new TownState(0, 0, 0, pl.Level, inventory, Array.Empty<uint>(), null);
             return (Item: copy, State: state, Options: options);

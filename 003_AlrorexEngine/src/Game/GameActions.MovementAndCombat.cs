@@ -269,7 +269,7 @@ public sealed partial class GameActions
         // Yanıt: uid u32, varış var mı u8, [varsa] bölge u16 + koordinatlar (bölgenin üst biti
         // zindanı, yani int koordinatı gösterir).
         var uid = me.Value.UniqueId;
-        ushort region = (ushort)target.Region;
+        ushort region = target.Region;
         var rule = new ReplyRule(0xB021, r =>
         {
             // A reply for another unique id returns null, meaning it does not belong to this
@@ -290,8 +290,7 @@ public sealed partial class GameActions
                     why: "yankıdaki varış noktası istekteki noktadan farklı (sunucu yolu kısaltmış ya da başka bir hareket olabilir)");
         }, false);
         var res = await TrackAsync(p, "Yürü", detail, TimeSpan.FromSeconds(3), ct, rule).ConfigureAwait(false);
-        var afterP = Me();
-        GamePosition? after = afterP?.Pos;
+        GamePosition? after = Me()?.Pos;
         var ok = res.Accepted;
         string msg;
         if (ok)

@@ -115,10 +115,10 @@ public sealed partial class GameActions
             ? "Sunucu atılmayı bildirdi (0x3864 tür 3, neden 4)"
             : res.Accepted ? "Üye partiden çıktı ama atılma doğrulanamadı: " + res.Reply!.Value.Why
             : NoReply(res, "5 sn içinde üyenin ayrıldığı bildirilmedi (0x3864 tür 3 gelmedi)");
-        var now = _world.PartyCopy();
+        var partyAfter = _world.PartyCopy();
         return Done("Partiden at", detail,
             new ActionOutcome(res.Accepted && res.Reply!.Value.Certain, reasonLine, res.Ms,
-                Before: $"partide {party.Members.Count} üye", After: now is null ? "parti yok" : $"partide {now.Members.Count} üye")
+                Before: $"partide {party.Members.Count} üye", After: partyAfter is null ? "parti yok" : $"partide {partyAfter.Members.Count} üye")
             { Trace = TraceOf(0x7063, res) });
     }
 
@@ -240,10 +240,10 @@ public sealed partial class GameActions
             : res.Accepted ? $"Sunucu kabul etti (0x{reply:X4} [1]) ama {target} {PartyDataWait.TotalSeconds:0} sn içinde parti verisinde görünmedi"
             : res.Rejected ? $"Davet reddedildi/başarısız (0x{reply:X4}{PartyTexts.InviteCode(res.Reply!.Value.ErrorCode)})"
             : NoReply(res, $"{InviteReplyTimeout.TotalSeconds:0} sn içinde yanıt yok (karşı taraf yanıtlamadı)");
-        var now = _world.PartyCopy();
+        var partyAfter = _world.PartyCopy();
         return Done("Parti daveti", detail,
             new ActionOutcome(confirmed, verdict, res.Ms, Before: party is null ? "parti yok" : $"partide {party.Members.Count} üye",
-                After: now is null ? "parti yok" : $"partide {now.Members.Count} üye")
+                After: partyAfter is null ? "parti yok" : $"partide {partyAfter.Members.Count} üye")
             { Trace = TraceOf(opcode, res) });
     }
     /// <summary>Answer an invitation shown to the user. With an inviter given, only the still pending party invitation

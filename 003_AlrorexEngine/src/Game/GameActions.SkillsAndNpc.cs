@@ -332,9 +332,10 @@ public sealed partial class GameActions
                 {
                     Trace = NotSent()
                 });
-        // T4 of 3 or 4 selects the vehicle dismiss opcode 0x7116. Anything else uses 0x70C6.
-        var isVehicle = pet.T4 is 3 or 4;
-        var p = new Packet(isVehicle ? (ushort)0x7116 : (ushort)0x70C6);
+        // T4 of 3 or 4 (attack or pickup pet, see GameWorld.PetKindName) selects the dismiss
+        // opcode 0x7116. Anything else uses 0x70C6.
+        var isAttackOrPickPet = pet.T4 is 3 or 4;
+        var p = new Packet(isAttackOrPickPet ? (ushort)0x7116 : (ushort)0x70C6);
         p.WriteUInt(uid);
         // Started before sending, so the reported time includes the send.
         var sw = Stopwatch.StartNew();

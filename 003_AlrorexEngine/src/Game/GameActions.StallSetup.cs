@@ -34,7 +34,7 @@ public sealed partial class GameActions
             return StallNotSent(label, detail, "tezgâh zaten açık ve satışta.");
 
         // An open stall that is not selling only needs to be set to selling. The title check and
-        // description request apply only to a new stall.
+        // create request apply only to a new stall.
         var reopen = before.State == StallState.Open;
         if (!reopen)
         {
@@ -52,7 +52,7 @@ public sealed partial class GameActions
         foreach (var item in items)
             if (toAdd.Count + before.Items.Count >= 10)
             {
-                notAdded.Add($"{ItemText(_world.Refs, item)}: tezgâh dolu ({byte.MaxValue / 0x19} yer)");
+                notAdded.Add($"{ItemText(_world.Refs, item)}: tezgâh dolu (10 yer)");
             }
             else
             {
@@ -95,17 +95,17 @@ public sealed partial class GameActions
             // The world state is marked as starting before the send. On failure it is marked
             // failed, so it does not stay in a pending state.
             _world.StallRequestStarting(StallRequestKind.Create, text, byUser);
-            var (described, description) = await StallSendAsync(StallRequestKind.Create,
+            var (created, createOutcome) = await StallSendAsync(StallRequestKind.Create,
                 StallCreateRequest(text), $"'{text}'", ct).ConfigureAwait(false);
-            if (!described)
+            if (!created)
             {
                 _world.StallRequestFailed(StallRequestKind.Create,
-                    "Tezgâh kurulamadı: " + description.Message);
+                    "Tezgâh kurulamadı: " + createOutcome.Message);
                 return Done(label, detail, new ActionOutcome(false,
-                    "Tezgâh kurulamadı: " + description.Message + notAddedText,
-                    description.ResponseMs)
+                    "Tezgâh kurulamadı: " + createOutcome.Message + notAddedText,
+                    createOutcome.ResponseMs)
                 {
-                    Trace = description.Trace is { } descriptionTrace ? descriptionTrace with { LedgerId = 0 } : null
+                    Trace = createOutcome.Trace is { } createTrace ? createTrace with { LedgerId = 0 } : null
                 });
             }
         }
@@ -119,7 +119,7 @@ public sealed partial class GameActions
             var current = _world.StallInfo();
             // The search covers slots 0–9. Because 255 can never be a real slot here, the
             // byte.MaxValue fallback means no slot is free.
-            var slot = Enumerable.Range(0, byte.MaxValue / 0x19).Select(i => (byte)i)
+            var slot = Enumerable.Range(0, 10).Select(i => (byte)i)
                 .FirstOrDefault(s => current.Items.All(e => e.Slot != s), byte.MaxValue);
             if (slot == byte.MaxValue)
             {
@@ -148,7 +148,7 @@ public sealed partial class GameActions
         // This count comes from the world state, so it includes items that were already on the
         // stall.
         var snapshotAfterAdds = _world.StallInfo();
-        // The stall was already described at this point. With no items it is not set to selling,
+        // The stall was already created at this point. With no items it is not set to selling,
         // and the message tells the user to close it.
         if (snapshotAfterAdds.Items.Count == 0)
         {

@@ -21,15 +21,15 @@ public sealed partial class GameActions
         public async Task<ActionOutcome> SummonPetAsync(byte slot, CancellationToken ct)
         {
             // Kullanmadan önce eşyayı ve pet durumunu oku.
-            var (itemName, cat) = _world.Read((p, _) => p?.Inventory.GetValueOrDefault(slot) is { Ref.IsPet: true } item
+            var (itemName, petState) = _world.Read((p, _) => p?.Inventory.GetValueOrDefault(slot) is { Ref.IsPet: true } item
                 ? (item.Ref.Name, item.PetState)
                 : ((string?)null, (byte?)null));
             if (itemName == null)
                 return Done("Pet çağır", "yer " + slot, new ActionOutcome(false, "Bu yerde pet eşyası yok; istek gönderilmedi.") { Trace = NotSent(null) });
             // Pet state 2 is reported as already called and 4 as dead; both stop here without
             // sending the item use.
-            if (cat is 2 or 4)
-                return Done("Pet çağır", itemName, new ActionOutcome(false, cat == 2 ? "Pet zaten çağrılmış." : "Pet ölü; önce canlandırılmalı.") { Trace = NotSent(null) });
+            if (petState is 2 or 4)
+                return Done("Pet çağır", itemName, new ActionOutcome(false, petState == 2 ? "Pet zaten çağrılmış." : "Pet ölü; önce canlandırılmalı.") { Trace = NotSent(null) });
             // Snapshot the existing pet ids before the use, so only a pet that appears afterwards
             // counts as the one just called.
             var before = _world.Pets().Select(c => c.UniqueId).ToHashSet();

@@ -102,7 +102,7 @@ public sealed partial class GameActions
         // is shorter than 2 bytes.
         var loadingRegion = LoadingRegion(res.Packet);
         var confirmedRegion = await WaitWorldReloadAsync(loadedBefore, TeleportArrivalTimeout, ct).ConfigureAwait(false);
-        var follow = ctx.Destination;
+        var destination = ctx.Destination;
         if (!confirmedRegion)
             return Done(label, detail, new ActionOutcome(false,
                 $"Yükleme başladı ({reply}{(loadingRegion is { } r ? $" bölge {r}" : string.Empty)}) ama {TeleportArrivalTimeout.TotalSeconds:0} sn içinde yeni karakter verisi gelmedi: başarı yazılmadı.",
@@ -116,14 +116,14 @@ public sealed partial class GameActions
                 $"Yeni karakter verisi geldi ama karakter okunamadı: başarı yazılmadı.", res.Ms, beforeText, afterText) { Trace = TraceOf(request.Opcode, res) });
         // Arrival must agree with the destination in both the loading region and the character's
         // region and position.
-        var drift = TeleportRules.ArrivalProblem(follow.Point, loadingRegion, playerRegion, playerX, playerY);
+        var drift = TeleportRules.ArrivalProblem(destination.Point, loadingRegion, playerRegion, playerX, playerY);
         if (drift is not null)
             return Done(label, detail, new ActionOutcome(false, $"Işınlanma doğrulanamadı: {drift}.", res.Ms, beforeText, afterText) { Trace = TraceOf(request.Opcode, res) with { Correlation = ActionCorrelation.Unmatched, CorrelationNote = $"varış hedefle tutmadı: {drift}" } });
         // This is the straight-line distance to the destination point. For example, an offset of
         // (3, 4) gives 5 units.
-        var radius = Math.Sqrt(Math.Pow(playerX - follow.Point.X, 2) + Math.Pow(playerY - follow.Point.Y, 2));
+        var distance = Math.Sqrt(Math.Pow(playerX - destination.Point.X, 2) + Math.Pow(playerY - destination.Point.Y, 2));
         return Done(label, detail, new ActionOutcome(true,
-            $"Işınlandı: {follow.Point.Name} — sunucu {reply} bölge {loadingRegion} + yeni karakter verisi (bölge {playerRegion}, X:{playerX:0.0} Y:{playerY:0.0}; hedef noktasına {radius:0} birim ≤ {follow.Point.Radius}).",
+            $"Işınlandı: {destination.Point.Name} — sunucu {reply} bölge {loadingRegion} + yeni karakter verisi (bölge {playerRegion}, X:{playerX:0.0} Y:{playerY:0.0}; hedef noktasına {distance:0} birim ≤ {destination.Point.Radius}).",
             res.Ms, beforeText, afterText) { Trace = TraceOf(request.Opcode, res) });
     }
 

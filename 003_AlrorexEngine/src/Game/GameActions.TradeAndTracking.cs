@@ -248,7 +248,7 @@ public sealed partial class GameActions
         _world.Read<string>((pl, _) => pl is null
             ? "?"
             : $"altın {pl.Gold:N0}; " + string.Join(", ", pl.Inventory.Values
-                .Where(i => i.Slot < 17 && i.Durability > 0)
+                .Where(i => i.Slot < InventoryConstants.WearCount && i.Durability > 0)
                 .Select(i => $"{i.Ref?.Name ?? i.ItemId.ToString()} {i.Durability}")));
 
     /// <summary>

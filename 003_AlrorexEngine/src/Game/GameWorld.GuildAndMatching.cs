@@ -413,11 +413,11 @@ public sealed partial class GameWorld
 
     private void OnPartyMatchingJoinRequest(Packet p, Action<WorldEventKind, string, uint?, object?> raise)
     {
-        var ownerId = p.ReadUInt();
-        var playerId = p.ReadUInt();
-        _matchingRequest = new PartyMatchingRequestView(DateTime.UtcNow, ownerId, playerId);
-        Note("Davet", $"Eşleştirme katılım isteği #{ownerId}");
-        raise(WorldEventKind.PartyChanged, $"Parti eşleştirme katılım isteği: #{ownerId} (tür {playerId})", null, _matchingRequest);
+        var requestId = p.ReadUInt();
+        var requestType = p.ReadUInt();
+        _matchingRequest = new PartyMatchingRequestView(DateTime.UtcNow, requestId, requestType);
+        Note("Davet", $"Eşleştirme katılım isteği #{requestId}");
+        raise(WorldEventKind.PartyChanged, $"Parti eşleştirme katılım isteği: #{requestId} (tür {requestType})", null, _matchingRequest);
     }
 
     /// <summary>
@@ -432,8 +432,8 @@ public sealed partial class GameWorld
     {
         _departures.Add(new PartyDepartureView(DateTime.UtcNow, memberId,
             name ?? memberId.ToString(), reason));
-        // Keeps only the 20 most recent departures and drops the oldest first.
-        if (_departures.Count > 20) _departures.RemoveAt(0);
+        // Keeps only the MaxDepartures most recent departures and drops the oldest first.
+        if (_departures.Count > MaxDepartures) _departures.RemoveAt(0);
     }
 
     public PartyData? PartyCopy()

@@ -138,17 +138,17 @@ public sealed partial class GameWorld
             }
             case 9:   // sold to an NPC
             {
-                var id = p.ReadByte();
+                var slot = p.ReadByte();
                 var count = p.ReadUShort();
                 _ = p.ReadUInt(); _ = p.ReadByte();
-                if (items.TryGetValue(id, out var sold))
+                if (items.TryGetValue(slot, out var sold))
                 {
                     // A count at or above the stack removes the item entirely.
-                    if (count >= sold.Amount) items.Remove(id);
+                    if (count >= sold.Amount) items.Remove(slot);
                     else sold.Amount -= count;
                 }
                 _stats.OnReason(GoldReason.Sales, DateTime.UtcNow);
-                raise(WorldEventKind.Inventory, $"NPC'ye satıldı: yer {id} ×{count}", null, id);
+                raise(WorldEventKind.Inventory, $"NPC'ye satıldı: yer {slot} ×{count}", null, slot);
                 break;
             }
             case 14:  // an item added by the server
@@ -279,7 +279,7 @@ public sealed partial class GameWorld
     private DurabilityInfo? DurabilityState(ItemData item, bool includeBag = false)
     {
         // Slots 17 and above are bag cells.
-        if (!includeBag && item.Slot >= 17) return null;   // only worn slots unless the bag is asked for
+        if (!includeBag && item.Slot >= InventoryFirstSlot) return null;   // only worn slots unless the bag is asked for
         if (item.Durability is not { } now || !HasDurability(item)) return null;
         return _durability.Assess(DurabilityKeyOf(item), now, EstimateOf(item));
     }
@@ -329,7 +329,7 @@ public sealed partial class GameWorld
                     var key = DurabilityKeyOf(i);
                     var current = DurabilityState(i);
                     var floor = _durability.Seen(key);
-                    var wornNow = i.Slot < 17;
+                    var wornNow = i.Slot < InventoryConstants.WearCount;
                     return new RepairCheckItem(i.Slot, key, i.Ref?.Name ?? i.ItemId.ToString(),
                         i.Durability!.Value, EstimateOf(i),
                         wornNow,                                                  // equipped
@@ -363,7 +363,7 @@ public sealed partial class GameWorld
         // item makes the wait last the full settle time. The read goes through Read rather than
         // holding _gate across the delay.
         while (Environment.TickCount64 < deadline && Read((player, _) => check.Items.Count(i => FindItem(player, i)?.Durability == i.Before)) > 0)
-            await Task.Delay(PickupGroundMax, ct).ConfigureAwait(false);
+            await Task.Delay(100, ct).ConfigureAwait(false);
         List<WorldEvent> events = [];
         RepairReport report;
         lock (_gate)
@@ -371,8 +371,8 @@ public sealed partial class GameWorld
             var lines = new List<RepairLine>();
             foreach (var entry in check.Items)
             {
-                var now = FindItem(_player, entry);
-                if (now?.Durability is not { } after)   // moved or dropped mid-check
+                var current = FindItem(_player, entry);
+                if (current?.Durability is not { } after)   // moved or dropped mid-check
                 {
                     lines.Add(new RepairLine(entry.Slot, entry.Name, entry.Before, entry.Before, entry.Estimate, null,
                         "eşya artık envanterde değil; öğrenilmedi"));

@@ -47,8 +47,8 @@ public sealed partial class GameWorld
             {
                 var zone = m.Position.Region != 0 ? _refs.ZoneName(m.Position.Region) : string.Empty;
                 var known = m.Position.Region != 0;   // zero means the server gave no position — not town 0
-                var away = _observedMembers.TryGetValue(m.MemberId, out var observed) ? observed.At : null;
-                return new PartyMemberInfoView(m.MemberId, zone, known, away);
+                var joinedUtc = _observedMembers.TryGetValue(m.MemberId, out var observed) ? observed.At : null;
+                return new PartyMemberInfoView(m.MemberId, zone, known, joinedUtc);
             }).ToList(),
             LeaderChange = _party == null ? null : _leaderChange,
             OutgoingInvites = outgoing
@@ -87,8 +87,8 @@ public sealed partial class GameWorld
             return;
         }
 
-        // Only members first seen after the baseline get a join time. The "away" value shown per
-        // member is that time, or null for original members.
+        // Only members first seen after the baseline get a join time. The "joinedUtc" value shown
+        // per member is that time, or null for original members.
         foreach (var member in _party.Members)
             if (!_observedMembers.ContainsKey(member.MemberId))
                 _observedMembers[member.MemberId] = (member.Name, now);
@@ -118,7 +118,7 @@ public sealed partial class GameWorld
             _outgoingInvites.Add(invite);
             // At most 10 invites are kept and the oldest is dropped whatever its state. A later
             // result for a dropped ID finds nothing and is ignored.
-            if (_outgoingInvites.Count > 10)
+            if (_outgoingInvites.Count > MaxOutgoingInvites)
                 _outgoingInvites.RemoveAt(0);
             _revision++;
             return invite.Id;
@@ -232,10 +232,10 @@ public sealed partial class GameWorld
             _petInventoryErrors.TryGetValue(pet.UniqueId, out var inventoryError);
             var items = inventory?.Items.Values.Select(i => new PetInventoryItemView(i.Slot, i.ItemId, i.Ref?.Name ?? i.ItemId.ToString(),
                 i.Amount, i.Ref?.Icon ?? string.Empty, i.OptLevel)).ToList() ?? [];
-            // Hgp is scaled with integer division. For example, Hgp 5000 gives half of
-            // PickupGroundMax, rounded down.
+            // Hgp is scaled to a percentage with integer division. For example, Hgp 5000 gives 50,
+            // rounded down.
             details.Add(new PetStatusView(pet.UniqueId, pet.RefId, pet.T4, PetKindName(pet.T4), pet.Name, pet.Level,
-                pet.Hp, pet.MaxHp, pet.Hgp.HasValue ? pet.Hgp.Value * PickupGroundMax / 10000 : null, pet.Dead,
+                pet.Hp, pet.MaxHp, pet.Hgp.HasValue ? pet.Hgp.Value * 100 / CosData.MaxHgp : null, pet.Dead,
                 _entities.ContainsKey(pet.UniqueId), BadEffectNames.Describe(pet.BadEffects), pet.OwnerUid,
                 inventory?.Capacity, inventory?.Items.Count, inventoryError, items, pet.Exp,
                 _petSummonedUtc.TryGetValue(pet.UniqueId, out var summoned) ? summoned : null));

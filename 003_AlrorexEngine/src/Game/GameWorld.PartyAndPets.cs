@@ -27,7 +27,7 @@ public sealed partial class GameWorld
                 ? new TownItem(i.Slot, i.ItemId, i.Amount, i.Durability, null, false, true, DurabilitySource.None, i.OptLevel)
                 : new TownItem(i.Slot, i.ItemId, i.Amount, i.Durability, state.Max, state.Worn, state.Known, state.Source, i.OptLevel)).ToList();
             // The first 17 slots are equipment; only the rows after them count toward free space.
-            int free = Math.Max(0, _player.InventoryCapacity - 17 - _player.Inventory.Keys.Count(k => k >= 17));
+            int free = Math.Max(0, _player.InventoryCapacity - InventoryFirstSlot - _player.Inventory.Keys.Count(k => k >= InventoryFirstSlot));
             // Storage stays null until a complete storage sequence has been parsed, so callers can
             // tell "not loaded" apart from "empty".
             var storage = StorageLoaded
@@ -192,13 +192,13 @@ public sealed partial class GameWorld
     {
         if (_player == null) return;
         // 17 equipment slots are structural; only main container rows count as free space.
-        int free = _player.InventoryCapacity - 17 - _player.Inventory.Keys.Count(k => k >= 17);
+        int free = _player.InventoryCapacity - InventoryFirstSlot - _player.Inventory.Keys.Count(k => k >= InventoryFirstSlot);
         // This latch means the full note is written once per fill. It resets as soon as a slot
         // frees up, and a negative count also counts as full.
         if (free <= 0 && !_inventoryFullNoted)
         {
             _inventoryFullNoted = true;
-            Note("Envanter dolu", $"Envanter doldu ({_player.InventoryCapacity - 17} yer)");
+            Note("Envanter dolu", $"Envanter doldu ({_player.InventoryCapacity - InventoryFirstSlot} yer)");
         }
         else if (free > 0)
             _inventoryFullNoted = false;
@@ -238,7 +238,7 @@ public sealed partial class GameWorld
             NotePetEvent(pet, "çağrıldı", $"{PetKindName(pet.T4)} {pet.Name} çağrıldı (0x30C8, HP {pet.Hp}/{pet.MaxHp})");
         // HGP is in hundredths of a percent with integer division: 5000 shows as 50%, and 9999 as
         // 99%.
-        raise(WorldEventKind.PetChanged, $"Pet/binek verisi: {pet.Name} HP {pet.Hp}/{pet.MaxHp}{(pet.Hgp is { } h ? $", HGP {h * 100 / 10000}%" : string.Empty)}", uid, null);
+        raise(WorldEventKind.PetChanged, $"Pet/binek verisi: {pet.Name} HP {pet.Hp}/{pet.MaxHp}{(pet.Hgp is { } h ? $", HGP {h * 100 / CosData.MaxHgp}%" : string.Empty)}", uid, null);
     }
 
     /// <summary>Sets the state byte on the inventory rows that hold the pet with the given ref id.</summary>
@@ -275,7 +275,7 @@ public sealed partial class GameWorld
                 break;
             case 4 when pet.T4 == 3:
                 pet.Hgp = p.ReadUShort();
-                raise(WorldEventKind.PetChanged, $"Pet HGP {pet.Hgp * 100 / 10000}%", uid, null);
+                raise(WorldEventKind.PetChanged, $"Pet HGP {pet.Hgp * 100 / CosData.MaxHgp}%", uid, null);
                 break;
             case 5:
                 pet.Name = p.ReadString()!;

@@ -55,8 +55,8 @@ public sealed partial class GameWorld
             }
             // Slots below 17 are equipment and the rest are bag slots. The same split is used for
             // pet items and the free-slot count.
-            var inv = pl?.Inventory.Values.Where(i => i.Slot >= 17).Select(InvView).ToList() ?? [];
-            var equip = pl?.Inventory.Values.Where(i => i.Slot < 17).Select(InvView).ToList() ?? [];
+            var inv = pl?.Inventory.Values.Where(i => i.Slot >= InventoryFirstSlot).Select(InvView).ToList() ?? [];
+            var equip = pl?.Inventory.Values.Where(i => i.Slot < InventoryConstants.WearCount).Select(InvView).ToList() ?? [];
             var skills = pl?.Skills.Select(ToSkillView).ToList() ?? [];
             var buffs = pl?.State.Buffs.Select(b =>
             {
@@ -73,7 +73,7 @@ public sealed partial class GameWorld
             // Players are capped at 200 separately from maxEntities, except when maxEntities is
             // zero or negative, which yields no players. Non-players are capped at maxEntities.
             // The merged list is re-sorted by distance.
-            var entities = local.Where(x => x.e.Kind == EntityKind.Player).Take(maxEntities <= 0 ? 0 : 200)
+            var entities = local.Where(x => x.e.Kind == EntityKind.Player).Take(maxEntities <= 0 ? 0 : SnapshotMaxPlayers)
                 .Concat(local.Where(x => x.e.Kind != EntityKind.Player).Take(maxEntities))
                 .OrderBy(x => playerPos?.DistanceTo(x.pos) ?? 0).Select(x => new EntityView(
                     x.e.UniqueId, x.e.RefId, x.e.Kind.ToString(), x.e.Name, x.e.Code, x.pos.X, x.pos.Y, x.pos.Region,
@@ -87,8 +87,8 @@ public sealed partial class GameWorld
             // HpMp packs two nibbles, each scaled by 10. For example, 0x7A gives 70 for HP and 100
             // for MP.
             var party = _party is null ? null : new PartyView(_party.PartyId, _party.LeaderId, PartySettingText(_party.Setting), _party.Members.Select(m => new PartyMemberView(m.MemberId, m.Name, m.Guild, m.Level, (byte)((m.HpMp >> 4) * 10), (byte)((m.HpMp & 0x0F) * 10), m.Position.Region, m.Position.X, m.Position.Y)).ToList());
-            var pets = _pets.Values.Select(c => new CosView(c.UniqueId, c.RefId, c.T4 switch { 1 => "Binek", 2 => "Kervan", 3 => "Saldırı peti", 4 => "Toplama peti", 9 => "Fellow", _ => "COS" }, c.Name, c.Hp, c.MaxHp, BadEffectNames.Describe(c.BadEffects), c.T4, c.Level, c.Hgp is { } h ? h * PickupGroundMax / 10000 : null, c.Dead)).ToList();
-            var petItems = pl?.Inventory.Values.Where(i => i.Slot >= 17 && (i.Ref?.IsPet ?? false))
+            var pets = _pets.Values.Select(c => new CosView(c.UniqueId, c.RefId, c.T4 switch { 1 => "Binek", 2 => "Kervan", 3 => "Saldırı peti", 4 => "Toplama peti", 9 => "Fellow", _ => "COS" }, c.Name, c.Hp, c.MaxHp, BadEffectNames.Describe(c.BadEffects), c.T4, c.Level, c.Hgp is { } h ? h * 100 / CosData.MaxHgp : null, c.Dead)).ToList();
+            var petItems = pl?.Inventory.Values.Where(i => i.Slot >= InventoryFirstSlot && (i.Ref?.IsPet ?? false))
                 .Select(i => new PetItemView(i.Slot, i.ItemId, i.Ref!.Name, i.Ref.T4 switch { 1 => "Saldırı peti", 2 => "Toplama peti", 3 => "Fellow", _ => $"pet {i.Ref.T4}" }, i.PetState, i.PetName))
                 .ToList() ?? [];
 
@@ -97,7 +97,7 @@ public sealed partial class GameWorld
                 Revision = _revision,
                 Character = character,
                 InventoryCapacity = pl?.InventoryCapacity ?? (byte)0,
-                InventoryFree = pl is null ? null : Math.Max(0, pl.InventoryCapacity - 17 - inv.Count),
+                InventoryFree = pl is null ? null : Math.Max(0, pl.InventoryCapacity - InventoryFirstSlot - inv.Count),
                 Inventory = inv,
                 Equipment = equip,
                 Skills = skills,
@@ -263,7 +263,7 @@ public sealed partial class GameWorld
         var inv = new SocialInviteView(DateTime.UtcNow, type, player, who, "gönderilmedi: kabul/ret biçimi ALROREX'da doğrulanmadı (kanıt yok)");
         _social.Invites.Add(inv);
         // Only the latest 20 invites are kept.
-        if (_social.Invites.Count > 20) _social.Invites.RemoveAt(0);
+        if (_social.Invites.Count > MaxSocialInvites) _social.Invites.RemoveAt(0);
         Note("Davet", inv.TypeText + ": " + who + " (yanıt gönderilmez)");
     }
 }

@@ -164,7 +164,7 @@ public sealed partial class GameWorld
             _stall.Sales.Add(sale);
             _stall.SalesTotal++;
             // Only the newest 200 sales are kept, but SalesTotal keeps counting past the cap.
-            if (_stall.Sales.Count > 200) _stall.Sales.RemoveAt(0);
+            if (_stall.Sales.Count > StallMaxSales) _stall.Sales.RemoveAt(0);
             _stall.Items.Clear();
             _stall.Items.AddRange(remaining);
             _stats.OnReason(GoldReason.Sales, when);
@@ -414,7 +414,7 @@ public sealed partial class GameWorld
         // the newest 10 are kept.
         _tradeRequests.RemoveAll(r => r.PlayerUid == player);
         _tradeRequests.Add(new TradeRequestView(player, name, DateTime.UtcNow));
-        while (_tradeRequests.Count > 10) _tradeRequests.RemoveAt(0);
+        while (_tradeRequests.Count > MaxTradeRequests) _tradeRequests.RemoveAt(0);
         Note("Davet", $"Takas isteği: {name} (yanıt gönderilmez: istek biçimi ALROREX'da doğrulanmadı)");
         return true;
     }

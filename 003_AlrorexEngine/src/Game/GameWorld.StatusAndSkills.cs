@@ -334,12 +334,12 @@ public sealed partial class GameWorld
     private void OnSkillEnd(Packet p, Action<WorldEventKind, string, uint?, object?> raise)
     {
         if (p.ReadByte() != 1) return;
-        uint executor = p.ReadUInt();
+        uint actionId = p.ReadUInt();
         p.ReadUInt();
         byte flag = p.ReadByte();
         // The first id is passed as the action id and the executor as 0. Kill attribution then
         // comes from the cast log, and a flag-8 position is only applied to an entity keyed 0.
-        ReadActionDetail(p, flag, 0, executor);
+        ReadActionDetail(p, flag, 0, actionId);
     }
 
     private string EntityLabel(uint uid)

@@ -110,7 +110,7 @@ public sealed partial class GameWorld
                         return Deny("çanta yeri bildirilmedi");
                     // Slots below 17 are treated as equipped, so 17 is the lowest bag slot
                     // accepted.
-                    if (bagSlot < 17)
+                    if (bagSlot < InventoryConstants.WearCount)
                         return Deny($"kuşanılmış eşya takasa konamaz (yer {bagSlot})");
                     if (!me.Inventory.TryGetValue(bagSlot, out var item))
                         return Deny($"yer {bagSlot} boş (eşya artık yok); Envanter'i yenileyin");
@@ -143,13 +143,13 @@ public sealed partial class GameWorld
                     if (c.TradeSlot is not { } tradeSlot)
                         return Deny("takas yeri bildirilmedi");
                     // The lookup is by trade-window slot in our own offer, not by bag slot.
-                    var theirs = t.Mine.FirstOrDefault(v => v.TradeSlot == tradeSlot);
-                    if (theirs is null)
+                    var ours = t.Mine.FirstOrDefault(v => v.TradeSlot == tradeSlot);
+                    if (ours is null)
                         return Deny($"takas yeri {tradeSlot}'de eşyamız yok");
-                    if (c.ExpectedItemId is { } want2 && want2 != theirs.ItemId)
-                        return Deny($"takas yeri {tradeSlot}'de artık başka eşya var (beklenen [{want2}], bulunan {theirs.Name} [{theirs.ItemId}])");
+                    if (c.ExpectedItemId is { } want2 && want2 != ours.ItemId)
+                        return Deny($"takas yeri {tradeSlot}'de artık başka eşya var (beklenen [{want2}], bulunan {ours.Name} [{ours.ItemId}])");
                     // Bag slot, item and amount come from the offer entry, not from the command.
-                    return Base(t.PartnerUid, t.PartnerName, bag: theirs.BagSlot, item: theirs.ItemId, amount: theirs.Amount, tradeSlot: tradeSlot);
+                    return Base(t.PartnerUid, t.PartnerName, bag: ours.BagSlot, item: ours.ItemId, amount: ours.Amount, tradeSlot: tradeSlot);
 
                 case TradeCommandKind.SetGold:
                     if (botRunning)
@@ -271,7 +271,7 @@ public sealed partial class GameWorld
             Convert.ToHexString(payloadSpan[..Math.Min(payloadSpan.Length, 32)]),
             InviteLabel(type)));
         // The list holds the 10 newest entries; the 11th add drops the oldest at index 0.
-        if (_unknownInvites.Count > 10)
+        if (_unknownInvites.Count > MaxUnknownInvites)
             _unknownInvites.RemoveAt(0);
         AddWarning($"0x3080 tanınmayan davet/istek türü {type} ({name}): yanıt verilmedi; "
             + "birlik partisi daveti olabilir — doğrulanmadı.");

@@ -147,7 +147,7 @@ public sealed partial class GameWorld
     private bool OnAvatarOperation(byte type, Packet p, Action<WorldEventKind, string, uint?, object?> raise)
     {
         // Other types return false so another handler can take the packet.
-        if (type is not (byte)0x23 and not (byte)0x24) return false;
+        if (type is not AvatarToBagOperation and not BagToAvatarOperation) return false;
         // With no character loaded, the packet is still claimed but not read.
         if (_player is not { } oplayer) return true;
         bool toBag = type == AvatarToBagOperation; // 35: avatar → çanta, 36: çanta → avatar
@@ -195,8 +195,8 @@ public sealed partial class GameWorld
         var movedRef = moved.Ref;
         if (movedRef is not null && !movedRef.IsAvatar) AddWarning($"Avatar taşıma{chain}: {direction} — taşınan eşya avatar türünde değil ({movedRef.Name}, tür {movedRef.T1}/{movedRef.T2}/{movedRef.T3}/{movedRef.T4}); sunucu yanıtı yine uygulandı.");
         // This is the avatar-side slot in either direction.
-        byte srcSlot = toBag ? src : dst; // avatar tarafı
-        if (srcSlot >= AvatarCapacity) AddWarning($"Avatar taşıma{chain}: avatar yeri {srcSlot} beklenen 0–{AvatarCapacity - 1} aralığında değil.");
+        byte avatarSlot = toBag ? src : dst; // avatar tarafı
+        if (avatarSlot >= AvatarCapacity) AddWarning($"Avatar taşıma{chain}: avatar yeri {avatarSlot} beklenen 0–{AvatarCapacity - 1} aralığında değil.");
         // An item already in the target slot is overwritten and drops out of both maps.
         if (dstMap.TryGetValue(dst, out var clobbered))
         {

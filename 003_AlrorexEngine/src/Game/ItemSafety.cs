@@ -24,7 +24,7 @@ public static class ItemSafety
         string name = item.Ref?.Name ?? $"eşya {item.ItemId}";
         // The equipped check comes before the reference checks, so an equipped item is refused
         // even if its reference data is missing.
-        if (slot < 17)
+        if (slot < InventoryConstants.WearCount)
             return $"{name} kuşanılmış (yer {slot}): {verb} (kapatılamaz koruma)";
         // Missing reference data is refused because rarity cannot be checked.
         if (item.Ref is null)
@@ -55,7 +55,7 @@ public static class ItemSafety
             if (item == null) return null;
             // Counts only slots 17 and up, across all stacks with the same ItemId, including this
             // slot. Stacks of 30 and 20 give 50.
-            int planned = pl!.Inventory.Values.Where(i => i.Slot >= 17
+            int planned = pl!.Inventory.Values.Where(i => i.Slot >= GameWorld.InventoryFirstSlot
                 && i.ItemId == item.ItemId).Sum(i => i.Amount);
             return GameData.PickupFilterPlan.KeepViolation(settings, item.Ref,
                 item.ItemId, action, planned, amount);

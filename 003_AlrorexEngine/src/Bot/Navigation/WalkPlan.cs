@@ -354,11 +354,11 @@ public sealed class WalkPlan
             var total = ObstacleMemory.Dist(pos.X, pos.Y, targetX, targetY);
             // The walk aims short of the target by 0.6 × ArriveDistance. For example, with
             // ArriveDistance 5 and the target 10 away, the aim point is 7 units along the line.
-            var havale = _o.ArriveDistance * 0.6;
-            if (total > havale)
+            var stopShortMargin = _o.ArriveDistance * 0.6;
+            if (total > stopShortMargin)
             {
-                targetX = (float)(pos.X + (targetX - pos.X) * (total - havale) / total);
-                targetY = (float)(pos.Y + (targetY - pos.Y) * (total - havale) / total);
+                targetX = (float)(pos.X + (targetX - pos.X) * (total - stopShortMargin) / total);
+                targetY = (float)(pos.Y + (targetY - pos.Y) * (total - stopShortMargin) / total);
             }
         }
 
