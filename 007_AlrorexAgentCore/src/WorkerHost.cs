@@ -190,8 +190,8 @@ internal sealed class WorkerHost
 
         // Agent'ın kendi iki aşaması: [0,kuyruk) + [kuyruk,başlatma bitimi).
         long agentDoneMs = (long)Stopwatch.GetElapsedTime(launchTimestamp).TotalMilliseconds;
-        // Example: queueMs = 1200 and agentDoneMs = 800 give AgentQueue [0,1200) and WorkerStart
-        // [1200,800). agentDoneMs counts from launch, not from zero.
+        // The third argument is a duration: queueMs = 1200 and agentDoneMs = 800 give AgentQueue
+        // [0,1200) and WorkerStart [1200,2000). agentDoneMs counts from launch, not from zero.
         _agentTimings =
         [
             new StageTiming(LoginStage.AgentQueue, 0, queueMs,

@@ -181,21 +181,21 @@ internal sealed class WorkerGameHost : IGameHost, IGameSessionSource
     public void Detach(GameSession session, string reason)
     {
         SaveStats(session);
-        // A late detach of an older session does not clear a newer attached one; its stats are
-        // still saved above.
+        // A late detach of an older session neither clears nor reports off a newer attached one;
+        // its stats are still saved above.
         if (ReferenceEquals(_session, session))
         {
             _session = null;
             _notificationWatcher?.Dispose();
             _notificationWatcher = null;
+            _tracker.OnCapabilities(EngineCapability.None);
+            _tracker.OnAlive(null);
+            _tracker.OnLog(LogLevel.Info, $"Canlı oyun verisi kapandı ({reason}).");
+            // A snapshot carrying only the warning replaces the manager's last world view.
+            _publish(new WorldSnapshotMessage(_profileId,
+                new WorldSnapshot { Warnings = new[] { $"Oyun bağlantısı yok ({reason})." } }));
+            Detached?.Invoke(session, reason);
         }
-        _tracker.OnCapabilities(EngineCapability.None);
-        _tracker.OnAlive(null);
-        _tracker.OnLog(LogLevel.Info, $"Canlı oyun verisi kapandı ({reason}).");
-        // A snapshot carrying only the warning replaces the manager's last world view.
-        _publish(new WorldSnapshotMessage(_profileId,
-            new WorldSnapshot { Warnings = new[] { $"Oyun bağlantısı yok ({reason})." } }));
-        Detached?.Invoke(session, reason);
     }
 
     private async Task PublishLoopAsync()

@@ -52,8 +52,8 @@ public sealed partial class BotWindowViewModel
         List<string> problems = [];
         if (string.IsNullOrWhiteSpace(area.Name)) problems.Add("alan adı boş");
         // Radius must be at least 5 and pickup radius at least 0. Both share the same upper bound.
-        if (area.Radius < 5 || area.Radius > MaxLogsWhileAway
-            || area.PickupRadius < 0 || area.PickupRadius > MaxLogsWhileAway) problems.Add("menzil aralık dışı");
+        if (area.Radius < 5 || area.Radius > 500
+            || area.PickupRadius < 0 || area.PickupRadius > 500) problems.Add("menzil aralık dışı");
         if (area.Shape == AreaShape.Polygon)
         {
             // A null result means the polygon passed.

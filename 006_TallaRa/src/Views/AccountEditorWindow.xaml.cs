@@ -39,6 +39,7 @@ public partial class AccountEditorWindow : Window
         ProxyKindBox.SelectedIndex = p.ProxyKind switch
         {
             ProxyKind.None => 1,
+            ProxyKind.HttpConnect => 2,
             _ => 0
         };
         ProxyHostBox.Text = p.ProxyHost;
@@ -150,10 +151,12 @@ public partial class AccountEditorWindow : Window
             PasswordBox_.Password.Length > 0,
             out var numbers);
 
+        // Index 2 keeps the proxy already stored on the account (kind, address and password).
+        var keepStored = ProxyKindBox.SelectedIndex == 2 && _existing != null;
         var proxyKind = ProxyKindBox.SelectedIndex == 1 ? ProxyKind.None : ProxyKind.Socks5;
         var proxyPort = 0;
-        // Host, port and credential checks apply only to this kind; the port must be 1 to 65535.
-        if (proxyKind == ProxyKind.Socks5)
+        // Host, port and credential checks apply only to the own proxy; the port must be 1 to 65535.
+        if (proxyKind == ProxyKind.Socks5 && !keepStored)
         {
             if (ProxyHostBox.Text.Trim().Length == 0)
             {
@@ -181,8 +184,9 @@ public partial class AccountEditorWindow : Window
         // with the box empty saves no proxy password.
         var proxyUserChanged = _existing != null && _existing.ProxyUser != NullIfEmpty(ProxyUserBox.Text);
         // The proxy password is none without a proxy or with an empty user, the newly typed one protected
-        // if given, otherwise the stored one.
-        Result = AccountFormLogic.Apply(record, values, numbers, PasswordBox_.Password, SecondaryBox.Password) with
+        // if given, otherwise the stored one. A kept account proxy stays as stored.
+        var applied = AccountFormLogic.Apply(record, values, numbers, PasswordBox_.Password, SecondaryBox.Password);
+        Result = keepStored ? applied : applied with
         {
             ProxyKind = proxyKind,
             ProxyHost = proxyKind == ProxyKind.None ? string.Empty : ProxyHostBox.Text.Trim(),

@@ -88,23 +88,29 @@ public sealed class WorkerSessionTests
         using var client = new ClientFolderFixture();
         var refs = RefDataLoader.Load(client.Directory, client.Cache);
         var profile = new SessionProfile { ProfileId = Guid.NewGuid(), ProfileName = "dayaniklilik", SilkroadDirectory = client.Directory };
-        var game = new WorkerGameHost(profile, new StatusTracker(profile), _ => { });
-        GameWorld Attach(uint swordDurability)
+        var tracker = new StatusTracker(profile);
+        List<IpcMessage> published = [];
+        var game = new WorkerGameHost(profile, tracker, published.Add);
+        GameSession Attach(uint swordDurability)
         {
             var session = new GameSession(refs, "Deneme", (_, _) => Task.CompletedTask, null!, _ => { });
             var me = new PlayerData { UniqueId = 1, Name = "Alp", InventoryCapacity = 45 };
             me.Inventory[6] = new ItemData { Slot = 6, ItemId = ClientFolderWriter.SwordId, Durability = swordDurability, Ref = refs.Items[ClientFolderWriter.SwordId] };
             session.World.LoadPlayerForTests(me);
             game.Attach(session);
-            return session.World;
+            return session;
         }
 
         // The town tour's repair check: an accepted repair leaves the worn sword at 20, so 20 is its maximum.
         var first = Attach(20);
-        await first.CompleteRepairCheckAsync(first.BeginRepairCheck(), true, TimeSpan.Zero, CancellationToken.None);
+        await first.World.CompleteRepairCheckAsync(first.World.BeginRepairCheck(), true, TimeSpan.Zero, CancellationToken.None);
         // A new session (a relogin or a new worker) with the sword worn down to 12.
-        var next = Attach(12).DurabilityOf(6)!;
+        var next = Attach(12).World.DurabilityOf(6)!;
         Assert.Equal((20u, DurabilitySource.RepairUnchanged), (next.Max, next.Source));
+        // The first session's late detach leaves the newer, live one as it is.
+        game.Detach(first, "eski oturum");
+        Assert.Equal(EngineCapability.All, tracker.Status.EngineCapabilities);
+        Assert.DoesNotContain(published, m => m is WorldSnapshotMessage { Snapshot.Warnings.Count: > 0 });
         game.Dispose();
     }
 }
