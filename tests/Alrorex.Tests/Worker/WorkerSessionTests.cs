@@ -89,8 +89,9 @@ public sealed class WorkerSessionTests
         var refs = RefDataLoader.Load(client.Directory, client.Cache);
         var profile = new SessionProfile { ProfileId = Guid.NewGuid(), ProfileName = "dayaniklilik", SilkroadDirectory = client.Directory };
         var tracker = new StatusTracker(profile);
-        List<IpcMessage> published = [];
-        var game = new WorkerGameHost(profile, tracker, published.Add);
+        // The host's publish loop adds from its own thread.
+        var published = new System.Collections.Concurrent.ConcurrentQueue<IpcMessage>();
+        var game = new WorkerGameHost(profile, tracker, published.Enqueue);
         GameSession Attach(uint swordDurability)
         {
             var session = new GameSession(refs, "Deneme", (_, _) => Task.CompletedTask, null!, _ => { });
